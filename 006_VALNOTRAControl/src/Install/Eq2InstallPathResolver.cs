@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace VALNOTRA.Control.Install
+{
+	/// <summary>
+	/// Finds the game executable from uninstall registry entries. A candidate is accepted only if
+	/// the file exists.
+	/// </summary>
+	public static class Eq2InstallPathResolver
+	{
+		public const string FallbackInstallDirectory = "C:\\Users\\Public\\Daybreak Game Company\\Installed Games\\EverQuest II";
+
+		public const string FallbackGameExe = "C:\\Users\\Public\\Daybreak Game Company\\Installed Games\\EverQuest II\\EverQuest2.exe";
+
+		public const string GameExeName = "EverQuest2.exe";
+
+		public const RegistryHiveKind RegistryHive = RegistryHiveKind.CurrentUser;
+
+		public const string RegistrySubKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DGC-EverQuest II";
+
+		public static readonly IReadOnlyList<(RegistryHiveKind Hive, string SubKey)> FallbackRegistryKeys = new(RegistryHiveKind, string)[2]
+		{
+			(RegistryHiveKind.LocalMachine, "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DGC-EverQuest II"),
+			(RegistryHiveKind.LocalMachine, "Software\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DGC-EverQuest II")
+		};
+
+		public static readonly IReadOnlyList<string> RegistryValueNames = new string[2] { "DisplayIcon", "UninstallString" };
+
+		/// <summary>
+		/// The constant fallback is returned without checking that it exists.
+		/// </summary>
+		public static string Resolve(IRegistryValueReader registry, Func<string, bool> fileExists)
+		{
+			return TryResolveFromRegistry(registry, fileExists) ?? "C:\\Users\\Public\\Daybreak Game Company\\Installed Games\\EverQuest II\\EverQuest2.exe";
+		}
+
+		/// <summary>
+		/// Search order: the current-user key, then the machine key, then its WOW6432Node view.
+		/// Within each key, DisplayIcon is tried before UninstallString.
+		/// </summary>
+		public static string TryResolveFromRegistry(IRegistryValueReader registry, Func<string, bool> fileExists)
+		{
+			string text = TryKey(registry, fileExists, RegistryHiveKind.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DGC-EverQuest II");
+			if (text != null)
+			{
+				return text;
+			}
+			foreach (var fallbackRegistryKey in FallbackRegistryKeys)
+			{
+				RegistryHiveKind item = fallbackRegistryKey.Hive;
+				string item2 = fallbackRegistryKey.SubKey;
+				string text2 = TryKey(registry, fileExists, item, item2);
+				if (text2 != null)
+				{
+					return text2;
+				}
+			}
+			return null;
+		}
+
+		private static string TryKey(IRegistryValueReader registry, Func<string, bool> fileExists, RegistryHiveKind hive, string subKey)
+		{
+			foreach (string registryValueName in RegistryValueNames)
+			{
+				// A failure in the reader or in fileExists skips only this value, not the rest of
+				// the key.
+				try
+				{
+					string text = InstallDirFromValue(registry.ReadString(hive, subKey, registryValueName));
+					if (text != null)
+					{
+						string text2 = Path.Combine(text, "EverQuest2.exe");
+						if (fileExists(text2))
+						{
+							return text2;
+						}
+					}
+				}
+				catch
+				{
+				}
+			}
+			return null;
+		}
+
+		private static string InstallDirFromValue(string value)
+		{
+			string text = value?.Trim();
+			if (text == null || text.Length == 0)
+			{
+				return null;
+			}
+			if (text[0] == '"')
+			{
+				int num = text.IndexOf('"', 1);
+				// An unclosed quote rejects the value.
+				if (num < 0)
+				{
+					return null;
+				}
+				text = text.Substring(1, num - 1).Trim();
+			}
+			else
+			{
+				int num2 = text.LastIndexOf(',');
+				// The comma is taken as an icon index only if what follows parses as an integer
+				// and the comma is not the first char.
+				if (num2 > 0 && int.TryParse(text.Substring(num2 + 1).Trim(), out var _))
+				{
+					text = text.Substring(0, num2).Trim();
+				}
+			}
+			if (text.Length == 0 || !IsFullyQualifiedWindowsPath(text))
+			{
+				return null;
+			}
+			string directoryName = Path.GetDirectoryName(text);
+			if (!string.IsNullOrEmpty(directoryName))
+			{
+				return directoryName;
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Accepts only UNC paths (starting \\ or //) or drive-rooted paths such as C:\ or c:/.
+		/// Relative paths and drive-relative ones like C:foo are rejected.
+		/// </summary>
+		private static bool IsFullyQualifiedWindowsPath(string p)
+		{
+			bool Sep(char c)
+			{
+				return c == '\\' || c == '/';
+			}
+			if (p.Length >= 2 && Sep(p[0]) && Sep(p[1]))
+			{
+				return true;
+			}
+			// OR-ing 0x20 folds A-Z onto a-z (97-122), so either case passes.
+			if (p.Length >= 3 && (p[0] | 0x20) >= 97 && (p[0] | 0x20) <= 122 && p[1] == ':')
+			{
+				return Sep(p[2]);
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// A blank persisted value counts as unset, so the resolved path wins. So does one equal to
+		/// the fallback path, ignoring case and surrounding spaces. Otherwise the persisted string
+		/// is returned untrimmed.
+		/// </summary>
+		public static string MergePersisted(string persisted, string resolvedDefault)
+		{
+			if (persisted != null && !string.IsNullOrWhiteSpace(persisted) && !string.Equals(persisted.Trim(), "C:\\Users\\Public\\Daybreak Game Company\\Installed Games\\EverQuest II\\EverQuest2.exe", StringComparison.OrdinalIgnoreCase))
+			{
+				return persisted;
+			}
+			return resolvedDefault;
+		}
+	}
+}

@@ -1,0 +1,20 @@
+#if !MACCATALYST && !IOS && !ANDROID
+using Microsoft.UI.Xaml.Data;
+#endif
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Xaml;
+using WinRT;
+using VALNOTRA.Desktop.ViewModels;
+using VALNOTRA.Desktop.Services;
+
+namespace VALNOTRA.Desktop.Pages;
+
+/// <summary>
+/// 通知历史页面
+/// </summary>
+public partial class NotificationsPage : ContentPage
+{
+    private sealed partial class Helper
+    {
+    }
+}

@@ -1,0 +1,46 @@
+using VALNOTRA.Desktop.Mvvm;
+using VALNOTRA.Desktop.Services;
+using VALNOTRA.Desktop.ViewModels;
+
+namespace VALNOTRA.Desktop.Pages;
+
+/// <summary>Full-page squad editor: name, arrangement (1..n characters) and default layout.</summary>
+public partial class SquadEditPage : ContentPage
+{
+    public SquadEditPage(SquadEditViewModel vm)
+    {
+        InitializeComponent();
+        BindingContext = vm;
+        KeyboardAccess.Accelerate(this, "S", wantsCtrl: true, () =>
+        {
+            // CanExecute is checked first because the shortcut fires regardless of the save
+            // button's enabled state.
+            if (vm.SaveCmd.CanExecute()) vm.SaveCmd.Execute();
+        });
+        KeyboardAccess.Accelerate(this, "Escape", wantsCtrl: false, () =>
+        {
+            if (vm.CancelCmd.CanExecute()) vm.CancelCmd.Execute();
+        });
+    }
+
+    protected override bool OnBackButtonPressed()
+    {
+        // Only a cancel that can run takes over the back button; otherwise the base handling runs,
+        // so a cancel that is unavailable never leaves the user stuck on the page.
+        if (BindingContext is SquadEditViewModel vm && vm.CancelCmd.CanExecute())
+        {
+            vm.CancelCmd.Execute();
+            return true;
+        }
+        return base.OnBackButtonPressed();
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        // Read on every appearance, so a squad chosen elsewhere is loaded each time the page is
+        // shown.
+        string? squad = LaunchViewModel.PendingEditSquad;
+        if (squad != null) (BindingContext as SquadEditViewModel)?.Load(squad);
+    }
+}
