@@ -126,7 +126,8 @@ namespace VALNOTRA.Control
 			{
 				return pipeFactory(_pipeName);
 			}
-			return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+			// Off Windows the pipe is a Unix socket: only this user may connect.
+			return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, OperatingSystem.IsWindows() ? PipeOptions.Asynchronous : (PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly));
 		}
 
 		public ControlServer(string pipeName, Func<ControlRequest, ControlResponse> handler)
