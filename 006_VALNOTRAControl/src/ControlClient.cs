@@ -58,7 +58,7 @@ namespace VALNOTRA.Control
 				{
 					pipe.Connect((int)Math.Max(1, deadline - Environment.TickCount64));
 				}
-				catch (Exception ex) when (ex is TimeoutException || ex is IOException)
+				catch (Exception)
 				{
 					return ControlResponse.Fail("control pipe not available: " + _pipeName);
 				}
