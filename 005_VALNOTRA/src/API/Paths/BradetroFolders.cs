@@ -188,8 +188,8 @@ internal static class BradetroFolders
 
         try
         {
-            var oldConfig = Path.Combine(userDataDir, LegacyUserConfigName);
-            var newConfig = Path.Combine(userDataDir, UserConfigName);
+            var oldConfig = Path.Combine(userDataDir, Native(LegacyUserConfigName));
+            var newConfig = Path.Combine(userDataDir, Native(UserConfigName));
             var settled = MigrateFolder(oldConfig, newConfig, log);
             // MigrateFolder returns one of its two argument strings. Comparing full paths, with
             // trailing separators trimmed and case ignored, decides which one it was.
@@ -289,5 +289,8 @@ internal static class BradetroFolders
     /// With no parts, or a null array, the root is returned as it is.
     /// </summary>
     private static string Join(string root, string[] parts) =>
-        parts is { Length: > 0 } ? Path.Combine(new[] { root }.Concat(parts).ToArray()) : root;
+        parts is { Length: > 0 } ? Path.Combine(new[] { Native(root) }.Concat(parts).ToArray()) : Native(root);
+
+    /// <summary>A constant written with <c>\</c>, in this platform's separators.</summary>
+    private static string Native(string path) => path.Replace('\\', Path.DirectorySeparatorChar);
 }

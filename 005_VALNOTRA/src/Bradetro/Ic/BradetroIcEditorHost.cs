@@ -128,7 +128,7 @@ public sealed class BradetroIcEditorHost
         var steps = new List<object>();
         if (_classify != null && inst.Ok)
         {
-            foreach (var row in IcDryRun.Report(inst.File, _classify, includeSkipped: true).Rows)
+            foreach (var row in IcDryRun.Report(inst.File, _classify, runJsonChaining: true).Rows)
             {
                 var un = inst.Unmapped.FirstOrDefault(u => u.Path == row.Path);
                 // A dry-run row whose path is also unmapped is reported as manual and not

@@ -99,7 +99,7 @@ public sealed class BradetroIcZoneMaps
         {
             foreach (var content in YsPaths.ContentRoots)
             {
-                var manifest = Path.Combine(content, ManifestRelative);
+                var manifest = Path.Combine(content, ManifestRelative.Replace('\\', Path.DirectorySeparatorChar));
                 // The first content root holding the manifest wins. Its folder becomes the picture
                 // folder.
                 if (File.Exists(manifest)) return Parse(File.ReadAllText(manifest, Encoding.UTF8), Path.GetDirectoryName(manifest));

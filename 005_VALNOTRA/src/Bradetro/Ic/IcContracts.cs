@@ -90,4 +90,5 @@ public enum IcStepKind
     Repeat,
     ForEach,
     Unknown,
+    NavigatePath,
 }

@@ -120,7 +120,11 @@ public sealed class NamedPipeRelayHost : IRelayTransport, IDisposable
             NamedPipeServerStream server;
             try
             {
-                server = NamedPipeServerStreamAcl.Create(
+                // Off Windows the pipe is a Unix socket: owner-only access instead of the Windows ACL.
+                server = !OperatingSystem.IsWindows()
+                    ? new NamedPipeServerStream(_pipeName, PipeDirection.InOut, _maxClients, PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly)
+                    : NamedPipeServerStreamAcl.Create(
                     _pipeName,
                     PipeDirection.InOut,
                     _maxClients,
