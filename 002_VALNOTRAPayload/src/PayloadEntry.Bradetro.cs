@@ -120,38 +120,6 @@ namespace VALNOTRA.Payload
             bradetro.CombatStatusNodes.Register("widgetdump", VtableDumpSummaryJson);
         }
 
-        private static void InitExtensionHost(string payloadDir)
-        {
-            // Extension host (YS.ExtHost). Non-fatal: any failure leaves
-            // in-process scripts working. The host rides the SAME API object as
-            // the script runtime, so extensions see its commands/events.
-            try
-            {
-                if (Runtime.Api != null)
-                {
-                    // The host name uses the same "is" + process id form as the fleet session key.
-                    var extHost = new ExtensionHost(
-                        "is" + GetCurrentProcessId(),
-                        Runtime.Api.Commands,
-                        Runtime.Api.Events,
-                        m => Log("[ext] " + m));
-                    string extDir = System.IO.Path.Combine(payloadDir, "Extensions");
-                    var discovered = ExtensionHost.Discover(extDir, "*.dll");
-                    // Runtime.Extensions is set only after LoadAll returns; if discovery or
-                    // loading throws, it stays unset.
-                    var loaded = extHost.LoadAll(discovered);
-                    Runtime.Extensions = extHost;
-                    Log($"Extension host up (API v{extHost.HostApiVersion}); loaded {loaded.Count} extension(s) from {extDir}");
-                    foreach (var le in loaded)
-                        Log($"  extension '{le.Info.Name}' v{le.Info.Version} -> {le.Info.DomainName}");
-                }
-            }
-            catch (Exception ex)
-            {
-                Log("Extension host init failed (non-fatal): " + ex.Message);
-            }
-        }
-
         /// <summary>
         /// Installs the legacy script-compatibility extension in-process: nav mesh
         /// source, RTS sampler, fleet relay client, shared mover, map mouse source

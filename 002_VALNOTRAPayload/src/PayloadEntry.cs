@@ -126,52 +126,6 @@ namespace VALNOTRA.Payload
         }
 
 
-        // `/ys control` answers with the pipe this session's server is bound to, read off the server.
-        internal static string ControlPipeNameForHealth() { return _controlServer?.PipeName ?? ""; }
-
-        // `/ys control health` (+ optional `json`) -> the on-demand health summary.
-        private static VALNOTRA.Control.ControlResponse HandleControlHealth(VALNOTRA.Control.ControlRequest req)
-        {
-            try
-            {
-                bool json = req.Args != null && req.Args.Length > 0
-                            && string.Equals(req.Args[0], "json", StringComparison.OrdinalIgnoreCase);
-                return VALNOTRA.Control.ControlResponse.Okay(new[] { PayloadHealth.RunOnDemandSummary(json) });
-            }
-            catch (Exception e) { return VALNOTRA.Control.ControlResponse.Fail("health run failed: " + e.Message); }
-        }
-
-        // The in-game verb: `yshealth` logs the health summary, `yshealth json` the parseable line.
-        // The run is off the host pump (Task.Run).
-        private static void RegisterHealthCommand()
-        {
-            try
-            {
-                Runtime.Api.Commands.AddCommand("yshealth", cmdArgs =>
-                {
-                    // Argument 1 is checked, so index 0 holds the verb. The control path reads
-                    // Args[0] instead.
-                    bool json = cmdArgs != null && cmdArgs.Length > 1
-                                && string.Equals(cmdArgs[1], "json", StringComparison.OrdinalIgnoreCase);
-                    System.Threading.Tasks.Task.Run(() =>
-                    {
-                        try
-                        {
-                            // The summary can span lines. It is split on '\n' and a trailing '\r'
-                            // is trimmed so CRLF output logs cleanly.
-                            foreach (string line in PayloadHealth.RunOnDemandSummary(json)
-                                                     .Split('\n'))
-                                Log(line.TrimEnd('\r'));
-                        }
-                        catch (Exception e) { Log("health run failed: " + e.Message); }
-                    });
-                    // This returns at once; the summary is logged later from the task.
-                    return 1;
-                });
-            }
-            catch { }
-        }
-
         private static void InitHtmlLoadDeferGate(string payloadDir)
         {
             // Deferral is on by default. Either the flag file or YS_EAGER_HTML_OVERLAY set to

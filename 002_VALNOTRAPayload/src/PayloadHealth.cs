@@ -84,7 +84,7 @@ namespace VALNOTRA.Payload
                 // validatedAgainstBuild A -> B.
                 return new HealthCheckResult(IdBuild,
                     reconciledFile ? HealthStatus.Healed : HealthStatus.Ok, effective.Message, gameBuild: build,
-                    changes: reconciledFile
+                    healed: reconciledFile
                         ? new[] { new HealedChange("validatedAgainstBuild", live.ValidatedBuild ?? "", build) }
                         : null);
             }
@@ -102,7 +102,7 @@ namespace VALNOTRA.Payload
             // Only the null-counts path can report Ok or Healed without any scan figures.
             if (c == null) // inconclusive: the module did not enumerate, so nothing was scanned against it
                 return new HealthCheckResult(IdAccessors, healed.Count > 0 ? HealthStatus.Healed : HealthStatus.Ok,
-                    healed.Count > 0 ? healed.Count + " offset(s) restored from the saved heal" : "no sweep needed", gameBuild: gameBuild, changes: healed);
+                    healed.Count > 0 ? healed.Count + " offset(s) restored from the saved heal" : "no sweep needed", gameBuild: gameBuild, healed: healed);
             string summary = $"{c.Match} match, {c.Drift} drift, {c.NotFound} not found, {c.Ambiguous} ambiguous of {c.Derived}";
             HealthStatus status;
             // Precedence: any not-found fails; unapplied drift or ambiguity degrades; applied
@@ -114,7 +114,7 @@ namespace VALNOTRA.Payload
             // Example: "10 match, 2 drift, 0 not found, 0 ambiguous of 12; applied 2 heal(s)".
             string detail = summary + (healed.Count > 0 ? "; applied " + healed.Count + " heal(s)" : "") +
                             (c.CarriedDrift > 0 ? "; " + c.CarriedDrift + " drift not applied" : "");
-            return new HealthCheckResult(IdAccessors, status, detail, gameBuild: gameBuild, changes: healed);
+            return new HealthCheckResult(IdAccessors, status, detail, gameBuild: gameBuild, healed: healed);
         }
 
         internal static HealthCheckResult MapDataGlobals(int match, int drift, int other, int total, IReadOnlyList<(string Field, long OldRva, long NewRva)> applied, string gameBuild = "")
@@ -128,7 +128,7 @@ namespace VALNOTRA.Payload
             if (drift == 0 && other == 0) status = HealthStatus.Ok;
             else if (drift > 0 && healed.Count >= drift && other == 0) status = HealthStatus.Healed;
             else status = HealthStatus.Degraded;
-            return new HealthCheckResult(IdDataGlobals, status, summary + (healed.Count > 0 ? "; applied " + healed.Count : ""), gameBuild: gameBuild, changes: healed);
+            return new HealthCheckResult(IdDataGlobals, status, summary + (healed.Count > 0 ? "; applied " + healed.Count : ""), gameBuild: gameBuild, healed: healed);
         }
 
         internal static HealthCheckResult MapFieldSanity(bool ok, bool inconclusive, string message, bool revertedHeal, string gameBuild = "")
@@ -196,7 +196,7 @@ namespace VALNOTRA.Payload
             string detail = "published offset value(s) failed on this client: " +
                 string.Join(", ", disagreements.Select(d => d.Field + " (" + (d.How.Length > 0 ? d.How : "none") + ")")) +
                 " | next: the published value is reported so it can be rolled back; this client keeps running on its fallback";
-            return new HealthCheckResult(IdPublished, HealthStatus.Failed, detail, gameBuild: gameBuild, changes: changes);
+            return new HealthCheckResult(IdPublished, HealthStatus.Failed, detail, gameBuild: gameBuild, healed: changes);
         }
 
         // Keep every disagreement seen for each heal and replace the check, so a late outcome from an
