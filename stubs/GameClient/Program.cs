@@ -76,7 +76,7 @@ ClientState.Login = (account, password) => { Console.WriteLine($"[game] login su
 string title = $"EverQuest II [YS:{character}/{server}]";
 WindowTable.Put(new WindowRow(pid, pid, title, 0, 0, 1280, 720));
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; quit.Cancel(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => WindowTable.Remove(pid);
+using var onTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; quit.Cancel(); });
 Chat($"You have entered {ClientState.Zone.Name}.");
 Console.WriteLine($"[game] {title} pid {pid}; chat log {chatLog}");
 

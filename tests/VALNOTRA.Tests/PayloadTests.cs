@@ -1,0 +1,154 @@
+using System.Collections.Concurrent;
+using System.IO.Pipes;
+using System.Text;
+using VALNOTRA.Control;
+using VALNOTRA.DirectX;
+using VALNOTRA.Input.Binding;
+using VALNOTRA.Payload;
+using YS.EQ2.Client;
+using YS.EQ2.Data;
+using YS.Overlay.Api;
+
+namespace VALNOTRA.Tests;
+
+public class PayloadTests
+{
+    private static readonly ConcurrentQueue<string> Console = new();
+    private static string _login;
+
+    // One payload per process, as in the game: booted once over a temp folder with the extension
+    // staged in Extensions/, serving the control pipe of this test process.
+    private static readonly Lazy<string> Pipe = new(() =>
+    {
+        var dir = Directory.CreateTempSubdirectory("payload").FullName;
+        Environment.SetEnvironmentVariable("YS_LOCAL_STATE_DIR", Path.Combine(dir, "state"));
+        Directory.CreateDirectory(Path.Combine(dir, "Extensions"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "VALNOTRA.Ext.HostProbe.dll"), Path.Combine(dir, "Extensions", "VALNOTRA.Ext.HostProbe.dll"));
+        File.WriteAllText(Path.Combine(dir, "Extensions", "broken.dll"), "not an assembly");
+        lock (ClientState.Gate)
+        {
+            ClientState.Me = new EQ2CharacterData { Name = "Ann", Level = 12, CurrentHealth = 80, MaxHealth = 100 };
+            ClientState.Zone = new Zone("Qeynos Harbor", "qeynos_harbor");
+        }
+        ClientState.ConsoleOut = Console.Enqueue;
+        ClientState.Login = (a, p) => { _login = a.ToString() + "/" + p.ToString(); return true; };
+        PayloadEntry.Boot(dir);
+        return ControlPipe.ForPid(Environment.ProcessId);
+    });
+
+    private sealed class Frame : IOverlayRenderer { public int ViewportWidth => 800; public int ViewportHeight => 600; }
+
+    private static bool Echoed(string text, int ms = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (DateTime.UtcNow < until)
+        {
+            if (Console.Any(l => l.Contains(text))) return true;
+            Thread.Sleep(50);
+        }
+        return false;
+    }
+
+    [Fact]
+    public void Control_pipe_answers_status_health_and_refuses_an_unknown_opcode()
+    {
+        var c = new ControlClient(Pipe.Value, 60000);
+        var s = c.Status(5000);
+        Assert.True(s.Ok, s.Error);
+        Assert.Equal(new[] { "Ann", "Qeynos Harbor", "80", "100" }, s.Fields.Take(4));
+        Assert.Contains("schema=1", s.Fields);
+        Assert.Contains("level=12", s.Fields);
+
+        var u = c.Send(new ControlRequest("NOPE", "x"), 5000);
+        Assert.False(u.Ok);
+        Assert.Contains("unknown opcode: NOPE", u.Error);
+
+        var h = c.Send(new ControlRequest("HEALTH"), 5000);
+        Assert.True(h.Ok, h.Error);
+        Assert.Contains("control.pipe: listening on " + Pipe.Value, h.Field(0));
+        var j = c.Send(new ControlRequest("HEALTH", "json"), 5000);
+        Assert.StartsWith("{", j.Field(0));
+    }
+
+    [Fact]
+    public void Binds_set_list_clear_and_refuse_bad_input()
+    {
+        var binds = new BindManager();
+        var set = BindControlHandler.Handle(binds, new ControlRequest("SETBIND", "pause", "Shift+Ctrl+P", "bradetro pause"))!;
+        Assert.True(set.Ok, set.Error);
+        Assert.Equal("set", set.Field(0));
+        Assert.Equal(new[] { "pause", set.Field(2), "1", "bradetro pause" }, BindControlHandler.Handle(binds, new ControlRequest("LISTBINDS"))!.Fields);
+
+        Assert.False(BindControlHandler.Handle(binds, new ControlRequest("SETBIND", "a b", "ctrl+p", "x"))!.Ok);
+        Assert.Contains("invalid key combo", BindControlHandler.Handle(binds, new ControlRequest("SETBIND", "n", "ctrl+", "x"))!.Error);
+        Assert.False(BindControlHandler.Handle(binds, new ControlRequest("SETBIND", "n", "ctrl+p"))!.Ok);
+        Assert.Null(BindControlHandler.Handle(binds, new ControlRequest("PING")));
+
+        Assert.Equal(new[] { "cleared", "pause" }, BindControlHandler.Handle(binds, new ControlRequest("CLEARBIND", "pause"))!.Fields);
+        Assert.Contains("not bound", BindControlHandler.Handle(binds, new ControlRequest("CLEARBIND", "pause"))!.Error);
+        Assert.Empty(BindControlHandler.Handle(binds, new ControlRequest("LISTBINDS"))!.Fields);
+        Assert.False(BindControlHandler.Handle(null, new ControlRequest("LISTBINDS"))!.Ok);
+    }
+
+    private static byte[] Block(string account, string password)
+    {
+        var ms = new MemoryStream();
+        ControlSecretBlock.WritePinned(account, password, (b, n) => ms.Write(b, 0, n));
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void Login2_reads_a_secret_block_and_refuses_bad_lengths()
+    {
+        Assert.True(Login2Receiver.TryRead(new ControlSecretSource(new MemoryStream(Block("acct", "p\tw")), 1000), out var a, out var p));
+        Assert.Equal("acct", a.Chars.ToString());
+        Assert.Equal("p\tw", p.Chars.ToString());
+
+        var tooLong = Block("acct", "pw");
+        tooLong[4] = 0x01; tooLong[5] = 0x02; // password length 513
+        Assert.False(Login2Receiver.TryRead(new ControlSecretSource(new MemoryStream(tooLong), 1000), out _, out _));
+        var negative = Block("acct", "pw");
+        negative[3] = 0x80;
+        Assert.False(Login2Receiver.TryRead(new ControlSecretSource(new MemoryStream(negative), 1000), out _, out _));
+        var shortBody = Block("acct", "pw")[..^1];
+        Assert.False(Login2Receiver.TryRead(new ControlSecretSource(new MemoryStream(shortBody), 1000), out _, out _));
+
+        // Over the payload's own pipe: LOGIN2, "ready", the block, then the game's login.
+        string ready = null, reply = null;
+        for (int attempt = 0; ready == null && attempt < 10; attempt++)
+        {
+            // A single-instance server busy with another test may drop this connection: retry.
+            try
+            {
+                using var pipe = new NamedPipeClientStream(".", Pipe.Value, PipeDirection.InOut);
+                pipe.Connect(5000);
+                pipe.Write(Encoding.UTF8.GetBytes("LOGIN2\n"));
+                var r = new StreamReader(pipe);
+                ready = r.ReadLine();
+                if (ready == null) { Thread.Sleep(200); continue; }
+                pipe.Write(Block("me@x", "hunter2"));
+                reply = r.ReadLine();
+            }
+            catch (IOException) { Thread.Sleep(200); }
+        }
+        Assert.Equal("OK\tready", ready);
+        Assert.Equal("OK\tlogin", reply);
+        Assert.Equal("me@x/hunter2", _login);
+    }
+
+    [Fact]
+    public void Extension_loads_and_extping_and_yshealth_answer_at_the_console()
+    {
+        _ = Pipe.Value;
+        Assert.Equal("hostprobe", Assert.Single(Console.Where(l => l.StartsWith("  extension '"))).Split('\'')[1]);
+        Assert.True(Echoed("extension load failed for broken.dll"));
+
+        foreach (char ch in "extping a b\r") ClientState.TypeChar(ch);
+        DirectXHookManager.Instance.Present(new Frame());
+        Assert.True(Echoed("[ext] extping: pong from hostprobe extension domain a b"));
+
+        Assert.Equal(1, Runtime.Api.Commands.ExecuteCommand("yshealth"));
+        Assert.True(Echoed("  OK      control.pipe"));
+        Assert.Equal(-1, Runtime.Api.Commands.ExecuteCommand("nosuchverb"));
+    }
+}
