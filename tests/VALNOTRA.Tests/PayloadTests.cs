@@ -8,6 +8,7 @@ using VALNOTRA.Payload;
 using YS.EQ2.Client;
 using YS.EQ2.Data;
 using YS.Overlay.Api;
+using Xunit;
 
 namespace VALNOTRA.Tests;
 
@@ -140,7 +141,7 @@ public class PayloadTests
     public void Extension_loads_and_extping_and_yshealth_answer_at_the_console()
     {
         _ = Pipe.Value;
-        Assert.Equal("hostprobe", Assert.Single(Console.Where(l => l.StartsWith("  extension '"))).Split('\'')[1]);
+        Assert.Equal("hostprobe", Assert.Single(Console, l => l.StartsWith("  extension '")).Split('\'')[1]);
         Assert.True(Echoed("extension load failed for broken.dll"));
 
         foreach (char ch in "extping a b\r") ClientState.TypeChar(ch);
