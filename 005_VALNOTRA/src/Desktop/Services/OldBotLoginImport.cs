@@ -84,7 +84,7 @@ public static class OldBotLoginImport
                     // so entries with equal orders keep their file order.
                     int.TryParse(name[5..], out var order);
                     entries.Add((order, new OldBotLoginEntry(
-                        character, uplink, variable)));
+                        uplink, variable, character)));
                 }
                 var setName = Attr(set, "Name");
                 // Entries with an empty character are kept so Plan can report them. Only sets

@@ -23,7 +23,7 @@ public sealed class PlannedTeam
     /// <summary>
     /// Each member pairs a character name with its account name, in the order they were added.
     /// </summary>
-    public List<(string Character, string Account)> Members { get; } = new();
+    public List<(string Account, string Character)> Members { get; } = new();
     public bool Exists { get; set; }
     public List<ImportRowNote> Notes { get; } = new();
 }

@@ -14,15 +14,6 @@ namespace VALNOTRA.Desktop.Services;
 // the team / character roster and the safety flags. Every check returns a plain-English
 // status + remediation, not an exception - a check that itself faults is reported as Blocked.
 
-/// <summary>
-/// The one target Go-to-settings can honour. <see cref="Route"/> is shell semantics: "//Page"
-/// = a real tab in the single shell, ".." = back out of a pushed page.
-/// <see cref="SettingsSection"/> rides alongside when the destination lives under the
-/// consolidated Settings page, so the click lands on the right section.
-/// </summary>
-public readonly record struct ShellTarget(string Route,
-    string? SettingsSection /* set when the destination is a Settings subsection */);
-
 /// <summary>Setup-check id values plus the checks themselves.</summary>
 public sealed class SetupChecks
 {

@@ -94,3 +94,12 @@ public static class ShellRoutes
         return Pushed.Contains(base_, StringComparer.Ordinal);
     }
 }
+
+/// <summary>
+/// The one target Go-to-settings can honour. <see cref="Route"/> is shell semantics: "//Page"
+/// = a real tab in the single shell, ".." = back out of a pushed page.
+/// <see cref="SettingsSection"/> rides alongside when the destination lives under the
+/// consolidated Settings page, so the click lands on the right section.
+/// </summary>
+public readonly record struct ShellTarget(string Route,
+    string? SettingsSection /* set when the destination is a Settings subsection */);

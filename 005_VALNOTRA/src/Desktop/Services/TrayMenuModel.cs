@@ -35,7 +35,7 @@ public static class TrayMenuModel
         new(TrayEntryKind.Toggle, TrayAction.ToggleToasts, LocFormat.Text(text, "Tray_ToastAlerts", "Toast alerts"), Checked: s.ToastsEnabled),
         new(TrayEntryKind.Toggle, TrayAction.ToggleAutoRelaunch, LocFormat.Text(text, "Tray_AutoRelaunch", "Auto-relaunch lost sessions"), Checked: s.AutoRelaunchEnabled),
         Sep(),
-        new(TrayEntryKind.Item, TrayAction.Quit, LocFormat.Text(text, "Tray_Quit", "Quit GarteTro"), Emphasised: true),
+        new(TrayEntryKind.Item, TrayAction.Quit, LocFormat.Text(text, "Tray_Quit", "Quit GarteTro"), Danger: true),
     };
 
     /// <summary>Status-row copy.</summary>
@@ -82,7 +82,7 @@ public static class TrayMenuModel
     private static IReadOnlyList<TrayEntry> SquadRows(IReadOnlyList<string> squads, Func<string, string, object[], string> t)
         => squads.Count == 0
             ? new[] { new TrayEntry(TrayEntryKind.Item, TrayAction.None, t("Tray_NoSquads", "No saved squads", Array.Empty<object>()), Enabled: false) }
-            : squads.Select(n => new TrayEntry(TrayEntryKind.Item, TrayAction.LaunchSquad, n, Argument: n)).ToList();
+            : squads.Select(n => new TrayEntry(TrayEntryKind.Item, TrayAction.LaunchSquad, n, Arg: n)).ToList();
 
     private static IReadOnlyList<TrayEntry> CharacterRows(IReadOnlyList<TrayCharacter> chars, Func<string, string, object[], string> t)
     {
@@ -96,6 +96,6 @@ public static class TrayMenuModel
         // Argument carries the account and Item the character, so the launch target stays distinct
         // even when two labels would match.
         return chars.Select(c => new TrayEntry(TrayEntryKind.Item, TrayAction.LaunchCharacter,
-            dup.Contains(c.Character) ? t("Tray_CharacterWithLoginFmt", "{0} ({1})", new object[] { c.Character, c.Account }) : c.Character, Argument: c.Account, Item: c.Character)).ToList();
+            dup.Contains(c.Character) ? t("Tray_CharacterWithLoginFmt", "{0} ({1})", new object[] { c.Character, c.Account }) : c.Character, Arg: c.Account, Arg2: c.Character)).ToList();
     }
 }

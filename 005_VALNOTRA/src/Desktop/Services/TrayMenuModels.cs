@@ -4,7 +4,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using VALNOTRA.Control.Foundation.Tooling.Account;
 
 namespace VALNOTRA.Desktop.Services;
 
