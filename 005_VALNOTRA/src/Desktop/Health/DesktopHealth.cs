@@ -40,7 +40,7 @@ public sealed class DesktopHealth
     public static HealthCheckResult MapSetup(SetupCheckResult r)
     {
         // Any status other than Pass or Warning becomes Bad.
-        var status = r.Status switch { SetupStatus.Pass => HealthStatus.Ok, SetupStatus.Warning => HealthStatus.Warn, _ => HealthStatus.Bad };
+        var status = r.Status switch { SetupStatus.Pass => HealthStatus.Ok, SetupStatus.Warning => HealthStatus.Degraded, _ => HealthStatus.Failed };
         // Remediation is appended only for non-Ok results. For example, Warning with Detail "x"
         // and Remediation "y" gives "x | next: y".
         var sentence = r.Remediation.Length > 0 && status != HealthStatus.Ok ? r.Detail + " | next: " + r.Remediation : r.Detail;
@@ -52,10 +52,10 @@ public sealed class DesktopHealth
         // A null result means the check could not run. It reports Warn rather than Ok.
         if (s == null)
         {
-            return new HealthCheckResult(IdAddInFiles, HealthStatus.Warn,
+            return new HealthCheckResult(IdAddInFiles, HealthStatus.Degraded,
                 LocFormat.Text(text, "Health_AddInUnchecked", "the add-in files could not be checked"), "", addInBuild);
         }
-        return new HealthCheckResult(IdAddInFiles, s.IsStale ? HealthStatus.Warn : HealthStatus.Ok, s.Reason, "", addInBuild);
+        return new HealthCheckResult(IdAddInFiles, s.IsStale ? HealthStatus.Degraded : HealthStatus.Ok, s.Reason, "", addInBuild);
     }
 
     public static HealthCheckResult MapRelay(bool wanted, bool hosting, string? error, Func<string, string>? text = null)
@@ -64,7 +64,7 @@ public sealed class DesktopHealth
         if (!wanted) return new HealthCheckResult(IdRelay, HealthStatus.Ok, LocFormat.Text(text, "Health_RelayOff", "relay hosting is off in the settings"));
         return hosting
             ? new HealthCheckResult(IdRelay, HealthStatus.Ok, LocFormat.Text(text, "Health_RelayOn", "hosting the relay"))
-            : new HealthCheckResult(IdRelay, HealthStatus.Bad,
+            : new HealthCheckResult(IdRelay, HealthStatus.Failed,
                 LocFormat.Text(text, "Health_RelayDown", "relay hosting is on in the settings but the relay is not running") + (string.IsNullOrEmpty(error) ? "" : ": " + error));
     }
 
@@ -72,7 +72,7 @@ public sealed class DesktopHealth
     {
         return string.IsNullOrEmpty(error)
             ? new HealthCheckResult(IdSettings, HealthStatus.Ok, LocFormat.Text(text, "Health_SettingsOk", "settings read"))
-            : new HealthCheckResult(IdSettings, HealthStatus.Bad,
+            : new HealthCheckResult(IdSettings, HealthStatus.Failed,
                 LocFormat.Text(text, "Health_SettingsBad", "settings could not be read") + ": " + error);
     }
 
@@ -83,7 +83,7 @@ public sealed class DesktopHealth
         var sentence = c.Reason == LogDirReason.InstallFolder
             ? LocFormat.Text(text, "Health_LogFolderInstall", "the app log is in the install folder ({0}) and will be lost at the next update: {1}", c.Dir, c.Detail)
             : LocFormat.Text(text, "Health_LogFolderTemp", "the app log is in a temporary folder ({0}) because the data folder cannot be written: {1}", c.Dir, c.Detail);
-        return new HealthCheckResult(IdLogFolder, HealthStatus.Warn, sentence, "");
+        return new HealthCheckResult(IdLogFolder, HealthStatus.Degraded, sentence, "");
     }
 
     public IReadOnlyList<HealthCheck> Checks()
@@ -120,7 +120,7 @@ public sealed class DesktopHealth
     /// Throwing build providers give "" here instead of failing the run.
     /// </summary>
     public HealthReport Run(string trigger = "on-demand") =>
-        HealthRunner.Run("desktop", 0, trigger, HealthRunKind.Desktop, Checks(), SafeStr(_gameBuild), SafeStr(_addInBuild), _now());
+        HealthRunner.Run("desktop", 0, trigger, HealthRunKind.Full, Checks(), SafeStr(_gameBuild), SafeStr(_addInBuild), _now());
 
     private static string SafeStr(Func<string> f)
     {

@@ -24,8 +24,8 @@ public static class HealthRows
     /// </summary>
     public static HealthLevel LevelOf(HealthStatus s) => s switch
     {
-        HealthStatus.Warn => HealthLevel.Warn,
-        HealthStatus.Fail => HealthLevel.Bad,
+        HealthStatus.Degraded => HealthLevel.Warn,
+        HealthStatus.Failed => HealthLevel.Bad,
         _ => HealthLevel.Ok,
     };
 

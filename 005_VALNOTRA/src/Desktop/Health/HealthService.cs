@@ -211,7 +211,7 @@ public sealed class HealthService : IDisposable
     /// later reader could act on (two different 0x-prefixed hex addresses).
     /// </summary>
     public static bool IsPublishableHeal(HealthCheckResult c) =>
-        c.Result == HealthStatus.Fixed
+        c.Result == HealthStatus.Healed
         && PublishableHealedChecks.Contains(c.Id)
         && c.Healed.Any(h => IsHex(h.OldValue) && IsHex(h.NewValue) && h.OldValue != h.NewValue);
 
@@ -245,7 +245,7 @@ public sealed class HealthService : IDisposable
     {
         // Desktop's own failures, minus the everyday setup states.
         if (desktop is not null)
-            foreach (var c in desktop.Checks.Where(c => c.Result == HealthStatus.Fail && !IsSetupStateCheck(c)))
+            foreach (var c in desktop.Checks.Where(c => c.Result == HealthStatus.Failed && !IsSetupStateCheck(c)))
                 Record(c, desktop, Environment.ProcessId, "VALNOTRA.Desktop");
 
         // The setup-state filter applies only to the Desktop report. A client's failures are all
@@ -253,7 +253,7 @@ public sealed class HealthService : IDisposable
         foreach (var c in clients)
         {
             // Each client's failures, attributed to that client's process.
-            foreach (var fail in c.Report.Checks.Where(x => x.Result == HealthStatus.Fail))
+            foreach (var fail in c.Report.Checks.Where(x => x.Result == HealthStatus.Failed))
                 Record(fail, c.Report, c.Pid, "EverQuest2");
 
             // A repaired stale offset address is a production beacon (corrupted memory that
