@@ -67,7 +67,7 @@ public sealed record StatusDiagnostics
             Fibers = I("fibers"),
             PulseMs = I("pulseMs"),
             PollSkips = L("pollSkips"),
-            MaxCallbackMs = I(StatusDiagnosticsWire.KeyMaxCallbackMs),
+            MaxCallbackMs = I("maxCbMs"),
             LastWindowPollMs = I("lastWinMs"),
             EnrichMs = I("enrichMs"),
             VitalsUnknown = vitalsUnknown,

@@ -311,9 +311,9 @@ public sealed class LinkConfigStore
         // keys=true and clicks=false gives Keys|KeyMap.
         foreach (var g in Config.Groups)
         {
-            g.Kinds = (keys ? BroadcastKinds.Keys : BroadcastKinds.None)
+            g.Kinds = (keys ? BroadcastKinds.Keystrokes : BroadcastKinds.None)
                     | (clicks ? BroadcastKinds.Clicks : BroadcastKinds.None)
-                    | BroadcastKinds.KeyMap;
+                    | BroadcastKinds.Commands;
             // "Everyone" means the leader is not excluded.
             g.ExcludeLeader = !everyone;
             g.KeyMapName = Config.BroadcastKeyMapName;
