@@ -3,7 +3,7 @@ namespace VALNOTRA.Desktop.Ic;
 public static class IcDesktopPaths
 {
     public const string UserDirEnv = "YS_USER_DIR";
-    public static readonly string BradetroUiRelative = "Scripts\\Bradetro\\EQ2\\UI";
+    public static readonly string BradetroUiRelative = Path.Combine("Scripts", "Bradetro", "EQ2", "UI");
 
     public static string DefaultPayloadDir => Path.Combine(AppContext.BaseDirectory, "Payload");
 

@@ -50,13 +50,13 @@ public sealed class SetupChecks
 
     // ---- constants ----
 
-    public const string OffsetsRelative            = @"Config\eq2-offsets.json";
+    public static readonly string OffsetsRelative = Path.Combine("Config", "eq2-offsets.json");
 
     /// <summary>
     /// This path is relative to PayloadDir. If neither this file nor its .enc sibling is present,
     /// the offsets check drops from Pass to Warning.
     /// </summary>
-    public const string AccessorSignaturesRelative = @"Config\accessor-signatures.json";
+    public static readonly string AccessorSignaturesRelative = Path.Combine("Config", "accessor-signatures.json");
 
     /// <summary>Suffix of a file shipped protected in the payload bundle.</summary>
     public const string EncryptedSuffix            = ".enc";
