@@ -24,16 +24,16 @@ public static class McpServerWiring {
         var store = new QaSessionStore(setup.StateDir);
         // One directory is shared by every tool, so all of them resolve the same marked clients
         // and the same ownership.
-        var directory = new ClientDirectory(new SystemGameWindowSource(), new SessionClients(store));
+        var directory = new ClientDirectory(OperatingSystem.IsWindows() ? new SystemGameWindowSource() : new TableGameWindowSource(), new SessionClients(store));
         // One control transport is shared by the observe, game, UI and mouse tools.
         var transport = new PipeControlTransport();
         var logs = new LogLocator();
-        var tools = new YsMcpTools(directory, transport, logs, new PrintWindowCapture());
-        var game = new GameTools(directory, transport, logs, new SystemWindowFacts());
+        var tools = new YsMcpTools(directory, transport, logs, OperatingSystem.IsWindows() ? new PrintWindowCapture() : new StandInWindowCapture());
+        var game = new GameTools(directory, transport, logs, OperatingSystem.IsWindows() ? new SystemWindowFacts() : new ProcWindowFacts());
         var qa = new QaTools(setup, store, directory, backend);
         var ui = new UiTools(directory, transport);
         var mouse = new MouseTools(directory, transport);
-        var desktop = new DesktopTools(store, new DesktopAutomation());
+        var desktop = new DesktopTools(store, new DesktopAutomationUnavailable()); // no UI Automation bridge in this build (DesktopAutomationUnavailable.NotBuilt)
         return new Wired(
             ToolCatalog.Build(tools, gate, policy, caller, game, qa, ui, mouse, desktop),
             () => { game.ReleaseAll(); mouse.ReleaseAll(); });              // reaped sessions must not leave a key down either

@@ -7,4 +7,4 @@ namespace VALNOTRA.Mcp;
 /// delivered, the held duration, the reported fields, and the optional background-input and
 /// key-focus-guard verdicts.
 /// </summary>
-public sealed record PressResult(int Pid, string Character, string Key, string Mode, int HoldMs, System.Collections.Generic.IReadOnlyList<string> Fields, bool? BackgroundInput, bool? KeyFocusGuard);
+public sealed record PressResult(int Pid, string Character, string Key, string Mode, int HoldMs, System.Collections.Generic.IReadOnlyList<string> Fields, bool? BackgroundInput = null, bool? KeyFocusGuard = null);

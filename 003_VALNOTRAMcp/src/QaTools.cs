@@ -303,7 +303,7 @@ public sealed class QaTools
             throw new ToolError("refused: " + string.Join(", ", other.Select(Who)) +
                 " is already running and was not launched by this QA session; launch_character never camps or " +
                 "closes a client it did not launch. Close it yourself, or use a different character");
-        var owned = _owned.Running(existing).Select(t => new OwnedClient(t.Client.Pid, t.StartedAt, t.Client.Character)).ToList();
+        var owned = _owned.Running(existing).Select(t => new OwnedClient(t.Client.Pid, t.StartedMs, t.Client.Character)).ToList();
         if (owned.Count == 0) return;
         // If the close is not recorded, the call throws before any launch, so two copies are never
         // left up.
@@ -402,7 +402,7 @@ public sealed class QaTools
                     "when it is named"
                 }.Concat(outcome.Output).ToList();
         return new QaRunResult("close_clients", outcome.ExitCode, outcome.Running, outcome.Pid, output,
-            Closed: targets.Select(t => t.Client.Pid).ToList());
+            Targets: targets.Select(t => t.Client.Pid).ToList());
     }
 
     public QaRunResult Restage(bool qaTools = true)
