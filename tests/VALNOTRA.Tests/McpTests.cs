@@ -1,0 +1,150 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+using VALNOTRA.Control;
+using VALNOTRA.Mcp;
+using Xunit;
+
+namespace VALNOTRA.Tests;
+
+/// <summary>ys-mcp's tools through ToolCatalog and a real MCP session, against a stand-in game's control pipe
+/// (a ControlServer in this process) and a stand-in window list.</summary>
+public sealed class McpTests : IDisposable
+{
+    private sealed class Windows(List<GameWindow> list) : IGameWindowSource
+    {
+        public IReadOnlyList<GameWindow> List() => list;
+    }
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("ys-mcp-test").FullName;
+    private readonly int _pid = Random.Shared.Next(4_000_000, 5_000_000);
+    private readonly List<string> _seen = new();
+    private readonly ControlServer _game;
+    private readonly QaSessionStore _store;
+    private readonly List<GameWindow> _windows = new();
+    private DateTimeOffset _now = DateTimeOffset.UtcNow;
+
+    public McpTests()
+    {
+        _game = new ControlServer(ControlPipe.ForPid(_pid), r =>
+        {
+            lock (_seen) _seen.Add(r.Opcode + " " + string.Join("|", r.Args));
+            return r.Opcode switch
+            {
+                "STATUS" => ControlResponse.Okay("schema=2", "name=Ann", "zone=Qeynos Harbor", "vitals=unknown", "health=90", "level=50"),
+                "EXEC" or "EVAL" or "PRESS" => ControlResponse.Okay(r.Args),
+                "MB3" => ControlResponse.Okay("armed=1", "keyguard=1"),
+                _ => ControlResponse.Fail("unknown opcode"),
+            };
+        });
+        _game.Start();
+        _windows.Add(new GameWindow(_pid, "EverQuest II [YS:Ann/Antonia]", 77, _now.AddMinutes(-5)));
+        _store = new QaSessionStore(Path.Combine(_dir, "qa")) { Clock = () => _now };
+    }
+
+    public void Dispose()
+    {
+        _game.Dispose();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    private async Task<McpClient> Connect(CallerInfo caller, IToolPolicy? policy = null)
+    {
+        policy ??= new InternalToolPolicy(caller);
+        var dir = new ClientDirectory(new Windows(_windows), new SessionClients(_store));
+        var transport = new PipeControlTransport();
+        var gate = new ToolGate(policy, CallerInfo.LocalStdio, NullLogger.Instance);
+        var tools = ToolCatalog.Build(new YsMcpTools(dir, transport, new LogLocator(() => _dir), null!), gate, policy, caller,
+            new GameTools(dir, transport, new LogLocator(() => _dir), null!), new QaTools(QaConfig.FromEnvironment(), _store, dir),
+            new UiTools(dir, transport), new MouseTools(dir, transport), new DesktopTools(_store, new DesktopAutomationUnavailable()));
+        var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
+        var fromClient = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
+        var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
+        var fromServer = new AnonymousPipeClientStream(PipeDirection.In, toClient.ClientSafePipeHandle);
+        var server = ModelContextProtocol.Server.McpServer.Create(new ModelContextProtocol.Server.StreamServerTransport(fromClient, toClient),
+            McpServerWiring.Options(tools));
+        _ = server.RunAsync();
+        return await McpClient.CreateAsync(new StreamClientTransport(toServer, fromServer));
+    }
+
+    private static async Task<(bool Error, string Text)> Call(McpClient c, string tool, object? args = null)
+    {
+        var a = args == null ? new Dictionary<string, object?>()
+            : JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(args))!;
+        var r = await c.CallToolAsync(tool, a);
+        return (r.IsError == true, string.Join("\n", r.Content.OfType<TextContentBlock>().Select(t => t.Text)));
+    }
+
+    [Fact]
+    public async Task Stdio_tools_list_and_status_fields_from_the_game()
+    {
+        await using var c = await Connect(CallerInfo.LocalStdio);
+        Assert.Equal(ToolNames.Phase1.Order(), (await c.ListToolsAsync()).Select(t => t.Name).Order());
+        var (err, text) = await Call(c, "status", new { client = "ann" });
+        Assert.False(err, text);
+        var fields = JsonDocument.Parse(text).RootElement.GetProperty("fields");
+        Assert.Equal("Qeynos Harbor", fields.GetProperty("zone").GetString());
+        Assert.Equal("...", fields.GetProperty("health").GetString()); // vitals=unknown masks the vitals
+        Assert.Equal("50", fields.GetProperty("level").GetString());
+        Assert.Contains("\"launched_by_session\":false", (await Call(c, "list_clients")).Text);
+        var unknown = await Call(c, "status", new { client = "Bob" });
+        Assert.True(unknown.Error);
+        Assert.Contains("no marked client with character Bob", unknown.Text);
+    }
+
+    [Fact]
+    public async Task Exec_guard_and_ownership_before_the_pipe()
+    {
+        await using var c = await Connect(CallerInfo.LocalStdio);
+        var camp = await Call(c, "exec", new { client = "Ann", command = "/camp", allow_unowned = true });
+        Assert.True(camp.Error);
+        Assert.Contains("refused: exec never sends login, quit, exit or camp", camp.Text);
+        Assert.True((await Call(c, "exec", new { client = "Ann", command = "eq2ex quit" })).Error);
+        var unowned = await Call(c, "exec", new { client = "Ann", command = "/who" });
+        Assert.Contains("was not launched or adopted by this QA session", unowned.Text);
+        lock (_seen) Assert.Empty(_seen);
+        var ok = await Call(c, "exec", new { client = "Ann", command = "/who", allow_unowned = true });
+        Assert.False(ok.Error, ok.Text);
+        lock (_seen) Assert.Equal(["EXEC /who"], _seen);
+    }
+
+    [Fact]
+    public async Task Qa_session_adopt_owns_the_client_until_close_or_expiry()
+    {
+        await using var c = await Connect(CallerInfo.LocalStdio);
+        Assert.Contains("refused: no open QA session", (await Call(c, "adopt_client", new { client = "Ann" })).Text);
+        Assert.False((await Call(c, "qa_session_open", new { note = "test", roster = new[] { "Bob" } })).Error);
+        Assert.Contains("not on this QA session's roster", (await Call(c, "adopt_client", new { client = "Ann" })).Text);
+        await Call(c, "qa_session_open", new { note = "test", roster = new[] { "Ann" } });
+        var adopt = await Call(c, "adopt_client", new { client = "Ann" });
+        Assert.Contains("\"adopted\":true", adopt.Text);
+        Assert.Contains("\"adopted_by_session\":true", (await Call(c, "list_clients")).Text);
+        Assert.False((await Call(c, "press_key", new { client = "Ann", key = "w" })).Error);
+        lock (_seen) Assert.Contains("PRESS w|tap", _seen);
+
+        _now = _now.AddHours(12); // the session's 12 h are over: nothing is owned any more
+        Assert.Contains("was not launched or adopted", (await Call(c, "press_key", new { client = "Ann", key = "w" })).Text);
+        Assert.Contains("\"open\":false", (await Call(c, "qa_session_status")).Text);
+
+        _now = _now.AddHours(-12);
+        Assert.Contains("\"open\":false", (await Call(c, "qa_session_close")).Text);
+        Assert.Contains("was not launched or adopted", (await Call(c, "exec", new { client = "Ann", command = "/who" })).Text);
+        await Call(c, "qa_session_open", new { note = "x" });
+        Assert.Contains("this build has no launch backend", (await Call(c, "launch_character", new { name = "Ann" })).Text);
+    }
+
+    [Fact]
+    public async Task Policy_refuses_another_caller()
+    {
+        await using var inApp = await Connect(CallerInfo.InApp, new InternalToolPolicy(CallerInfo.InApp));
+        Assert.Equal(39, (await inApp.ListToolsAsync()).Count); // listed for in-app, but this gate runs for local-stdio
+        var r = await Call(inApp, "list_clients");
+        Assert.True(r.Error);
+        Assert.Contains("tool not allowed for this caller", r.Text);
+        await using var none = await Connect(CallerInfo.LocalStdio, new InternalToolPolicy(CallerInfo.InApp));
+        Assert.Empty(await none.ListToolsAsync());
+    }
+}
