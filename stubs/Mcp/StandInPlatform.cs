@@ -1,13 +1,48 @@
 // Stand-ins for ys-mcp's Windows seams off Windows (McpServerWiring picks them when !OperatingSystem.IsWindows()):
 // the game window list (user32 enumeration) over the stand-in window table, the window facts
 // (GetForegroundWindow / QueryFullProcessImageName) from the table and /proc, and the window capture
-// (PrintWindow + GDI) as a PNG of the stand-in window's size.
+// (PrintWindow + GDI) as a PNG of the stand-in window's size. The table is stubs/WindowTable (/work/notes/window-table.md).
 using System.Diagnostics;
 using System.Drawing;
+using System.Text.Json;
 using BigGustave;
 using VALNOTRA.Stubs;
 
 namespace VALNOTRA.Mcp;
+
+/// <summary>The reading side of the stand-in window table.</summary>
+internal static class StandInWindowTable
+{
+    /// <summary>The windows of processes still running (a crashed client leaves its file), by pid.</summary>
+    public static IReadOnlyList<WindowRow> List()
+    {
+        var list = new List<WindowRow>();
+        if (!Directory.Exists(WindowTable.Dir)) return list;
+        foreach (var f in Directory.GetFiles(WindowTable.Dir, "*.json"))
+        {
+            try
+            {
+                var e = JsonSerializer.Deserialize<WindowRow>(File.ReadAllText(f));
+                if (e != null && Alive(e.Pid)) list.Add(e);
+            }
+            catch (Exception ex) when (ex is IOException or JsonException) { /* being replaced */ }
+        }
+        return list.OrderBy(e => e.Pid).ToList();
+    }
+
+    /// <summary>The handle in the table's "foreground" file, 0 when none is in front.</summary>
+    public static long Foreground()
+    {
+        try { return long.TryParse(File.ReadAllText(Path.Combine(WindowTable.Dir, "foreground")).Trim(), out var h) ? h : 0; }
+        catch (IOException) { return 0; }
+    }
+
+    private static bool Alive(int pid)
+    {
+        try { using var p = Process.GetProcessById(pid); return !p.HasExited; }
+        catch (ArgumentException) { return false; }
+    }
+}
 
 internal sealed class TableGameWindowSource : IGameWindowSource
 {
