@@ -147,4 +147,26 @@ public sealed class McpTests : IDisposable
         await using var none = await Connect(CallerInfo.LocalStdio, new InternalToolPolicy(CallerInfo.InApp));
         Assert.Empty(await none.ListToolsAsync());
     }
+
+    [Fact]
+    public async Task Attach_bridge_reaches_the_in_app_host()
+    {
+        var pipe = "ys-mcp-test-" + Guid.NewGuid().ToString("N")[..8];
+        await using var host = new InProcessMcpHost(pipeName: pipe);
+        host.Start();
+        using var p = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ys-mcp.dll"), "--attach", "--pipe", pipe])
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        try
+        {
+            p.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-06-18\",\"capabilities\":{},\"clientInfo\":{\"name\":\"t\",\"version\":\"0\"}}}");
+            p.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}");
+            p.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}");
+            p.StandardInput.Flush();
+            var read = Task.Run(() => new[] { p.StandardOutput.ReadLine(), p.StandardOutput.ReadLine() });
+            Assert.True(read.Wait(TimeSpan.FromSeconds(60)), "no answer through the bridge");
+            Assert.Contains("\"ys-mcp\"", read.Result[0]);
+            Assert.Equal(39, JsonDocument.Parse(read.Result[1]!).RootElement.GetProperty("result").GetProperty("tools").GetArrayLength());
+        }
+        finally { p.Kill(); }
+    }
 }
