@@ -158,14 +158,17 @@ public sealed class McpTests : IDisposable
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
         try
         {
-            p.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-06-18\",\"capabilities\":{},\"clientInfo\":{\"name\":\"t\",\"version\":\"0\"}}}");
-            p.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}");
-            p.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}");
-            p.StandardInput.Flush();
-            var read = Task.Run(() => new[] { p.StandardOutput.ReadLine(), p.StandardOutput.ReadLine() });
-            Assert.True(read.Wait(TimeSpan.FromSeconds(60)), "no answer through the bridge");
-            Assert.Contains("\"ys-mcp\"", read.Result[0]);
-            Assert.Equal(39, JsonDocument.Parse(read.Result[1]!).RootElement.GetProperty("result").GetProperty("tools").GetArrayLength());
+            string? Ask(params string[] lines)
+            {
+                foreach (var l in lines) p.StandardInput.WriteLine(l);
+                p.StandardInput.Flush();
+                var read = Task.Run(p.StandardOutput.ReadLine);
+                Assert.True(read.Wait(TimeSpan.FromSeconds(60)), "no answer through the bridge");
+                return read.Result;
+            }
+            Assert.Contains("\"ys-mcp\"", Ask("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-06-18\",\"capabilities\":{},\"clientInfo\":{\"name\":\"t\",\"version\":\"0\"}}}"));
+            var list = Ask("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}", "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}");
+            Assert.Equal(39, JsonDocument.Parse(list!).RootElement.GetProperty("result").GetProperty("tools").GetArrayLength());
         }
         finally { p.Kill(); }
     }
