@@ -1,6 +1,6 @@
 // Stand-in for the OS window list (user32 EnumWindows/GetWindowText/window rects) off Windows:
 // each stand-in game window is one JSON file <pid>.json in a shared folder, written by
-// stubs/GameClient and read by the desktop and MCP stand-ins. Link this file to use it.
+// stubs/GameClient and read by the desktop and MCP stand-ins (project reference).
 using System.Text.Json;
 
 namespace VALNOTRA.Stubs;
