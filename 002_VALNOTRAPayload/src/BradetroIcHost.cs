@@ -708,7 +708,7 @@ public sealed class BradetroIcHost : IDisposable, IBradetroIcRunControl
                         try
                         {
                             foreach (var report in DryRun(rest))
-                                foreach (var line in report.Format(details: true).Split('\n'))
+                                foreach (var line in report.Format(perStep: true).Split('\n'))
                                     if (line.Length > 0) _log($"[huanic] {line.TrimEnd('\r')}");
                         }
                         catch (Exception ex) { _log($"[huanic] dryrun EX {ex.GetType().Name}: {ex.Message}"); }

@@ -1,5 +1,5 @@
 /* --- Quest service adapters ---------------------------------------------*/
-using VALNOTRA.Nav;
+using YS.Nav;
 
 namespace VALNOTRA.Payload;
 
@@ -8,8 +8,8 @@ namespace VALNOTRA.Payload;
 
 internal sealed class BradetroQuestNavigator : VALNOTRA.Quest.IQuestNavigator {
     private readonly VALNOTRA.Bradetro.Nav.BradetroNavigator _nav;
-    private readonly VALNOTRA.EQ2.Data.IGameDataProvider _provider;
-    public BradetroQuestNavigator(VALNOTRA.Bradetro.Nav.BradetroNavigator nav, VALNOTRA.EQ2.Data.IGameDataProvider provider) {
+    private readonly YS.EQ2.Data.IGameDataProvider _provider;
+    public BradetroQuestNavigator(VALNOTRA.Bradetro.Nav.BradetroNavigator nav, YS.EQ2.Data.IGameDataProvider provider) {
         _nav = nav; _provider = provider;
     }
     /// <summary>

@@ -9,37 +9,31 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using VALNOTRA.API.Commands;
-using VALNOTRA.UI.Model;
-using VALNOTRA.UI.Input;
 using VALNOTRA.UI.Rendering;
 using VALNOTRA.Payload.Secure;
 using VALNOTRA.EQ2;
 using VALNOTRA.EQ2.Chat;
 using VALNOTRA.EQ2.Client;
-using VALNOTRA.EQ2.Data;
-using VALNOTRA.EQ2.Memory;
+using YS.EQ2.Data;
+using YS.EQ2.Memory;
 using VALNOTRA.EQ2.Radar;
-using VALNOTRA.EQ2.Repair;
 using VALNOTRA.Bradetro;
 using VALNOTRA.Bradetro.Ic;
 using VALNOTRA.Bradetro.Loot;
-using VALNOTRA.Bradetro.Squad;
-using VALNOTRA.Bradetro.Routes;
 using VALNOTRA.Bradetro.Pulse;
 using VALNOTRA.Scripting.Runtime;
 using VALNOTRA.Hooks.Input;
-using VALNOTRA.Nav;
-using VALNOTRA.Overlay.Api;
-using VALNOTRA.Overlay.Hud;
+using YS.Nav;
+using YS.Overlay.Api;
+using YS.Overlay.Hud;
 using VALNOTRA.Overlay.HitTest;
-using VALNOTRA.Overlay.Map;
+using YS.Overlay.Map;
 using VALNOTRA.Overlay.Ultralight;
 using VALNOTRA.UI;
-using VALNOTRA.ScriptCompat;
+using YS.ScriptCompat;
 using VALNOTRA.Quest;
 using VALNOTRA.Quest.Commands;
 using VALNOTRA.Quest.Commands.Event;
-using VALNOTRA.Quest.Commands.Misc;
 
 namespace VALNOTRA.Payload;
 
@@ -102,7 +96,7 @@ public partial class PayloadEntry
         Log("Quest chat feed: EventWaitForChat now backed by the /log chat tail");
     }
 
-    private static void WireChatLog(VALNOTRA.EQ2.Data.IGameDataProvider provider)
+    private static void WireChatLog(YS.EQ2.Data.IGameDataProvider provider)
     {
         _pushoverGame = provider;
         // The wait and setup run on a background thread, so a slow world-enter never blocks the
@@ -272,7 +266,7 @@ public partial class PayloadEntry
     /// is re-read every 4th poll and reused between; it is dropped when the
     /// radar is switched off.
     /// </summary>
-    private static void WireRadar(VALNOTRA.EQ2.EQ2Extension eq2, VALNOTRA.EQ2.Data.IGameDataProvider provider)
+    private static void WireRadar(VALNOTRA.EQ2.EQ2Extension eq2, YS.EQ2.Data.IGameDataProvider provider)
     {
         var svc = eq2?.Radar;
         if (svc == null || provider == null) return;
@@ -349,7 +343,7 @@ public partial class PayloadEntry
     /// Polls run every 2 s. Fail-closed: any failure on a poll resets the
     /// streak to zero.
     /// </summary>
-    private static void StartReaderGateWatcher(VALNOTRA.EQ2.Data.IGameDataProvider p)
+    private static void StartReaderGateWatcher(YS.EQ2.Data.IGameDataProvider p)
     {
         var t = new Thread(() =>
         {
@@ -365,7 +359,7 @@ public partial class PayloadEntry
                     bool pass = false;
                     // For any other provider type the cast throws, and the catch counts that as a
                     // failed pass.
-                    try { pass = ((VALNOTRA.EQ2.Memory.MemoryGameDataProvider)p).ProbeReadiness(); }
+                    try { pass = ((YS.EQ2.Memory.MemoryGameDataProvider)p).ProbeReadiness(); }
                     catch { pass = false; }
                     // For example, pass, fail, pass, pass gives a streak of 1, 0, 1, 2, so the
                     // gate opens after the fourth poll.
@@ -391,11 +385,11 @@ public partial class PayloadEntry
     /// <see cref="BradetroExtension.RouteOverlayView"/> that swaps the cached JSON
     /// the render tick hands to the HUD.
     /// </summary>
-    private static void StartRouteOverlay(VALNOTRA.EQ2.Data.IGameDataProvider provider)
+    private static void StartRouteOverlay(YS.EQ2.Data.IGameDataProvider provider)
     {
         // A non-null poller doubles as the started flag. Only the memory-backed provider supplies
         // the scene-camera reads the poller needs.
-        if (_cameraPoller != null || provider is not VALNOTRA.EQ2.Memory.MemoryGameDataProvider mem)
+        if (_cameraPoller != null || provider is not YS.EQ2.Memory.MemoryGameDataProvider mem)
             return;
         // The viewport size comes from _renderW/_renderH, which RouteOverlayRenderTick updates
         // every frame.
@@ -439,7 +433,7 @@ public partial class PayloadEntry
         _routeOverlayThread.Start();
     }
 
-    private static void RouteOverlayRenderTick(VALNOTRA.Overlay.Api.IOverlayRenderer r)
+    private static void RouteOverlayRenderTick(YS.Overlay.Api.IOverlayRenderer r)
     {
         _renderW = r.ViewportWidth;
         _renderH = r.ViewportHeight;
@@ -460,7 +454,7 @@ public partial class PayloadEntry
     private static void WireConfigDecryptor()
     {
         // If the assignment throws, the decryptor stays unset and boot continues.
-        try { VALNOTRA.EQ2.Memory.SecureConfig.Decryptor = VALNOTRA.Payload.Secure.PayloadCrypto.Decrypt; }
+        try { YS.EQ2.Memory.SecureConfig.Decryptor = VALNOTRA.Payload.Secure.PayloadCrypto.Decrypt; }
         catch { /* non-fatal */ }
     }
 
@@ -470,8 +464,8 @@ public partial class PayloadEntry
     /// target, nearby radar); the feed hands its latest model to
     /// <see cref="PushTravelMap"/>, which owns the push.
     /// </summary>
-    private static void WireTravelMap(VALNOTRA.ScriptCompat.LegacyScriptCompatExtension compat,
-        VALNOTRA.EQ2.Data.IGameDataProvider gameData)
+    private static void WireTravelMap(YS.ScriptCompat.LegacyScriptCompatExtension compat,
+        YS.EQ2.Data.IGameDataProvider gameData)
     {
         // The travel map is wired once. Without a map overlay or game data, nothing is wired.
         if (_travelMapPump != null || compat?.MapOverlay == null || gameData == null) return;

@@ -29,6 +29,11 @@ namespace VALNOTRA.Payload
         public static ScriptRuntime Scripting { get; internal set; }
         public static OverlayManager Overlay { get; internal set; }
         public static ExtensionHost Extensions { get; internal set; }
+        public static VALNOTRA.Bradetro.BradetroExtension Bradetro { get; internal set; }
+        public static VALNOTRA.Scripting.Runtime.ScriptScheduler ScriptScheduler { get; internal set; }
+        public static YS.ScriptCompat.LegacyScriptCompatExtension ScriptCompat { get; internal set; }
+        public static VALNOTRA.Hooks.Input.OverlayInput Input { get; internal set; }
+        public static VALNOTRA.UI.UIModule UI { get; internal set; }
     }
 
     /// <summary>
@@ -103,6 +108,7 @@ namespace VALNOTRA.Payload
             // 5. In-game verbs and extensions.
             RegisterHealthCommand();
             InitExtensionHost(payloadDir);
+            BootGameSide(payloadDir);
 
             // 6. Console: typed characters feed the input line; submitted lines run on the frame.
             ClientState.KeyChar += OnConsoleChar;

@@ -4,18 +4,13 @@ using YS.EQ2.Memory;
 using YS.EQ2.Types;
 using YS.ExtHost;
 using VALNOTRA.Bradetro;
-using VALNOTRA.Bradetro.Acceptance;
-using VALNOTRA.Bradetro.Data;
-using VALNOTRA.Bradetro.Health;
 using VALNOTRA.Bradetro.Ic;
 using VALNOTRA.Bradetro.Localization;
 using VALNOTRA.Bradetro.Nav;
-using VALNOTRA.Bradetro.Options;
 using VALNOTRA.Bradetro.Pulse;
 using VALNOTRA.Bradetro.Relay;
 using VALNOTRA.MultiBox.Sessions;
 using YS.Overlay.Hud;
-using YS.Scripting.Runtime;
 
 namespace VALNOTRA.Payload
 {

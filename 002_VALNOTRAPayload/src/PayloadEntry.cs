@@ -15,34 +15,14 @@ using VALNOTRA.API;
 using YS.ExtHost;
 using YS.EQ2;
 using YS.EQ2.Data;
-using YS.EQ2.Commands;
-using YS.EQ2.Chat;
-using YS.EQ2.SpellBook;
-using YS.EQ2.Bootstrap;
 using YS.EQ2.Memory;
-using YS.EQ2.Hailing;
-using YS.EQ2.Titles;
 using YS.EQ2.Types;
-using YS.EQ2.Events;
 using VALNOTRA.Bradetro.Encounter;
-using VALNOTRA.Bradetro.Map;
 using VALNOTRA.Bradetro.Pulse;
 using VALNOTRA.Bradetro.Relay;
-using VALNOTRA.Bradetro.Callouts;
 using VALNOTRA.Bradetro.Ic;
-using VALNOTRA.Bradetro.Ui;
-using VALNOTRA.Bradetro.Options;
-using VALNOTRA.Bradetro.Options.Panel;
-using VALNOTRA.Bradetro.Raid;
-using VALNOTRA.Bradetro.Raid.Options;
-using VALNOTRA.Bradetro.PeerComms;
-using VALNOTRA.Bradetro.PeerComms.Options;
-using VALNOTRA.Bradetro.PeerComms.Options.Panel;
-using VALNOTRA.API.Interfaces;
 using YS.Overlay.Text;
 
-using VALNOTRA.Payload.Hooks;
-using VALNOTRA.Payload.Map;
 
 namespace VALNOTRA.Payload
 {

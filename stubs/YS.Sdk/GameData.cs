@@ -10,6 +10,34 @@ namespace YS.EQ2.Data
         EQ2CharacterData GetCharacter();
         Zone GetZone();
         IReadOnlyList<EQ2ActorData> GetAllActors();
+        IReadOnlyList<EQ2ActorData> GetGroupMembers();
+        IReadOnlyList<EQ2ActorData> GetRaidMembers();
+        IReadOnlyList<Ability> GetAbilities();
+        Ability GetAbilityByName(string name);
+        IReadOnlyList<Item> GetInventory();
+        IReadOnlyList<Item> GetEquipment();
+        IReadOnlyList<EQ2EffectData> GetBeneficialEffects();
+    }
+
+    /// <summary>A group member as the group window shows it.</summary>
+    public sealed class EQ2GroupMemberData : EQ2ActorData
+    {
+        public string ClassName { get; set; } = "";
+        public bool InZone { get; set; } = true;
+        public bool ActorResolved { get; set; } = true;
+        public bool IsDead { get; set; }
+        public int MaxHitPoints { get; set; }
+        public int HealthPct { get; set; }
+    }
+
+    public sealed record Ability(int ID, string Name, bool IsReady);
+    public sealed record Item(string Name, int InInventorySlot, bool IsBag, int NumSlots);
+    public sealed record EQ2EffectData(int ID, string Name, float Duration);
+    public sealed record EQ2EffectInfoData(int UsesRemaining);
+
+    public interface IEQ2EffectInfoProvider
+    {
+        EQ2EffectInfoData GetEffectInfo(int id);
     }
 
     public class EQ2ActorData
@@ -22,7 +50,17 @@ namespace YS.EQ2.Data
 
     public sealed class EQ2CharacterData : EQ2ActorData
     {
+        public string Class { get; set; } = "";
         public int Level { get; set; }
+        public float Heading { get; set; }
+        public int Strength { get; set; }
+        public int Stamina { get; set; }
+        public int Agility { get; set; }
+        public int Intelligence { get; set; }
+        public int Wisdom { get; set; }
+        public int ElementalResist { get; set; }
+        public int Health => MaxHealth > 0 ? CurrentHealth * 100 / MaxHealth : 0;
+        public int Power => MaxPower > 0 ? CurrentPower * 100 / MaxPower : 0;
         public int CurrentHealth { get; set; }
         public int MaxHealth { get; set; }
         public int CurrentPower { get; set; }
@@ -43,6 +81,35 @@ namespace YS.EQ2.Memory
         public EQ2CharacterData GetCharacter() { lock (ClientState.Gate) return ClientState.Me?.Copy(); }
         public Zone GetZone() { lock (ClientState.Gate) return ClientState.Zone; }
         public IReadOnlyList<EQ2ActorData> GetAllActors() { lock (ClientState.Gate) return ClientState.Actors.ToList(); }
+        public IReadOnlyList<EQ2ActorData> GetGroupMembers() { lock (ClientState.Gate) return ClientState.Group.ToList(); }
+        public IReadOnlyList<EQ2ActorData> GetRaidMembers() => Array.Empty<EQ2ActorData>();
+        public IReadOnlyList<Ability> GetAbilities() => Array.Empty<Ability>();
+        public Ability GetAbilityByName(string name) => null;
+        public IReadOnlyList<Item> GetInventory() => Array.Empty<Item>();
+        public IReadOnlyList<Item> GetEquipment() => Array.Empty<Item>();
+        public IReadOnlyList<EQ2EffectData> GetBeneficialEffects() => Array.Empty<EQ2EffectData>();
+
+        /// <summary>In world: a named character with a zone.</summary>
+        public bool ProbeReadiness() { lock (ClientState.Gate) return ClientState.Me != null && ClientState.Zone != null; }
+        /// <summary>The stand-in game has no scene camera.</summary>
+        public bool SceneCameraEnabled => false;
+        public YS.EQ2.Client.SceneCamera ReadSceneCamera() => null;
+    }
+
+    /// <summary>The seam that decrypts .enc config files; unset here.</summary>
+    public static class SecureConfig
+    {
+        public static Func<byte[], byte[]> Decryptor { get; set; }
+    }
+
+    /// <summary>Gates the reader paths until the readiness probe opened it.</summary>
+    public sealed class ReadGate
+    {
+        public enum GateState { Off, Closed, Open }
+        public Action<string> Log { get; set; }
+        public GateState State { get; private set; } = GateState.Off;
+        public bool Arm() { if (State != GateState.Off) return false; State = GateState.Closed; return true; }
+        public bool OpenGate() { if (State == GateState.Open) return false; State = GateState.Open; Log?.Invoke("read gate open"); return true; }
     }
 }
 
@@ -51,6 +118,9 @@ namespace YS.EQ2.Client
     /// <summary>Stands in for the game client's own state and the engine entry points the SDK
     /// hooks. The stand-in game (stubs/GameClient) fills these; the SDK readers and the payload
     /// reach the game only through them.</summary>
+    /// <summary>A scene camera sample (the stand-in game has none).</summary>
+    public sealed class SceneCamera { }
+
     public delegate bool LoginFields(ReadOnlySpan<char> account, ReadOnlySpan<char> password);
 
     public static class ClientState
@@ -59,6 +129,7 @@ namespace YS.EQ2.Client
         public static EQ2CharacterData Me { get; set; }
         public static Zone Zone { get; set; }
         public static List<EQ2ActorData> Actors { get; } = new();
+        public static List<EQ2ActorData> Group { get; } = new();
 
         /// <summary>The game's console text output.</summary>
         public static Action<string> ConsoleOut { get; set; } = _ => { };

@@ -47,6 +47,11 @@ namespace YS.Overlay.Api
     {
         int ViewportWidth { get; }
         int ViewportHeight { get; }
+        // The stand-in frame has no GPU queue, scenes or menu items.
+        void Flush() { }
+        void DrainGpu() { }
+        bool GetSceneVisible(string scene) => false;
+        void SetMenuItem(VALNOTRA.Overlay.Ultralight.ULMenuItem item, int slot) { }
     }
 }
 

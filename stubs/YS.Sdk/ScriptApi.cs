@@ -25,6 +25,10 @@ namespace VALNOTRA.API.Commands
         public bool AddCommand(string name, Func<string[], int> handler) =>
             !string.IsNullOrWhiteSpace(name) && handler != null && _byName.TryAdd(name.Trim(), handler);
 
+        /// <summary>A handler with no result of its own: it answers 0.</summary>
+        public bool AddCommand(string name, CommandTarget target) =>
+            target != null && AddCommand(name, args => { target.Run(args); return 0; });
+
         /// <summary>The handler's result, or -1 when no command of that name exists.</summary>
         public int ExecuteCommand(string line)
         {
@@ -57,6 +61,27 @@ namespace VALNOTRA.API.Commands
 
 namespace VALNOTRA.API.Events
 {
-    /// <summary>The script event table (no event is raised by this stand-in).</summary>
-    public sealed class ScriptEvents { }
+    /// <summary>The script event table: named events and the targets attached to them.</summary>
+    public sealed class ScriptEvents
+    {
+        private readonly ConcurrentDictionary<string, List<Action<string, string[]>>> _targets = new(StringComparer.OrdinalIgnoreCase);
+
+        public void RegisterEvent(string name) => _targets.TryAdd(name, new List<Action<string, string[]>>());
+
+        /// <summary>False when the event was never registered.</summary>
+        public bool AttachEventTarget(string name, Action<string, string[]> target)
+        {
+            if (!_targets.TryGetValue(name, out var list)) return false;
+            lock (list) list.Add(target);
+            return true;
+        }
+
+        public void Raise(string name, params string[] args)
+        {
+            if (!_targets.TryGetValue(name, out var list)) return;
+            Action<string, string[]>[] now;
+            lock (list) now = list.ToArray();
+            foreach (var t in now) t(name, args);
+        }
+    }
 }

@@ -8,8 +8,17 @@ namespace YS.Scripting
 {
     public sealed class ScriptRuntime
     {
-        public ScriptRuntime(IGameDataProvider data) { Evaluator = new ExpressionEvaluator(data); }
+        public ScriptRuntime(IGameDataProvider data) { Evaluator = new ExpressionEvaluator(data); Objects = new ScriptObjects(Evaluator); }
         public ExpressionEvaluator Evaluator { get; }
+        public ScriptObjects Objects { get; }
+    }
+
+    /// <summary>The script object table: a data sequence such as ${Me.Name} read through the evaluator.</summary>
+    public sealed class ScriptObjects
+    {
+        private readonly ExpressionEvaluator _evaluator;
+        public ScriptObjects(ExpressionEvaluator evaluator) { _evaluator = evaluator; }
+        public string DataParse(string expr) => _evaluator.ExpandString(expr);
     }
 
     public sealed class ExpressionEvaluator

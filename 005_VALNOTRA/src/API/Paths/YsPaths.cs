@@ -25,4 +25,22 @@ public static class YsPaths
             }
         }
     }
+
+    /// <summary>
+    /// The u1nav mesh folder: YS_U1NAV_DIR when set ("env"), else the first content root holding
+    /// <c>data/navmesh</c> ("content"), else that folder under the user data folder ("default").
+    /// </summary>
+    public static YsNavMeshProbe ResolveU1NavDir()
+    {
+        var env = Environment.GetEnvironmentVariable("YS_U1NAV_DIR");
+        if (!string.IsNullOrWhiteSpace(env)) return new YsNavMeshProbe(env.Trim(), "env", Directory.Exists(env.Trim()));
+        var rel = Path.Combine("data", "navmesh");
+        foreach (var root in ContentRoots)
+            if (Directory.Exists(Path.Combine(root, rel))) return new YsNavMeshProbe(Path.Combine(root, rel), "content", true);
+        var dflt = Path.Combine(UserDataDir, rel);
+        return new YsNavMeshProbe(dflt, "default", Directory.Exists(dflt));
+    }
 }
+
+/// <summary>Where the nav meshes are looked for, which rule chose it, and whether it exists.</summary>
+public sealed record YsNavMeshProbe(string ResolvedPath, string Source, bool Present);
