@@ -1,9 +1,10 @@
-global using Xunit;
+using Xunit;
 using System.Collections.Concurrent;
 using VALNOTRA.API;
 using VALNOTRA.Bradetro;
 using VALNOTRA.Bradetro.Encounter;
 using VALNOTRA.Bradetro.Ic;
+using VALNOTRA.Bradetro.Relay;
 using VALNOTRA.Payload;
 
 namespace VALNOTRA.Tests;
@@ -113,5 +114,23 @@ public class HuanicTests
 
         Assert.Equal(0, host.Command(new[] { "huanic", "dryrun", "keep.json" }));
         Assert.True(SpinWait.SpinUntil(() => log.Any(l => l.Contains("2/3 executable")), 5000));
+    }
+
+    [Fact]
+    public void Fleet_reporter_reports_into_the_host_roster_with_the_primary_it_was_told()
+    {
+        var bus = new RelayBus();
+        using var directory = new FleetHostDirectory(bus, autoRepublish: false);
+        using var primary = new FleetPrimary(bus);
+        directory.SetPrimary("Tess");
+        var now = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        var reporter = new FleetClientReporter(bus, primary, () => "is42", () => "Bob", () => "", null,
+            () => new FleetVitals { Level = 50, HealthPercent = 80, Doing = "IC Keep" }, () => now);
+        Assert.False(reporter.Pump());                      // not started
+        reporter.Start();
+        Assert.True(reporter.Pump());
+        Assert.False(reporter.Pump());                      // within the minimum gap
+        var c = Assert.Single(directory.Clients());
+        Assert.Equal(("is42", "Bob", "Tess", 80, "IC Keep"), (c.Session, c.Character, c.ToldPrimary, c.HealthPercent, c.Doing));
     }
 }

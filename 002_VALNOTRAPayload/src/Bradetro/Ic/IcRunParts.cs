@@ -369,7 +369,7 @@ public sealed class BradetroIcAppCommands
     }
 }
 
-/// <summary>Held by the huanic host for the loot forcing a run asks for; no state of its own.</summary>
+/// <summary>The loot forcer the huanic host keeps a slot for; nothing in this build creates one.</summary>
 public sealed class IcLootForcer
 {
 }
