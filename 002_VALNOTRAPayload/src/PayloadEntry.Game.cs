@@ -98,9 +98,16 @@ namespace VALNOTRA.Payload
             ArmReaderGateIfReady(true);
             if (_readerGateEnabled) StartReaderGateWatcher(_gameData);
             WireConfigDecryptor();
+            _healthService = () => PayloadHealth.RunOnDemandSummary(false);
             InitBradetro(_gameData);
             WireScriptCompat(_gameData, payloadDir);
             WireIcHost(payloadDir);
+            // The chat-log consumers (stand-ins) and the outside notification service.
+            _coinLootEngine = new();
+            _timewarpEngine = new(); _repairDriver = new(); _eventsEngine = new(); _temporariesEngine = new();
+            _confrontFearEngine = new(); _rotationTurns = new(); _combatPulse = new();
+            _questCtx = new();
+            _pushover = new() { Send = text => Log("[pushover] " + text) };
             WireChatLog(_gameData);
             WireRadar(new VALNOTRA.EQ2.EQ2Extension(), _gameData);
             StartRouteOverlay(_gameData);
