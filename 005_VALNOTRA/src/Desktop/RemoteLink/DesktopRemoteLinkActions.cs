@@ -84,7 +84,7 @@ public sealed class DesktopRemoteLinkActions : IRemoteLinkActions
         string? CmdText() => mode switch
         {
             BradetroMode.Combat => start ? "huancombat on" : "huancombat off",
-            BradetroMode.Options => start ? "bradetro harvest" : null,
+            BradetroMode.Harvest => start ? "bradetro harvest" : null,
             _ => null,
         };
         var line = CmdText();
@@ -102,7 +102,7 @@ public sealed class DesktopRemoteLinkActions : IRemoteLinkActions
         if (mapped is null) return RemoteActionResult.Fail("not supported");
         // PersonalPrimary reaches only the primary's client; every other scope goes to all roster
         // entries.
-        if (mapped.Scope == SquadScope.PersonalPrimary)
+        if (mapped.Scope == SquadVerbMap.Scope.PrimaryOnly)
         {
             var p = entries.FirstOrDefault(e => string.Equals(e.Character, primary, StringComparison.OrdinalIgnoreCase));
             return p is null ? RemoteActionResult.Fail("no running squad") : Send(new[] { p }, mapped.Line);

@@ -53,7 +53,7 @@ public sealed class RemoteBundleRequester
     /// <summary>Raised when the request's state has changed.</summary>
     public event Action? Changed;
 
-    public bool IsWaiting { get { lock (_gate) return State is BundleState.Waiting or BundleState.Ready; } }
+    public bool IsWaiting { get { lock (_gate) return State is BundleState.Waiting or BundleState.Allowed; } }
 
     public int SecondsLeft
     {
@@ -68,7 +68,7 @@ public sealed class RemoteBundleRequester
         lock (_gate)
         {
             // Ready also counts as open, so a transfer in progress blocks a new request.
-            if (State is BundleState.Waiting or BundleState.Ready) return false;
+            if (State is BundleState.Waiting or BundleState.Allowed) return false;
             State = BundleState.Waiting; RequestId = id; PeerName = peerName;
             // Everything left from the last request is cleared, so a stale path or failure reason
             // never shows alongside the new one.
@@ -88,8 +88,8 @@ public sealed class RemoteBundleRequester
             // Only Waiting and Ready can expire. A Saved, Failed or unset state past the deadline
             // is left alone.
             if (_now() <= _deadline) return;
-            if (State is BundleState.Waiting) fail = State = BundleState.Timeout;
-            else if (State is BundleState.Ready)
+            if (State is BundleState.Waiting) fail = State = BundleState.TimedOut;
+            else if (State is BundleState.Allowed)
             {
                 fail = State = BundleState.Failed; FailReason = "transfer timed out"; _asm = null;
             }
@@ -97,7 +97,7 @@ public sealed class RemoteBundleRequester
         // Changed is raised after the lock is released, so handlers never run holding the gate.
         if (fail is not null)
         {
-            _log("bundle request ended: " + (fail == BundleState.Timeout ? "timed out" : FailReason));
+            _log("bundle request ended: " + (fail == BundleState.TimedOut ? "timed out" : FailReason));
             Changed?.Invoke();
         }
     }
@@ -106,7 +106,7 @@ public sealed class RemoteBundleRequester
     {
         lock (_gate)
         {
-            if (State is not (BundleState.Waiting or BundleState.Ready)) return;
+            if (State is not (BundleState.Waiting or BundleState.Allowed)) return;
             State = BundleState.Failed; FailReason = "link ended"; _asm = null;
         }
         _log("bundle request ended: the link ended");
@@ -136,9 +136,9 @@ public sealed class RemoteBundleRequester
                 // Only the first answer while Waiting is taken. Duplicates and late answers fall
                 // to the default branch.
                 case BundleResult r when r.Id == RequestId && State is BundleState.Waiting:
-                    if (r.State == BundleState.Ready)
+                    if (r.State == BundleState.Allowed)
                     {
-                        _head = r; _asm = new BundleAssembler(r); State = BundleState.Ready;
+                        _head = r; _asm = new BundleAssembler(r); State = BundleState.Allowed;
                         // The answer deadline is replaced by the transfer deadline from this
                         // moment.
                         WasTrusted = r.Trusted; _deadline = _now() + _transferTimeout;
@@ -151,7 +151,7 @@ public sealed class RemoteBundleRequester
                         State = r.State; note = "bundle request ended: " + r.State;
                     }
                     break;
-                case BundleChunk c when c.Id == RequestId && State is BundleState.Ready:
+                case BundleChunk c when c.Id == RequestId && State is BundleState.Allowed:
                     // This returns without raising Changed.
                     if (_asm is null) return;
                     var why = _asm.Add(c);
@@ -174,7 +174,7 @@ public sealed class RemoteBundleRequester
                                 var path = Path.Combine(dir,
                                     $"GarteTro-remote-bundle-{(name.Length == 0 ? "computer" : name)}-{_now().ToLocalTime():yyyyMMdd-HHmmss}.zip");
                                 File.WriteAllBytes(path, bytes);
-                                SavedPath = path; Size = bytes.Length; State = BundleState.Saved; _asm = null;
+                                SavedPath = path; Size = bytes.Length; State = BundleState.Received; _asm = null;
                                 note = $"bundle received and saved: {bytes.Length} bytes";
                             }
                             catch (Exception ex) { Fail("could not save: " + ex.GetType().Name, ref note); }

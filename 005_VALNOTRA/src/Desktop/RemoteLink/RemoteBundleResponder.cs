@@ -77,7 +77,7 @@ public sealed class RemoteBundleResponder
     {
         var v = CommandValidator.Validate(c);
         // The id is clamped at zero, so a refusal never echoes a negative id.
-        if (!v.Ok || c.Kind != CommandKind.BundleRequest)
+        if (!v.Ok || c.Kind != CommandKind.RequestBundle)
             return new CommandResult { Id = Math.Max(0, c?.Id ?? 0), Ok = false,
                 Message = "refused: " + (v.Ok ? "wrong kind" : v.Error) };
         if (!_established())
@@ -133,7 +133,7 @@ public sealed class RemoteBundleResponder
                     // The reply goes out only while linked. A send on an ended link would land in
                     // the generic catch instead.
                     if (_established())
-                        await send(new BundleResult { Id = id, State = BundleState.Timeout }, ct).ConfigureAwait(false);
+                        await send(new BundleResult { Id = id, State = BundleState.TimedOut }, ct).ConfigureAwait(false);
                     return;
                 }
                 if (bytes is null)
@@ -160,7 +160,7 @@ public sealed class RemoteBundleResponder
             // check each part and then the whole.
             await send(new BundleResult
             {
-                Id = id, State = BundleState.Ready, Size = bytes.Length,
+                Id = id, State = BundleState.Allowed, Size = bytes.Length,
                 Chunks = BundleTransfer.ChunkCount(bytes.Length), Sha256 = BundleTransfer.Hash(bytes),
                 Trusted = trusted,
             }, ct).ConfigureAwait(false);

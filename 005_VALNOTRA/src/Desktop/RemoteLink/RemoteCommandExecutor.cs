@@ -37,9 +37,9 @@ public sealed class RemoteCommandExecutor
                 CommandKind.LaunchSquad     => await _actions.LaunchSquadAsync(a["squad"]).ConfigureAwait(false),
                 CommandKind.CloseSession    => _actions.CloseSession(a["session"]),
                 CommandKind.CloseAll        => _actions.CloseAll(),
-                CommandKind.BradetroOn          => _actions.Bradetro(true, Mode(a["mode"]), a.GetValueOrDefault("session")),
-                CommandKind.BradetroOff         => _actions.Bradetro(false, Mode(a["mode"]), a.GetValueOrDefault("session")),
-                CommandKind.Squad           => Squad(a),
+                CommandKind.StartBradetro       => _actions.Bradetro(true, Mode(a["mode"]), a.GetValueOrDefault("session")),
+                CommandKind.StopBradetro        => _actions.Bradetro(false, Mode(a["mode"]), a.GetValueOrDefault("session")),
+                CommandKind.SquadCommand    => Squad(a),
                 _                           => RemoteActionResult.Fail("unknown kind"),
             };
         }
@@ -63,5 +63,5 @@ public sealed class RemoteCommandExecutor
     /// The match is exact and case-sensitive. Anything other than "combat" or "harvest" falls back
     /// to All.
     /// </summary>
-    static BradetroMode Mode(string s) => s switch { "combat" => BradetroMode.Combat, "harvest" => BradetroMode.Harvest, _ => BradetroMode.All };
+    static BradetroMode Mode(string s) => s switch { "combat" => BradetroMode.Combat, "harvest" => BradetroMode.Harvest, _ => BradetroMode.Craft };
 }

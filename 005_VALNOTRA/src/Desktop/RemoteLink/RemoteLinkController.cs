@@ -104,7 +104,7 @@ public sealed partial class RemoteLinkController
             if (_session is not null || State != RemoteControllerState.Idle) return null;
             // Linked to the caller's token, so cancelling the caller also cancels the session's
             // loops.
-            _session = s = new(new(relay, LinkRole.Controller, name), CancellationTokenSource.CreateLinkedTokenSource(external));
+            _session = s = new(new(relay, LinkRole.Host, name), CancellationTokenSource.CreateLinkedTokenSource(external));
             State = RemoteControllerState.Connecting;
             LastErrorKey = null;
         }

@@ -36,7 +36,7 @@ public sealed class RemoteLinkIdentityStore
                     // The data only unprotects under the same Windows account and the same Entropy
                     // bytes. Changing Entropy makes every stored identity fail here, so a new
                     // identity replaces it.
-                    byte[] raw = ProtectedData.Unprotect(sealedBytes, Entropy, DataProtectionScope.CurrentUser);
+                    byte[] raw = Unseal(sealedBytes);
                     // The raw key is wiped whether or not parsing throws. A throw falls to the
                     // catch below.
                     try { return _identity = LinkIdentity.FromPrivateKey(raw); }
@@ -55,7 +55,7 @@ public sealed class RemoteLinkIdentityStore
                 // When set-aside failed, the old file is left alone and the new identity lives
                 // only in memory.
                 if (!cantSave)
-                    StoreFile.WriteAtomic(_path, ProtectedData.Protect(pk, Entropy, DataProtectionScope.CurrentUser));
+                    StoreFile.WriteAtomic(_path, Seal(pk));
             }
             catch (Exception ex)
             {
@@ -68,6 +68,17 @@ public sealed class RemoteLinkIdentityStore
             return _identity = fresh;
         }
     }
+
+    // DPAPI on Windows; elsewhere the per-user key-file stand-in (stubs/Desktop) seals the key.
+    private static byte[] Seal(byte[] raw) => OperatingSystem.IsWindows()
+        ? ProtectedData.Protect(raw, Entropy, DataProtectionScope.CurrentUser)
+        : Encoding.ASCII.GetBytes(KeyFile.Protect(Convert.ToBase64String(raw)));
+
+    private static byte[] Unseal(byte[] sealedBytes) => OperatingSystem.IsWindows()
+        ? ProtectedData.Unprotect(sealedBytes, Entropy, DataProtectionScope.CurrentUser)
+        : Convert.FromBase64String(KeyFile.Unprotect(Encoding.ASCII.GetString(sealedBytes)));
+
+    private static readonly KeyFilePasswordProtector KeyFile = new(KeyFilePasswordProtector.DefaultKeyPath);
 }
 
 // Every remembered computer of this app, both directions, from one list in the settings file.

@@ -83,17 +83,15 @@ public sealed class RemoteLinkService
             _trust.Removed += OnTrustRemoved;
 
         _bundle = new RemoteBundleResponder(
-            isConnected: () => State == RemoteLinkState.Connected,
-            isPeerTrusted: IsPeerTrusted,
+            established: () => State == RemoteLinkState.Connected,
+            peerTrusted: IsPeerTrusted,
             peerName: () => PeerName,
             // Without a wired asker nothing is ever sent (fail-closed).
             ask: (peer, ct) => AskBundle is null
                 ? Task.FromResult<byte[]?>(null) : AskBundle(peer, ct),
-            build: ct => BuildBundle is null
+            buildTrusted: ct => BuildBundle is null
                 ? throw new InvalidOperationException("no bundle builder") : BuildBundle(ct),
-            log: m => _log.Info(LogArea, m),
-            refpath: null,
-            perPeerLimit: null);
+            log: m => _log.Info(LogArea, m));
         _bundle.Sent += (peer, size, trusted) =>
         {
             NoteBundleOutcome(peer, "sent");
@@ -177,7 +175,7 @@ public sealed class RemoteLinkService
         Code = null;
 
         var cts = _cts = new CancellationTokenSource();
-        var client = _client = new RemoteLinkClient(uri, LinkRole.Recipient, SafeName(settings.ComputerName));
+        var client = _client = new RemoteLinkClient(uri, LinkRole.Remote, SafeName(settings.ComputerName));
         try
         {
             await client.ConnectAsync(cts.Token).ConfigureAwait(false);
@@ -345,7 +343,7 @@ public sealed class RemoteLinkService
 
             // A bundle request is handled by the responder; every other command is
             // a one-shot command.
-            if (msg is Command cmd && cmd.Kind == global::VALNOTRA.RemoteLink.Protocol.CommandKind.requestBundle)
+            if (msg is Command cmd && cmd.Kind == global::VALNOTRA.RemoteLink.Protocol.CommandKind.RequestBundle)
             {
                 var refusal = _bundle.Handle(cmd, (m, t) => client.SendAsync(m, t), ct);
                 _log.Info(LogArea, "command kind=requestBundle outcome=" + (refusal is null ? "accepted" : "refused"));
@@ -512,7 +510,7 @@ public sealed class RemoteLinkService
                 continue;
             }
 
-            var client = new RemoteLinkClient(uri, LinkRole.Recipient, SafeName(settings.ComputerName));
+            var client = new RemoteLinkClient(uri, LinkRole.Remote, SafeName(settings.ComputerName));
             _presenceClient = client;
             var registered = false;
             var paired = false;

@@ -22,7 +22,7 @@ public static class SquadVerbMap
     /// <summary>purpose: the mapped fleet line + where it applies.</summary>
     public sealed record Mapped(Scope Scope, string Line);
 
-    /// <summary>purpose: map a verb to its line, or null for <see cref="SquadVerb.BellTravel"/> without a known destination.</summary>
+    /// <summary>purpose: map a verb to its line, or null for <see cref="SquadVerb.TravelByBell"/> without a known destination.</summary>
     public static Mapped? Map(SquadVerb verb, string? destination, string primary)
     {
         // A name containing a space is wrapped in quotes so the command line reads it as one
@@ -33,23 +33,23 @@ public static class SquadVerbMap
         string Others() => "igwbn:" + Q(primary);
         switch (verb)
         {
-            case SquadVerb.Follow:        return Fleet("Follow", Others(), Q(primary));
+            case SquadVerb.FollowMe:      return Fleet("Follow", Others(), Q(primary));
             // Stay-here has no command of its own. It turns Follow off for all sessions.
-            case SquadVerb.StayHere:      return Fleet("Follow", "all", "off");           // stop-follow
-            case SquadVerb.Converge:      return Fleet("Come2Me", Others(), Q(primary));
-            case SquadVerb.Hold:          return Fleet("holdup", "all");
-            case SquadVerb.Go:            return Fleet("letsgo", "all");
-            case SquadVerb.AssistPrimary: return Fleet("assist", Others(), Q(primary));
-            case SquadVerb.Evacuate:      return Fleet("evac", "all");
+            case SquadVerb.StopFollow:    return Fleet("Follow", "all", "off");           // stop-follow
+            case SquadVerb.Come2Me:       return Fleet("Come2Me", Others(), Q(primary));
+            case SquadVerb.HoldUp:        return Fleet("holdup", "all");
+            case SquadVerb.LetsGo:        return Fleet("letsgo", "all");
+            case SquadVerb.AssistMe:      return Fleet("assist", Others(), Q(primary));
+            case SquadVerb.Evac:          return Fleet("evac", "all");
             case SquadVerb.Revive:        return Fleet("Revive", "all");
             case SquadVerb.Pause:         return Fleet("pause", "all");
             case SquadVerb.Resume:        return Fleet("resume", "all");
-            case SquadVerb.AcceptQuests:  return Fleet("AcceptQuest", "all");
+            case SquadVerb.Accept:        return Fleet("AcceptQuest", "all");
             case SquadVerb.Repair:        return Fleet("Repair", "all");
-            case SquadVerb.CallHorse:     return Fleet("CallGH", "all");
+            case SquadVerb.CallGuildHall: return Fleet("CallGH", "all");
             // The destination is appended unescaped, so membership in BellDestinations is the only
             // bound on what reaches this line.
-            case SquadVerb.BellTravel when destination is not null && CommandValidator.BellDestinations.Contains(destination):
+            case SquadVerb.TravelByBell when destination is not null && CommandValidator.BellDestinations.Contains(destination):
                 return new Mapped(Scope.EverySession, "mariner_bell_city_travel_" + destination);
             default:                      return null;   // BellTravel without a known destination
         }
