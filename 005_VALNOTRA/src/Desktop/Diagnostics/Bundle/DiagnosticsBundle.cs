@@ -6,22 +6,6 @@ using VALNOTRA.Desktop.Diagnostics.Usage;
 
 namespace VALNOTRA.Desktop.Diagnostics.Bundle;
 
-/// <summary>
-/// What one artifact is for. Kind drives tree placement and the manifest's collection report.
-/// </summary>
-public enum BundleItemKind
-{
-    /// <summary>
-    /// Values follow declaration order from zero, so inserting a member renumbers every member
-    /// after it.
-    /// </summary>
-    LogTail,
-    FullLog,
-    Dump,
-    Text,
-    CrashRecord,
-}
-
 /// <summary>One collected item, with its redaction report attached.</summary>
 public sealed class BundleItem
 {

@@ -307,7 +307,7 @@ public sealed class DiagnosticsBundleBuilder
             {
                 // A PID selection chooses reports by PID regardless of age. Otherwise a report is
                 // kept only if its file time is at or after windowUtc.
-                if (pids is not null ? pids.Contains(r.Report.Pid) : r.MtimeUtc >= windowUtc)
+                if (pids is not null ? pids.Contains(r.Report.Pid) : r.WriteUtc >= windowUtc)
                 {
                     reports.Add(r);
                 }

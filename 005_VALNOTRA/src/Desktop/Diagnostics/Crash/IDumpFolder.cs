@@ -8,6 +8,6 @@ namespace VALNOTRA.Desktop.Diagnostics.Crash;
 /// </summary>
 public interface IDumpFolder
 {
-    IEnumerable<ValueTuple<string, long, DateTime>> List(string dir, string pattern);
+    IEnumerable<(string Path, long Length, DateTime Modified)> List(string dir, string pattern);
     bool Delete(string path);
 }

@@ -101,7 +101,7 @@ public sealed class InstallCheckInClient
         Note($"install check-in: {(outcome.Ok ? "sent" : "not sent")} (HTTP {outcome.Status}" +
              $"{(outcome.Detail.Length > 0 ? " " + outcome.Detail : "")})");
         // A 400 reports Failed even though the day is recorded.
-        return outcome.Ok ? CheckInResult.Ok : CheckInResult.Failed;
+        return outcome.Ok ? CheckInResult.Sent : CheckInResult.Failed;
     }
 
     public async Task<CheckInOutcome> PostAsync(InstallIdentity id, CancellationToken ct)
