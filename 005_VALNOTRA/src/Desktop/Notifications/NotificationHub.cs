@@ -190,7 +190,7 @@ namespace VALNOTRA.Desktop.Notifications
                 T("Notify_Test_Title", "GarteTro test"),
                 T("Notify_Test_Body", "If you can read this, notifications work."),
                 AlertPriority.Normal, new[] { "test" }, "", "test");
-            var all = await _broadcaster.BroadcastAsync(msg, Settings, new HashSet<NotifyService> { service }, force: true).ConfigureAwait(false);
+            var all = await _broadcaster.BroadcastAsync(msg, Settings, new HashSet<NotifyService> { service }, ignoreEnabled: true).ConfigureAwait(false);
             // Relies on BroadcastAsync returning a result for the requested service.
             return all.First(x => x.Service == service);
         }
@@ -256,7 +256,7 @@ namespace VALNOTRA.Desktop.Notifications
                 // Only these two kinds notify, and every other kind is skipped.
                 string id = e.Kind switch
                 {
-                    SessionHealthKind.ProcessGone => "system.client_lost",
+                    SessionHealthKind.Lost => "system.client_lost",
                     SessionHealthKind.BecameStale => "system.client_not_responding",
                     _ => null,
                 };

@@ -140,7 +140,7 @@ public sealed class NotificationSettingsStore
         // Empty input stores "", and Unprotect maps "" back to "", so an empty secret round-trips
         // without a blob.
         if (string.IsNullOrEmpty(plain)) return "";
-        try { return Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)); }
+        try { return VALNOTRA.Desktop.Services.AccountStore.DefaultProtector().Protect(plain); }
         catch { return ""; }
     }
 
@@ -149,7 +149,7 @@ public sealed class NotificationSettingsStore
         if (string.IsNullOrEmpty(blob)) return "";
         // Bad base64, or a blob from another user or machine, yields "" and sets DecryptFailed, so
         // a lost secret can be told apart from an unset one.
-        try { return Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(blob), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)); }
+        try { return VALNOTRA.Desktop.Services.AccountStore.DefaultProtector().Unprotect(blob); }
         catch { DecryptFailed = true; return ""; }
     }
 

@@ -107,8 +107,7 @@ public sealed class ClientExitRecorder : IDisposable
             // to build the live set.
             var gone = monitor.Events
                 .Where(e => e.Kind is SessionHealthKind.Closed
-                    or SessionHealthKind.ClientExitedAbnormal
-                    or SessionHealthKind.Abandoned)
+                    or SessionHealthKind.Lost)
                 .ToList();
             // The monitor surfaces a decision as an event and does not drain it, so the
             // Changed event fires again for every notification after that. Only a pid not
