@@ -110,7 +110,7 @@ public sealed class DesktopRemoteLinkActions : IRemoteLinkActions
         return Send(entries, mapped.Line);
     }
 
-    public IReadOnlyList<(string SessionId, byte[] Jpeg)> Thumbnails()
+    public IReadOnlyList<(string Name, byte[] Bytes)> Thumbnails()
     {
         var outList = new List<(string, byte[])>();
         // Snapshot of the roster, so entries added or removed during a slow capture do not disturb
