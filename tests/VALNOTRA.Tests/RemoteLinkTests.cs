@@ -72,6 +72,7 @@ public sealed class RemoteLinkTests : IAsyncLifetime
     [Fact]
     public async Task Code_pairing_with_approval_carries_a_launch_command_to_the_actions()
     {
+        Assert.Equal((true, true), await new RelayReachability(() => Relay.WsUrl(_relay)).ProbeOnceAsync(default));
         var s = await PairAsync();
         Assert.Equal((RemoteControllerState.Connected, "Den PC", 1), (s.Controller.State, s.Controller.PeerName, s.Prompts));
 
