@@ -32,7 +32,7 @@ public sealed class AutoRelaunchPolicy
         System.Func<string, string>? text = null)
     {
         if (!settings.AutoRelaunchEnabled) return new(false, Localization.LocFormat.Text(text, "Relaunch_AutoOff", "auto-relaunch is off"));
-        if (ev.Kind != SessionHealthEventKind.Lost)
+        if (ev.Kind != SessionHealthKind.Lost)
             return new(false, Localization.LocFormat.Text(text, "Relaunch_NotRelaunchableFmt", "{0} is not relaunchable", SessionHealthEvent.KindText(text, ev.Kind)));
 
         var ch = ev.SessionName;

@@ -1,3 +1,5 @@
+using VALNOTRA.Detection;
+
 namespace VALNOTRA.Desktop.Services;
 
 /// Seam over the EverQuest 2 process control the gamut body's Processes section

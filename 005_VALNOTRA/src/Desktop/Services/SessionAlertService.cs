@@ -68,7 +68,7 @@ public sealed class SessionAlertService : IDisposable
         if (AlertIsOn is { } on)
         {
             // Every kind other than Lost follows the not-responding switch.
-            var kept = a.Events.Where(e => on(e.Kind == SessionHealthEventKind.Lost ? "system.client_lost" : "system.client_not_responding")).ToList();
+            var kept = a.Events.Where(e => on(e.Kind == SessionHealthKind.Lost ? "system.client_lost" : "system.client_not_responding")).ToList();
             if (kept.Count == 0) return;
             // The alert is rebuilt only when events were dropped, so its title, message and
             // LostCount describe only the kept ones.

@@ -273,7 +273,7 @@ public sealed class SessionHealthMonitor : IDisposable
                     // EverHealthy, so it cannot be reported until it has once been responsive and
                     // not Playing.
                     seen = new Seen { Stale = isStale, StaleSince = isStale ? now : (DateTime?)null,
-                        EverHealthy = !isStale && e.Status.State != SessionState.Playing };
+                        EverHealthy = !isStale && e.Status.State != SessionState.Unknown };
                     _seen[e.Pid] = seen;
                 }
                 else
@@ -322,7 +322,7 @@ public sealed class SessionHealthMonitor : IDisposable
                     // poll's value.
                     seen.Stale = isStale;
                     // Latched. Once set, it is never cleared for this pid.
-                    if (!isStale && e.Status.State != SessionState.Playing) seen.EverHealthy = true;
+                    if (!isStale && e.Status.State != SessionState.Unknown) seen.EverHealthy = true;
                 }
                 // Latched: once a session has reached a character, vanishing unasked counts as a loss.
                 if (e.Status.State == SessionState.Populated) seen.ReachedCharacter = true;

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using VALNOTRA.Control;
+using VALNOTRA.Detection;
 using VALNOTRA.Desktop.Models;
 using VALNOTRA.Desktop.Localization;
 
@@ -211,7 +212,7 @@ public sealed class SessionRoster
 
         try
         {
-        var state = SessionStateClassifier.Classify(reachable: true, resp);
+        var state = SessionStateClassifier.Classify(processRunning: true, resp);
         SessionPerf? perf = null;
         // PERF is asked only after an OK status reply.
         if (_collectPerf && resp != null && resp.Ok)

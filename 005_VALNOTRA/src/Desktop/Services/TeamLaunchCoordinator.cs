@@ -1,9 +1,6 @@
 using System.Collections.ObjectModel;
-using VALNOTRA.Control.Protocol;
 using VALNOTRA.Desktop.Localization;
 using VALNOTRA.Desktop.Models;
-using VALNOTRA.Injector;
-using VALNOTRA.Injector.Remote;
 using VALNOTRA.MultiBox.Windows;
 using VALNOTRA.RemoteLink.Protocol;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VALNOTRA.Desktop.Localization;
 using VALNOTRA.Desktop.Models;
+using VALNOTRA.Desktop.ViewModels;
 
 namespace VALNOTRA.Desktop.Services;
 

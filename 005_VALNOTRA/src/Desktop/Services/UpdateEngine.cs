@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using VALNOTRA.Desktop.Models;
+using VALNOTRA.Detection;
 
 namespace VALNOTRA.Desktop.Services;
 

@@ -138,7 +138,7 @@ public static class TeamLayoutApply
             {
                 var slot = SlotAt(layout, p.Slot.Index);
                 // Arranged needs no style call, and a slot index with no saved slot is skipped.
-                if (slot is null || slot.Style is LayoutWindowStyle.Arranged) continue;
+                if (slot is null || slot.Style is LayoutWindowStyle.Normal) continue;
                 if (styler.ApplyStyle(p.Hwnd, slot.Style, p.Bounds)) styled++;
             }
             // Bring the moved windows to the top in their slots' z-order, after all styling.
