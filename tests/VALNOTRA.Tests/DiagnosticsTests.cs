@@ -1,0 +1,133 @@
+using System.IO.Compression;
+using System.Text.Json;
+using VALNOTRA.Desktop.Diagnostics.Bundle;
+using VALNOTRA.Desktop.Diagnostics.Install;
+using VALNOTRA.Desktop.Diagnostics.Logs;
+using VALNOTRA.Desktop.Diagnostics.Report;
+using VALNOTRA.Desktop.Services;
+using VALNOTRA.Stubs.ReportServer;
+using Xunit;
+
+namespace VALNOTRA.Tests;
+
+public sealed class DiagnosticsTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("diag-").FullName;
+
+    public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+    static string Zip(string path, int junkBytes = 0)
+    {
+        using (var z = ZipFile.Open(path, ZipArchiveMode.Create))
+        using (var s = z.CreateEntry("a.txt", CompressionLevel.NoCompression).Open())
+            s.Write(junkBytes > 0 ? System.Security.Cryptography.RandomNumberGenerator.GetBytes(junkBytes) : "hello"u8.ToArray());
+        return path;
+    }
+
+    [Fact]
+    public async Task Report_send_reaches_the_stand_in_then_413_and_429()
+    {
+        var store = Path.Combine(_dir, "server");
+        await using var app = await ReportStandIn.StartAsync(new() { StoreDir = store, MaxBundleBytes = 4096, ReportsPerMinute = 2 });
+        var baseUrl = ReportStandIn.Address(app);
+        var ledger = new SentLedger(Path.Combine(_dir, "sent.json"));
+        var sender = new HttpReportSender(new HttpClient(), () => baseUrl, () => new ReportContext("1.2.3", "a1", "g1", "en", "id-1"),
+            () => new ScrubOptions { UserName = "alice" }, ledger);
+
+        var ok = await sender.SendAsync(Zip(Path.Combine(_dir, "r.zip")), "Crash on load\nC:\\Users\\alice\\x", CancellationToken.None);
+        Assert.True(ok.Ok, ok.Message);
+        Assert.Equal(ok.ReportCode, Assert.Single(ledger.Entries()).Code);
+        var meta = File.ReadAllText(Path.Combine(store, "reports", ok.ReportCode!, "meta.json"));
+        using (var doc = JsonDocument.Parse(meta))
+        {
+            Assert.Equal("manual", doc.RootElement.GetProperty("kind").GetString());
+            Assert.Equal("Crash on load", doc.RootElement.GetProperty("title").GetString());
+            Assert.Equal("id-1", doc.RootElement.GetProperty("installId").GetString());
+            Assert.DoesNotContain("alice", doc.RootElement.GetProperty("note").GetString());
+        }
+
+        var big = await sender.UploadAsync(Zip(Path.Combine(_dir, "big.zip"), 8192), new Dictionary<string, object> { ["kind"] = "manual" }, CancellationToken.None);
+        Assert.Equal(("Report_ErrTooLarge", "HTTP 413 too-large"), (big.ErrorKey, big.Detail));
+        var limited = await sender.SendAsync(Path.Combine(_dir, "r.zip"), "again", CancellationToken.None);
+        Assert.Equal("Report_ErrLimit", limited.ErrorKey);
+        Assert.Single(ledger.Entries());
+    }
+
+    [Fact]
+    public async Task Check_in_posts_once_a_utc_day()
+    {
+        var store = Path.Combine(_dir, "server");
+        await using var app = await ReportStandIn.StartAsync(new() { StoreDir = store });
+        var now = new DateTime(2026, 3, 14, 23, 0, 0, DateTimeKind.Utc);
+        var ids = new InstallIdentityStore(Path.Combine(_dir, "install.json"));
+        var machine = new MachineFacts("guid-raw", "uuid-raw", "linux", 0, "x64", false);
+        var client = new InstallCheckInClient(new HttpClient(), () => true, () => ReportStandIn.Address(app),
+            () => new InstallIdentity(ids, machine, new AppFacts("1.0.0", "beta", "en-US", "portable"), () => now));
+
+        Assert.Equal(CheckInResult.Sent, await client.CheckInOnceAsync(CancellationToken.None));
+        Assert.Equal(CheckInResult.AlreadyToday, await client.CheckInOnceAsync(CancellationToken.None));
+        now = now.AddHours(2);
+        Assert.Equal(CheckInResult.Sent, await client.CheckInOnceAsync(CancellationToken.None));
+
+        var lines = File.ReadAllLines(Path.Combine(store, "checkins.jsonl"));
+        Assert.Equal(2, lines.Length);
+        using var first = JsonDocument.Parse(lines[0]);
+        using var second = JsonDocument.Parse(lines[1]);
+        Assert.True(first.RootElement.GetProperty("idNew").GetBoolean());
+        Assert.False(second.RootElement.GetProperty("idNew").GetBoolean());
+        Assert.Equal(first.RootElement.GetProperty("installId").GetString(), second.RootElement.GetProperty("installId").GetString());
+        Assert.Equal(MachineHash.MgHash("guid-raw"), first.RootElement.GetProperty("mg").GetString());
+        Assert.DoesNotContain("guid-raw", lines[0]);
+    }
+
+    [Fact]
+    public void Log_lines_parse_to_level_area_and_continuations()
+    {
+        var t = new DateTime(2026, 3, 14, 23, 10, 0);
+        var d = LogLineParser.Parse(LogKind.Desktop, "2026-03-14 23:10:27.248 WARN  [launch] slow start", t);
+        Assert.Equal((LogLevel.Warn, "launch", "slow start", true), (d.Level, d.Area, d.Message, d.Stamped));
+        var p = LogLineParser.Parse(LogKind.Payload, "2026-03-14 23:10:28 [ERROR] pipe broke", t);
+        Assert.Equal((LogLevel.Error, "pipe broke"), (p.Level, p.Message));
+        Assert.Equal(LogLevel.Info, LogLineParser.Parse(LogKind.Echo, "2026-03-14 23:10:28 [ERROR] said in chat", t).Level);
+        Assert.False(LogLineParser.Parse(LogKind.Desktop, "   at Foo.Bar()", t).Stamped);
+        var late = LogLineParser.Parse(LogKind.Desktop, "[23:58:00] [Tracker] x", new DateTime(2026, 3, 15, 0, 5, 0));
+        Assert.Equal(new DateTime(2026, 3, 14, 23, 58, 0), late.Time);
+        Assert.Equal(LogLevel.Error, LogLineParser.InferLevel("WARN NullReferenceException"));
+    }
+
+    [Fact]
+    public void Log_store_merges_sources_and_query_filters_them()
+    {
+        var desktop = Path.Combine(_dir, "desk", "desktop.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(desktop)!);
+        File.WriteAllLines(desktop, [
+            "2026-03-14 10:00:00.000 INFO  [app] started",
+            "2026-03-14 10:00:01.000 ERROR [launch] failed to start",
+            "   at X.Y()",
+        ]);
+        var user = Path.Combine(_dir, "user");
+        Directory.CreateDirectory(user);
+        File.WriteAllLines(Path.Combine(user, "VALNOTRA.Payload.42.log"), [
+            "2026-03-14 10:00:02 [WARNING] offsets drifted",
+            "2026-03-14 10:00:03 hello",
+        ]);
+        File.WriteAllText(Path.Combine(user, "notes.txt"), "ignored");
+
+        var store = new LogStore(user, desktop);
+        store.Reload(new DateTime(2000, 1, 1));
+        var all = store.Snapshot();
+        Assert.Equal(new[] { 42 }, store.Pids());
+        Assert.True(store.HasApp());
+        Assert.Equal(4, all.Count);
+        Assert.Contains("at X.Y()", all.Single(e => e.Area == "launch").Message);
+
+        var since = new DateTime(2026, 3, 14, 9, 0, 0);
+        var warnAndUp = LogQuery.Apply(all, new LogFilter(null!, LogLevelFilter.WarningsAndErrors, since, ""), 10, out var total);
+        Assert.Equal(2, total);
+        Assert.Equal("offsets drifted", warnAndUp[0].Message);   // newest first
+        Assert.Single(LogQuery.Apply(all, new LogFilter(LogSources.PidId(42), LogLevelFilter.Everything, since, "HELLO"), 10, out _));
+        Assert.Single(LogQuery.Apply(all, new LogFilter(null!, LogLevelFilter.ErrorsOnly, since, ""), 10, out _));
+        Assert.Empty(LogQuery.Apply(all, new LogFilter(null!, LogLevelFilter.Everything, new DateTime(2026, 3, 15), ""), 10, out _));
+        Assert.Equal(new LogCounts(1, 1), LogQuery.Count(all, since));
+    }
+}
