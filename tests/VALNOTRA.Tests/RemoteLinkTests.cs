@@ -114,8 +114,11 @@ public sealed class RemoteLinkTests : IAsyncLifetime
     public async Task Bundle_request_is_split_and_reassembled_against_its_hash()
     {
         var s = await PairAsync();
-        var bytes = new byte[Limits.BundleChunkBytes * 2 + 123];
-        Random.Shared.NextBytes(bytes);
+        // The local report builder makes the zip the user allows to leave.
+        var log = Path.Combine(_dir, "app.log");
+        File.WriteAllLines(log, Enumerable.Range(0, 400).Select(i => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " INFO  [x] " + Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(60))));
+        var bytes = RemoteBundleBuilder.Build(new() { DesktopLogPath = log, AppVersion = "1.0" }, 10, false, Path.Combine(_dir, "tmp")).Bytes;
+        Assert.True(bytes.Length > Limits.BundleChunkBytes);
         s.Service.AskBundle = (peer, ct) => Task.FromResult<byte[]?>(bytes);
 
         Assert.True(await s.Controller.RequestBundleAsync());
