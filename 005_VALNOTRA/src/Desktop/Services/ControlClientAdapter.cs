@@ -33,34 +33,49 @@ public sealed class ControlClientAdapter : ISessionControl
     /// then the verdict. The server closes the connection after it.</summary>
     public ControlResponse Login(string account, string password)
     {
-        try
+        // A connection the single-instance server drops before "ready" (it was busy) is retried
+        // until the connect time is spent; once the secret block is written nothing is retried.
+        long deadline = Environment.TickCount64 + 3 * ConnectMs;
+        while (true)
         {
-            using var pipe = new NamedPipeClientStream(".", _pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
-            pipe.Connect(ConnectMs);
-            var line = Encoding.UTF8.GetBytes(ControlProtocol.EncodeRequest(new ControlRequest(ControlOpcodes.Login2)) + "\n");
-            pipe.Write(line, 0, line.Length);
-            pipe.Flush();
-            var ready = ReadReply(pipe);
-            if (!ready.Ok || ready.Field(0) != ControlSecretBlock.ReadyReply) return ready.Ok ? ControlResponse.Fail("LOGIN2: no ready") : ready;
-            ControlSecretBlock.WritePinned(account, password, (b, n) => pipe.Write(b, 0, n));
-            pipe.Flush();
-            return ReadReply(pipe);
-        }
-        catch (Exception ex) when (ex is IOException or TimeoutException or ArgumentException or InvalidOperationException)
-        {
-            return ControlResponse.Fail("LOGIN2: " + ex.Message);
+            try
+            {
+                using var pipe = new NamedPipeClientStream(".", _pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
+                pipe.Connect(ConnectMs);
+                var line = Encoding.UTF8.GetBytes(ControlProtocol.EncodeRequest(new ControlRequest(ControlOpcodes.Login2)) + "\n");
+                pipe.Write(line, 0, line.Length);
+                pipe.Flush();
+                var ready = ReadReply(pipe);
+                if (ready is null && Environment.TickCount64 < deadline) { Thread.Sleep(50); continue; }
+                if (ready is null) return ControlResponse.Fail("LOGIN2: control connection closed");
+                if (!ready.Ok || ready.Field(0) != ControlSecretBlock.ReadyReply) return ready.Ok ? ControlResponse.Fail("LOGIN2: no ready") : ready;
+                ControlSecretBlock.WritePinned(account, password, (b, n) => pipe.Write(b, 0, n));
+                pipe.Flush();
+                return ReadReply(pipe) ?? ControlResponse.Fail("LOGIN2: control connection closed");
+            }
+            catch (Exception ex) when (ex is IOException or TimeoutException or ArgumentException or InvalidOperationException)
+            {
+                return ControlResponse.Fail("LOGIN2: " + ex.Message);
+            }
         }
     }
 
-    private static ControlResponse ReadReply(Stream s)
+    /// <summary>One reply line; null when the connection closes or resets before a full line.</summary>
+    private static ControlResponse? ReadReply(Stream s)
     {
         var bytes = new List<byte>();
         var one = new byte[1];
         while (true)
         {
-            var read = s.ReadAsync(one, 0, 1);
-            if (!read.Wait(ResponseMs)) return ControlResponse.Fail("no reply within " + ResponseMs + " ms");
-            if (read.Result == 0) return ControlResponse.Fail("control connection closed");
+            int n;
+            try
+            {
+                var read = s.ReadAsync(one, 0, 1);
+                if (!read.Wait(ResponseMs)) return ControlResponse.Fail("no reply within " + ResponseMs + " ms");
+                n = read.Result;
+            }
+            catch (AggregateException) { return null; }
+            if (n == 0) return null;
             if (one[0] == (byte)'\n') break;
             bytes.Add(one[0]);
         }
