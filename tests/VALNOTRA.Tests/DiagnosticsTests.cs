@@ -1,9 +1,11 @@
 using System.IO.Compression;
 using System.Text.Json;
+using VALNOTRA.Bradetro.Diagnostics;
 using VALNOTRA.Desktop.Diagnostics.Bundle;
 using VALNOTRA.Desktop.Diagnostics.Install;
 using VALNOTRA.Desktop.Diagnostics.Logs;
 using VALNOTRA.Desktop.Diagnostics.Report;
+using VALNOTRA.Desktop.Notifications;
 using VALNOTRA.Desktop.Services;
 using VALNOTRA.Stubs.ReportServer;
 using Xunit;
@@ -78,6 +80,79 @@ public sealed class DiagnosticsTests : IDisposable
         Assert.Equal(first.RootElement.GetProperty("installId").GetString(), second.RootElement.GetProperty("installId").GetString());
         Assert.Equal(MachineHash.MgHash("guid-raw"), first.RootElement.GetProperty("mg").GetString());
         Assert.DoesNotContain("guid-raw", lines[0]);
+    }
+
+    [Fact]
+    public void Bundle_builds_scrubs_and_saves_a_zip_with_manifest()
+    {
+        var user = Path.Combine(_dir, "logs");
+        var crashes = Path.Combine(user, "crashes");
+        Directory.CreateDirectory(user);
+        var desktopLog = Path.Combine(_dir, "desktop.log");
+        File.WriteAllText(desktopLog, "2026-03-14 10:00:00.000 INFO  [app] home C:\\Users\\alice\\AppData token tok-SECRET-1234\n");
+        File.WriteAllText(Path.Combine(user, "VALNOTRA.Payload.42.log"), "2026-03-14 10:00:01 login as alice with tok-SECRET-1234\n");
+        var rec = YsCrashRecord.FromException(new InvalidOperationException("boom tok-SECRET-1234"), "desktop-unhandled", "AppDomain", "1.0", true, DateTime.UtcNow, 42, "app", 5);
+        Assert.NotNull(YsCrashStore.Write(crashes, rec));
+        var before = NotificationHub.CurrentSecrets;
+        NotificationHub.CurrentSecrets = () => ["tok-SECRET-1234"];
+        try
+        {
+            var env = new BundleEnvironment { UserLogDir = user, DesktopLogPath = desktopLog, CrashDirs = [crashes], UserName = "alice", AppVersion = "1.0" };
+            var model = new DiagnosticsBundleBuilder(env).Prepare(new BundleOptions { Description = "steps" });
+            Assert.Contains(model.Items, i => i.Kind == BundleItemKind.CrashRecord && i.Pid == 42);
+            Assert.Contains(model.Items, i => i.Kind == BundleItemKind.Log && i.Pid == 42);
+            var zipPath = Path.Combine(_dir, "out", "bundle.zip");
+            model.SaveTo(zipPath);
+
+            Assert.False(File.Exists(zipPath + ".tmp"));
+            using var zip = ZipFile.OpenRead(zipPath);
+            using var manifest = JsonDocument.Parse(new StreamReader(zip.GetEntry("manifest.json")!.Open()).ReadToEnd());
+            Assert.Equal("steps", manifest.RootElement.GetProperty("description").GetString());
+            Assert.Equal(model.Items.Count(i => i.Included), manifest.RootElement.GetProperty("entries").GetArrayLength());
+            Assert.True(manifest.RootElement.GetProperty("scrub").EnumerateObject().Any());
+            foreach (var e in zip.Entries.Where(e => e.Name != "manifest.json"))
+            {
+                var text = new StreamReader(e.Open()).ReadToEnd();
+                Assert.DoesNotContain("tok-SECRET-1234", text);
+                Assert.DoesNotContain("alice", text);
+            }
+        }
+        finally { NotificationHub.CurrentSecrets = before; }
+    }
+
+    [Fact]
+    public async Task Auto_report_sends_a_fingerprint_once_a_day_and_skips_old_and_payload_records()
+    {
+        var store = Path.Combine(_dir, "server");
+        await using var app = await ReportStandIn.StartAsync(new() { StoreDir = store });
+        var crashes = Path.Combine(_dir, "crashes");
+        var now = new DateTime(2026, 3, 14, 12, 0, 0, DateTimeKind.Utc);
+        YsCrashRecord Rec(string kind, DateTime at, string fp = "fp-1") => new()
+        {
+            Kind = kind, ExceptionType = "System.InvalidOperationException", Fingerprint = fp, Version = "1.0",
+            TimeUtc = at.ToString("o"), Frames = ["A.B"],
+        };
+        YsCrashStore.Write(crashes, Rec("desktop-unhandled", now.AddHours(-1)));
+        YsCrashStore.Write(crashes, Rec("desktop-unhandled", now.AddMinutes(-30)));
+        YsCrashStore.Write(crashes, Rec("payload-caught", now.AddMinutes(-20), "fp-2"));
+        YsCrashStore.Write(crashes, Rec("desktop-unhandled", now.AddHours(-30), "fp-3"));
+        var ledger = new SentLedger(Path.Combine(_dir, "sent.json"));
+        var sender = new HttpReportSender(new HttpClient(), () => ReportStandIn.Address(app), () => new ReportContext("1.0", "", "", "en"),
+            () => new ScrubOptions(), ledger, () => now);
+        var auto = new AutoReportService(() => true, () => crashes, () => new BundleEnvironment { AppVersion = "1.0", UtcNow = () => now },
+            sender, ledger, () => now, tempDir: Path.Combine(_dir, "tmp"));
+
+        Assert.Equal(1, await auto.ScanOnceAsync(CancellationToken.None));
+        Assert.Equal(0, await auto.ScanOnceAsync(CancellationToken.None));
+        now = now.AddHours(20);   // next UTC day
+        YsCrashStore.Write(crashes, Rec("desktop-unhandled", now.AddMinutes(-5)));
+        Assert.Equal(1, await auto.ScanOnceAsync(CancellationToken.None));
+
+        var reports = Directory.GetDirectories(Path.Combine(store, "reports"));
+        Assert.Equal(2, reports.Length);
+        using var meta = JsonDocument.Parse(File.ReadAllText(Path.Combine(reports[0], "meta.json")));
+        Assert.Equal(("crash", "fp-1"), (meta.RootElement.GetProperty("kind").GetString(), meta.RootElement.GetProperty("fingerprint").GetString()));
+        Assert.All(ledger.Entries(), e => Assert.True(e.Auto));
     }
 
     [Fact]

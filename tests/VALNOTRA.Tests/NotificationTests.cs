@@ -72,4 +72,38 @@ public sealed class NotificationTests
         Assert.Contains("monthly message limit", r.Detail);
         Assert.Single(h.Sent);
     }
+
+    [Fact]
+    public async Task Hub_routes_dedups_for_two_minutes_and_records_history()
+    {
+        var dir = Directory.CreateTempSubdirectory("hub-").FullName;
+        try
+        {
+            var now = new DateTime(2026, 3, 14, 12, 0, 0, DateTimeKind.Utc);
+            var h = new FakeHandler(() => new HttpResponseMessage(HttpStatusCode.OK));
+            var hub = new NotificationHub(new NotificationSettingsStore(Path.Combine(dir, "s.json")),
+                new NotificationHistoryStore(Path.Combine(dir, "h.json"), () => now),
+                new AlertBroadcaster([new PushoverSender(new HttpClient(h))], () => now), () => now);
+            hub.Settings.Pushover = Settings().Pushover;
+
+            var first = await hub.RaiseAsync("bradetro.harvest.died", "Ayla", "key user-key-1 leaked");
+            Assert.Null(first.Suppressed);
+            Assert.Equal("key <secret> leaked", first.Body);
+            now = now.AddSeconds(119);
+            Assert.StartsWith("duplicate", (await hub.RaiseAsync("bradetro.harvest.died", "Ayla", "key user-key-1 leaked")).Suppressed);
+            Assert.Null((await hub.RaiseAsync("bradetro.harvest.died", "Brin", "key user-key-1 leaked")).Suppressed);
+            now = now.AddSeconds(1);
+            Assert.Null((await hub.RaiseAsync("bradetro.harvest.died", "Ayla", "key user-key-1 leaked")).Suppressed);
+            Assert.Equal("alert is off", (await hub.RaiseAsync("bradetro.combat.tell_own", "Ayla", "hi")).Suppressed);
+            Assert.Null(await hub.RaiseAsync("no.such.alert", "Ayla", "x"));
+
+            var again = await hub.SendAgainAsync(first.EntryId);
+            Assert.Equal(first.EntryId, again.RepeatOf);
+            Assert.Null(again.Suppressed);
+            Assert.Equal(4, h.Sent.Count);
+            Assert.Equal(6, new NotificationHistoryStore(Path.Combine(dir, "h.json"), () => now).Entries.Count);
+            Assert.DoesNotContain("user-key-1", File.ReadAllText(Path.Combine(dir, "h.json")));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
