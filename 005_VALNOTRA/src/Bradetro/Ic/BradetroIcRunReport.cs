@@ -1,13 +1,11 @@
 namespace VALNOTRA.Bradetro.Ic;
 
-/// <summary>purpose: names of IC run reports (files under the desktop's IcReports folder).</summary>
+/// <summary>IC run reports: files the payload writes into the reports folder, opened by name.</summary>
 public static class BradetroIcRunReport
 {
-    /// <summary>purpose: true for a bare file name that stays inside the reports folder.</summary>
+    /// <summary>A bare file name: no folder part, no "..", no characters a file name cannot hold.</summary>
     public static bool IsSafeName(string name)
-    {
-        return name.Length > 0 && name != "." && name != ".."
-            && name.IndexOfAny(new[] { '/', '\\', ':' }) < 0
-            && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
-    }
+        => !string.IsNullOrWhiteSpace(name) && name != "." && !name.Contains("..", StringComparison.Ordinal)
+           && name.IndexOfAny(['/', '\\', ':']) < 0 && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
+           && name == name.Trim();
 }
