@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text.Json;
 using VALNOTRA.Bradetro.Diagnostics;
 using VALNOTRA.Desktop.Diagnostics.Bundle;
+using VALNOTRA.Desktop.Diagnostics.Crash;
 using VALNOTRA.Desktop.Diagnostics.Install;
 using VALNOTRA.Desktop.Diagnostics.Logs;
 using VALNOTRA.Desktop.Diagnostics.Report;
@@ -153,6 +154,35 @@ public sealed class DiagnosticsTests : IDisposable
         using var meta = JsonDocument.Parse(File.ReadAllText(Path.Combine(reports[0], "meta.json")));
         Assert.Equal(("crash", "fp-1"), (meta.RootElement.GetProperty("kind").GetString(), meta.RootElement.GetProperty("fingerprint").GetString()));
         Assert.All(ledger.Entries(), e => Assert.True(e.Auto));
+    }
+
+    sealed class FakeProbe(uint? code) : IProcessExitProbe
+    {
+        public void Track(int pid) { }
+        public long? StartTime(int pid) => 1000;
+        public uint? TryGetExitCode(int pid) => code;
+        public void Release(int pid) { }
+    }
+
+    [Fact]
+    public void Client_exit_records_only_unexpected_abnormal_codes()
+    {
+        var crashes = Path.Combine(_dir, "logs", "crashes");
+        File.WriteAllLines(Path.Combine(_dir, "VALNOTRA.Payload.7.log"), ["x", "System.IO.IOException: pipe"]);
+        ClientExitRecorder Rec(uint? code) => new(new FakeProbe(code), () => crashes, _dir, "1.0");
+
+        Assert.Null(Rec(1).OnLost(7, "Ayla"));
+        Assert.Null(Rec(null).OnLost(7, "Ayla"));
+        ExpectedClientExits.Mark(7, 1000, ExpectedClientExits.DirFor(crashes));
+        Assert.Null(Rec(ClientExitRecorder.ForcedExitCode).OnLost(7, "Ayla"));
+        var path = Rec(0xC0000005).OnLost(7, "Ayla");
+
+        Assert.Equal(7, YsCrashStore.TryGetPid(path!));
+        var rec = YsCrashStore.Deserialize(File.ReadAllText(path!))!;
+        Assert.Equal(("client-exit", "0xC0000005", "access violation"), (rec.Kind, rec.ExitCode, rec.ExitCodeName));
+        Assert.Equal(["System.IO.IOException"], rec.Frames);
+        Assert.Equal(YsCrashFingerprint.Compute("client-exit:0xC0000005", rec.Frames, "1.0"), rec.Fingerprint);
+        Assert.Single(Directory.GetFiles(crashes, "crash-*.json"));
     }
 
     [Fact]
