@@ -52,7 +52,9 @@ public class LaunchTests
         var procs = new StandInGameProcessControl();
         var (team, accounts) = Squad("Alpha", ("acct1", "Ann", "Test"), ("acct2", "Bob", "Test"));
         var plan = TeamLauncher.BuildPlan(team, accounts);
-        var coordinator = Coordinator(new StandInGameInjector(), procs);
+        using var relay = new SquadRelayManager();
+        Assert.True(relay.Apply(true, "valnotra-relay-" + Environment.ProcessId).Hosting);   // the squad relay hosts on Linux pipes too
+        var coordinator = new TeamLaunchCoordinator(new StandInGameInjector(), pid => ControlClientAdapter.ForPid(pid), procs, relay, null!);
         var stages = new Dictionary<string, List<LaunchStage>>();
         coordinator.Rows.CollectionChanged += (_, e) =>
         {
@@ -73,6 +75,7 @@ public class LaunchTests
 
             Assert.True(report.AllOk, report.Summary + " | " + string.Join(" | ", log));
             Assert.Equal(2, report.InWorld);
+            Assert.True(report.Relay!.Hosting);
             Assert.All(coordinator.LastLaunched, m => Assert.True(m.LoginSent));
             var expected = new[] { LaunchStage.Pending, LaunchStage.Launching, LaunchStage.Injected, LaunchStage.AtLogin, LaunchStage.LoggingIn, LaunchStage.WaitingInWorld, LaunchStage.InWorld };
             Assert.Equal(expected, stages["Ann"]);
