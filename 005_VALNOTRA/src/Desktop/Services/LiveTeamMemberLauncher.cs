@@ -15,8 +15,9 @@ public sealed record LaunchedMember(TeamLaunchItem Item, int Pid, bool LoginSent
 /// </summary>
 public sealed class LiveTeamMemberLauncher : ITeamMemberLauncher
 {
-    /// <summary>The member the next started client is for: the game's auto-play character and world.
-    /// Set on this process right before the start so the client inherits it.</summary>
+    /// <summary>The member the next started client is for: character and world. Set on this process right
+    /// before the start so the client inherits it (the stand-in game client of stubs/ reads them; the
+    /// injector interface carries only the exe and the dll).</summary>
     public const string CharacterEnv = "YS_LAUNCH_CHARACTER", ServerEnv = "YS_LAUNCH_SERVER";
 
     private readonly IGameInjector _injector;
