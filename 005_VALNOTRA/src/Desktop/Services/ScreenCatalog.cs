@@ -11,6 +11,12 @@ public static partial class ScreenCatalog
     /// the primary, then the first screen, then 1920x1080 at the origin.</summary>
     public static (int X, int Y, int Width, int Height) WorkAreaFor(IReadOnlyList<ScreenInfo> screens, int number)
     {
+        // Screen 0 is all screens: the area spanning every one.
+        if (number == 0 && screens.Count > 0)
+        {
+            int l = screens.Min(x => x.X), t = screens.Min(x => x.Y);
+            return (l, t, screens.Max(x => x.X + x.Width) - l, screens.Max(x => x.Y + x.Height) - t);
+        }
         var s = screens.FirstOrDefault(x => x.Number == number) ?? screens.FirstOrDefault(x => x.Primary) ?? screens.FirstOrDefault();
         return s is null ? (0, 0, 1920, 1080) : (s.X, s.Y, s.Width, s.Height);
     }

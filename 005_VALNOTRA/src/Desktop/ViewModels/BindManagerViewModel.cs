@@ -319,7 +319,7 @@ public sealed class BindManagerViewModel : ObservableBase
                 foreach (var pid in per.Keys.Where(p => !live.Contains(p)).ToList()) per.Remove(pid);
             // Only clients at Present or a later state are pushed; earlier ones are picked up on a
             // later refresh.
-            fresh = _roster.Entries.Where(e => e.Status.State >= ClientStateLevel.Present
+            fresh = _roster.Entries.Where(e => e.Status.State >= VALNOTRA.Desktop.Models.SessionState.Connected
                 && !_synced.Contains(e.Pid) && _attempts.GetValueOrDefault(e.Pid) < MaxLateJoinAttempts).ToList();
             // Marked synced before the push starts, so a second roster refresh during the push
             // does not queue the same pid again.

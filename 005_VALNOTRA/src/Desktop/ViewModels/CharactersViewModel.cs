@@ -602,7 +602,7 @@ public sealed class CharactersViewModel : ObservableBase
         try { report = await _launch(team); }
         finally { _launching = false; LaunchCmd.RaiseCanExecuteChanged(); }
         // 最終起動の時刻は起動が完了したときだけ残す
-        if (report is { FatalError: null, Failed: 0, Kind: LaunchReportKind.Complete })
+        if (report is { FatalError: null, Failed: 0, Kind: LaunchReportKind.Run })
             _store.MarkLaunched(row.Account.Name, shown, _utcNow());
         else if (report is not null && (report.FatalError is not null || report.Failed > 0 || report.Kind == LaunchReportKind.Aborted))
         {

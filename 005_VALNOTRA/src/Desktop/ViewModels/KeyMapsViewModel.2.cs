@@ -542,11 +542,11 @@ namespace VALNOTRA.Desktop.ViewModels
             {
                 int n = i + 1;
                 rows.Add(new KeyStepRow(i, $"{n}", KeystrokeText(action.Keystrokes[i], _text), applies,
-                    canMoveUp: i > 0,
-                    canMoveDown: i < action.Keystrokes.Count - 1,
-                    upLabel: T("Km_StepUpLabelFmt", "Move step {0} up", n),
-                    downLabel: T("Km_StepDownLabelFmt", "Move step {0} down", n),
-                    removeLabel: T("Km_StepRemoveLabelFmt", "Remove step {0}", n)));
+                    CanUp: i > 0,
+                    CanDown: i < action.Keystrokes.Count - 1,
+                    UpLabel: T("Km_StepUpLabelFmt", "Move step {0} up", n),
+                    DownLabel: T("Km_StepDownLabelFmt", "Move step {0} down", n),
+                    RemoveLabel: T("Km_StepRemoveLabelFmt", "Remove step {0}", n)));
             }
 
             return rows;

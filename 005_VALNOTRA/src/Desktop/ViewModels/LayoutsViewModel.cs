@@ -421,7 +421,7 @@ public sealed class LayoutsViewModel : ObservableBase
             var wa = ScreenCatalog.WorkAreaFor(_screens(), SelectedLayout?.Screen ?? 1);
             // A missing or zero-height work area falls back to 16:9, so the schematic never
             // divides by zero.
-            return wa.H <= 0 ? 16.0 / 9.0 : wa.W / (double)wa.H;
+            return wa.Height <= 0 ? 16.0 / 9.0 : wa.Width / (double)wa.Height;
         }
     }
 
@@ -651,7 +651,7 @@ public sealed class LayoutsViewModel : ObservableBase
         var generated = which switch
         {
             PresetPrimaryLarge => LayoutPresetGenerator.PrimaryLarge(n, l.Name),
-            PresetGrid         => LayoutPresetGenerator.Grid(n, wa.W, wa.H, l.Name),
+            PresetGrid         => LayoutPresetGenerator.Grid(n, wa.Width, wa.Height, l.Name),
             _                  => LayoutPresetGenerator.TwoScreens(n, screens, l.Name),
         };
 

@@ -540,7 +540,7 @@ public sealed class LinkingViewModel : ObservableBase
         _store.SetBroadcastOptions(
             keys: keys ?? current.BroadcastKeys,
             clicks: clicks ?? current.BroadcastClicks,
-            toEveryone: everyone ?? current.BroadcastToEveryone,
+            everyone: everyone ?? current.BroadcastToEveryone,
             keyMapName: setKeyMap ? keyMap : current.BroadcastKeyMapName);
         RaiseBroadcastPage();
     }

@@ -97,7 +97,7 @@ public sealed class NavNoticeSource : INavNoticeSource
                 if (health.LineHasFix)
                     actions.Add(new NavNoticeAction(health.LineFixText, health.LineFixCmd));
                 return new NavNotice(NavNoticeKind.Health,
-                    health.LineIsBad ? NavNoticeTone.Alert : NavNoticeTone.Warning,
+                    health.LineIsBad ? NavNoticeTone.Bad : NavNoticeTone.Warn,
                     LocFormat.Text(text, "Nav_NoticeHealthHead", "Worth a look"),
                     health.LineText, actions);
             },

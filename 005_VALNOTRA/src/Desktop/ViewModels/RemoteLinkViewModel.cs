@@ -159,7 +159,7 @@ public sealed class RemoteLinkViewModel : Mvvm.ObservableBase
             var b = _controller.Bundle;
             return b.State switch
             {
-                BundleState.Requested or BundleState.AwaitingApproval =>
+                BundleState.Waiting =>
                     T("RemoteBundle_Waiting", "Waiting for {0} to allow it. {1} s left.", b.PeerName, b.SecondsLeft),
                 BundleState.Received =>
                     T("RemoteBundle_Received", "{0}, saved to {1}", Diagnostics.Bundle.ReportProblemViewModel.FormatSize(b.Size), b.SavedPath),
@@ -174,7 +174,7 @@ public sealed class RemoteLinkViewModel : Mvvm.ObservableBase
     /// without the detail.</summary>
     public string BundleWord => _controller.Bundle.State switch
     {
-        BundleState.Requested or BundleState.AwaitingApproval => T("RemoteBundle_WordWaiting", "Waiting"),
+        BundleState.Waiting => T("RemoteBundle_WordWaiting", "Waiting"),
         BundleState.Received => T("RemoteBundle_WordReceived", "Received"),
         BundleState.Declined => T("RemoteBundle_WordDeclined", "Declined"),
         BundleState.TimedOut => T("RemoteBundle_WordTimedOut", "Timed out"),
@@ -182,7 +182,7 @@ public sealed class RemoteLinkViewModel : Mvvm.ObservableBase
         _ => "",
     };
 
-    public bool BundleWordInfo => _controller.Bundle.State is BundleState.Requested or BundleState.AwaitingApproval;
+    public bool BundleWordInfo => _controller.Bundle.State is BundleState.Waiting;
     public bool BundleWordGood => _controller.Bundle.State == BundleState.Received;
     public bool BundleWordBad => _controller.Bundle.State is BundleState.Declined or BundleState.Failed;
     public bool BundleWordWarn => _controller.Bundle.State == BundleState.TimedOut;
@@ -458,11 +458,11 @@ public string BannerDetail => _service.LastCommand.Length > 0
                 // while both sides are idle.
                 TrustedRows.Add(new(t.Name, dir,
                     T("RemoteLinkSettings_LastConnectedFmt", "Last connected {0}", t.LastConnectedUtc.ToLocalTime().ToString("g")),
-                    connects: t.Direction == "controls",
-                    fingerprint: fp,
-                    direction: t.Direction,
-                    connectCmd: new(() => ConnectTrustedAsync(fp), () => t.Direction == "controls" && CanShowCode),
-                    removeCmd: new(() => RemoveTrustedAsync(t.Name, fp, t.Direction))));
+                    CanConnect: t.Direction == "controls",
+                    Fingerprint: fp,
+                    Direction: t.Direction,
+                    ConnectCmd: new(() => ConnectTrustedAsync(fp), () => t.Direction == "controls" && CanShowCode),
+                    RemoveCmd: new(() => RemoveTrustedAsync(t.Name, fp, t.Direction))));
             }
         Raise(nameof(HasTrusted));
         Raise(nameof(HasNoTrusted));

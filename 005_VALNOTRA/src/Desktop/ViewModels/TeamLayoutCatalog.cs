@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using VALNOTRA.Desktop.Models;
+using VALNOTRA.Desktop.Services;
 
 namespace VALNOTRA.Desktop.ViewModels;
 
