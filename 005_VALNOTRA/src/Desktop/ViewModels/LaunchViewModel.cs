@@ -222,7 +222,7 @@ namespace VALNOTRA.Desktop.ViewModels
                 // Only the effective primary, matched by reference, is marked Good. Another member
                 // with the same name stays Neutral.
                 var chips = t.Members.Select(m => new SquadChip(m.CharacterName,
-                    prim != null && ReferenceEquals(prim, m) ? ChipKind.Good : ChipKind.Neutral)).ToList();
+                    prim != null && ReferenceEquals(prim, m) ? ChipKind.Good : ChipKind.Idle)).ToList();
                 var count = t.Members.Count == 1 ? T("Launch_CountOne", "1 character") : T("Launch_CountFmt", "{0} characters", t.Members.Count);
                 var hint = t.Members.Count > 6 ? T("Launch_FormRaid", "Form a raid") : T("Launch_FormGroup", "Form a group");
                 rows.Add(new SquadRow(t, count, chips, hint, _ => _teams.Save()));
@@ -470,7 +470,7 @@ namespace VALNOTRA.Desktop.ViewModels
         {
             // Stamps only a complete success: a report, no fatal error, zero failures and kind
             // Success. A partial squad launch stamps no member.
-            if (report == null || report.FatalError != null || report.Failed != 0 || report.Kind != LaunchResultKind.Success) return;
+            if (report == null || report.FatalError != null || report.Failed != 0 || report.Kind != LaunchReportKind.Run) return;
             foreach (var m in team.Members) _accounts.MarkLaunched(m.AccountName, m.CharacterName, System.DateTime.UtcNow);
         }
 
