@@ -1,4 +1,7 @@
+using VALNOTRA.Control;
 using VALNOTRA.Desktop.Diagnostics.Logs;
+using VALNOTRA.Detection;
+using VALNOTRA.MultiBox.Windows;
 using VALNOTRA.Desktop.Dialogs;
 using VALNOTRA.Desktop.Models;
 using VALNOTRA.Desktop.Services;
@@ -29,6 +32,46 @@ internal sealed class ScriptedDialogs : IDialogService
             else r.Values[k] = v;
         return Task.FromResult<FormResult?>(request.Validate?.Invoke(r) is null ? r : null);
     }
+}
+
+/// <summary>Stand-in for one running game client: its OS process row and a live control server on
+/// that pid's pipe, answering STATUS as in world and recording what it was sent.</summary>
+internal sealed class LiveClient : IGameProcessControl, IGameInjector, IWindowMover, IDisposable
+{
+    public readonly int Pid = 700_000 + Random.Shared.Next(200_000);
+    public readonly List<string> Got = [];
+    public string? LoginAccount;
+    public bool Running;
+    private readonly ControlServer _server;
+
+    public LiveClient(bool running = true)
+    {
+        Running = running;
+        _server = new ControlServer(ControlPipe.ForPid(Pid), r =>
+        {
+            lock (Got) Got.Add(string.Join(" ", [r.Opcode, .. r.Args]));
+            return r.Opcode == ControlOpcodes.Status ? ControlResponse.Okay("Aria", "Qeynos", "2", "", "", "", "50", "3") : ControlResponse.Okay();
+        })
+        {
+            SecretLoginHandler = (_, src) =>
+            {
+                var head = new byte[8];
+                src.ReadExact(head, 0, 8);
+                int a = ControlSecretBlock.ReadInt32(head, 0), p = ControlSecretBlock.ReadInt32(head, 4);
+                var text = new byte[2 * (a + p)];
+                src.ReadExact(text, 0, text.Length);
+                LoginAccount = System.Text.Encoding.Unicode.GetString(text, 0, 2 * a);
+                return ControlResponse.Okay();
+            },
+        };
+        _server.Start();
+    }
+
+    public IReadOnlyList<GameProcess> ListEverQuest2() => Running ? [new GameProcess(Pid, "EverQuest II [YS:Aria/Antonia]", 42)] : [];
+    public void Kill(int pid) => Running = false;
+    public (bool Success, int ProcessId, string Detail) LaunchAndInject(string exePath, string dllPath) { Running = true; return (true, Pid, "started"); }
+    public bool Move(nint hwnd, int x, int y, int width, int height) => true;
+    public void Dispose() => _server.Dispose();
 }
 
 public sealed class ViewModelsTests : IDisposable
@@ -129,5 +172,64 @@ public sealed class ViewModelsTests : IDisposable
         Assert.Equal(OnboardingOutcome.Completed, state.Load()!.Outcome);
         Assert.Single(went);
         Assert.Equal(0, vm.CurrentIndex);
+    }
+
+    [Fact]
+    public async Task Binds_AddAndPushToALiveClient()
+    {
+        using var game = new LiveClient();
+        var roster = new SessionRoster(game, ControlClientAdapter.ForPid);
+        await roster.RefreshAsync();
+        var dialogs = new ScriptedDialogs();
+        var vm = new BindManagerViewModel(new BindStore(P("binds.json")), roster, new ControlBindTransport(ControlClientAdapter.ForPid), dialogs);
+
+        dialogs.Forms.Enqueue(new() { ["name"] = "assist", ["combo"] = "ctrl+f1", ["command"] = "assist me" });
+        await vm.AddCmd.ExecuteAsync(null);
+        Assert.Contains("SETBIND assist ctrl+f1 assist me", game.Got);
+        Assert.Equal("assist", new BindStore(P("binds.json")).Binds.Single().Name);
+    }
+
+    [Fact]
+    public async Task KeyMaps_AddActionAndSendIt()
+    {
+        using var game = new LiveClient();
+        var roster = new SessionRoster(game, ControlClientAdapter.ForPid);
+        await roster.RefreshAsync();
+        var store = new LinkConfigStore(P("link.json"));
+        var dialogs = new ScriptedDialogs();
+        var vm = new KeyMapsViewModel(store, new SessionCommandRouter(ControlClientAdapter.ForPid, store), roster, dialogs);
+
+        dialogs.Forms.Enqueue(new() { ["name"] = "Raid" });
+        await vm.AddKeyMapCmd.ExecuteAsync(null);
+        dialogs.Forms.Enqueue(new() { ["name"] = "Heal", ["key"] = "f3", ["mods"] = "Shift|" });
+        await vm.AddActionCmd.ExecuteAsync(null);
+        Assert.Equal("Heal", vm.SelectedAction!.Name);
+        await vm.FireActionCmd.ExecuteAsync(null);
+        Assert.False(vm.LastBroadcastFailed);
+        Assert.Contains("PRESS shift+f3 tap", game.Got);
+        Assert.Single(new LinkConfigStore(P("link.json")).FindKeyMap("Raid")!.Actions);
+    }
+
+    [Fact]
+    public async Task Characters_AddAndLaunch()
+    {
+        using var game = new LiveClient(running: false);
+        foreach (var f in new[] { "EverQuest2.exe", "VALNOTRA.Native.dll", "VALNOTRA.Payload.dll" }) File.WriteAllText(P(f), "");
+        var accounts = new AccountStore(P("accounts.json"));
+        var teams = new TeamStore(P("teams.json"));
+        var config = new GlobalConfig { GameExePath = P("EverQuest2.exe"), NativeDllPath = P("VALNOTRA.Native.dll") };
+        var coordinator = new TeamLaunchCoordinator(game, ControlClientAdapter.ForPid, game, new SquadRelayManager(), new PayloadFlagsService(), sleep: _ => { });
+        var flow = new LaunchFlow(coordinator, accounts, config, game, game, teams) { InterLaunchDelayMs = 0, WindowWaitMs = 0 };
+        var dialogs = new ScriptedDialogs();
+        var vm = new CharactersViewModel(accounts, dialogs, teams, flow.LaunchCharacterAsync);
+
+        vm.AddCmd.Execute(null);
+        (vm.EditName, vm.EditAccountName, vm.EditPassword) = ("Aria", "acct1", "pw");
+        await vm.SaveCmd.ExecuteAsync(null);
+        var row = vm.Rows.Single(r => r.Character?.Name == "Aria");
+        await vm.LaunchCmd.ExecuteAsync(row);
+        Assert.True(dialogs.Alerts.Count == 0, string.Join("|", dialogs.Alerts));
+        Assert.Equal("acct1", game.LoginAccount);
+        Assert.NotNull(new AccountStore(P("accounts.json")).FindByAccountName("acct1")!.Characters.Single().LastLaunchedUtc);
     }
 }
