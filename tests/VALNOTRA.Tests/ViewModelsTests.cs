@@ -4,6 +4,7 @@ using VALNOTRA.Detection;
 using VALNOTRA.MultiBox.Windows;
 using VALNOTRA.Desktop.Dialogs;
 using VALNOTRA.Desktop.Models;
+using VALNOTRA.Desktop.Notifications;
 using VALNOTRA.Desktop.Services;
 using VALNOTRA.Desktop.ViewModels;
 using Xunit;
@@ -221,15 +222,81 @@ public sealed class ViewModelsTests : IDisposable
         var coordinator = new TeamLaunchCoordinator(game, ControlClientAdapter.ForPid, game, new SquadRelayManager(), new PayloadFlagsService(), sleep: _ => { });
         var flow = new LaunchFlow(coordinator, accounts, config, game, game, teams) { InterLaunchDelayMs = 0, WindowWaitMs = 0 };
         var dialogs = new ScriptedDialogs();
-        var vm = new CharactersViewModel(accounts, dialogs, teams, flow.LaunchCharacterAsync);
+        TeamLaunchReport? report = null;
+        var vm = new CharactersViewModel(accounts, dialogs, teams, async t => report = await flow.LaunchCharacterAsync(t));
 
         vm.AddCmd.Execute(null);
         (vm.EditName, vm.EditAccountName, vm.EditPassword) = ("Aria", "acct1", "pw");
         await vm.SaveCmd.ExecuteAsync(null);
         var row = vm.Rows.Single(r => r.Character?.Name == "Aria");
         await vm.LaunchCmd.ExecuteAsync(row);
-        Assert.True(dialogs.Alerts.Count == 0, string.Join("|", dialogs.Alerts));
+        Assert.True(dialogs.Alerts.Count == 0, report?.SummaryText(null) + " " + string.Join("|", flow.Rows.Select(r => r.Message)));
         Assert.Equal("acct1", game.LoginAccount);
         Assert.NotNull(new AccountStore(P("accounts.json")).FindByAccountName("acct1")!.Characters.Single().LastLaunchedUtc);
+    }
+
+    [Fact]
+    public async Task SquadEdit_AddMemberMakePrimaryAndSave()
+    {
+        using var game = new LiveClient(running: false);
+        var accounts = new AccountStore(P("accounts.json"));
+        accounts.AddAccount(new Account { Name = "acct1", AccountName = "acct1" });
+        foreach (var c in new[] { "Aria", "Brin" }) accounts.AddCharacter("acct1", new Character { Name = c, Server = "Antonia" });
+        var teams = new TeamStore(P("teams.json"));
+        var team = new Team { Name = "Raid" };
+        team.Members.Add(new TeamMember { AccountName = "acct1", CharacterName = "Aria" });
+        teams.AddTeam(team);
+        var dialogs = new ScriptedDialogs();
+        var flow = new LaunchFlow(new TeamLaunchCoordinator(game, ControlClientAdapter.ForPid, game, new SquadRelayManager(), new PayloadFlagsService()),
+            accounts, new GlobalConfig(), game, game, teams);
+        var choices = new TeamsViewModel(teams, accounts, dialogs, flow, new LayoutStore(P("layouts.json")));
+        var went = new List<string>();
+        var vm = new SquadEditViewModel(teams, accounts, dialogs, choices, new PrimaryAnnouncementService(new SquadRelayManager()),
+            navigate: r => { went.Add(r); return Task.CompletedTask; });
+
+        vm.Load("Raid");
+        dialogs.Forms.Enqueue([]);                                // the first free character: Brin
+        await vm.AddCharacterCmd.ExecuteAsync(null);
+        vm.MakePrimaryCmd.Execute(vm.Members[1]);
+        (vm.SquadName, vm.FormGroup) = ("Raid Night", true);
+        Assert.True(vm.IsDirty);
+        await vm.SaveCmd.ExecuteAsync(null);
+
+        var saved = new TeamStore(P("teams.json")).FindTeam("Raid Night")!;
+        Assert.Equal(["Brin", "Aria"], saved.Members.Select(m => m.CharacterName));   // the primary is saved first
+        Assert.Equal(("Brin", true), (saved.PrimaryCharacterName, saved.FormGroup));
+        Assert.Equal([".."], went);
+    }
+
+    [Fact]
+    public async Task History_SearchAndSendAgain()
+    {
+        var now = DateTime.UtcNow;
+        var http = new CountingHandler();
+        var hub = new NotificationHub(new NotificationSettingsStore(P("s.json")), new NotificationHistoryStore(P("h.json"), () => now),
+            new AlertBroadcaster([new PushoverSender(new HttpClient(http))], () => now), () => now);
+        hub.Settings.Pushover.Enabled = true;
+        (hub.Settings.Pushover.UserKey, hub.Settings.Pushover.AppToken) = ("user-key-1", "app-token-1");
+        await hub.RaiseAsync("bradetro.harvest.died", "Ayla", "fell in lava");
+        await hub.RaiseAsync("bradetro.harvest.died", "Brin", "ran out of nodes");
+        var vm = new HistoryTabViewModel(hub, searchDebounce: TimeSpan.Zero);
+        Assert.Equal(2, vm.Rows.Count);
+
+        vm.Search = "lava";
+        var row = Assert.Single(vm.Rows);
+        Assert.Equal("Ayla", row.Character);
+        await row.SendAgainCmd.ExecuteAsync(null);
+        Assert.Equal(3, http.Count);
+        Assert.Equal(2, vm.Rows.Count);                           // the resend is found by the same search
+    }
+}
+
+internal sealed class CountingHandler : HttpMessageHandler
+{
+    public int Count;
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
+    {
+        Interlocked.Increment(ref Count);
+        return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("{\"status\":1}") });
     }
 }
