@@ -75,6 +75,12 @@ internal sealed class LiveClient : IGameProcessControl, IGameInjector, IWindowMo
     public void Dispose() => _server.Dispose();
 }
 
+/// <summary>Runs alone: the launch sets process-wide variables (the character to start, the relay pipe)
+/// that other launch tests read.</summary>
+[CollectionDefinition(nameof(ViewModelsTests), DisableParallelization = true)]
+public sealed class ViewModelsCollection { }
+
+[Collection(nameof(ViewModelsTests))]
 public sealed class ViewModelsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ys-vm-").FullName;
