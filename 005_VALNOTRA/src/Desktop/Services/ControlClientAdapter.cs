@@ -36,6 +36,7 @@ public sealed class ControlClientAdapter : ISessionControl
         // A connection the single-instance server drops before "ready" (it was busy) is retried
         // until the connect time is spent; once the secret block is written nothing is retried.
         long deadline = Environment.TickCount64 + 3 * ConnectMs;
+        bool secretSent = false;
         while (true)
         {
             try
@@ -49,10 +50,12 @@ public sealed class ControlClientAdapter : ISessionControl
                 if (ready is null && Environment.TickCount64 < deadline) { Thread.Sleep(50); continue; }
                 if (ready is null) return ControlResponse.Fail("LOGIN2: control connection closed");
                 if (!ready.Ok || ready.Field(0) != ControlSecretBlock.ReadyReply) return ready.Ok ? ControlResponse.Fail("LOGIN2: no ready") : ready;
+                secretSent = true;
                 ControlSecretBlock.WritePinned(account, password, (b, n) => pipe.Write(b, 0, n));
                 pipe.Flush();
                 return ReadReply(pipe) ?? ControlResponse.Fail("LOGIN2: control connection closed");
             }
+            catch (IOException) when (!secretSent && Environment.TickCount64 < deadline) { Thread.Sleep(50); }
             catch (Exception ex) when (ex is IOException or TimeoutException or ArgumentException or InvalidOperationException)
             {
                 return ControlResponse.Fail("LOGIN2: " + ex.Message);
