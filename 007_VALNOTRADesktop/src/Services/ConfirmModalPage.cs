@@ -5,7 +5,9 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
+#if WINDOWS
 using WinKeys = Microsoft.UI.Xaml.Input.KeyboardNavigationMode;
+#endif
 using VALNOTRA.Desktop.Dialogs;
 
 namespace VALNOTRA.Desktop.Services;
@@ -124,8 +126,10 @@ public sealed class ConfirmModalPage : ContentPage
     {
         void Pin()
         {
+#if WINDOWS
             if (host.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement e)
                 e.TabFocusNavigation = WinKeys.Cycle;
+#endif
         }
         // Before a handler exists there is no platform view to set, so pinning waits for
         // HandlerChanged.

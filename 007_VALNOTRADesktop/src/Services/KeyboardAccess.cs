@@ -64,6 +64,7 @@ public static class KeyboardAccess
         };
     }
 
+#if WINDOWS
     private static Microsoft.UI.Xaml.Media.SolidColorBrush AccentBrush()
     {
         // Falls back to the fixed accent when there is no application, no TkAccent resource, or
@@ -135,6 +136,7 @@ public static class KeyboardAccess
         }
     }
 
+#endif
     /// <summary>
     /// Global mapper additions wired once at startup:
     /// the accent focus ring on every focusable control.
@@ -143,6 +145,7 @@ public static class KeyboardAccess
     {
         // Cursor and border mappings ride on this call, so Register must run exactly once at
         // startup.
+#if WINDOWS
         CrispBorders.Register();
         PointerCursors.Register();
 
@@ -180,6 +183,7 @@ public static class KeyboardAccess
             (h, _) => Ring(h.PlatformView));
         Microsoft.Maui.Handlers.CheckBoxHandler.Mapper.AppendToMapping("YsFocusRing",
             (h, _) => Ring(h.PlatformView));
+#endif
     }
 
     /// <summary>
@@ -194,6 +198,7 @@ public static class KeyboardAccess
     {
         void wire()
         {
+#if WINDOWS
             if (page.Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement host)
                 return;
             // key must name a VirtualKey member such as "Escape". An unknown name wires nothing
@@ -218,6 +223,7 @@ public static class KeyboardAccess
             host.KeyboardAcceleratorPlacementMode =
                 Microsoft.UI.Xaml.Input.KeyboardAcceleratorPlacementMode.Hidden;
             host.KeyboardAccelerators.Add(accel);
+#endif
         }
 
         void onHandlerChanged(object sender, EventArgs e)
@@ -250,6 +256,7 @@ public static class KeyboardAccess
     {
         void wire()
         {
+#if WINDOWS
             if (box.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.TextBox tb)
                 return;
             tb.KeyDown += (_, e) =>
@@ -264,6 +271,7 @@ public static class KeyboardAccess
                     e.Handled = true;
                 }
             };
+#endif
         }
 
         void onHandlerChanged(object sender, EventArgs e)

@@ -20,7 +20,7 @@ public sealed class MauiDialogService : IDialogService
     static string Accept(string s) => s == "OK" ? Loc("Common_OK", "OK") : s;
     static string Cancel(string s) => s == "Cancel" ? Loc("Common_Cancel", "Cancel") : s;
 
-    public Task AlertAsync(string title, string message, AlertLevel level = AlertLevel.None)
+    public Task AlertAsync(string title, string message, AlertLevel level = AlertLevel.Info)
     {
         // The glyph is prefixed to the title. AlertLevel.None adds nothing.
         string glyph = level switch
@@ -31,11 +31,11 @@ public sealed class MauiDialogService : IDialogService
             _ => ""
         };
         return ShowAsync(null, new ConfirmDialogModel(glyph + title, message, Loc("Common_Close", "Close"),
-            "", ConfirmKind.None, null, true));
+            "", ConfirmKind.Normal, null, true));
     }
 
     public Task<bool> ConfirmAsync(string title, string message, string accept = "OK", string cancel = "Cancel") =>
-        ConfirmAsync(title, message, accept, cancel, ConfirmKind.None);
+        ConfirmAsync(title, message, accept, cancel, ConfirmKind.Normal);
 
     public async Task<bool> ConfirmAsync(string title, string message,
         string accept, string cancel, ConfirmKind kind)

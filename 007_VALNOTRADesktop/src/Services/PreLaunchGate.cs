@@ -5,7 +5,7 @@ namespace VALNOTRA.Desktop.Services;
 
 /// <summary>
 /// Pre-launch check for the .NET 10 x64 runtime. The check delegates to the shared
-/// <see cref="VALNOTRA.Injector.DotNetRuntimeProbe"/> so it matches what an injected host
+/// <see cref="DotNetRuntimeProbe"/> so it matches what an injected host
 /// actually requires. When the runtime is missing, the user is asked to open the
 /// download page, re-check, or cancel.
 /// </summary>
@@ -30,11 +30,11 @@ public static class PreLaunchGate
         string title, string message, string first, string second) =>
         Services.MauiDialogService.ShowAsync(page, new Dialogs.ConfirmDialogModel(title, message,
             first, L("Common_Cancel", "Cancel"),
-            Dialogs.ConfirmKind.None, new[] { second }, false));
+            Dialogs.ConfirmKind.Normal, new[] { second }, false));
 
     static Task Alert(MauiControls.Page page, string title, string message) =>
         Services.MauiDialogService.ShowAsync(page, new Dialogs.ConfirmDialogModel(title, message,
-            L("Common_Close", "Close"), "", Dialogs.ConfirmKind.None, null, true));
+            L("Common_Close", "Close"), "", Dialogs.ConfirmKind.Normal, null, true));
 
     static string Lookup(string key) => LocalizationResourceManager.Current[key];
 
@@ -105,7 +105,7 @@ public static class PreLaunchGate
     }
 
     // The injector's shared probe, settable for tests.
-    public static VALNOTRA.Injector.DotNetRuntimeProbe RuntimeProbe { get; set; }
-        = VALNOTRA.Injector.DotNetRuntimeProbe.System;
+    public static DotNetRuntimeProbe RuntimeProbe { get; set; }
+        = DotNetRuntimeProbe.System;
 
 }
