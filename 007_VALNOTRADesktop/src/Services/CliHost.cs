@@ -44,7 +44,7 @@ public static class CliHost
                 data.SweepDir,
                 Environment.GetEnvironmentVariable("YS_DESKTOP_ALLOW_SECOND"));
 
-            if (plan == StartPlan.Proceed)
+            if (plan == StartPlan.CliCommand)
             {
                 if (cmdError is not null) // unknown macro etc. — fail loudly, run nothing
                 {
@@ -69,12 +69,12 @@ public static class CliHost
                 return;
             }
 
-            if (plan != StartPlan.ShowInstance) return;
+            if (plan != StartPlan.AskRunningApp) return;
 
             var folderKey = FolderKey;
             var version = AppVersion;
             var result = RunOffUiThread(() =>
-                CliPipe.TrySendAsync(new CliCommand(CliVerb.ShowInstance,
+                CliPipe.TrySendAsync(new CliCommand(CliVerb.Show,
                     SingleInstance.BuildRequest(version, folderKey), null), null, 300, 5000));
             var outcome = SingleInstance.Decide(result, version);
             if (outcome.LogLine is not null)
@@ -105,7 +105,7 @@ public static class CliHost
             Task<OpResult> Handle(CliCommand c)
             {
                 // ShowInstance is deliberately NOT marshalled to the main thread.
-                if (c.Verb == CliVerb.ShowInstance) return ShowForSecondStartAsync(c);
+                if (c.Verb == CliVerb.Show) return ShowForSecondStartAsync(c);
                 // Other commands run on the main thread because they may touch the UI.
                 return MainThread.InvokeOnMainThreadAsync(() => ops.ExecuteAsync(c));
             }

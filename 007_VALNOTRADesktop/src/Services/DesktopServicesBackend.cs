@@ -58,5 +58,5 @@ public sealed class DesktopServicesBackend : ILaunchBackend
     /// <summary>
     /// No harness state is reported: State is null and Status is empty.
     /// </summary>
-    public (HarnessInfo? State, IReadOnlyList<HarnessInfo> Status) StatusHarness() => (null, Array.Empty<HarnessInfo>());
+    public (HarnessInfo? Manager, IReadOnlyList<HarnessInfo> Payloads) StatusHarness() => (null, Array.Empty<HarnessInfo>());
 }
