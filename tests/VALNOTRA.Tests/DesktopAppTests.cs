@@ -1,0 +1,85 @@
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Xaml;
+using VALNOTRA.Desktop.Dialogs;
+using VALNOTRA.Desktop.Head;
+using VALNOTRA.Desktop.Localization;
+using VALNOTRA.Desktop.Services;
+using Xunit;
+
+namespace VALNOTRA.Tests;
+
+/// <summary>One headless UI thread for the desktop tests (MAUI's dispatcher is process-wide).</summary>
+public sealed class HeadlessUi
+{
+    public HeadlessDispatcher Ui { get; } = HeadlessDispatcher.StartOnOwnThread();
+}
+
+[CollectionDefinition("desktop")]
+public sealed class DesktopCollection : ICollectionFixture<HeadlessUi> { }
+
+[Collection("desktop")]
+public class DesktopAppTests(HeadlessUi fx)
+{
+    private sealed class HostApp : Application
+    {
+        protected override Window CreateWindow(IActivationState? state) => new(new ContentPage());
+    }
+
+    private static T Poll<T>(HeadlessDispatcher ui, Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (ui.Invoke(probe) is { } found) return found;
+            Thread.Sleep(25);
+        }
+        throw new TimeoutException(typeof(T).Name);
+    }
+
+    private static IEnumerable<Button> Buttons(Element root) =>
+        root is Button b ? new[] { b } : root.LogicalChildren.OfType<Element>().SelectMany(Buttons);
+
+    [Fact]
+    public async Task Confirm_dialog_through_MauiDialogService_answers_with_the_pressed_button()
+    {
+        var ui = fx.Ui;
+        var host = ui.Invoke(() =>
+        {
+            var app = new HostApp();
+            Application.Current = app;
+            return ((IApplication)app).CreateWindow(null) is Window w ? w.Page! : throw new InvalidOperationException();
+        });
+        var dialogs = new MauiDialogService();
+
+        foreach (var (press, expected) in new[] { ("Delete", true), ("Cancel", false) })
+        {
+            var answer = dialogs.ConfirmAsync("Delete squad?", "It is gone for good.", "Delete", "Cancel", ConfirmKind.FarReaching);
+            var modal = Poll(ui, () => host.Navigation.ModalStack.OfType<ConfirmModalPage>().FirstOrDefault());
+            ui.Invoke(() =>
+            {
+                var button = Buttons(modal).First(b => b.Text == press);
+                ((IButtonController)button).SendClicked();
+                return 0;
+            });
+            Assert.Equal(expected, await answer.WaitAsync(TimeSpan.FromSeconds(10)));
+            Poll(ui, () => host.Navigation.ModalStack.Count == 0 ? "closed" : null);
+        }
+    }
+
+    [Fact]
+    public void Language_switch_refreshes_a_bound_label()
+    {
+        var text = fx.Ui.Invoke(() =>
+        {
+            var label = new Label();
+            label.SetBinding(Label.TextProperty, ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = "AppShell_Settings" }).ProvideValue(null!));
+            var seen = new List<string> { label.Text };
+            LocalizationResourceManager.Current.SetLocale("zh-Hans");
+            seen.Add(label.Text);
+            LocalizationResourceManager.Current.SetLocale("en");
+            seen.Add(label.Text);
+            return seen;
+        });
+        Assert.Equal(new[] { "Settings", "设置", "Settings" }, text);
+    }
+}
