@@ -12,7 +12,15 @@ namespace VALNOTRA.Tests;
 /// <summary>One headless UI thread for the desktop tests (MAUI's dispatcher is process-wide).</summary>
 public sealed class HeadlessUi
 {
-    public HeadlessDispatcher Ui { get; } = HeadlessDispatcher.StartOnOwnThread();
+    public HeadlessUi()
+    {
+        var dir = Directory.CreateTempSubdirectory("ys-desktop-").FullName;
+        Environment.SetEnvironmentVariable("YS_DESKTOP_DATA_DIR", dir);
+        Environment.SetEnvironmentVariable("YS_USER_DIR", dir);
+        Ui = HeadlessDispatcher.StartOnOwnThread();
+    }
+
+    public HeadlessDispatcher Ui { get; }
 }
 
 [CollectionDefinition("desktop")]
@@ -38,6 +46,15 @@ public class DesktopAppTests(HeadlessUi fx)
 
     private static IEnumerable<Button> Buttons(Element root) =>
         root is Button b ? new[] { b } : root.LogicalChildren.OfType<Element>().SelectMany(Buttons);
+
+    [Fact]
+    public void MauiProgram_resolves_the_services_the_start_uses()
+    {
+        var app = fx.Ui.Invoke(VALNOTRA.Desktop.MauiProgram.CreateMauiApp);
+        foreach (var type in new[] { typeof(SquadOps), typeof(LaunchFlow), typeof(McpHostService), typeof(VALNOTRA.Desktop.Health.HealthService),
+                     typeof(AppSessionRelauncher), typeof(BroadcastPauseBinds), typeof(UpdateApplyGuard), typeof(IDialogService) })
+            Assert.NotNull(app.Services.GetService(type));
+    }
 
     [Fact]
     public async Task Confirm_dialog_through_MauiDialogService_answers_with_the_pressed_button()
