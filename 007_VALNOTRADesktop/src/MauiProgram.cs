@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using VALNOTRA.Control.Health;
+using VALNOTRA.Desktop.Diagnostics.Crash;
 using VALNOTRA.Desktop.Dialogs;
 using VALNOTRA.Desktop.Health;
 using VALNOTRA.Desktop.Localization;
@@ -23,11 +24,48 @@ public static partial class MauiProgram
         builder.UseMauiApp<App>();
         AddServices(builder.Services);
         AddPages(builder.Services);
-        return builder.Build();
+        var app = builder.Build();
+        Start(app);
+        return app;
     }
 
     /// <summary>Pages, view models and the tray (MauiProgram.Pages.cs).</summary>
     static partial void AddPages(IServiceCollection s);
+
+    /// <summary>The starts that need the pages' services (MauiProgram.Pages.cs).</summary>
+    static partial void StartPages(MauiApp app, Action<string, Action> started);
+
+    /// <summary>Starts the app's services once its MAUI app is built; each start is logged.</summary>
+    static void Start(MauiApp app)
+    {
+        var sp = app.Services;
+        static void Started(string what, Action start)
+        {
+            try
+            {
+                start();
+                DesktopLog.Default.Info("app", "started: " + what);
+            }
+            catch (Exception e) { DesktopLog.Default.Warn("app", $"start of {what} failed: {e.Message}"); }
+        }
+
+        var settings = sp.GetRequiredService<AppSettings>();
+        Started("saved language", () => LocalizationResourceManager.Current.SetLocale(UiLocaleStore.Load()));
+        Started("log detail and retention", () =>
+        {
+            DesktopLog.Default.Detailed = settings.IsDetailedLog;
+            LogRetention.Prune(LogRetention.LogDirs(), settings.KeepLogsDays, DateTime.UtcNow);
+        });
+        Started("crash capture", () => DesktopCrashCapture.Install(new DesktopCrashCapture(null, Version)));
+        Started("remote-link account guard", () => RemoteLinkAccountGuard.Install(sp.GetRequiredService<AccountStore>()));
+        Started("health checks", () => sp.GetRequiredService<HealthService>().Start());
+        Started("automation server setting", () => sp.GetRequiredService<McpHostService>().ApplyFromSettings());
+        StartPages(app, Started);
+    }
+
+    static string Version => AboutInfo.ParseInformationalVersion(typeof(MauiProgram).Assembly
+        .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
+        .OfType<System.Reflection.AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion).Version;
 
     internal static void AddServices(IServiceCollection s)
     {
@@ -109,6 +147,8 @@ public static partial class MauiProgram
             sp.GetRequiredService<GameInstanceService>(), sp.GetRequiredService<LaunchFlow>()));
         s.AddSingleton(sp => new McpHostService(sp.GetRequiredService<AppSettings>(), sp.GetRequiredService<ILoggerFactory>(),
             sp.GetRequiredService<IGameProcessControl>(), sp.GetRequiredService<SquadOps>()));
+        s.AddSingleton(sp => new AppExitSequence(sp.GetRequiredService<AppSettings>(), sp.GetRequiredService<IGameProcessControl>(),
+            sp.GetRequiredService<McpHostService>()));
         s.AddSingleton(sp => new UpdateApplyGuard(sp.GetRequiredService<IGameProcessControl>(),
             () => PayloadFiles(sp.GetRequiredService<GlobalConfig>()), text: sp.GetRequiredService<Func<string, string>>()));
 

@@ -52,7 +52,7 @@ public class DesktopAppTests(HeadlessUi fx)
     {
         var app = fx.Ui.Invoke(VALNOTRA.Desktop.MauiProgram.CreateMauiApp);
         foreach (var type in new[] { typeof(SquadOps), typeof(LaunchFlow), typeof(McpHostService), typeof(VALNOTRA.Desktop.Health.HealthService),
-                     typeof(AppSessionRelauncher), typeof(BroadcastPauseBinds), typeof(UpdateApplyGuard), typeof(IDialogService) })
+                     typeof(AppSessionRelauncher), typeof(AppExitSequence), typeof(BroadcastPauseBinds), typeof(UpdateApplyGuard), typeof(IDialogService) })
             Assert.NotNull(app.Services.GetService(type));
     }
 
