@@ -1,0 +1,35 @@
+// Stand-in for the Windows head (WinUI App.xaml.cs, MauiWinUIApplication) off Windows: the same
+// start with no screen. Command-line verbs first (CliHost.Bootstrap: a running app takes them, or
+// this start keeps them), then the MAUI app and its window with the shell, then the UI loop until
+// the app quits (Application.Quit, Ctrl+C, SIGTERM or "quit" on standard input). The desktop log's
+// lines are echoed to standard output.
+using System.Runtime.InteropServices;
+using VALNOTRA.Desktop;
+using VALNOTRA.Desktop.Head;
+using VALNOTRA.Desktop.Services;
+
+var ui = HeadlessDispatcher.ForThisThread();
+CliHost.Bootstrap(Environment.GetCommandLineArgs());
+
+using var echo = new LogTailService(DesktopLog.Default.Path, pollInterval: TimeSpan.FromMilliseconds(200));
+echo.LinesAppended += (_, lines) => { foreach (var l in lines) Console.WriteLine(l); };
+echo.Start();
+
+ui.Dispatch(() =>
+{
+    var app = MauiProgram.CreateMauiApp();
+    HeadlessPlatform.Open(app, ui.Quit);
+    DesktopLog.Default.Info("app", "window open (headless)");
+});
+
+using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; ui.Quit(); });
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; ui.Quit(); };
+// The end of standard input alone keeps the app up (it may run with no console).
+_ = Task.Run(() =>
+{
+    while (Console.In.ReadLine() is { } line)
+        if (line.Trim() == "quit") { ui.Quit(); return; }
+});
+
+ui.Run();
+DesktopLog.Default.Info("app", "quit");
