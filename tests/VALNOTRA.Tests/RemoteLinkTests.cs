@@ -1,4 +1,6 @@
 using Microsoft.AspNetCore.Builder;
+using VALNOTRA.Desktop.Models;
+using VALNOTRA.Detection;
 using VALNOTRA.Desktop.RemoteLink;
 using VALNOTRA.Desktop.Services;
 using VALNOTRA.RemoteLink.Protocol;
@@ -22,20 +24,14 @@ public sealed class RemoteLinkTests : IAsyncLifetime
         Directory.Delete(_dir, true);
     }
 
-    sealed class Actions : IRemoteLinkActions
+    /// <summary>Stands in for the OS process list: no game client runs.</summary>
+    sealed class NoClients : IGameProcessControl
     {
-        public readonly List<string> Launched = [];
-        public RemoteRosterData GetRoster() => new(["Aria", "Bo"], [("Duo", (IReadOnlyList<string>)["Aria", "Bo"])]);
-        public Task<RemoteActionResult> LaunchCharacterAsync(string c) { Launched.Add(c); return Task.FromResult(RemoteActionResult.Done("launch started")); }
-        public Task<RemoteActionResult> LaunchSquadAsync(string s) => Task.FromResult(RemoteActionResult.Fail("unknown squad"));
-        public RemoteActionResult CloseSession(string? s) => RemoteActionResult.Fail("no such session");
-        public RemoteActionResult CloseAll() => RemoteActionResult.Done("closed 0");
-        public RemoteActionResult Bradetro(bool start, BradetroMode mode, string? session) => RemoteActionResult.Fail("no running client");
-        public RemoteActionResult Squad(SquadVerb verb, string? destination) => RemoteActionResult.Fail("no running client");
-        public IReadOnlyList<(string Name, byte[] Bytes)> Thumbnails() => [];
+        public IReadOnlyList<GameProcess> ListEverQuest2() => [];
+        public void Kill(int pid) { }
     }
 
-    sealed record Side(RemoteLinkService Service, RemoteLinkController Controller, Actions Actions,
+    sealed record Side(RemoteLinkService Service, RemoteLinkController Controller, List<Team> Launched,
         RemoteTrustStore ServiceTrust, RemoteTrustStore ControllerTrust, LinkIdentity ServiceId, LinkIdentity ControllerId)
     {
         public int Prompts;
@@ -47,9 +43,17 @@ public sealed class RemoteLinkTests : IAsyncLifetime
         RemoteLinkSettings den = new() { ComputerName = "Den PC", RelayUrl = url }, hall = new() { ComputerName = "Hall PC", RelayUrl = url };
         var (svcTrust, ctlTrust) = (new RemoteTrustStore(den), new RemoteTrustStore(hall));
         var (svcId, ctlId) = (LinkIdentity.Create(), LinkIdentity.Create());
-        var actions = new Actions();
+        var accounts = new AccountStore(Path.Combine(_dir, "accounts.json"), false, new KeyFilePasswordProtector(Path.Combine(_dir, "pw.key")));
+        var account = new Account { Name = "main", AccountName = "login1" };
+        account.Characters.Add(new Character { Name = "Aria" });
+        account.Characters.Add(new Character { Name = "Bo" });
+        accounts.AddAccount(account);
+        var launched = new List<Team>();
+        var actions = new DesktopRemoteLinkActions(accounts, new TeamStore(Path.Combine(_dir, "teams.json"), false),
+            t => { launched.Add(t); return Task.CompletedTask; }, new SessionRoster(new NoClients(), ControlClientAdapter.ForPid),
+            new NoClients(), ControlClientAdapter.ForPid, new WindowCaptureService(), Log);
         var side = new Side(new RemoteLinkService(() => den, actions, Log, trust: svcTrust, identity: () => svcId),
-            new RemoteLinkController(() => hall, Log, ctlTrust, () => ctlId), actions, svcTrust, ctlTrust, svcId, ctlId);
+            new RemoteLinkController(() => hall, Log, ctlTrust, () => ctlId), launched, svcTrust, ctlTrust, svcId, ctlId);
         side.Service.AskApproval = (who, ct) => { side.Prompts++; who.Trust = trust; return Task.FromResult(allow); };
         return side;
     }
@@ -69,6 +73,12 @@ public sealed class RemoteLinkTests : IAsyncLifetime
         Assert.True(cond());
     }
 
+    static async Task<(bool, string)> SendLaunch(Side s, string character)
+    {
+        var r = await s.Controller.SendAsync(id => CommandValidator.LaunchCharacter(id, character));
+        return (r!.Ok, r.Message);
+    }
+
     [Fact]
     public async Task Code_pairing_with_approval_carries_a_launch_command_to_the_actions()
     {
@@ -76,9 +86,11 @@ public sealed class RemoteLinkTests : IAsyncLifetime
         var s = await PairAsync();
         Assert.Equal((RemoteControllerState.Connected, "Den PC", 1), (s.Controller.State, s.Controller.PeerName, s.Prompts));
 
-        var r = await s.Controller.SendAsync(id => CommandValidator.LaunchCharacter(id, "Aria"));
-        Assert.Equal((true, "launch started"), (r!.Ok, r.Message));
-        Assert.Equal(["Aria"], s.Actions.Launched);
+        Assert.Equal((true, "launch started"), await SendLaunch(s, "Aria"));
+        // A one-member squad named after the character, on its account, reaches the launch flow.
+        var team = Assert.Single(s.Launched);
+        Assert.Equal(("Aria", "main", "Aria"), (team.Name, team.Members[0].AccountName, team.Members[0].CharacterName));
+        Assert.Equal((false, "unknown character"), await SendLaunch(s, "Nobody"));
 
         await s.Controller.DisconnectAsync();
         await Until(() => s.Service.State == RemoteLinkState.Idle);
@@ -102,8 +114,11 @@ public sealed class RemoteLinkTests : IAsyncLifetime
     public async Task Bundle_request_is_split_and_reassembled_against_its_hash()
     {
         var s = await PairAsync();
-        var bytes = new byte[Limits.BundleChunkBytes * 2 + 123];
-        Random.Shared.NextBytes(bytes);
+        // The local report builder makes the zip the user allows to leave.
+        var log = Path.Combine(_dir, "app.log");
+        File.WriteAllLines(log, Enumerable.Range(0, 400).Select(i => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " INFO  [x] " + Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(60))));
+        var bytes = RemoteBundleBuilder.Build(new() { DesktopLogPath = log, AppVersion = "1.0" }, 10, false, Path.Combine(_dir, "tmp")).Bytes;
+        Assert.True(bytes.Length > Limits.BundleChunkBytes);
         s.Service.AskBundle = (peer, ct) => Task.FromResult<byte[]?>(bytes);
 
         Assert.True(await s.Controller.RequestBundleAsync());
@@ -132,8 +147,7 @@ public sealed class RemoteLinkTests : IAsyncLifetime
         Assert.Null(await s.Controller.ConnectTrustedAsync(s.ServiceId.Fingerprint));
         await Until(() => s.Service.State == RemoteLinkState.Connected);
         Assert.Equal((1, s.ControllerId.Fingerprint, s.ServiceId.Fingerprint), (s.Prompts, s.Service.PeerFingerprint, s.Controller.PeerFingerprint));
-        var r = await s.Controller.SendAsync(id => CommandValidator.LaunchCharacter(id, "Bo"));
-        Assert.True(r!.Ok);
+        Assert.Equal((true, "launch started"), await SendLaunch(s, "Bo"));
 
         // Forgetting its last controller takes the controlled side off the relay: no trusted connect.
         await s.Controller.DisconnectAsync();
