@@ -9,11 +9,6 @@ namespace VALNOTRA.Desktop.Pages;
 [XamlFilePath("Pages\\ReportProblemPage.xaml")]
 public partial class ReportProblemPage : ContentPage
 {
-    public ReportProblemPage()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         SetValue(BackgroundColorProperty, Res("TkModalDim"));
@@ -85,7 +80,7 @@ public partial class ReportProblemPage : ContentPage
         var groupsStack = new VerticalStackLayout { Spacing = 0 };
         groupsStack.SetBinding(BindableLayout.ItemsSourceProperty, nameof(ReportProblemViewModel.Groups));
         groupsStack.SetBinding(VisualElement.IsVisibleProperty, nameof(ReportProblemViewModel.HasFiles));
-        BindableLayout.SetItemTemplate(groupsStack, new DataTemplate(LoadGroupTemplate));
+        BindableLayout.SetItemTemplate(groupsStack, new DataTemplate(LoadReportGroupTemplate));
         stack.Children.Add(groupsStack);
 
         var totalLabel = new Label

@@ -41,7 +41,7 @@ public sealed class ReportProblemLauncher
     public BundleEnvironment BuildEnvironment()
     {
         var about = AboutInfo.FromAssembly(typeof(ReportProblemLauncher).Assembly,
-            AppContext.BaseDirectory, pepperDigest: "", nativeHash: "", logDir: DesktopPaths.LogDir);
+            AppContext.BaseDirectory, DesktopPaths.DataDir, UiLocaleStore.UserDataDir(), DesktopPaths.LogDir);
         var accounts = new List<string>();
         var characters = new List<string>();   // 账内角色名 + 会话名单里的角色名
         foreach (var a in _accounts.Accounts)
@@ -58,9 +58,9 @@ public sealed class ReportProblemLauncher
 
         var env = BundleEnvironmentFactory.Create(
             appVersion: about.DisplayVersion,
-            hookDllPath: _svc.Config.NativeDllPath,
+            payloadDll: _svc.Config.NativeDllPath,
             userLogDir: LogPaths.UserLogDir(),
-            launcherLogPath: DesktopPaths.DesktopLog,
+            desktopLogPath: DesktopPaths.DesktopLog,
             knownAccounts: accounts.Distinct(StringComparer.OrdinalIgnoreCase).ToList()   // 剥名用：账号名/显示名
         , installId: _identity.InstallId, mg: _identity.Mg, hw: _identity.Hw);
         // Character names are deduplicated case-insensitively, so the same name from an account
@@ -126,7 +126,7 @@ public sealed class ReportProblemLauncher
             if (page == null) return;
             ReportProblemViewModel? vm = null;
             vm = new ReportProblemViewModel(BuildEnvironment(), _sender, ReportsDir,
-                maxMinutes: minutes, ui: MauiUiDispatcher.Instance, t: key => LocalizationResourceManager.Current[key],
+                minutes: minutes, ui: MauiUiDispatcher.Instance, text: key => LocalizationResourceManager.Current[key],
                 openFolder: OpenFolder, initialDescription: initialDescription, attachments: attachments)
             {
                 CopyText = text => MainThread.BeginInvokeOnMainThread(() =>
