@@ -42,9 +42,11 @@ public partial class AppShell : Shell
 
     async void OnFirstLoaded(object sender, EventArgs e)
     {
-        string doc = Version.Doctor();
-        if (doc != "") DesktopLog.Default.Info("wiz", doc);
+        // Left out: these lines name Version.Doctor, YS.Std.Resource.* and R8.CoreDefaults, which
+        // nothing in the program defines.
+        // string doc = Version.Doctor();
+        // if (doc != "") DesktopLog.Default.Info("wiz", doc);
         // Not awaited, so the upgrade check never delays the first load.
-        _ = YS.Std.Resource.Upgrade.AutoApplyAsync(YS.Std.Resource.Layout.Current(), VALNOTRA.Desktop.R8.CoreDefaults.BuildEndpoints, Silent: true);
+        // _ = YS.Std.Resource.Upgrade.AutoApplyAsync(YS.Std.Resource.Layout.Current(), VALNOTRA.Desktop.R8.CoreDefaults.BuildEndpoints, Silent: true);
     }
 }

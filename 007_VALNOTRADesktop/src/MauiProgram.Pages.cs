@@ -1,5 +1,6 @@
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
+using VALNOTRA.Desktop.Diagnostics.Logs;
 using VALNOTRA.Desktop.Dialogs;
 using VALNOTRA.Desktop.Health;
 using VALNOTRA.Desktop.Localization;

@@ -109,7 +109,7 @@ public partial class ActionRail : ContentView
 	private void OnNoticeAppeared(NavNotice n)
 	{
 		// Only permanent notices are announced; other kinds appear silently.
-		if (n.Kind == NavNoticeKind.Permanent) Services.KeyboardAccess.Announce(n.Spoken);
+		if (n.Kind == NavNoticeKind.RemoteLink) Services.KeyboardAccess.Announce(n.Spoken);
 	}
 
 	// the notices are built from resource text when they run, so they have to be

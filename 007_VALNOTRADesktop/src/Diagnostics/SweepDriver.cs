@@ -104,8 +104,8 @@ internal static class SweepDriver
 
         // Layouts stay memory-only as well.
         var layouts = new VALNOTRA.Desktop.Services.LayoutStore(null, true);
-        layouts.AddLayout(VALNOTRA.Desktop.Services.LayoutPresetGenerator.PrimaryLarge(6, "Sample primary large"));
-        layouts.AddLayout(VALNOTRA.Desktop.Services.LayoutPresetGenerator.Grid(6, 1920, 1080, "Sample grid"));
+        layouts.AddLayout(VALNOTRA.Desktop.ViewModels.LayoutPresetGenerator.PrimaryLarge(6, "Sample primary large"));
+        layouts.AddLayout(VALNOTRA.Desktop.ViewModels.LayoutPresetGenerator.Grid(6, 1920, 1080, "Sample grid"));
 
         new VALNOTRA.Desktop.RemoteLink.RemoteLinkSettingsStore(null).Save(new VALNOTRA.Desktop.RemoteLink.RemoteLinkSettings { ComputerName = "Sample Computer" });
         Log("seeded");
@@ -130,12 +130,17 @@ internal static class SweepDriver
 
     static async Task RunAsync(Window window)
     {
+#if WINDOWS
         var hwnd = window.Handler?.PlatformView is Microsoft.UI.Xaml.Window nw ? WinRT.Interop.WindowNative.GetWindowHandle(nw) : IntPtr.Zero;
         _hwnd = hwnd;
         if (_hwnd == IntPtr.Zero) { Log("no hwnd"); return; }
 
         GetWindowRect(_hwnd, out var rc);
         Log($"hwnd={_hwnd} rect={rc.L},{rc.T},{rc.R},{rc.B} ({rc.R - rc.L}x{rc.B - rc.T} px)");
+#else
+        // Off Windows there is no native window to capture: the walk runs and logs each stop.
+        Log("no native window: shots are logged, not captured");
+#endif
 
         var shell = Shell.Current; // App.CreateWindow has already run by the time this fires
 
@@ -197,7 +202,7 @@ internal static class SweepDriver
         // Show a code popup: a live 8-character code, counting down from ten minutes.
         SetProp(svc, "Code", "ABCD2345");
         SetProp(svc, "CodeExpiresUtc", DateTime.UtcNow.AddMinutes(10));
-        SetState(svc, VALNOTRA.Desktop.RemoteLink.RemoteLinkState.CodeIssued);
+        SetState(svc, VALNOTRA.Desktop.RemoteLink.RemoteLinkState.WaitingForCode);
         await Push(new VALNOTRA.Desktop.Pages.RemoteLinkPopupPage(link));
         await Task.Delay(1200);
         await Shot("remote-code-popup", scroll: false);
@@ -250,8 +255,8 @@ internal static class SweepDriver
     {
         var hs = Sp.GetRequiredService<VALNOTRA.Desktop.Health.HealthService>();
         const VALNOTRA.Control.Health.HealthStatus ok = VALNOTRA.Control.Health.HealthStatus.Ok;
-        const VALNOTRA.Control.Health.HealthStatus warn = VALNOTRA.Control.Health.HealthStatus.Warn;
-        const VALNOTRA.Control.Health.HealthStatus error = VALNOTRA.Control.Health.HealthStatus.Error;
+        const VALNOTRA.Control.Health.HealthStatus warn = VALNOTRA.Control.Health.HealthStatus.Degraded;
+        const VALNOTRA.Control.Health.HealthStatus error = VALNOTRA.Control.Health.HealthStatus.Failed;
         string loc(string key) => VALNOTRA.Desktop.Localization.LocalizationResourceManager.Current[key];
         string ems(string key, string en, params object[] a) => VALNOTRA.Desktop.Localization.LocFormat.Text(loc, key, en, a);
         VALNOTRA.Desktop.Health.ClientHealth[] clients(bool problems) =>
@@ -390,7 +395,7 @@ internal static class SweepDriver
                 typeof(VALNOTRA.Desktop.Services.RosterEntry).GetProperty("Account", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!.SetValue(e, account);
                 // Running, online, mid-zone: every field a normal session publishes, so the card renders
                 // a real line of activity.
-                applyStatus.Invoke(e.Status, new object[] { VALNOTRA.Desktop.Models.SessionState.Running, name, "Sample Zone",
+                applyStatus.Invoke(e.Status, new object[] { VALNOTRA.Desktop.Models.SessionState.InWorld, name, "Sample Zone",
                     900 - i * 150, 1000, 700 + i * 50, 1000, 120 + i, 12, DateTime.UtcNow });
                 roster.Entries.Add(e);
                 i++;
@@ -426,9 +431,13 @@ internal static class SweepDriver
                 if (node is Button b && Math.Abs(b.HeightRequest - 32) < 0.1 && logged < 3)
                 {
                     logged++;
+#if WINDOWS
                     var winui = b.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.Button;
                     string winInfo = winui is null ? "" :
                         $" winui MinHeight={winui.MinHeight} Height={winui.Height} ActualHeight={winui.ActualHeight:0.#} Padding={winui.Padding}";
+#else
+                    string winInfo = "";
+#endif
                     Log($"dense button '{b.Text}' on {name}: Height={b.Height:0.#} HeightRequest={b.HeightRequest} MinimumHeightRequest={b.MinimumHeightRequest}{winInfo}");
                 }
                 foreach (var child in node?.GetVisualChildren() ?? Enumerable.Empty<IVisualTreeElement>()) Walk(child);
@@ -485,6 +494,11 @@ internal static class SweepDriver
 
     static void Capture(string name)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            Log($"shot {name}: {Shell.Current?.CurrentPage?.GetType().Name} (not captured off Windows)");
+            return;
+        }
         try
         {
             GetWindowRect(_hwnd, out var rc);
@@ -556,6 +570,9 @@ internal static class SweepDriver
     /// <summary>Accepts the native confirm dialog by invoking its primary button.</summary>
     static bool AcceptNativeDialog()
     {
+#if !WINDOWS
+        return false; // no native dialogs off Windows
+#else
         try
         {
             // Walk the open popups of the main window's xaml root, looking for a child exposing a
@@ -588,8 +605,10 @@ internal static class SweepDriver
         }
         catch (Exception ex) { Log("accept dialog failed: " + ex.Message); }
         return false;
+#endif
     }
 
+#if WINDOWS
     static Microsoft.UI.Xaml.DependencyObject? FindXaml(Microsoft.UI.Xaml.DependencyObject? root, string name)
     {
         if (root == null)
@@ -605,6 +624,7 @@ internal static class SweepDriver
         }
         return null;
     }
+#endif
 
     /// <summary>
     /// Drives the real app for one side of a two-instance remote-link run: typed entry boxes, allow
@@ -755,7 +775,7 @@ internal static class SweepDriver
                 await Shot(tag + "01-ctrl-code-entered", scroll: false);
                 if (!await Click(Loc("RemoteLink_Connect"), "Connect")) throw new Exception("no Connect button");
                 // Connect goes through waiting for the host's Allow to Connected.
-                await Until(() => ctl.State == VALNOTRA.Desktop.RemoteLink.RemoteControllerState.WaitingForPermission || ctl.State == VALNOTRA.Desktop.RemoteLink.RemoteControllerState.Connected, 20, "paired");
+                await Until(() => ctl.State == VALNOTRA.Desktop.RemoteLink.RemoteControllerState.WaitingForApproval || ctl.State == VALNOTRA.Desktop.RemoteLink.RemoteControllerState.Connected, 20, "paired");
                 await Task.Delay(700);
                 await Shot(tag + "02-ctrl-waiting-for-allow", scroll: false);
                 Signal(tag + "connecting");
@@ -803,7 +823,7 @@ internal static class SweepDriver
             {
                 // The banner shows on the host, in the exact spoken format.
                 var nav = Sp.GetRequiredService<VALNOTRA.Desktop.ViewModels.NavViewModel>();
-                var notice = nav.All.FirstOrDefault(n => n.Kind == VALNOTRA.Desktop.ViewModels.NavNoticeKind.Connected);
+                var notice = nav.All.FirstOrDefault(n => n.Kind == VALNOTRA.Desktop.ViewModels.NavNoticeKind.RemoteLink);
                 // The drawer is only part of the Shell's tree while open; read the banner label inside it.
                 var flyout = Shell.Current?.FlyoutContent as Element;
                 var label = notice != null && Tree(flyout).OfType<Label>().Any(l => l.Text == notice.Text && Shown(l));
@@ -819,7 +839,7 @@ internal static class SweepDriver
             {
                 // No banner on the controller's own nav; the peer's squads and characters are listed.
                 var nav = Sp.GetRequiredService<VALNOTRA.Desktop.ViewModels.NavViewModel>();
-                var notice = nav.All.FirstOrDefault(n => n.Kind == VALNOTRA.Desktop.ViewModels.NavNoticeKind.Connected);
+                var notice = nav.All.FirstOrDefault(n => n.Kind == VALNOTRA.Desktop.ViewModels.NavNoticeKind.RemoteLink);
                 Log($"remote notice on the controller: {notice?.Spoken ?? "(none)"}; remote squads={vm.RemoteSquads.Count} characters={vm.RemoteCharacters.Count}");
                 Check(tag + "no remote link notice on the controller", notice is null && vm.IsConnectedToRemote, notice?.Text ?? "");
                 Check(tag + "Remote rows shown", vm.RemoteSquads.Count > 0 && vm.RemoteCharacters.Count > 0, $"{vm.RemoteSquads.Count} squads, {vm.RemoteCharacters.Count} characters");

@@ -11,6 +11,19 @@ namespace VALNOTRA.Desktop.Pages
 {
     public partial class AccountsPage : ContentPage, VALNOTRA.Desktop.Services.ITabPage
     {
+        // Named parts of the layout below.
+        Grid HeaderRow = null!;
+        Entry FilterBox = null!;
+
+        /// <summary>Loads one character row from the page's row template.</summary>
+        private sealed class gx
+        {
+            public AccountsPage? root;
+            public object[]? parentValues;
+
+            public object LoadDataTemplate() => root!.CreateCharacterRowTemplate().CreateContent();
+        }
+
         private void InitializeComponent()
         {
             SetBinding(Page.TitleProperty, Translate("AppShell_Accounts"));

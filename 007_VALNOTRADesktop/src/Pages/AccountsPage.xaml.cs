@@ -1,10 +1,6 @@
-using VALNOTRA.Desktop.Helpers;
 using VALNOTRA.Desktop.Services;
 using VALNOTRA.Desktop.ViewModels;
 using Microsoft.Maui.Platform;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Input;
 namespace VALNOTRA.Desktop.Pages;
 
 /// <summary>

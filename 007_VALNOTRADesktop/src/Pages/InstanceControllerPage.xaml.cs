@@ -15,9 +15,13 @@ public partial class InstanceControllerPage : ContentPage
 {
     private readonly GameInstanceService _svc;
     private IReadOnlyList<string> _scripts = Array.Empty<string>();
+#if WINDOWS
     private IcDesktopBridge? _bridge;
+#endif
     private bool _wired;
+#if WINDOWS
     private Microsoft.UI.Xaml.Controls.WebView2? _wiredView;
+#endif
     private string? _wiredLocale;
     private string? _configScriptId;
 
@@ -35,7 +39,9 @@ public partial class InstanceControllerPage : ContentPage
         if (_wired && !StillWired())
         {
             _wired = false;
+#if WINDOWS
             _wiredView = null;
+#endif
         }
         else if (_wired && _wiredLocale != LocalizationResourceManager.Current.CurrentLocale)
         {
@@ -56,6 +62,7 @@ public partial class InstanceControllerPage : ContentPage
     /// </summary>
     private bool StillWired()
     {
+#if WINDOWS
         try
         {
             var native = Web.Handler?.PlatformView
@@ -65,6 +72,9 @@ public partial class InstanceControllerPage : ContentPage
                 && native.CoreWebView2 is not null;
         }
         catch { return false; }
+#else
+        return false; // no WebView2 off Windows
+#endif
     }
 
     private string ConfigScript()
@@ -92,6 +102,9 @@ public partial class InstanceControllerPage : ContentPage
     /// </summary>
     private async Task ReloadConfigAsync()
     {
+#if !WINDOWS
+        await Task.CompletedTask; // no WebView2 off Windows
+#else
         try
         {
             var core = _wiredView?.CoreWebView2;
@@ -110,6 +123,7 @@ public partial class InstanceControllerPage : ContentPage
         {
             DesktopLog.Default.Info("ic", $"language reload failed: {ex.Message}");
         }
+#endif
     }
 
     private async void OnOpenAdvanced(object? sender, EventArgs e)
@@ -123,8 +137,10 @@ public partial class InstanceControllerPage : ContentPage
     {
         // Re-navigate the shell; if it never wired, retry the whole thing instead.
         if (!_wired) { _ = WireAsync(); return; }
+#if WINDOWS
         (Web.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2)
             ?.CoreWebView2?.Navigate(IcDesktopHost.ShellUrl);
+#endif
     }
 
     private string PayloadDir()
@@ -155,6 +171,12 @@ public partial class InstanceControllerPage : ContentPage
             return;
         }
         ShowProblem("");
+#if !WINDOWS
+        // No WebView2 off Windows: wait for a native view as on Windows before it exists.
+        Web.HandlerChanged -= OnHandlerChanged;
+        Web.HandlerChanged += OnHandlerChanged;
+        await Task.CompletedTask;
+#else
         try
         {
             // The native control may not exist yet on first appearance; wiring is deferred to the
@@ -225,6 +247,7 @@ public partial class InstanceControllerPage : ContentPage
             _wired = false;   // let the next appearance retry
             ShowProblem(string.Format(loc["IcDesktop_NoWebView"], ex.Message));
         }
+#endif
     }
 
     private void OnHandlerChanged(object? sender, EventArgs e)

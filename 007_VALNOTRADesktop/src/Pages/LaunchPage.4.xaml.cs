@@ -10,6 +10,9 @@ public partial class LaunchPage : ContentPage
 {
     private sealed partial class hk
     {
+        /// <summary>Owning page, set when the item template is created.</summary>
+        public LaunchPage? root;
+
         /// <summary>
         /// 加载远程角色行的数据模板。数据模板为 VerticalStackLayout，包含一个 BoxView 和一个 Grid 布局。
         /// 其中，Grid 布局包含标签和状态芯片(StatusChip)，分别绑定到当前数据模板的 Name 和 Machine 属性。
@@ -28,7 +31,7 @@ public partial class LaunchPage : ContentPage
                 HorizontalOptions = LayoutOptions.Start
             };
             machineChip.SetBinding(StatusChip.TextProperty, new Binding("Machine"));
-            machineChip.SetValue(StatusChip.KindProperty, ChipKind.Host);
+            machineChip.SetValue(StatusChip.KindProperty, ChipKind.Info);
 
             var infoStack = new VerticalStackLayout
             {

@@ -13,7 +13,7 @@ public partial class LaunchPage : ContentPage
         // The accelerator does not press the visible button; it invokes the
         // same command, so nothing is ever shown pressed and the command falls
         // silent while it cannot execute.
-        KeyboardAccess.Accelerate(this, "N", rapid: true,
+        KeyboardAccess.Accelerate(this, "N", ctrl: true,
             () => { if (vm.NewSquadCmd.CanExecute(null)) vm.NewSquadCmd.Execute(null); });
         KeyboardAccess.AnnounceOn(vm, () => vm.LinkText, nameof(LaunchViewModel.LinkText));
         // The health line lives on a separate view model, so it gets its own subscription;

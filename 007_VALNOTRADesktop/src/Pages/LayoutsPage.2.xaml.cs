@@ -22,9 +22,9 @@ public partial class LayoutsPage : ContentPage
             // "new" starts a blank draft, and null or empty values are ignored. Any other value is
             // treated as a row id to select.
             if (value == "new")
-                ViewModel.NewDraftCmd.Execute();
+                ViewModel.NewDraftCmd.Execute(null);
             else if (!string.IsNullOrEmpty(value))
-                ViewModel.SelectRow(value);
+                ViewModel.SelectedRow = ViewModel.LayoutRows.FirstOrDefault(r => r.Name == value);
         }
     }
 
@@ -92,14 +92,14 @@ public partial class LayoutsPage : ContentPage
 
         var screens = new FlexLayout { Wrap = FlexWrap.Wrap, Direction = FlexDirection.Row };
         screens.SetBinding(BindableLayout.ItemsSourceProperty, "ScreenOptions");
-        BindableLayout.SetItemTemplate(screens, new DataTemplate(CreateScreenOptionTemplate));
+        BindableLayout.SetItemTemplate(screens, CreateScreenButtonTemplate());
 
         Diagram = new GraphicsView { HeightRequest = 300, WidthRequest = 560, HorizontalOptions = LayoutOptions.Start };
         Diagram.SetBinding(SemanticProperties.DescriptionProperty, Translate("Lay2_DiagramAccessible"));
 
         var slots = new FlexLayout { Wrap = FlexWrap.Wrap, Direction = FlexDirection.Row };
         slots.SetBinding(BindableLayout.ItemsSourceProperty, "SlotChips");
-        BindableLayout.SetItemTemplate(slots, new DataTemplate(CreateSlotChipTemplate));
+        BindableLayout.SetItemTemplate(slots, new DataTemplate(new hq().LoadDataTemplate));
 
         var slotFields = new Grid
         {

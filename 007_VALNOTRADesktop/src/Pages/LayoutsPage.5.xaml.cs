@@ -5,11 +5,6 @@ namespace VALNOTRA.Desktop.Pages;
 /// <summary>多屏布局页。详见 <see cref="LayoutsViewModel"/>。</summary>
 public partial class LayoutsPage : ContentPage
 {
-    public LayoutsPage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>屏幕选择按钮模板：显示屏幕名称，选中时高亮。</summary>
     private DataTemplate CreateScreenButtonTemplate() => new DataTemplate(() =>
     {

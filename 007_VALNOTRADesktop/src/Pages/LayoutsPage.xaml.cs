@@ -16,8 +16,8 @@ public partial class LayoutsPage : ContentPage
         InitializeComponent();
         BindingContext = _vm = vm;
 
-        KeyboardAccess.Accelerate(this, "N", showPrefix: true, () => _vm.CycleNextCommand.Execute(null));
-        KeyboardAccess.Accelerate(this, "S", showPrefix: true, () => _vm.CyclePreviousCommand.Execute(null));
+        KeyboardAccess.Accelerate(this, "N", ctrl: true, () => _vm.CycleNextCommand.Execute(null));
+        KeyboardAccess.Accelerate(this, "S", ctrl: true, () => _vm.CyclePreviousCommand.Execute(null));
 
         Diagram.Drawable = _drawable;
         Diagram.StartInteraction += (_, e) =>

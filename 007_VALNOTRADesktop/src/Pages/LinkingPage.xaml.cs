@@ -14,6 +14,6 @@ public partial class LinkingPage : ContentPage
         BindingContext = vm;
 
         // 语言切换时强制刷新页面上的本地化 Label
-        LocalizationManager.Instance.PropertyChanged += (_, _) => Refresh();
+        LocalizationResourceManager.Current.PropertyChanged += (_, _) => vm.RefreshLinks();
     }
 }

@@ -28,7 +28,7 @@ public partial class LogsPage : ContentPage, Services.ITabPage
         // Base runs first, then the view model activates on every appearance, so Activate may be
         // called more than once.
         base.OnAppearing();
-        (BindingContext as VALNOTRA.Desktop.ViewModels.LogsViewModel)?.Activate(autoOpen: true);
+        (BindingContext as VALNOTRA.Desktop.ViewModels.LogsViewModel)?.Activate(poll: true);
     }
 
     protected override void OnDisappearing()

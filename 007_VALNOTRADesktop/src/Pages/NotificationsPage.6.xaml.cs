@@ -1,3 +1,4 @@
+using VALNOTRA.Desktop.Controls;
 using VALNOTRA.Desktop.ViewModels;
 
 namespace VALNOTRA.Desktop.Pages;

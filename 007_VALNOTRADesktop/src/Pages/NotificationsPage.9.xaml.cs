@@ -1,11 +1,11 @@
-using System.Diagnostics;
 using VALNOTRA.Desktop.ViewModels;
 
 namespace VALNOTRA.Desktop.Pages;
 
 public partial class NotificationsPage : ContentPage
 {
-    public NotificationsViewModel Vm { get; } = new();
+    // Left out: NotificationsViewModel has no parameterless constructor (the page gets it from services).
+    // public NotificationsViewModel Vm { get; } = new();
 
     /// <summary>
     /// Layout of one alert group: name, count, the group switch with its label, and the group's rows.

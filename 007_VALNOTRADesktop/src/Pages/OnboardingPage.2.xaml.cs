@@ -8,14 +8,6 @@ namespace VALNOTRA.Desktop.Pages;
 public partial class OnboardingPage : ContentPage
 {
     /// <summary>
-    /// Layout is built in code; bindings resolve against the view model set as BindingContext.
-    /// </summary>
-    public OnboardingPage()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
     /// Res checks page resources before app resources; a missing key yields null, failing casts.
     /// </summary>
     private void InitializeComponent()

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Layouts;
-using VALNOTRA.Desktop.Core;
 using VALNOTRA.Desktop.Localization;
 using VALNOTRA.Desktop.ViewModels;
 
@@ -11,12 +10,6 @@ public partial class RemoteLinkPopupPage : ContentPage
 {
     Label CodeLabel;
     FlexLayout Boxes;
-
-    public RemoteLinkPopupPage(RemoteLinkViewModel vm)
-    {
-        InitializeComponent();
-        BindingContext = vm;
-    }
 
     static BindingBase Translate(string key) =>
         ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null);
@@ -377,20 +370,5 @@ public partial class RemoteLinkPopupPage : ContentPage
         word.SetBinding(Label.TextProperty, nameof(RemoteLinkViewModel.BundleWord));
         chip.Content = word;
         return chip;
-    }
-
-    async void OnCloseClicked(object sender, EventArgs e)
-    {
-        // This is an async void handler, so any failure from popping is swallowed here rather than
-        // escaping.
-        try { await Navigation.PopAsync(); } catch { }
-    }
-
-    async void OnSettingsClicked(object sender, EventArgs e)
-    {
-        if (App.Current?.MainPage is AppShell shell)
-            await shell.GoToAsync(nameof(RemoteSettingsPage));
-        // The page pops itself even when MainPage is not an AppShell and no navigation happened.
-        try { await Navigation.PopAsync(); } catch { }
     }
 }

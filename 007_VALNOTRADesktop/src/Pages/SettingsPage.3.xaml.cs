@@ -1,6 +1,5 @@
 using Microsoft.Maui.Controls;
 using System;
-using VALNOTRA.Desktop.Core.Configuration;
 using VALNOTRA.Desktop.Services;
 using VALNOTRA.Desktop.ViewModels;
 
@@ -19,12 +18,6 @@ namespace VALNOTRA.Desktop.Pages
         /// With AskConfirmOnClose returning false, this message is not requested.
         /// </summary>
         public string CloseConfirmMessage => "설정 창을 닫으시겠습니까?";
-
-        public SettingsPage(SettingsViewModel vm)
-        {
-            InitializeComponent();
-            BindingContext = vm;
-        }
 
         private View BuildAboutSection()
         {

@@ -9,6 +9,9 @@ namespace VALNOTRA.Desktop.Pages {
 
     public partial class SquadEditPage : ContentPage {
         private sealed partial class ka {
+            /// <summary>Owning page, set when the item template is created.</summary>
+            public SquadEditPage? root;
+
             /// <summary>
             /// This builds one squad row: a hairline separator above a six-column grid. The columns
             /// are the position number, the name and detail, the primary chip or make-primary link,
@@ -62,7 +65,7 @@ namespace VALNOTRA.Desktop.Pages {
                 // sized by whichever is visible.
                 Grid.SetColumn(primaryChip, 2);
                 primaryChip.SetBinding(StatusChip.TextProperty, Translate("Launch_Primary"));
-                primaryChip.SetValue(StatusChip.KindProperty, ChipKind.Lime);
+                primaryChip.SetValue(StatusChip.KindProperty, ChipKind.Primary);
                 primaryChip.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsPrimary"));
                 rowGrid.Children.Add(primaryChip);
 

@@ -11,15 +11,15 @@ public partial class SquadEditPage : ContentPage
     {
         InitializeComponent();
         BindingContext = vm;
-        KeyboardAccess.Accelerate(this, "S", wantsCtrl: true, () =>
+        KeyboardAccess.Accelerate(this, "S", ctrl: true, () =>
         {
             // CanExecute is checked first because the shortcut fires regardless of the save
             // button's enabled state.
-            if (vm.SaveCmd.CanExecute()) vm.SaveCmd.Execute();
+            if (vm.SaveCmd.CanExecute(null)) vm.SaveCmd.Execute(null);
         });
-        KeyboardAccess.Accelerate(this, "Escape", wantsCtrl: false, () =>
+        KeyboardAccess.Accelerate(this, "Escape", ctrl: false, () =>
         {
-            if (vm.CancelCmd.CanExecute()) vm.CancelCmd.Execute();
+            if (vm.CancelCmd.CanExecute(null)) vm.CancelCmd.Execute(null);
         });
     }
 
@@ -27,9 +27,9 @@ public partial class SquadEditPage : ContentPage
     {
         // Only a cancel that can run takes over the back button; otherwise the base handling runs,
         // so a cancel that is unavailable never leaves the user stuck on the page.
-        if (BindingContext is SquadEditViewModel vm && vm.CancelCmd.CanExecute())
+        if (BindingContext is SquadEditViewModel vm && vm.CancelCmd.CanExecute(null))
         {
-            vm.CancelCmd.Execute();
+            vm.CancelCmd.Execute(null);
             return true;
         }
         return base.OnBackButtonPressed();

@@ -49,7 +49,7 @@ public partial class SquadsPage
 
             var chips = new FlexLayout { Wrap = FlexWrap.Wrap };
             chips.SetBinding(BindableLayout.ItemsSourceProperty, new Binding(nameof(SquadRow.Chips)));
-            chips.SetValue(BindableLayout.ItemTemplateProperty, new DataTemplate(new SquadChipTemplate().LoadDataTemplate));
+            chips.SetValue(BindableLayout.ItemTemplateProperty, CreateSquadChipTemplate());
             info.Children.Add(chips);
 
             grid.Children.Add(info);

@@ -2,7 +2,6 @@ using System.Windows.Input;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Graphics;
-using WinRT;
 using VALNOTRA.Desktop.ViewModels;
 
 namespace VALNOTRA.Desktop.Pages

@@ -10,7 +10,7 @@ public partial class SquadsPage : ContentPage
         BindingContext = vm;
         // Shift+N honours the command's CanExecute, so the shortcut does nothing whenever the
         // new-squad button would be disabled.
-        VALNOTRA.Desktop.Services.KeyboardAccess.Accelerate(this, "N", shift: true,
+        VALNOTRA.Desktop.Services.KeyboardAccess.Accelerate(this, "N", ctrl: true,
             () => { if (vm.NewSquadCmd.CanExecute(null)) vm.NewSquadCmd.Execute(null); });
     }
 

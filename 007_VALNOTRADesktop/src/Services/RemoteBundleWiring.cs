@@ -23,7 +23,7 @@ public static class RemoteBundleWiring
         // Logs are left out of the remote bundle; the returned code becomes the summary shown when
         // the user later clicks the sent notice.
         var (zip, code) = RemoteBundleBuilder.Build(launcher.BuildEnvironment(), Minutes,
-            includeLogs: false, tempDir: temp);
+            includeCharacterNames: false, tempDir: temp);
         lastSent = code;
         return zip;
     }
@@ -44,7 +44,7 @@ public static class RemoteBundleWiring
             var current = Shell.Current?.CurrentPage;
             if (current == null) return null;   // 没显示中的页面：见上
             vm = new ReportProblemViewModel(launcher.BuildEnvironment(), new UnavailableReportSender(), temp,
-                maxMinutes: Minutes, ui: MauiUiDispatcher.Instance, t: key => loc[key],
+                minutes: Minutes, ui: MauiUiDispatcher.Instance, text: key => loc[key],
                 openFolder: ReportProblemLauncher.OpenFolder) { NamelessClientRows = true };
             var page = new RemoteBundleAskPage(vm, peer, ct, deadline);
             await current.Navigation.PushModalAsync(page);
@@ -101,7 +101,7 @@ public static class RemoteBundleWiring
             try
             {
                 tray.Show(string.Format(L["RemoteBundle_ToastTitleFmt"], peer), L["RemoteBundle_ToastBody"],
-                    VALNOTRA.Desktop.Dialogs.AlertLevel.Warn);
+                    VALNOTRA.Desktop.Dialogs.AlertLevel.Warning);
             }
             catch { }
         };

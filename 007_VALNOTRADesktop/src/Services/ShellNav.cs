@@ -15,7 +15,7 @@ internal static class ShellNav
         if (shell == null) return;
         var section = target.SettingsSection;
         if (section != null
-            && ShellRoutes.Plan(shell.CurrentState?.Location?.OriginalString, route) == ShellRoutes.NavPlan.InPlace)
+            && ShellRoutes.Plan(shell.CurrentState?.Location?.OriginalString, route) == ShellRoutes.NavPlan.ShowSectionInPlace)
         {
             // 已在设置页：不再导航，直接切到目标分区
             if (shell.CurrentPage?.BindingContext is SettingsViewModel settings)

@@ -31,7 +31,7 @@ public static class UpdateApplyFlow
             r["Settings_UpdateApplyConfirmFmt"],
             r["Settings_UpdateApplyAccept"],
             r["Common_Cancel"],
-            ConfirmKind.Destructive);
+            ConfirmKind.FarReaching);
         updates.LogApplyAnswer(yes);
         // Cancelling leaves the staged update in place; nothing is undone and the banner can offer
         // it again.

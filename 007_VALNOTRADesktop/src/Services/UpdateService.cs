@@ -71,7 +71,7 @@ public sealed partial class UpdateService : ObservableObject, IUpdateNotice
     public UpdateSettings Settings { get; }
 
     /// <summary>True when an update is staged and waiting for a restart.</summary>
-    public bool CanApply => State == UpdateState.ReadyToRestart;
+    public bool CanApply => State == UpdateState.ReadyToApply;
 
     /// <summary>True while a check or a download is in flight.</summary>
     public bool IsBusy => State is UpdateState.Checking or UpdateState.Downloading;
@@ -164,7 +164,7 @@ public sealed partial class UpdateService : ObservableObject, IUpdateNotice
         if (st.Raw is not null)
         {
             // Unclassified provider text: logged as well as shown.
-            DesktopLog.Default.Shown("update", st.Raw, LogLevel.Warning);
+            DesktopLog.Default.Shown("update", st.Raw, LogLevel.Warn);
         }
     });
 
@@ -231,6 +231,6 @@ public sealed partial class UpdateService : ObservableObject, IUpdateNotice
         public Task DownloadAsync(UpdateOffer offer) => _mgr.DownloadUpdatesAsync((Velopack.UpdateInfo)offer.Handle);
 
         public void ApplyAndRestart(UpdateOffer offer)
-            => AppCloseState.MarkThenRun(CloseReason.Applying, () => _mgr.ApplyUpdatesAndRestart((Velopack.VelopackAsset)(Velopack.UpdateInfo)offer.Handle));
+            => AppCloseState.MarkThenRun(CloseReason.UpdateRestart, () => _mgr.ApplyUpdatesAndRestart((Velopack.VelopackAsset)(Velopack.UpdateInfo)offer.Handle));
     }
 }

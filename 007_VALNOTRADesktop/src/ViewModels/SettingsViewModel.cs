@@ -398,7 +398,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // The draft is committed first, so the check uses the URL just typed rather than waiting
         // out the debounce.
         CommitFeedUrl();
-        return Updates.CheckForUpdatesAsync(silent: true);
+        return Updates.CheckForUpdatesAsync(downloadIfAvailable: true);
     }
 
     [RelayCommand]
@@ -743,14 +743,14 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// The row hides only in the already-on-or-no-permission state. The on and off buttons show for
     /// disjoint sets of states.
     /// </summary>
-    public bool WerRowVisible => WerState != WerRowState.AlreadyOnOrNoPermission;
-    public bool WerOffVisible => WerState is WerRowState.SubjectSharing or WerRowState.Declined;
-    public bool WerOnVisible => WerState == WerRowState.AlreadyOwnedOff;
+    public bool WerRowVisible => WerState != WerRowState.Hidden;
+    public bool WerOffVisible => WerState is WerRowState.On or WerRowState.Declined;
+    public bool WerOnVisible => WerState == WerRowState.Off;
     public string WerStatus
     {
         get
         {
-            if (WerState == WerRowState.AlreadyOwnedOff) return Tr(_wer.Failed ? "Settings_WerOffFailed" : "Settings_WerOn");
+            if (WerState == WerRowState.Off) return Tr(_wer.Failed ? "Settings_WerOffFailed" : "Settings_WerOn");
             if (WerState == WerRowState.Declined) return Tr("Settings_WerDeclined");
             return "";
         }
@@ -989,7 +989,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             // A cancelled picker returns null, and nothing is asked or imported.
             if (pick == null) return;
             if (!await _dialogs.ConfirmAsync(Tr("Settings_ImportTitleQ"), Tr("Settings_ImportConfirm"),
-                    Tr("Settings_ImportAccept"), Tr("Settings_Cancel"), ConfirmKind.Destructive))
+                    Tr("Settings_ImportAccept"), Tr("Settings_Cancel"), ConfirmKind.FarReaching))
                 return;
             // The archive is imported only after the user confirms the destructive step.
             var result = SettingsArchive.Import(pick.FullPath, About.DataDirectory, DateTime.UtcNow);
@@ -1023,7 +1023,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private async Task ResetSettingsAsync()
     {
         if (!await _dialogs.ConfirmAsync(Tr("Settings_ResetTitleQ"), Tr("Settings_ResetConfirm"),
-                Tr("Settings_ResetAccept"), Tr("Settings_Cancel"), ConfirmKind.Destructive))
+                Tr("Settings_ResetAccept"), Tr("Settings_Cancel"), ConfirmKind.FarReaching))
             return;
         App.ResetToDefaults();
         // Start-up registration is removed in the registry itself, and the stored flag is then
@@ -1066,7 +1066,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private async Task ForgetTrustedAsync()
     {
         if (!await _dialogs.ConfirmAsync(Tr("Settings_ForgetTitleQ"), Tr("Settings_ForgetConfirm"),
-                Tr("Settings_ForgetAccept"), Tr("Settings_Cancel"), ConfirmKind.Destructive))
+                Tr("Settings_ForgetAccept"), Tr("Settings_Cancel"), ConfirmKind.FarReaching))
             return;
         // The count is read before clearing, so the status can report how many entries were
         // forgotten.

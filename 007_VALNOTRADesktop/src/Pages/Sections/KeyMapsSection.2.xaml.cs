@@ -56,7 +56,7 @@ public partial class KeyMapsSection : ContentView
         {
             SelectionMode = SelectionMode.Single,
             HeightRequest = 300,
-            ItemTemplate = new DataTemplate(new KeyMapRowTemplate { root = this }.LoadDataTemplate)
+            ItemTemplate = new DataTemplate(CreateKeyMapRow)
         };
         mapsList.SetBinding(ItemsView.ItemsSourceProperty, static (KeyMapsViewModel vm) => vm.KeyMaps);
         mapsList.SetBinding(SelectableItemsView.SelectedItemProperty, static (KeyMapsViewModel vm) => vm.SelectedKeyMap);
@@ -125,7 +125,7 @@ public partial class KeyMapsSection : ContentView
         {
             SelectionMode = SelectionMode.Single,
             HeightRequest = 230,
-            ItemTemplate = new DataTemplate(new ActionRowTemplate { root = this }.LoadDataTemplate)
+            ItemTemplate = new DataTemplate(new km().LoadDataTemplate)
         };
         actionsList.SetBinding(ItemsView.ItemsSourceProperty, static (KeyMapsViewModel vm) => vm.Actions);
         actionsList.SetBinding(SelectableItemsView.SelectedItemProperty, static (KeyMapsViewModel vm) => vm.SelectedAction);

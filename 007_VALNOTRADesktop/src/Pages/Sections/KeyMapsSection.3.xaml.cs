@@ -6,8 +6,6 @@ namespace VALNOTRA.Desktop.Pages.Sections
 {
     public partial class KeyMapsSection : ContentView
     {
-        public KeyMapsSection() => InitializeComponent();
-
         /// <summary>
         /// Builds one row; its BindingContext must be a KeyMapRow for the typed bindings.
         /// </summary>
