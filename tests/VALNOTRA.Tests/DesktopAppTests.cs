@@ -4,6 +4,8 @@ using Microsoft.Maui.Controls.Xaml;
 using VALNOTRA.Desktop.Dialogs;
 using VALNOTRA.Desktop.Head;
 using VALNOTRA.Desktop.Localization;
+using VALNOTRA.Desktop.Pages;
+using VALNOTRA.Desktop.ViewModels;
 using VALNOTRA.Desktop.Services;
 using Xunit;
 
@@ -48,12 +50,28 @@ public class DesktopAppTests(HeadlessUi fx)
         root is Button b ? new[] { b } : root.LogicalChildren.OfType<Element>().SelectMany(Buttons);
 
     [Fact]
-    public void MauiProgram_resolves_the_services_the_start_uses()
+    public async Task App_opens_headless_and_every_tab_and_the_squad_editor_show_their_page_and_view_model()
     {
-        var app = fx.Ui.Invoke(VALNOTRA.Desktop.MauiProgram.CreateMauiApp);
-        foreach (var type in new[] { typeof(SquadOps), typeof(LaunchFlow), typeof(McpHostService), typeof(VALNOTRA.Desktop.Health.HealthService),
-                     typeof(AppSessionRelauncher), typeof(AppExitSequence), typeof(BroadcastPauseBinds), typeof(UpdateApplyGuard), typeof(IDialogService) })
-            Assert.NotNull(app.Services.GetService(type));
+        var ui = fx.Ui;
+        var shell = ui.Invoke(() => (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
+        var routes = new (string Route, Type Page, Type? Vm)[]
+        {
+            ("//Launch", typeof(LaunchPage), typeof(LaunchViewModel)), ("//ControlCenter", typeof(SessionsPage), typeof(SessionsViewModel)),
+            ("//Squads", typeof(SquadsPage), typeof(LaunchViewModel)), ("//Accounts", typeof(AccountsPage), typeof(CharactersViewModel)),
+            ("//Layouts", typeof(LayoutsPage), typeof(LayoutsViewModel)), ("//Linking", typeof(LinkingPage), typeof(LinkingViewModel)),
+            ("//InstanceController", typeof(InstanceControllerPage), null), ("//Notifications", typeof(NotificationsPage), typeof(NotificationsViewModel)),
+            ("//Logs", typeof(LogsPage), typeof(LogsViewModel)), ("//Settings", typeof(SettingsPage), typeof(SettingsViewModel)),
+            ("//Onboarding", typeof(OnboardingPage), typeof(OnboardingViewModel)), ("SquadEdit", typeof(SquadEditPage), typeof(SquadEditViewModel)),
+        };
+        foreach (var (route, page, vm) in routes)
+        {
+            await ui.Invoke(() => shell.GoToAsync(route)).WaitAsync(TimeSpan.FromSeconds(10));
+            // No native views here: the shell makes a tab's page when asked for its content.
+            var shown = ui.Invoke(() => shell.Navigation.NavigationStack.LastOrDefault()
+                ?? ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent());
+            Assert.IsType(page, shown);
+            if (vm != null) Assert.IsType(vm, ui.Invoke(() => shown.BindingContext));
+        }
     }
 
     [Fact]

@@ -6,11 +6,6 @@ namespace VALNOTRA.Desktop.Pages
 {
     public partial class NotificationsPage : ContentPage
     {
-        public NotificationsPage()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds one row per alert; every binding path resolves against an AlertRowViewModel as
         /// the row's binding context.

@@ -13,6 +13,8 @@ public partial class NotificationsPage : ContentPage
 
     public NotificationsPage(NotificationsViewModel vm)
     {
+        // The layout's row template, by the key it names.
+        Resources.Add("HistoryRowTemplate", CreateHistoryRowTemplate());
         InitializeComponent();
         BindingContext = vm;
         // Subscribing here follows later QR replacements. The call below shows the one that

@@ -7,6 +7,10 @@ public partial class SessionsPage : ContentPage
     public SessionsPage(SessionsViewModel viewModel)
     {
         BindingContext = viewModel;
+        // The layout's row templates, by the keys it names.
+        Resources.Add("CommandRowTemplate", CreateCommandRowTemplate());
+        Resources.Add("GhostRowTemplate", CreateGhostRowTemplate());
+        Resources.Add("ActivityLineTemplate", CreateActivityLineTemplate());
         InitializeComponent();
     }
 

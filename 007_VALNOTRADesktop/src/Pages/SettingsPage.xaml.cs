@@ -12,6 +12,9 @@ public partial class SettingsPage : ContentPage, ITabPage
     public SettingsPage(SettingsViewModel vm, BindManagerViewModel binds,
         KeyMapsViewModel keyMaps, RemoteLinkViewModel remote)
     {
+        // The layout's row templates, by the keys it names.
+        Resources.Add("HealthGroupTemplate", CreateHealthGroupTemplate());
+        Resources.Add("SentRowTemplate", CreateSentRowTemplate());
         InitializeComponent();
         _binds = binds;
         _keyMaps = keyMaps;
