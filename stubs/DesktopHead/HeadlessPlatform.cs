@@ -1,7 +1,7 @@
 // Stand-in for what the WinUI head gives the MAUI app: the platform application (its services and
 // Application), and handlers on the application and its window carrying the MAUI context (so
-// routes and pages resolve from the app's services). No native views are made. The application's
-// Quit (tray Quit, AppExitSequence) ends the head's UI loop.
+// routes and pages resolve from the app's services); the shell's shown tab gets its page. No native
+// views are made. The application's Quit (tray Quit, AppExitSequence) ends the head's UI loop.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -33,6 +33,15 @@ public sealed class HeadlessPlatform : IPlatformApplication
         ((Element)application).Handler = new Handler(context, quit);
         var window = (Window)application.CreateWindow(null);
         window.Handler = new Handler(context, null);
+        // The shell's platform view makes the page of the tab it shows; here that is done on each
+        // navigation.
+        if (window.Page is Shell shell)
+        {
+            void Realize() => (shell.CurrentItem?.CurrentItem?.CurrentItem as IShellContentController)?.GetOrCreateContent();
+            shell.Navigated += (_, _) => Realize();
+            shell.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(Shell.CurrentItem) or nameof(Shell.CurrentState)) Realize(); };
+            Realize();
+        }
         return window;
     }
 

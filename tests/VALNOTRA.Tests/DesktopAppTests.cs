@@ -66,9 +66,7 @@ public class DesktopAppTests(HeadlessUi fx)
         foreach (var (route, page, vm) in routes)
         {
             await ui.Invoke(() => shell.GoToAsync(route)).WaitAsync(TimeSpan.FromSeconds(10));
-            // No native views here: the shell makes a tab's page when asked for its content.
-            var shown = ui.Invoke(() => shell.Navigation.NavigationStack.LastOrDefault()
-                ?? ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent());
+            var shown = ui.Invoke(() => shell.CurrentPage);
             Assert.IsType(page, shown);
             if (vm != null) Assert.IsType(vm, ui.Invoke(() => shown.BindingContext));
         }
