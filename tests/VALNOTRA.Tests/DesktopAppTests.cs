@@ -1,0 +1,118 @@
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Xaml;
+using VALNOTRA.Desktop.Dialogs;
+using VALNOTRA.Desktop.Head;
+using VALNOTRA.Desktop.Localization;
+using VALNOTRA.Desktop.Pages;
+using VALNOTRA.Desktop.ViewModels;
+using VALNOTRA.Desktop.Services;
+using Xunit;
+
+namespace VALNOTRA.Tests;
+
+/// <summary>One headless UI thread for the desktop tests (MAUI's dispatcher is process-wide).</summary>
+public sealed class HeadlessUi
+{
+    public HeadlessUi()
+    {
+        var dir = Directory.CreateTempSubdirectory("ys-desktop-").FullName;
+        Environment.SetEnvironmentVariable("YS_DESKTOP_DATA_DIR", dir);
+        Environment.SetEnvironmentVariable("YS_USER_DIR", dir);
+        Ui = HeadlessDispatcher.StartOnOwnThread();
+    }
+
+    public HeadlessDispatcher Ui { get; }
+}
+
+[CollectionDefinition("desktop")]
+public sealed class DesktopCollection : ICollectionFixture<HeadlessUi> { }
+
+[Collection("desktop")]
+public class DesktopAppTests(HeadlessUi fx)
+{
+    private sealed class HostApp : Application
+    {
+        protected override Window CreateWindow(IActivationState? state) => new(new ContentPage());
+    }
+
+    private static T Poll<T>(HeadlessDispatcher ui, Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (ui.Invoke(probe) is { } found) return found;
+            Thread.Sleep(25);
+        }
+        throw new TimeoutException(typeof(T).Name);
+    }
+
+    private static IEnumerable<Button> Buttons(Element root) =>
+        root is Button b ? new[] { b } : root.LogicalChildren.OfType<Element>().SelectMany(Buttons);
+
+    [Fact]
+    public async Task App_opens_headless_and_every_tab_and_the_squad_editor_show_their_page_and_view_model()
+    {
+        var ui = fx.Ui;
+        var shell = ui.Invoke(() => (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
+        var routes = new (string Route, Type Page, Type? Vm)[]
+        {
+            ("//Launch", typeof(LaunchPage), typeof(LaunchViewModel)), ("//ControlCenter", typeof(SessionsPage), typeof(SessionsViewModel)),
+            ("//Squads", typeof(SquadsPage), typeof(LaunchViewModel)), ("//Accounts", typeof(AccountsPage), typeof(CharactersViewModel)),
+            ("//Layouts", typeof(LayoutsPage), typeof(LayoutsViewModel)), ("//Linking", typeof(LinkingPage), typeof(LinkingViewModel)),
+            ("//InstanceController", typeof(InstanceControllerPage), null), ("//Notifications", typeof(NotificationsPage), typeof(NotificationsViewModel)),
+            ("//Logs", typeof(LogsPage), typeof(LogsViewModel)), ("//Settings", typeof(SettingsPage), typeof(SettingsViewModel)),
+            ("//Onboarding", typeof(OnboardingPage), typeof(OnboardingViewModel)), ("SquadEdit", typeof(SquadEditPage), typeof(SquadEditViewModel)),
+        };
+        foreach (var (route, page, vm) in routes)
+        {
+            await ui.Invoke(() => shell.GoToAsync(route)).WaitAsync(TimeSpan.FromSeconds(10));
+            var shown = ui.Invoke(() => shell.CurrentPage);
+            Assert.IsType(page, shown);
+            if (vm != null) Assert.IsType(vm, ui.Invoke(() => shown.BindingContext));
+        }
+    }
+
+    [Fact]
+    public async Task Confirm_dialog_through_MauiDialogService_answers_with_the_pressed_button()
+    {
+        var ui = fx.Ui;
+        var host = ui.Invoke(() =>
+        {
+            var app = new HostApp();
+            Application.Current = app;
+            return ((IApplication)app).CreateWindow(null) is Window w ? w.Page! : throw new InvalidOperationException();
+        });
+        var dialogs = new MauiDialogService();
+
+        foreach (var (press, expected) in new[] { ("Delete", true), ("Cancel", false) })
+        {
+            var answer = dialogs.ConfirmAsync("Delete squad?", "It is gone for good.", "Delete", "Cancel", ConfirmKind.FarReaching);
+            var modal = Poll(ui, () => host.Navigation.ModalStack.OfType<ConfirmModalPage>().FirstOrDefault());
+            ui.Invoke(() =>
+            {
+                var button = Buttons(modal).First(b => b.Text == press);
+                ((IButtonController)button).SendClicked();
+                return 0;
+            });
+            Assert.Equal(expected, await answer.WaitAsync(TimeSpan.FromSeconds(10)));
+            Poll(ui, () => host.Navigation.ModalStack.Count == 0 ? "closed" : null);
+        }
+    }
+
+    [Fact]
+    public void Language_switch_refreshes_a_bound_label()
+    {
+        var text = fx.Ui.Invoke(() =>
+        {
+            var label = new Label();
+            label.SetBinding(Label.TextProperty, ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = "AppShell_Settings" }).ProvideValue(null!));
+            var seen = new List<string> { label.Text };
+            LocalizationResourceManager.Current.SetLocale("zh-Hans");
+            seen.Add(label.Text);
+            LocalizationResourceManager.Current.SetLocale("en");
+            seen.Add(label.Text);
+            return seen;
+        });
+        Assert.Equal(new[] { "Settings", "设置", "Settings" }, text);
+    }
+}
