@@ -49,7 +49,9 @@ public sealed class Relay
                 ? role == LinkRole.Remote ? OpenRemoteAsync(conn, h, ct) : OpenHostAsync(conn, h, ct)
                 : Task.FromResult<string?>("bad-hello"));
             if (error is not null) { await conn.RefuseAsync(error); return; }
-            await PumpAsync(conn, ct);
+            // Not RequestAborted: Kestrel fires it when the peer's FIN arrives, while its last frames (a Denied,
+            // a Bye) may still wait unread. The socket's own close or abort ends the pump.
+            await PumpAsync(conn, CancellationToken.None);
         }
         catch (Exception) when (ct.IsCancellationRequested || conn.Socket.State != WebSocketState.Open) { }
         finally
@@ -100,10 +102,17 @@ public sealed class Relay
             remote.Claimed = conn.Claimed = true;
         }
         var room = Guid.NewGuid().ToString("N");
-        await remote.SendAsync(new Paired { RoomId = room, PeerName = conn.Name, PeerRole = LinkRole.Host, PeerIp = conn.Ip });
-        await conn.SendAsync(new Paired { RoomId = room, PeerName = remote.Name, PeerRole = LinkRole.Remote, PeerIp = remote.Ip });
-        conn.Peer.TrySetResult(remote);
-        remote.Peer.TrySetResult(conn);
+        try
+        {
+            await remote.SendAsync(new Paired { RoomId = room, PeerName = conn.Name, PeerRole = LinkRole.Host, PeerIp = conn.Ip });
+            await conn.SendAsync(new Paired { RoomId = room, PeerName = remote.Name, PeerRole = LinkRole.Remote, PeerIp = remote.Ip });
+        }
+        finally
+        {
+            // Set even when a send fails, so a claimed side's pump never waits for a peer forever.
+            conn.Peer.TrySetResult(remote);
+            remote.Peer.TrySetResult(conn);
+        }
         return null;
     }
 

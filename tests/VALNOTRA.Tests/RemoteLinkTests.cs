@@ -131,6 +131,7 @@ public sealed class RemoteLinkTests : IAsyncLifetime
         }
         finally { File.Delete(b.SavedPath); }
         await s.Controller.DisconnectAsync();
+        await Until(() => s.Service.State == RemoteLinkState.Idle);   // its last log line lands before the folder goes
     }
 
     [Fact]
