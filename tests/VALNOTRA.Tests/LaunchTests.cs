@@ -7,6 +7,9 @@ using Xunit;
 
 namespace VALNOTRA.Tests;
 
+// Shares a collection with PayloadTests: each sets process-wide variables the other's payloads read
+// (YS_FLEET_RELAY_PIPE, YS_WINDOW_TABLE here; YS_LOCAL_STATE_DIR there, inherited by launched clients).
+[Collection(nameof(LaunchTests))]
 public class LaunchTests
 {
     private static readonly string GameDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,

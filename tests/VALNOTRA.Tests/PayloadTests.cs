@@ -12,6 +12,7 @@ using Xunit;
 
 namespace VALNOTRA.Tests;
 
+[Collection(nameof(LaunchTests))]   // sets YS_LOCAL_STATE_DIR, reads YS_FLEET_RELAY_PIPE: never beside a launch
 public class PayloadTests
 {
     private static readonly ConcurrentQueue<string> Console = new();
