@@ -55,8 +55,10 @@ public class LaunchTests
         var procs = new StandInGameProcessControl();
         var (team, accounts) = Squad("Alpha", ("acct1", "Ann", "Test"), ("acct2", "Bob", "Test"));
         var plan = TeamLauncher.BuildPlan(team, accounts);
-        using var relay = new SquadRelayManager();
-        Assert.True(relay.Apply(true, "valnotra-relay-" + Environment.ProcessId).Hosting);   // the squad relay hosts on Linux pipes too
+        // Not a sample-data run, whatever data folder another test class has set for the process.
+        using var relay = new SquadRelayManager { SampleDataRun = () => false };
+        var hosted = relay.Apply(true, "valnotra-relay-" + Environment.ProcessId);
+        Assert.True(hosted.Hosting, hosted.Error);   // the squad relay hosts on Linux pipes too
         var coordinator = new TeamLaunchCoordinator(new StandInGameInjector(), pid => ControlClientAdapter.ForPid(pid), procs, relay, null!);
         var stages = new Dictionary<string, List<LaunchStage>>();
         coordinator.Rows.CollectionChanged += (_, e) =>
