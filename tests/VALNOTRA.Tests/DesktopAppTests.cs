@@ -17,7 +17,9 @@ public sealed class HeadlessUi
     public HeadlessUi()
     {
         var dir = Directory.CreateTempSubdirectory("ys-desktop-").FullName;
-        Environment.SetEnvironmentVariable("YS_DESKTOP_DATA_DIR", dir);
+        // The app's data folder under a temp "local app data" (YS_DESKTOP_DATA_DIR would make it a
+        // sample-data run, which keeps the relay off for every test in the process).
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         Environment.SetEnvironmentVariable("YS_USER_DIR", dir);
         Ui = HeadlessDispatcher.StartOnOwnThread();
     }

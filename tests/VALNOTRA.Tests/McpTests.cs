@@ -154,7 +154,8 @@ public sealed class McpTests : IDisposable
         var pipe = "ys-mcp-test-" + Guid.NewGuid().ToString("N")[..8];
         await using var host = new InProcessMcpHost(pipeName: pipe);
         host.Start();
-        using var p = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ys-mcp.dll"), "--attach", "--pipe", pipe])
+        using var p = Process.Start(new ProcessStartInfo("dotnet", ["exec", "--runtimeconfig", Path.Combine(AppContext.BaseDirectory, "VALNOTRA.Tests.runtimeconfig.json"),
+            Path.Combine(AppContext.BaseDirectory, "ys-mcp.dll"), "--attach", "--pipe", pipe])
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
         try
         {
