@@ -8,6 +8,10 @@ public partial class LaunchPage : ContentPage
     public LaunchPage(LaunchViewModel vm)
     {
         InitializeComponent();
+        // The layout's hosts take the page's own row templates.
+        BindableLayout.SetItemTemplate(SquadList, CreateSquadRowTemplate());
+        BindableLayout.SetItemTemplate(RemoteCharacterList, new DataTemplate(new hk { root = this }.LoadDataTemplate));
+        BindableLayout.SetItemTemplate(RunningList, new DataTemplate(CreateRunningRow));
         BindingContext = vm;
 
         // The accelerator does not press the visible button; it invokes the

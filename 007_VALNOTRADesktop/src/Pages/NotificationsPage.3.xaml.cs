@@ -31,6 +31,7 @@ public partial class NotificationsPage : ContentPage
 
         var groups = new CollectionView();
         groups.SetBinding(ItemsView.ItemsSourceProperty, nameof(ManageAlertsTabViewModel.Groups));
+        groups.ItemTemplate = CreateAlertGroupTemplate();
 
         return new VerticalStackLayout
         {
@@ -76,6 +77,7 @@ public partial class NotificationsPage : ContentPage
         // Field rows come from the Fields collection through BindableLayout. With no item template
         // set here, each item is rendered by the layout's default.
         fields.SetBinding(BindableLayout.ItemsSourceProperty, nameof(ServiceCardViewModel.Fields));
+        BindableLayout.SetItemTemplate(fields, CardFieldTemplate());
 
         var body = new VerticalStackLayout
         {

@@ -29,9 +29,9 @@ public partial class NotificationsPage : ContentPage
         toggle.SetBinding(SemanticProperties.DescriptionProperty, nameof(CardField.ToggleLabel));
 
         var error = new Label();
-        // Error is bound TwoWay, but a Label never writes its Text back, so this binding only ever
-        // flows from CardField.Error to the label.
-        error.SetBinding(Label.TextProperty, nameof(CardField.Error), BindingMode.TwoWay);
+        // One way: a Label never writes its Text back, and Error's setter is private (a TwoWay
+        // binding to it reports a binding failure).
+        error.SetBinding(Label.TextProperty, nameof(CardField.Error));
         error.SetBinding(VisualElement.IsVisibleProperty, nameof(CardField.HasError));
 
         return new VerticalStackLayout { Children = { label, entry, toggle, error } };

@@ -34,6 +34,7 @@ public partial class NotificationsPage : ContentPage
             // Group rows come from BindableLayout on a plain stack, so they are laid out inline
             // with the group.
             rowsLayout.SetBinding(BindableLayout.ItemsSourceProperty, nameof(AlertGroupViewModel.Rows));
+            BindableLayout.SetItemTemplate(rowsLayout, CreateAlertRowTemplate());
 
             return new VerticalStackLayout
             {

@@ -16,6 +16,8 @@ public partial class NotificationsPage : ContentPage
         // The layout's row template, by the key it names.
         Resources.Add("HistoryRowTemplate", CreateHistoryRowTemplate());
         InitializeComponent();
+        ServicesHost.Content = BuildServicesTab();
+        ManageHost.Content = BuildManageAlertsTab();
         BindingContext = vm;
         // Subscribing here follows later QR replacements. The call below shows the one that
         // already exists.

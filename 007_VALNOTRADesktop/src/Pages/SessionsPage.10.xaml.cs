@@ -12,6 +12,7 @@ public partial class SessionsPage : ContentPage
         Resources.Add("GhostRowTemplate", CreateGhostRowTemplate());
         Resources.Add("ActivityLineTemplate", CreateActivityLineTemplate());
         InitializeComponent();
+        ChromeHost.Content = BuildSessionsChrome();
     }
 
     private DataTemplate CreateActivityLineTemplate()

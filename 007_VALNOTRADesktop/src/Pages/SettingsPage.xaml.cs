@@ -16,6 +16,8 @@ public partial class SettingsPage : ContentPage, ITabPage
         Resources.Add("HealthGroupTemplate", CreateHealthGroupTemplate());
         Resources.Add("SentRowTemplate", CreateSentRowTemplate());
         InitializeComponent();
+        PinsHost.Content = BuildPinSection();
+        AboutHost.Content = BuildAboutSection();
         _binds = binds;
         _keyMaps = keyMaps;
         _remote = remote;
