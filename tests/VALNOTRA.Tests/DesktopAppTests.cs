@@ -55,7 +55,9 @@ public class DesktopAppTests(HeadlessUi fx)
     public async Task App_opens_headless_and_every_tab_and_the_squad_editor_show_their_page_and_view_model()
     {
         var ui = fx.Ui;
-        var shell = ui.Invoke(() => (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
+        // One app per test process: the desktop tests share the one that is open.
+        var shell = ui.Invoke(() => Application.Current?.Windows.FirstOrDefault()?.Page as Shell
+            ?? (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
         var routes = new (string Route, Type Page, Type? Vm)[]
         {
             ("//Launch", typeof(LaunchPage), typeof(LaunchViewModel)), ("//ControlCenter", typeof(SessionsPage), typeof(SessionsViewModel)),
@@ -80,6 +82,7 @@ public class DesktopAppTests(HeadlessUi fx)
         var ui = fx.Ui;
         var host = ui.Invoke(() =>
         {
+            if (Application.Current?.Windows.FirstOrDefault()?.Page is { } open) return open;
             var app = new HostApp();
             Application.Current = app;
             return ((IApplication)app).CreateWindow(null) is Window w ? w.Page! : throw new InvalidOperationException();
