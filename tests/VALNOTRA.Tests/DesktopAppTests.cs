@@ -17,7 +17,9 @@ public sealed class HeadlessUi
     public HeadlessUi()
     {
         var dir = Directory.CreateTempSubdirectory("ys-desktop-").FullName;
-        Environment.SetEnvironmentVariable("YS_DESKTOP_DATA_DIR", dir);
+        // The app's data folder under a temp "local app data" (YS_DESKTOP_DATA_DIR would make it a
+        // sample-data run, which keeps the relay off for every test in the process).
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         Environment.SetEnvironmentVariable("YS_USER_DIR", dir);
         Ui = HeadlessDispatcher.StartOnOwnThread();
     }
@@ -53,7 +55,9 @@ public class DesktopAppTests(HeadlessUi fx)
     public async Task App_opens_headless_and_every_tab_and_the_squad_editor_show_their_page_and_view_model()
     {
         var ui = fx.Ui;
-        var shell = ui.Invoke(() => (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
+        // One app per test process: the desktop tests share the one that is open.
+        var shell = ui.Invoke(() => Application.Current?.Windows.FirstOrDefault()?.Page as Shell
+            ?? (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
         var routes = new (string Route, Type Page, Type? Vm)[]
         {
             ("//Launch", typeof(LaunchPage), typeof(LaunchViewModel)), ("//ControlCenter", typeof(SessionsPage), typeof(SessionsViewModel)),
@@ -78,6 +82,7 @@ public class DesktopAppTests(HeadlessUi fx)
         var ui = fx.Ui;
         var host = ui.Invoke(() =>
         {
+            if (Application.Current?.Windows.FirstOrDefault()?.Page is { } open) return open;
             var app = new HostApp();
             Application.Current = app;
             return ((IApplication)app).CreateWindow(null) is Window w ? w.Page! : throw new InvalidOperationException();
