@@ -1,9 +1,16 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml.Diagnostics;
 using VALNOTRA.Desktop.Head;
+using VALNOTRA.Desktop.Localization;
+using VALNOTRA.Desktop.Models;
+using VALNOTRA.Desktop.Services;
+using VALNOTRA.Desktop.ViewModels;
 using VALNOTRA.Desktop.Pages;
 using Xunit;
 
@@ -49,6 +56,14 @@ public class DesktopPagesTests(HeadlessUi fx)
         return 0;
     });
 
+    /// <summary>Types into the page's field described as <paramref name="label"/> (a text key or the text itself).</summary>
+    private void Type(Element page, string label, string text) => fx.Ui.Invoke(() =>
+    {
+        var name = LocalizationResourceManager.Current[label];
+        Tree(page).OfType<InputView>().First(e => SemanticProperties.GetDescription(e) == name).Text = text;
+        return 0;
+    });
+
     private static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
@@ -58,13 +73,143 @@ public class DesktopPagesTests(HeadlessUi fx)
     [Fact]
     public async Task Every_page_builds_its_layout_without_a_binding_failure()
     {
+        App();
+        Seed("acct-ev", "Cara", "Every");
         foreach (var route in new[] { "//Launch", "//ControlCenter", "//Squads", "//Accounts", "//Layouts", "//Linking",
                      "//InstanceController", "//Notifications", "//Logs", "//Settings", "//Onboarding", "SquadEdit" })
         {
             var page = await Open<Page>(route);
             Assert.True(fx.Ui.Invoke(() => Tree(page).Count()) > 3, route);
+            if (route == "//Squads") await Until(() => fx.Ui.Invoke(() => Tree(page).OfType<Label>().Any(l => l.Text == "Every")));
         }
         await Task.Delay(200);
         lock (Failures) Assert.True(Failures.Count == 0, string.Join("\n", Failures.Distinct()));
+    }
+
+    [Fact]
+    public async Task Accounts_add_a_character_through_the_page()
+    {
+        var page = await Open<AccountsPage>("//Accounts");
+        var vm = (CharactersViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        Press(page, vm.AddCmd);
+        await Until(() => vm.IsEditing);
+        Type(page, "Chars_FieldName", "Aria");
+        Type(page, "Chars_FieldAccount", "acct-l");
+        Press(page, vm.SaveCmd);
+        await Until(() => Service<AccountStore>().FindByAccountName("acct-l")?.Characters.Any(c => c.Name == "Aria") == true);
+    }
+
+    /// <summary>A character on its own account, in a squad of its own (rows for the lists).</summary>
+    private void Seed(string account, string character, string squad)
+    {
+        var accounts = Service<AccountStore>();
+        accounts.AddAccount(new Account { Name = account, AccountName = account });
+        accounts.AddCharacter(account, new Character { Name = character, Server = "Antonia" });
+        var team = new Team { Name = squad };
+        team.Members.Add(new TeamMember { AccountName = account, CharacterName = character });
+        Service<TeamStore>().AddTeam(team);
+    }
+
+    [Fact]
+    public async Task SquadEdit_save_a_squad_through_the_page()
+    {
+        App();
+        Seed("acct-se", "Brin", "Edit me");
+        LaunchViewModel.PendingEditSquad = "Edit me";
+        var page = await Open<SquadEditPage>("SquadEdit");
+        var vm = (SquadEditViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        await Until(() => vm.IsLoaded && fx.Ui.Invoke(() => Tree(page).OfType<Label>().Any(l => l.Text == "Brin")));
+        Type(page, "SquadEdit_Name", "Edited");
+        Press(page, vm.SaveCmd);
+        await Until(() => new TeamStore().FindTeam("Edited")?.Members.Single().CharacterName == "Brin");
+        lock (Failures) Assert.True(Failures.Count == 0, string.Join("\n", Failures.Distinct()));
+    }
+
+    [Fact]
+    public async Task Layouts_apply_a_preset_and_save_through_the_page()
+    {
+        var page = await Open<LayoutsPage>("//Layouts");
+        var vm = (LayoutsViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        Press(page, vm.NewDraftCmd);
+        await Until(() => vm.SelectedLayout != null);
+        Press(page, vm.GridCmd);
+        await Until(() => vm.SelectedLayout!.Slots.Count > 0);
+        var name = vm.SelectedLayout!.Name;
+        Press(page, vm.SaveCmd);
+        await Until(() => new LayoutStore().FindLayout(name)?.Slots.Count == vm.SelectedLayout!.Slots.Count);
+    }
+
+    [Fact]
+    public async Task Settings_open_a_section_and_change_a_setting()
+    {
+        var page = await Open<SettingsPage>("//Settings");
+        var vm = (SettingsViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        Press(page, vm.ShowSectionCommand, "advanced");
+        await Until(() => vm.IsAdvanced);
+        Press(page, vm.ShowSectionCommand, "general");
+        await Until(() => vm.IsGeneral);
+        var was = vm.CloseClientsOnExit;
+        fx.Ui.Invoke(() => Tree(page).OfType<CheckBox>().First(c =>
+            SemanticProperties.GetDescription(c) == LocalizationResourceManager.Current["Settings_CloseClientsOnExit"]).IsChecked = !was);
+        await Until(() => new AppSettingsStore().Load().CloseClientsOnExit == !was);
+    }
+
+    [Fact]
+    public async Task Notifications_send_a_test_to_the_ntfy_stand_in()
+    {
+        var store = Directory.CreateTempSubdirectory("ntfy-").FullName;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/NtfyServer/bin",
+            new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/NtfyServer.dll"));
+        using var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --url http://127.0.0.1:{port} --store \"{store}\"")
+            { RedirectStandardOutput = true })!;
+        try
+        {
+            Assert.Contains("ntfy stand-in on", await server.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)));
+            var page = await Open<NotificationsPage>("//Notifications");
+            var vm = (NotificationsViewModel)fx.Ui.Invoke(() => page.BindingContext);
+            Press(page, vm.ShowServicesCmd);
+            Type(page, vm.Services.ServerField.Label, $"http://127.0.0.1:{port}");
+            Type(page, vm.Services.TopicField.Label, "l-topic-0123456789abcdef");
+            fx.Ui.Invoke(() => Tree(page).OfType<Microsoft.Maui.Controls.Switch>().First(s => s.BindingContext == vm.Services.Ntfy).IsToggled = true);
+            await Until(() => vm.Services.Ntfy.CanSendTest);
+            Press(page, vm.Services.Ntfy.SendTestCmd);
+            var sent = Path.Combine(store, "ntfy.jsonl");
+            await Until(() => File.Exists(sent) && File.ReadAllText(sent).Contains("l-topic-0123456789abcdef"));
+            await Until(() => vm.Services.Ntfy.LastOk);
+        }
+        finally { server.Kill(); }
+    }
+
+    [Fact]
+    public async Task Logs_filter_through_the_search_box()
+    {
+        var page = await Open<LogsPage>("//Logs");
+        var vm = (LogsViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        await Until(() => vm.Rows.Any(r => r.Message.Contains("started: tray")));
+        fx.Ui.Invoke(() => page.FindByName<Entry>("SearchBox").Text = "started: tray");
+        await Until(() => vm.Rows.Count > 0 && vm.Rows.All(r => r.Message.Contains("started: tray")));
+    }
+
+    [Fact]
+    public async Task Remote_popup_takes_a_link_code_box_by_box()
+    {
+        var launch = await Open<LaunchPage>("//Launch");
+        var remote = Service<RemoteLinkViewModel>();
+        Press(launch, ((LaunchViewModel)fx.Ui.Invoke(() => launch.BindingContext)).OpenRemoteLinkCmd);
+        RemoteLinkPopupPage? popup = null;
+        await Until(() => (popup = fx.Ui.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.OfType<RemoteLinkPopupPage>().FirstOrDefault())) != null);
+        fx.Ui.Invoke(() =>
+        {
+            var boxes = Tree(popup!).OfType<Entry>().Where(e => e.MaxLength == 9).ToList();
+            for (var i = 0; i < 8; i++) boxes[i].Text = ((i + 2) % 10).ToString();
+            return 0;
+        });
+        Assert.Equal("23456789", remote.Entry.Text);
+        Assert.True(remote.Entry.IsComplete);
+        await fx.Ui.Invoke(() => popup!.Navigation.PopModalAsync());
     }
 }
