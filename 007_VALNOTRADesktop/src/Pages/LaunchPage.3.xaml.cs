@@ -23,6 +23,9 @@ public partial class LaunchPage : ContentPage
             chips.SetBinding(BindableLayout.ItemsSourceProperty, nameof(SquadRow.Chips));
 
             var rowTap = new TapGestureRecognizer();
+            // A tap launches the squad: the command is the page view model's, found up the tree.
+            rowTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding(nameof(LaunchViewModel.LaunchSquadCmd),
+                source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(LaunchViewModel))));
             // "." binds the parameter to the whole SquadRow, so a tap hands the entry itself
             // onward.
             rowTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
