@@ -23,7 +23,7 @@ public class DesktopPagesTests(HeadlessUi fx)
     private static readonly List<string> Failures = new();
     private static Shell? _shell;
 
-    /// <summary>The app, opened once for these tests; binding failures are collected from then on.</summary>
+    /// <summary>The one open app (opened here if no desktop test has yet); binding failures are collected from then on.</summary>
     private Shell App() => fx.Ui.Invoke(() =>
     {
         if (_shell != null) return _shell;
@@ -32,7 +32,8 @@ public class DesktopPagesTests(HeadlessUi fx)
         {
             lock (Failures) Failures.Add(string.Format(e.Message, e.MessageArgs ?? []));
         };
-        return _shell = (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!;
+        return _shell = Application.Current?.Windows.FirstOrDefault()?.Page as Shell
+            ?? (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!;
     });
 
     private T Service<T>() where T : notnull => IPlatformApplication.Current!.Services.GetRequiredService<T>();
