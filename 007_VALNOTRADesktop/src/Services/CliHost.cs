@@ -167,7 +167,7 @@ public static class CliHost
         {
             // -1 attaches to the parent process's console; if a console is already attached the
             // call just fails and writing still goes on.
-            AttachConsole(-1);
+            if (OperatingSystem.IsWindows()) AttachConsole(-1);
             Console.Out.WriteLine(text);
             Console.Out.Flush();
         }
