@@ -17,7 +17,9 @@ public sealed class HeadlessUi
     public HeadlessUi()
     {
         var dir = Directory.CreateTempSubdirectory("ys-desktop-").FullName;
-        Environment.SetEnvironmentVariable("YS_DESKTOP_DATA_DIR", dir);
+        // The app's data folder under a temp "local app data" (YS_DESKTOP_DATA_DIR would make it a
+        // sample-data run, which keeps the relay off for every test in the process).
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         Environment.SetEnvironmentVariable("YS_USER_DIR", dir);
         Ui = HeadlessDispatcher.StartOnOwnThread();
     }
@@ -66,9 +68,7 @@ public class DesktopAppTests(HeadlessUi fx)
         foreach (var (route, page, vm) in routes)
         {
             await ui.Invoke(() => shell.GoToAsync(route)).WaitAsync(TimeSpan.FromSeconds(10));
-            // No native views here: the shell makes a tab's page when asked for its content.
-            var shown = ui.Invoke(() => shell.Navigation.NavigationStack.LastOrDefault()
-                ?? ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent());
+            var shown = ui.Invoke(() => shell.CurrentPage);
             Assert.IsType(page, shown);
             if (vm != null) Assert.IsType(vm, ui.Invoke(() => shown.BindingContext));
         }
