@@ -110,7 +110,12 @@ public static partial class MauiProgram
         s.AddSingleton<Func<int, ISessionControl>>(_ => ControlClientAdapter.ForPid);
 
         // Sessions: the roster of running clients, their commands, relay and health watch.
-        s.AddSingleton(_ => new SquadRelayManager());
+        s.AddSingleton(sp => new SquadRelayManager
+        {
+            // A launch hosts the relay as the saved link settings say (role on, pipe name).
+            DesiredState = () => (sp.GetRequiredService<LinkConfigStore>().Config.FleetRelayEnabled, sp.GetRequiredService<LinkConfigStore>().Config.FleetRelayPipeName),
+            StateLog = m => DesktopLog.Default.Info("relay", m),
+        });
         s.AddSingleton<IPrimaryAnnouncer>(sp => new PrimaryAnnouncementService(sp.GetRequiredService<SquadRelayManager>()));
         s.AddSingleton(sp => new SessionRoster(sp.GetRequiredService<IGameProcessControl>(),
             sp.GetRequiredService<Func<int, ISessionControl>>(), sp.GetRequiredService<IUiDispatcher>(),

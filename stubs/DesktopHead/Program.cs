@@ -2,12 +2,15 @@
 // start with no screen. Command-line verbs first (CliHost.Bootstrap: a running app takes them, or
 // this start keeps them), then the MAUI app and its window with the shell, then the UI loop until
 // the app quits (Application.Quit, Ctrl+C, SIGTERM or "quit" on standard input). The desktop log's
-// lines are echoed to standard output.
+// lines are echoed to standard output; other input lines are clicks (HeadlessInput).
 using System.Runtime.InteropServices;
 using VALNOTRA.Desktop;
 using VALNOTRA.Desktop.Head;
 using VALNOTRA.Desktop.Services;
 
+// Velopack first, as on Windows (its install hooks there are Windows-only): here it finds no
+// install, so update checks report "not installed".
+try { Velopack.VelopackApp.Build().Run(); } catch { }
 var ui = HeadlessDispatcher.ForThisThread();
 CliHost.Bootstrap(Environment.GetCommandLineArgs());
 
@@ -19,6 +22,7 @@ ui.Dispatch(() =>
 {
     var app = MauiProgram.CreateMauiApp();
     HeadlessPlatform.Open(app, ui.Quit);
+    HeadlessInput.Install();
     DesktopLog.Default.Info("app", "window open (headless)");
 });
 
@@ -29,6 +33,11 @@ _ = Task.Run(() =>
 {
     while (Console.In.ReadLine() is { } line)
         if (line.Trim() == "quit") { ui.Quit(); return; }
+        else ui.Dispatch(async () =>
+        {
+            try { await HeadlessInput.RunAsync(line); }
+            catch (Exception e) { Console.WriteLine("input failed: " + e.Message); }
+        });
 });
 
 ui.Run();

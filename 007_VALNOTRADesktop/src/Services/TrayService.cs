@@ -5,13 +5,14 @@ using VALNOTRA.Desktop.ViewModels;
 
 namespace VALNOTRA.Desktop.Services;
 
-public sealed class TrayService : IToastNotifier, IDisposable
+public sealed partial class TrayService : IToastNotifier, IDisposable
 {
     private readonly AlertSettings _settings;
     private readonly AlertSettingsStore _store;
     // Built last in the constructor, from a factory that receives this tray.
     private readonly SessionAlertService _alerts;
     private readonly ControlCenterViewModel _controlCenter;
+#if WINDOWS
     private System.Windows.Forms.NotifyIcon? _icon;
 
     // Tray glyph + attention state (the count the window badge shows).
@@ -31,6 +32,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
     [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern nint GetForegroundWindow();
     [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hWnd);
     [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool IsIconic(nint hWnd);
+#endif
 
     public TrayService(AlertSettings settings, AlertSettingsStore store,
         ControlCenterViewModel controlCenter,
@@ -43,6 +45,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
     private static string Loc(string key, string english) =>
         LocFormat.Text(k => LocalizationResourceManager.Current[k], key, english);
 
+#if WINDOWS
     public void Start()
     {
         if (_icon != null) return;   // idempotent against a second Start
@@ -115,6 +118,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
 
     /// <summary>True while the tray icon exists and is visible.</summary>
     public bool IsAvailable => _icon is { Visible: true };
+#endif
 
     private static IServiceProvider? Services => Microsoft.Maui.IPlatformApplication.Current?.Services;
 
@@ -135,9 +139,9 @@ public sealed class TrayService : IToastNotifier, IDisposable
             .SelectMany(a => a.Characters.Select(c => new TrayCharacter(a.Name, c.Name))).ToList() ?? new List<TrayCharacter>();
 
         return new TrayMenuState(
-            RunningCount: _controlCenter.Entries.Count,
-            RemoteActive: remote is { IsRemoteActive: true } or { IsConnectedToRemote: true },
-            TeamNames: teamNames,
+            RunningClients: _controlCenter.Entries.Count,
+            RemoteOn: remote is { IsRemoteActive: true } or { IsConnectedToRemote: true },
+            Squads: teamNames,
             Characters: chars,
             LaunchBusy: launch?.LaunchBusy == true,
             ToastsEnabled: _settings.ToastsEnabled,
@@ -146,6 +150,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
 
     private static Func<string, string> Text => k => LocalizationResourceManager.Current[k];
 
+#if WINDOWS
     private void Rebuild(System.Windows.Forms.ContextMenuStrip menu)
     {
         menu.Items.Clear();
@@ -158,7 +163,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
     private System.Windows.Forms.ToolStripItem ItemFor(TrayEntry e) => e.Kind switch
     {
         TrayEntryKind.Separator => new System.Windows.Forms.ToolStripSeparator(),
-        TrayEntryKind.Header => new System.Windows.Forms.ToolStripMenuItem(Esc(e.Text))
+        TrayEntryKind.Status => new System.Windows.Forms.ToolStripMenuItem(Esc(e.Text))
         {
             Enabled = false, ShortcutKeyDisplayString = e.Detail,
             Font = new System.Drawing.Font("Segoe UI", 10f, System.Drawing.FontStyle.Bold),
@@ -188,6 +193,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
         }
         return item;
     }
+#endif
 
     private void OnPopupChoice(TrayEntry e)
     {
@@ -196,6 +202,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
         if (e.Kind == TrayEntryKind.Toggle) SetToggle(e.Action, !e.Checked); else if (e.Action != TrayAction.None) Run(e);
     }
 
+#if WINDOWS
     private System.Windows.Forms.ToolStripItem MakeToggle(TrayEntry e)
     {
         var item = new System.Windows.Forms.ToolStripMenuItem(Esc(e.Text)) { Checked = e.Checked, CheckOnClick = true, Padding = new System.Windows.Forms.Padding(0, 8, 0, 8) };
@@ -204,11 +211,12 @@ public sealed class TrayService : IToastNotifier, IDisposable
         item.CheckedChanged += (_, _) => SetToggle(e.Action, item.Checked);
         return item;
     }
+#endif
 
     private void SetToggle(TrayAction action, bool on)
     {
         if (action == TrayAction.ToggleToasts) _settings.ToastsEnabled = on;
-        else if (action == TrayAction.ToggleAutoLaunch) _settings.AutoRelaunchEnabled = on;
+        else if (action == TrayAction.ToggleAutoRelaunch) _settings.AutoRelaunchEnabled = on;
         Persist();
     }
 
@@ -227,20 +235,20 @@ public sealed class TrayService : IToastNotifier, IDisposable
                 if (e.Action != TrayAction.Quit) ShowMainWindow();   // Quit closes without flashing the window
                 switch (e.Action)
                 {
-                    case TrayAction.Roster: await Go("//ControlCenter"); break;
-                    case TrayAction.Remote:
+                    case TrayAction.Sessions: await Go("//ControlCenter"); break;
+                    case TrayAction.RemoteLink:
                     {
                         var remote = sp?.GetService<RemoteLinkViewModel>();
                         if (remote != null) remote.RaisePopup?.Invoke(); else await Go("RemoteLink");
                         break;
                     }
-                    case TrayAction.Report:
+                    case TrayAction.ReportProblem:
                     {
                         var report = sp?.GetService<ReportProblemLauncher>();
-                        if (report != null) await report.ShowAsync();
+                        if (report != null) await report.ShowAsync(30);
                         break;
                     }
-                    case TrayAction.Squad:
+                    case TrayAction.LaunchSquad:
                     {
                         // Launch actions move to the Launch page first, then start the launch.
                         // Nothing happens if the view model cannot be resolved.
@@ -250,7 +258,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
                         await lv.LaunchSquadByNameAsync(e.Arg);
                         break;
                     }
-                    case TrayAction.Character:
+                    case TrayAction.LaunchCharacter:
                     {
                         var lc = sp?.GetService<LaunchViewModel>();
                         if (lc == null) break;
@@ -282,7 +290,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
             ShowMainWindow();
             // With no dialog service available, quitting goes ahead without a prompt.
             return dialogs is null || await dialogs.ConfirmAsync(title, message, accept, cancel, TrayMenuModel.QuitKind(willClose));
-        }, CloseReason.UserQuit)) return;
+        }, CloseReason.AppExitRequested)) return;
 
         GameInstanceService.Log($"[tray] Quit ({running} marked clients running)");
         var exitSeq = sp?.GetService<AppExitSequence>();
@@ -292,6 +300,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
         Microsoft.Maui.Controls.Application.Current?.Quit();
     }
 
+#if WINDOWS
     public void Show(string title, string message, VALNOTRA.Desktop.Dialogs.AlertLevel level)
     {
         // The field is read once into a local because RemoveIcon can null it from another thread
@@ -305,6 +314,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
             catch { }
         });
     }
+#endif
 
     /// <summary>
     /// Balloon text is capped at 63 characters for the title and 255 for the message. A longer
@@ -321,6 +331,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
     /// <summary>Raised when the tray icon is left-clicked or a balloon is clicked (the main window is shown as well).</summary>
     public event Action? NotificationClicked;
 
+#if WINDOWS
     private static System.Drawing.Icon LoadIcon()
     {
         try
@@ -406,6 +417,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
         }
         catch { return false; }
     }
+#endif
 
     /// <summary>Restore + activate the single main window (no rebuild; covers minimize-to-tray).</summary>
     public static void ShowMainWindow()
@@ -423,6 +435,7 @@ public sealed class TrayService : IToastNotifier, IDisposable
         return await Task.WhenAny(completed.Task, Task.Delay(timeout)) == completed.Task;
     }
 
+#if WINDOWS
     private static void ShowMainWindowCore()
     {
         try
@@ -470,4 +483,5 @@ public sealed class TrayService : IToastNotifier, IDisposable
         RemoveIcon();
         _dotIcon?.Dispose(); _dotIcon = null;   // plainIcon is the app's own ref — never dispose
     }
+#endif
 }
