@@ -3,6 +3,8 @@
 //   tray                          list the tray menu          tray <Action> [arg] [arg2]  click an entry
 //   go <route>                    open a tab or page          run <Command> [arg]         a command of the shown page's view model
 //   press <button text>           a button of the open dialog pick <file>                 the next file the file dialog returns
+//   show <Property[.Property]>    a value of the shown page's view model
+//   set <Property> <value>        a box or a choice of the shown page's view model
 using System.Reflection;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
@@ -54,6 +56,15 @@ public static class HeadlessInput
                 if (cmd is null) Console.WriteLine($"no command {name} on {page?.BindingContext?.GetType().Name}");
                 else if (cmd is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand a) _ = a.ExecuteAsync(arg);
                 else cmd.Execute(arg);
+                break;
+            case "show":
+                Console.WriteLine($"{rest} = {rest.Split('.').Aggregate(page?.BindingContext, (o, p) => o?.GetType().GetProperty(p)?.GetValue(o))}");
+                break;
+            case "set":
+                var (pname, text) = (rest.Split(' ', 2)[0], rest.Split(' ', 2).ElementAtOrDefault(1) ?? "");
+                var prop = page?.BindingContext?.GetType().GetProperty(pname);
+                if (prop is null) Console.WriteLine($"no property {pname} on {page?.BindingContext?.GetType().Name}");
+                else prop.SetValue(page!.BindingContext, Convert.ChangeType(text, prop.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
                 break;
             case "press":
                 var button = page is null ? null : Buttons(page).FirstOrDefault(b => string.Equals(b.Text, rest, StringComparison.OrdinalIgnoreCase));

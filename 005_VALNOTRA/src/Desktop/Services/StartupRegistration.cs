@@ -32,6 +32,7 @@ public sealed class StartupRegistration
 
     public bool IsEnabled()
     {
+        if (!OperatingSystem.IsWindows()) return StandInStartup.IsEnabled(_valueName);
         try
         {
             using var k = Registry.CurrentUser.OpenSubKey(_keyPath);
@@ -45,6 +46,7 @@ public sealed class StartupRegistration
     /// <summary>Returns false (fail soft, no exception) if the registry write is refused.</summary>
     public bool Set(bool enabled, string exePath)
     {
+        if (!OperatingSystem.IsWindows()) return StandInStartup.Set(_valueName, enabled, exePath);
         try
         {
             // Creates the key if it is missing and opens it writable.
