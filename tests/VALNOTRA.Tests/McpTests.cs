@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
@@ -172,5 +173,31 @@ public sealed class McpTests : IDisposable
             Assert.Equal(39, JsonDocument.Parse(list!).RootElement.GetProperty("result").GetProperty("tools").GetArrayLength());
         }
         finally { p.Kill(); }
+    }
+}
+
+/// <summary>The desktop's in-app host as the app builds it (its data folder is the desktop tests' temp one).</summary>
+[Collection("desktop")]
+public sealed class McpInAppHostTests
+{
+    [Fact]
+    public async Task In_app_host_started_from_its_setting_answers_tools_list_over_its_pipe()
+    {
+        var s = new ServiceCollection();
+        VALNOTRA.Desktop.MauiProgram.AddServices(s);
+        s.AddLogging().AddSingleton(new VALNOTRA.Desktop.Services.AppSettings { AutomationServerEnabled = true });
+        using var sp = s.BuildServiceProvider();
+        var host = sp.GetRequiredService<VALNOTRA.Desktop.Services.McpHostService>();
+        host.ApplyFromSettings();
+        try
+        {
+            Assert.True(host.IsRunning);
+            using var pipe = new NamedPipeClientStream(".", host.PipeName!, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(10_000);
+            await using var client = await McpClient.CreateAsync(new StreamClientTransport(pipe, pipe));
+            Assert.Equal(39, (await client.ListToolsAsync()).Count);
+        }
+        finally { host.Stop(); }
+        Assert.False(host.IsRunning);
     }
 }
