@@ -14,7 +14,8 @@ public class TrayTests(HeadlessUi fx)
     public async Task Tray_menu_clicks_reach_their_view_model_calls()
     {
         var ui = fx.Ui;
-        var shell = ui.Invoke(() => (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
+        var shell = ui.Invoke(() => Application.Current?.Windows.FirstOrDefault()?.Page as Shell
+            ?? (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
         var sp = HeadlessPlatform.Current!.Services;
         var tray = sp.GetRequiredService<TrayService>();
         var alerts = sp.GetRequiredService<AlertSettings>();
@@ -26,6 +27,7 @@ public class TrayTests(HeadlessUi fx)
         Assert.Equal((!toasts, !relaunch), (alerts.ToastsEnabled, alerts.AutoRelaunchEnabled));
         var saved = sp.GetRequiredService<AlertSettingsStore>().Load();
         Assert.Equal((!toasts, !relaunch), (saved.ToastsEnabled, saved.AutoRelaunchEnabled));
+        ui.Invoke(() => tray.Choose(TrayAction.ToggleToasts) && tray.Choose(TrayAction.ToggleAutoRelaunch));
 
         // Sessions opens the control center; a squad row launches it through the Launch page's view model.
         Assert.True(ui.Invoke(() => tray.Choose(TrayAction.Sessions)));
@@ -38,5 +40,6 @@ public class TrayTests(HeadlessUi fx)
         await Until(() => flow.Status == "Launch aborted: character 'nobody' not found");
         Assert.Equal("//Launch", ui.Invoke(() => shell.CurrentState.Location.OriginalString));
         Assert.False(ui.Invoke(() => tray.Choose(TrayAction.LaunchSquad, "NoSuchSquad")));
+        sp.GetRequiredService<TeamStore>().RemoveTeam("TraySquad");
     }
 }
