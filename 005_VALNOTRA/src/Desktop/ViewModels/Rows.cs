@@ -97,4 +97,9 @@ public sealed class LinkRow
     public bool IsLinked => StateId == LinkingViewModel.StateLinked;
     public bool Linked => IsLinked;
     public string LinkLabel => State;
+    /// <summary>The link cell's own switch (LinkingPage): the relay links every running client itself and
+    /// nothing links or unlinks one row, so the switch stays hidden.</summary>
+    public bool IsToggleLinkable => false;
+    public string LinkButtonText => LinkLabel;
+    public System.Windows.Input.ICommand? ToggleLinkCmd => null;
 }
