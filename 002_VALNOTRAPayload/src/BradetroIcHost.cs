@@ -65,6 +65,8 @@ public sealed class BradetroIcHost : IDisposable, IBradetroIcRunControl
     /// ends. Null means the runs are not recorded.
     /// </summary>
     public BradetroIcRunMonitor Monitor { get; set; }
+    /// <summary>Handed each run's alerts (id, text): a wipe, a run given up after its wipes.</summary>
+    public Action<string, string> Alert { get; set; }
 
     /// <summary>
     /// The <c>huanic</c> library commands' backend. Null until the payload host wires it.
@@ -373,6 +375,7 @@ public sealed class BradetroIcHost : IDisposable, IBradetroIcRunControl
             // In-run wipe recovery, when the sink can move.
             WipeRecovery = NewWipeRecovery(Sink),
             GatherBeforeNamed = true,
+            Alert = Alert,
             // A named block's end releases the group camp.
             NamedBlockEnded = n => Sink.ReleaseGroupCamp($"the block of '{n}' ended"),
             // Call the group to the guild hall when the settings (or the run options)

@@ -187,8 +187,7 @@ namespace VALNOTRA.Payload
                 }
                 case ControlOpcodes.Eval:
                     return ControlResponse.Okay(Runtime.Scripting.Evaluator.ExpandString(string.Join(" ", req.Args)));
-                // No alert source runs in the payload yet, so nothing is queued.
-                case ControlOpcodes.Alerts: return ControlResponse.Okay();
+                case ControlOpcodes.Alerts: return AlertsReply(req.Arg(0) == "1");
                 case ControlOpcodes.Press:
                 {
                     string key = req.Arg(0) ?? "", mode = req.Arg(1) ?? "tap";
@@ -225,8 +224,18 @@ namespace VALNOTRA.Payload
                 }
                 case ControlOpcodes.Revive:
                     return ClientState.Revive() ? ControlResponse.Okay("revived") : ControlResponse.Fail("REVIVE: not dead");
-                // No script runs in the payload yet, so there is none to end.
-                case ControlOpcodes.EndScript: return ControlResponse.Okay("ended", "0");
+                case ControlOpcodes.EndScript: return EndScriptReply(req.Arg(0) ?? "");
+                case ControlOpcodes.RunScript: return RunScriptReply(req.Arg(0) ?? "", req.Args.Skip(1).ToArray());
+                // As the default bind enablecombatlog does.
+                case ControlOpcodes.EnableCombatLog:
+                    return RunConsoleLine("eq2execute /log") == -1 ? ControlResponse.Fail("ENABLE_COMBAT_LOG: not delivered") : ControlResponse.Okay("enabled");
+                // Aimed at the target session(s) through the game's relay, not run here.
+                case ControlOpcodes.Relay:
+                {
+                    string target = (req.Arg(0) ?? "").Trim(), command = string.Join(" ", req.Args.Skip(1)).Trim();
+                    if (target.Length == 0 || command.Length == 0) return ControlResponse.Fail("RELAY: target and command required");
+                    return RunConsoleLine("relay " + target + " " + command) == -1 ? ControlResponse.Fail("RELAY: not delivered") : ControlResponse.Okay("relayed", target);
+                }
                 default:
                     return BindControlHandler.Handle(_binds, req) ?? ControlResponse.Fail("unknown opcode: " + req.Opcode);
             }
@@ -252,7 +261,54 @@ namespace VALNOTRA.Payload
             double avg;
             lock (_frameGate) avg = _frameMs.Count > 0 ? _frameMs.Average() : 0;
             fields.Add("pulseMs=" + I((int)Math.Round(avg)));
+            lock (_alerts) fields.Add("alerts=" + I(_alerts.Count));
             return ControlResponse.Okay(fields.ToArray());
+        }
+
+        // Client alerts for the desktop (id, title, body), queued by the payload's own events:
+        // STATUS counts them, ALERTS hands them out, and "ALERTS 1" first drops the batch handed out last.
+        private static readonly List<string[]> _alerts = new();
+        private static int _alertsSent;
+
+        internal static void QueueAlert(string id, string title, string body)
+        {
+            lock (_alerts) _alerts.Add(new[] { id, title ?? "", body ?? "" });
+        }
+
+        private static ControlResponse AlertsReply(bool ack)
+        {
+            lock (_alerts)
+            {
+                if (ack) _alerts.RemoveRange(0, _alertsSent);
+                _alertsSent = _alerts.Count;
+                return ControlResponse.Okay(_alerts.SelectMany(a => a).ToArray());
+            }
+        }
+
+        // RUNSCRIPT: started on the script scheduler as the ADD command host starts one (off this
+        // thread, under _schedLock); refused when the name does not resolve.
+        private static ControlResponse RunScriptReply(string name, string[] argv)
+        {
+            var sched = Runtime.ScriptScheduler;
+            if (sched == null || sched.ScriptResolver?.Invoke(name) == null) return ControlResponse.Fail("RUNSCRIPT: no script '" + name + "'");
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try { lock (_schedLock) sched.RunFile(name, argv); }
+                catch (Exception ex) { Log("[script] start '" + name + "' failed: " + ex.Message); }
+            });
+            return ControlResponse.Okay("script-scheduled", name);
+        }
+
+        // ENDSCRIPT name|all: "ended", how many, then their names.
+        private static ControlResponse EndScriptReply(string name)
+        {
+            var sched = Runtime.ScriptScheduler;
+            if (sched == null) return ControlResponse.Fail("ENDSCRIPT: no script scheduler");
+            List<string> ended;
+            lock (_schedLock)
+                ended = (string.Equals(name, "all", StringComparison.OrdinalIgnoreCase) ? sched.Running.ToList() : new List<string> { name })
+                    .Where(sched.EndScript).ToList();
+            return ControlResponse.Okay(new[] { "ended", ended.Count.ToString(CultureInfo.InvariantCulture) }.Concat(ended).ToArray());
         }
 
         // Frame figures over the last FrameWindow frames; "warming-up" until that many are seen.

@@ -83,7 +83,13 @@ namespace VALNOTRA.Payload
         private static void BootGameSide(string payloadDir)
         {
             Runtime.Input = new VALNOTRA.Hooks.Input.OverlayInput();
-            Runtime.ScriptScheduler = new VALNOTRA.Scripting.Runtime.ScriptScheduler();
+            // Script names resolve under the Scripts folder (or the folder itself) of the payload
+            // folder and its parents, then of the user's GarteTro folder.
+            string scriptingHome = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarteTro");
+            Runtime.ScriptScheduler = new VALNOTRA.Scripting.Runtime.ScriptScheduler
+            {
+                ScriptResolver = name => BradetroIcHost.ResolveScript(name, BradetroIcHost.CandidateHomes(null, payloadDir, scriptingHome)),
+            };
             Runtime.UI = _uiModule = new VALNOTRA.UI.UIModule();
             _bradetroUi = new VALNOTRA.UI.UiPage();
             _bradetroUiHtml = new VALNOTRA.UI.HtmlOverlay();
@@ -138,6 +144,7 @@ namespace VALNOTRA.Payload
                 Defaults = new IcDefaultsApp(Path.Combine(YsPaths.UserDataDir, "ic-defaults.json"), sink.Command),
                 Travel = new BradetroIcTravelPhase(sink, Log),
                 CampCommand = line => sink.Command(line),
+                Alert = (id, body) => QueueAlert(id, "", body),
             };
             host.App = new BradetroIcAppCommands(host, mon, BradetroIcFileStore.ForRuntime, Log);
             _icPanelFeed = new BradetroIcPanelFeed(open => "{\"status\":" + (host.StatusJson() ?? "null")

@@ -2,8 +2,11 @@
 // one character in world, lists its window in the stand-in window table with the title marker,
 // loads VALNOTRA.Payload.dll and calls its entry as the native loader does, presents frames,
 // writes a chat log, and types stdin lines into the game window. No game logic beyond that.
+// The game-side relay (`relay <target> <command>`, `oc !c -<Verb> <who> [args]`) reaches the other
+// running stand-in clients through a socket <window table>/<pid>.relay each one listens on.
 //   GameClient <character> <server> [--payload <dir>]
 using System.Globalization;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using VALNOTRA.DirectX;
@@ -39,6 +42,57 @@ void Chat(string text)
     var now = DateTimeOffset.Now;
     lock (chatGate)
         File.AppendAllText(chatLog, $"({now.ToUnixTimeSeconds()})[{now.ToString("ddd MMM dd HH:mm:ss yyyy", CultureInfo.InvariantCulture)}] {text}\n");
+    Console.WriteLine("[chat] " + text);
+}
+
+// The relay: each running client listens on its socket; a line "<from>\t<relay|oc>\t<text>" is run
+// (relay, oc -RawCommand) or logged (other oc verbs).
+string relaySocket = Path.Combine(WindowTable.Dir, pid + ".relay");
+Directory.CreateDirectory(WindowTable.Dir);
+File.Delete(relaySocket);
+var relayListener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+relayListener.Bind(new UnixDomainSocketEndPoint(relaySocket));
+relayListener.Listen(16);
+void TypeLine(string line) { foreach (char c in line) ClientState.TypeChar(c); ClientState.TypeChar('\r'); }
+new Thread(() =>
+{
+    while (true)
+    {
+        try
+        {
+            using var peer = relayListener.Accept();
+            var p = (new StreamReader(new NetworkStream(peer)).ReadLine() ?? "").Split('\t', 3);
+            if (p.Length < 3) continue;
+            Console.WriteLine($"[game] {p[1]} from {p[0]}: {p[2]}");
+            if (p[1] == "relay") TypeLine(p[2]);
+            else if (p[2].Split(' ', 2) is [var verb, var raw] && verb.Equals("-RawCommand", StringComparison.OrdinalIgnoreCase)) TypeLine(raw);
+        }
+        catch (Exception) { }
+    }
+}) { IsBackground = true, Name = "relay" }.Start();
+
+// Sends to the running clients <who> names: all, others (or "all other"), a character, or is<pid>;
+// how many took it.
+int Relay(string who, string kind, string text)
+{
+    int sent = 0;
+    foreach (var file in Directory.GetFiles(WindowTable.Dir, "*.json"))
+    {
+        try
+        {
+            var row = System.Text.Json.JsonSerializer.Deserialize<WindowRow>(File.ReadAllText(file));
+            string name = row.Title.Split("[YS:", 2) is [_, var m] ? m.Split('/')[0] : "";
+            bool self = row.Pid == pid;
+            if (!(who.Equals("all", StringComparison.OrdinalIgnoreCase) || (who.Equals("others", StringComparison.OrdinalIgnoreCase) || who.Equals("all other", StringComparison.OrdinalIgnoreCase)) && !self
+                  || who.Equals(name, StringComparison.OrdinalIgnoreCase) || who.Equals("is" + row.Pid, StringComparison.OrdinalIgnoreCase))) continue;
+            using var s = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            s.Connect(new UnixDomainSocketEndPoint(Path.Combine(WindowTable.Dir, row.Pid + ".relay")));
+            s.Send(System.Text.Encoding.UTF8.GetBytes($"{character}\t{kind}\t{text}\n"));
+            sent++;
+        }
+        catch (Exception) { }
+    }
+    return sent;
 }
 
 var quit = new CancellationTokenSource();
@@ -52,6 +106,26 @@ ClientState.GameCommand = line =>
     switch (verb)
     {
         case "say": Chat($"You say, \"{rest}\""); return true;
+        case "eq2execute": case "eq2ex": return ClientState.GameCommand(rest);
+        case "log": Chat($"Logging to '{chatLog}' is now *ON*."); return true;
+        // Stands in for a lost fight, so a run's wipe and its recovery can be tried.
+        case "die": lock (ClientState.Gate) { ClientState.Me.IsDead = true; ClientState.Me.CurrentHealth = 0; } Chat("You have been killed."); return true;
+        case "relay":
+        {
+            // relay <target> <command>; the target "all other" is two words.
+            string who = rest.StartsWith("all other ", StringComparison.OrdinalIgnoreCase) ? "all other" : rest.Split(' ', 2)[0];
+            string command = rest.Length > who.Length ? rest[who.Length..].Trim() : "";
+            if (command.Length == 0 || Relay(who, "relay", command) == 0) { Chat($"relay: no session '{who}' took it"); return false; }
+            return true;
+        }
+        case "oc":
+        {
+            // oc !c -<Verb> <who> [args]: the verb and its args go to whom <who> names.
+            var w = rest.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length < 3 || !w[0].StartsWith('!') || !w[1].StartsWith('-')) { Chat("oc: usage oc !c -<Verb> <who> [args]"); return false; }
+            if (Relay(w[2], "oc", w[1] + (w.Length > 3 ? " " + w[3] : "")) == 0) { Chat($"oc: no session '{w[2]}' took {w[1]}"); return false; }
+            return true;
+        }
         case "camp": case "quit": case "exit": Chat("You have been logged out."); quit.Cancel(); return true;
         default: Chat($"Unknown command: '{verb}'"); return false;
     }
@@ -117,6 +191,7 @@ while (!quit.IsCancellationRequested)
     quit.Token.WaitHandle.WaitOne(33);
 }
 WindowTable.Remove(pid);
+try { File.Delete(relaySocket); } catch { }
 return 0;
 
 sealed class Frame : IOverlayRenderer

@@ -1,6 +1,7 @@
 // Stand-in for the legacy script-compatibility layer (YS.ScriptCompat), the map overlay, HUD,
 // UI skin, nav, quest and script scheduler surfaces the payload wires at boot. Members hold
-// what they are given and act on the stand-in game only through ClientState.
+// what they are given and act on the stand-in game only through ClientState (the scheduler runs
+// script lines as console lines typed into the game).
 using System.Collections.Concurrent;
 using System.Numerics;
 using System.Text.Json;
@@ -259,13 +260,45 @@ namespace YS.ScriptCompat
 
 namespace VALNOTRA.Scripting.Runtime
 {
-    /// <summary>The script scheduler: no script files run in the stand-in.</summary>
+    /// <summary>The script scheduler: a resolved script file runs one line a tick, each line shown
+    /// in the console and typed into it as a console line (blank lines and ';', '#', '//' lines are
+    /// skipped; $1.. are the arguments). What runs is kept by name until its last line or its end.</summary>
     public sealed class ScriptScheduler
     {
+        private readonly Dictionary<string, Queue<string>> _running = new(StringComparer.OrdinalIgnoreCase);
         public Func<string, string> ScriptResolver { get; set; } = _ => null;
-        public void RunFile(string name, string[] args) => throw new FileNotFoundException("no script runtime in the stand-in", name);
-        public void EndScript(string name) { }
-        public void Tick(long nowMs) { }
+        public IReadOnlyList<string> Running { get { lock (_running) return _running.Keys.ToList(); } }
+
+        public void RunFile(string name, string[] args)
+        {
+            string path = ScriptResolver?.Invoke(name) ?? throw new FileNotFoundException("script not found", name);
+            var lines = File.ReadAllLines(path).Select(l => l.Trim())
+                .Where(l => l.Length > 0 && !l.StartsWith(';') && !l.StartsWith('#') && !l.StartsWith("//"))
+                .Select(l => Enumerable.Range(0, args?.Length ?? 0).Reverse().Aggregate(l, (t, i) => t.Replace("$" + (i + 1), args[i])));
+            lock (_running) _running[name] = new Queue<string>(lines);
+            ClientState.ConsoleOut($"[script] {name} started ({path})");
+        }
+
+        /// <summary>False when no script of that name runs.</summary>
+        public bool EndScript(string name)
+        {
+            lock (_running) if (!_running.Remove(name ?? "")) return false;
+            ClientState.ConsoleOut($"[script] {name} ended");
+            return true;
+        }
+
+        public void Tick(long nowMs)
+        {
+            KeyValuePair<string, Queue<string>>[] now;
+            lock (_running) now = _running.ToArray();
+            foreach (var (name, lines) in now)
+            {
+                if (!lines.TryDequeue(out var line)) { lock (_running) _running.Remove(name); ClientState.ConsoleOut($"[script] {name} done"); continue; }
+                ClientState.ConsoleOut($"[script] {name}: {line}");
+                foreach (char c in line) ClientState.TypeChar(c);
+                ClientState.TypeChar('\r');
+            }
+        }
     }
 }
 

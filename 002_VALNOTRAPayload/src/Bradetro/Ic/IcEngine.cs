@@ -141,6 +141,8 @@ public sealed class IcEngine
     public Action<string> NamedBlockEnded { get; init; }
     /// <summary>Called when the run cannot go on; answers what it did, or null when it did nothing.</summary>
     public Func<Func<bool>, string> CallToGuildHall { get; init; }
+    /// <summary>Told (alert id, text) when the group wipes and when the run gives up after its wipe attempts.</summary>
+    public Action<string, string> Alert { get; init; }
 
     public IcRunState State { get; private set; } = IcRunState.Idle;
     /// <summary>The step id (or path) being executed, or null between steps.</summary>
@@ -190,9 +192,15 @@ public sealed class IcEngine
             var failure = RunList(file.Steps, "steps", false);
             if (failure == null || Stopped) return failure;
             var dead = GroupWatch?.DeathReason();
-            if (dead == null || _wipes >= Math.Max(0, file.WipeAttempts)) return failure;
+            if (dead == null) return failure;
+            if (_wipes >= Math.Max(0, file.WipeAttempts))
+            {
+                Alert?.Invoke("bradetro.instances.gave_up", $"{file.FullName}: gave up after {_wipes} wipe(s): {failure}");
+                return failure;
+            }
             _wipes++;
             _log($"[ic] wipe {_wipes}/{file.WipeAttempts}: {dead}");
+            Alert?.Invoke("bradetro.instances.wipe", $"{file.FullName}: wipe {_wipes}/{file.WipeAttempts}: {dead}");
             if (RunList(file.OnWipe, "onWipe", false) is { } w) return "onWipe: " + w;
             if (WipeRecovery != null && !WipeRecovery.Recover(file, () => Stopped, _log))
                 return Stopped ? null : "wipe recovery failed";
