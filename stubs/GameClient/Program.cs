@@ -63,7 +63,7 @@ new Thread(() =>
             using var peer = relayListener.Accept();
             var p = (new StreamReader(new NetworkStream(peer)).ReadLine() ?? "").Split('\t', 3);
             if (p.Length < 3) continue;
-            Console.WriteLine($"[game] {p[1]} from {p[0]}: {p[2]}");
+            Chat($"[{p[1]}] from {p[0]}: {p[2]}");
             if (p[1] == "relay") TypeLine(p[2]);
             else if (p[2].Split(' ', 2) is [var verb, var raw] && verb.Equals("-RawCommand", StringComparison.OrdinalIgnoreCase)) TypeLine(raw);
         }
