@@ -153,4 +153,46 @@ public class PayloadTests
         Assert.True(Echoed("  OK      control.pipe"));
         Assert.Equal(-1, Runtime.Api.Commands.ExecuteCommand("nosuchverb"));
     }
+
+    [Fact]
+    public void Control_pipe_runs_and_ends_scripts_arms_the_combat_log_and_relays()
+    {
+        var game = new ConcurrentQueue<string>();
+        ClientState.GameCommand = line => { game.Enqueue(line); return true; };
+        var c = new ControlClient(Pipe.Value, 60000);
+        Assert.Equal("enabled", c.Send(new ControlRequest("ENABLE_COMBAT_LOG"), 5000).Field(0));
+        Assert.Contains("eq2execute /log", game);
+        Assert.Equal(new[] { "relayed", "all" }, c.Send(new ControlRequest("RELAY", "all", "say hi"), 5000).Fields);
+        Assert.Contains("relay all say hi", game);
+        Assert.False(c.Send(new ControlRequest("RELAY", "all"), 5000).Ok);
+
+        var script = Path.Combine(Directory.CreateTempSubdirectory("scripts").FullName, "walk.iss");
+        File.WriteAllLines(script, new[] { "; a comment", "say one $1" }.Concat(Enumerable.Repeat("say more", 200)));
+        Assert.Contains("no script 'nosuch'", c.Send(new ControlRequest("RUNSCRIPT", "nosuch"), 5000).Error);
+        Assert.Equal("script-scheduled", c.Send(new ControlRequest("RUNSCRIPT", script, "x"), 5000).Field(0));
+        // Its lines run as console lines, one a scheduler tick, until it is ended.
+        Assert.True(SpinWait.SpinUntil(() => { DirectXHookManager.Instance.Present(new Frame()); return game.Contains("say one x"); }, 10000));
+        Assert.Equal(new[] { "ended", "1", script }, c.Send(new ControlRequest("ENDSCRIPT", "all"), 5000).Fields);
+        Assert.Equal(new[] { "ended", "0" }, c.Send(new ControlRequest("ENDSCRIPT", "all"), 5000).Fields);
+    }
+
+    [Fact]
+    public void An_IC_wipe_and_giving_up_queue_alerts_that_ALERTS_hands_out_until_acknowledged()
+    {
+        ClientState.GameCommand = line => { if (line == "/die") lock (ClientState.Gate) ClientState.Me.IsDead = true; return true; };
+        ClientState.Revive = () => { lock (ClientState.Gate) { if (!ClientState.Me.IsDead) return false; ClientState.Me.IsDead = false; } return true; };
+        var zone = Path.Combine(Directory.CreateTempSubdirectory("ic").FullName, "wipe.json");
+        File.WriteAllText(zone, "{\"zone\":\"Qeynos Harbor\",\"variants\":[],\"wipeAttempts\":1,\"steps\":[{\"do\":\"raw\",\"command\":\"/die\"}," +
+            "{\"do\":\"announce\",\"message\":\"up\"}]}");
+        var c = new ControlClient(Pipe.Value, 60000);
+        Assert.Equal(0, Runtime.Api.Commands.ExecuteCommand("huanic run " + zone));
+        Assert.True(SpinWait.SpinUntil(() => c.Status(5000).Fields.Contains("alerts=2"), 10000));
+        lock (ClientState.Gate) ClientState.Me.IsDead = false;
+
+        var ids = new[] { "bradetro.instances.wipe", "bradetro.instances.gave_up" };
+        Assert.Equal(ids, ClientAlertWire.Unpack(c.Send(new ControlRequest("ALERTS", "0"), 5000).Fields).Select(a => a.Id));
+        Assert.Equal(ids, ClientAlertWire.Unpack(c.Send(new ControlRequest("ALERTS", "0"), 5000).Fields).Select(a => a.Id));
+        Assert.Empty(c.Send(new ControlRequest("ALERTS", "1"), 5000).Fields);
+        Assert.Contains("alerts=0", c.Status(5000).Fields);
+    }
 }
