@@ -24,6 +24,8 @@ public static partial class MauiProgram
     {
         // View models take the shell's navigation as a delegate.
         s.AddSingleton<Func<string, Task>>(_ => ShellNav.GoAsync);
+        // The app's file picker as a delegate too: the picked path, or null when cancelled.
+        s.AddSingleton<Func<Task<string?>>>(_ => async () => (await Microsoft.Maui.Storage.FilePicker.Default.PickAsync())?.FullPath);
 
         // The tray and the session alerts it shows; launch toasts go to the tray once it exists.
         s.AddSingleton(sp => new TrayService(sp.GetRequiredService<AlertSettings>(), sp.GetRequiredService<AlertSettingsStore>(),

@@ -126,6 +126,50 @@ public class DesktopPagesTests(HeadlessUi fx)
         lock (Failures) Assert.True(Failures.Count == 0, string.Join("\n", Failures.Distinct()));
     }
 
+    /// <summary>Waits for the open question or alert, checks its text, and presses one of its buttons.</summary>
+    private async Task Answer(string press, params string[] says)
+    {
+        Page? modal = null;
+        await Until(() => (modal = fx.Ui.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.OfType<ConfirmModalPage>().LastOrDefault())) != null);
+        var text = fx.Ui.Invoke(() => string.Join("\n", Tree(modal!).OfType<Label>().Select(l => l.Text)));
+        foreach (var s in says) Assert.Contains(s, text);
+        fx.Ui.Invoke(() => { ((IButtonController)Tree(modal!).OfType<Button>().First(b => b.Text == press)).SendClicked(); return 0; });
+        await Until(() => fx.Ui.Invoke(() => !Application.Current!.Windows[0].Navigation.ModalStack.Contains(modal!)));
+    }
+
+    [Fact]
+    public async Task Squads_import_the_old_clients_login_sets_through_the_page()
+    {
+        App();
+        Seed("acct-ob", "Oda", "Old raid");
+        var xml = Path.Combine(Directory.CreateTempSubdirectory("oldbot-").FullName, "MasterMode.xml");
+        File.WriteAllText(xml, """
+            <Settings>
+              <Set Name="Old duo"><Setting Name="Entry1">Oda:ThisUplink:a</Setting><Setting Name="Entry2">Zed:OtherPC:b</Setting></Set>
+              <Set Name="Old raid"><Setting Name="Entry1">Oda:ThisUplink:a</Setting><Setting Name="Entry2">Nobody:ThisUplink:b</Setting></Set>
+            </Settings>
+            """);
+        var before = File.ReadAllText(xml);
+        var page = await Open<SquadsPage>("//Squads");
+        var vm = (LaunchViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        fx.Ui.Invoke(() => { HeadlessInput.Install(); return 0; });
+
+        // A file with no login sets plans nothing.
+        await fx.Ui.Invoke(() => HeadlessInput.RunAsync("pick " + xml + ".missing"));
+        Press(page, vm.ImportOldBotCmd);
+        await Answer("Close", "No squads to import");
+
+        await fx.Ui.Invoke(() => HeadlessInput.RunAsync("pick " + xml));
+        Press(page, vm.ImportOldBotCmd);
+        await Answer("Import", "Old duo: Oda", "Zed: on another computer", "Old raid: Oda, Nobody (a squad of this name exists)", "Nobody: not among your characters");
+        await Answer("Replace", "Old raid");
+        await Answer("Close", "1 squads added, 0 skipped, 1 replaced.");
+        var teams = Service<TeamStore>();
+        Assert.Equal(["acct-ob/Oda"], teams.FindTeam("Old duo")!.Members.Select(m => m.AccountName + "/" + m.CharacterName));
+        Assert.Equal(["acct-ob/Oda", "/Nobody"], teams.FindTeam("Old raid")!.Members.Select(m => m.AccountName + "/" + m.CharacterName));
+        Assert.Equal(before, File.ReadAllText(xml));
+    }
+
     [Fact]
     public async Task Layouts_apply_a_preset_and_save_through_the_page()
     {

@@ -27,6 +27,9 @@ namespace VALNOTRA.Desktop.ViewModels
         private readonly System.Collections.Generic.HashSet<RosterEntry> _watched = new();
         private readonly Func<string, Task>? _navigate;
         private readonly RelayReachability? _reach;   // null in tests: chip falls back to relay flag
+        private readonly Dialogs.IDialogService? _dialogs;
+        // The app's file picker: the picked file's path, or null when cancelled.
+        private readonly Func<Task<string?>>? _pickFile;
 
         public ObservableCollection<SquadRow> Squads { get; } = new();
         public ObservableCollection<CharacterRow> Characters { get; } = new();
@@ -38,8 +41,11 @@ namespace VALNOTRA.Desktop.ViewModels
                                LaunchFlow launch, IPrimaryAnnouncer announcer, IUiDispatcher? ui = null,
                                Func<string, string>? text = null, Func<string, Task>? navigate = null,
                                RemoteLinkViewModel? remote = null, RelayReachability? reachability = null,
-                               HealthViewModel? health = null)
+                               HealthViewModel? health = null, Dialogs.IDialogService? dialogs = null,
+                               Func<Task<string?>>? pickFile = null)
         {
+            _dialogs = dialogs;
+            _pickFile = pickFile;
             _reach = reachability;
             Health = health;
             Remote = remote;
@@ -68,6 +74,7 @@ namespace VALNOTRA.Desktop.ViewModels
                 _ => !_launch.IsBusy);
             EditSquadCmd = new Cmd(async p => { if (p is SquadRow s) await EditSquadAsync(s.Team.Name); });
             NewSquadCmd = new Cmd(async () => await NewSquadAsync());
+            ImportOldBotCmd = new Cmd(async () => await ImportOldBotAsync());
             AddCharacterCmd = new Cmd(async () => await Go("//Accounts"));
             OpenSessionsCmd = new Cmd(async () => await Go("//ControlCenter"));
             FocusCmd = new Cmd(p => { if (p is RunningRow r) cc.FocusCmd.Execute(r.Entry); });
@@ -189,6 +196,7 @@ namespace VALNOTRA.Desktop.ViewModels
         public Cmd LaunchCharacterCmd { get; }
         public Cmd EditSquadCmd { get; }
         public Cmd NewSquadCmd { get; }
+        public Cmd ImportOldBotCmd { get; }
         public Cmd AddCharacterCmd { get; }
         public Cmd OpenSessionsCmd { get; }
         public Cmd FocusCmd { get; }
@@ -513,6 +521,52 @@ namespace VALNOTRA.Desktop.ViewModels
             }
             Refresh();
             await EditSquadAsync(name);
+        }
+
+        /// <summary>
+        /// Squads from the old client's MasterMode.xml: the picked file is planned against the saved
+        /// characters and squads, shown for a confirm, then written to the squad store. The old file
+        /// is only read.
+        /// </summary>
+        private async Task ImportOldBotAsync()
+        {
+            if (_pickFile is null || _dialogs is null) return;
+            var path = await _pickFile();
+            if (string.IsNullOrEmpty(path)) return;
+            var directory = _accounts.Accounts
+                .Select(a => new DirectoryAccount(a.Name, a.Characters.Select(c => c.Name).ToList())).ToList();
+            var plan = OldBotLoginImport.Plan(OldBotLoginImport.ParseFile(path), directory, _teams.Teams.Select(t => t.Name));
+            var title = T("Launch_ImportOldTitle", "Import squads from the old client");
+            if (plan.Teams.Count == 0)
+            {
+                await _dialogs.AlertAsync(title, T("Launch_ImportOldNone", "No squads to import in {0}.", path));
+                return;
+            }
+            var lines = new System.Collections.Generic.List<string>();
+            foreach (var t in plan.Teams)
+            {
+                lines.Add(T("Launch_ImportOldTeamFmt", "{0}: {1}", t.Name, string.Join(", ", t.Members.Select(m => m.Character)))
+                    + (t.Exists ? " " + T("Launch_ImportOldExists", "(a squad of this name exists)") : ""));
+                foreach (var n in t.Notes)
+                    lines.Add("  " + n.Character + ": " + n.Note switch
+                    {
+                        ImportNote.OtherPc => T("Launch_ImportOldOtherPc", "on another computer, skipped"),
+                        ImportNote.NoCharacter => T("Launch_ImportOldNoCharacter", "a row with no character, skipped"),
+                        ImportNote.UnknownCharacter => T("Launch_ImportOldUnknown", "not among your characters, added without an account"),
+                        _ => T("Launch_ImportOldAmbiguous", "held by more than one account, the first one is used"),
+                    });
+            }
+            if (!await _dialogs.ConfirmAsync(title, string.Join("\n", lines), T("Launch_ImportOldAccept", "Import"), T("Common_Cancel", "Cancel")))
+                return;
+            // A squad that already exists is replaced only when the user says so; else it is skipped.
+            var existing = plan.Teams.Where(t => _teams.FindTeam(t.Name) != null).Select(t => t.Name).ToList();
+            var overwrite = existing.Count > 0 && await _dialogs.ConfirmAsync(
+                T("Launch_ImportOldReplaceQ", "Replace the squads that exist?"), string.Join(", ", existing),
+                T("Launch_ImportOldReplace", "Replace"), T("Launch_ImportOldKeep", "Keep them"));
+            var result = OldBotLoginImport.Apply(plan, _teams, overwrite);
+            Refresh();
+            await _dialogs.AlertAsync(title, T("Launch_ImportOldDoneFmt", "{0} squads added, {1} skipped, {2} replaced.",
+                result.Written, result.Skipped, result.Replaced), Dialogs.AlertLevel.Success);
         }
 
         private Task Go(string route) => _navigate?.Invoke(route) ?? Task.CompletedTask;
