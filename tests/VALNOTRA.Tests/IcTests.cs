@@ -1,6 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Collections.Concurrent;
 using VALNOTRA.Bradetro.Ic;
+using VALNOTRA.Desktop.Ic;
 using Xunit;
 
 namespace VALNOTRA.Tests;
@@ -185,5 +187,90 @@ public sealed class IcTests : IDisposable
         Assert.True(json.GetProperty("ok").GetBoolean());
         Assert.StartsWith("data:image/png;base64,", json.GetProperty("levels")[0].GetProperty("image").GetString());
         Assert.False(JsonDocument.Parse(maps.Json(8, "flat")).RootElement.GetProperty("ok").GetBoolean());
+    }
+
+    private sealed class Picks(string import) : IIcFileDialogs
+    {
+        public Task<string> PickImportAsync() => Task.FromResult(import);
+        public Task<string> PickExportAsync(string suggestedName) => Task.FromResult("");
+    }
+
+    /// <summary>The IC page's bridge over temp roots, and its pushed answers as (kind, answer).</summary>
+    private (IcDesktopBridge, Func<(string Kind, JsonElement Answer)>) Bridge()
+    {
+        var bridge = new IcDesktopBridge(new BradetroIcFileStore(Path.Combine(_root, "shipped"), Path.Combine(_root, "user")),
+            new BradetroIcZoneMaps(), Path.Combine(_root, "reports"));
+        var pushed = new BlockingCollection<string>();
+        bridge.Push += pushed.Add;
+        return (bridge, () =>
+        {
+            Assert.True(pushed.TryTake(out var js, 10_000));
+            const string call = "window.__ysIcHost.receive(";
+            Assert.True(js.StartsWith(call) && js.EndsWith(");"), js);
+            var args = JsonDocument.Parse("[" + js[call.Length..^2] + "]").RootElement;
+            return (args[0].GetString()!, args[1].Clone());
+        });
+    }
+
+    private static string Upload(IcDesktopBridge bridge, string sid, string text)
+    {
+        var b64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
+        bridge.Enqueue(JsonSerializer.Serialize(new { op = "put", sid, seq = 0, data = b64[..8] }));
+        bridge.Enqueue(JsonSerializer.Serialize(new { op = "put", sid, seq = 1, data = b64[8..] }));
+        return sid;
+    }
+
+    [Fact]
+    public void DesktopBridgeRunsThePagesMessagesAndPushesTheAnswers()
+    {
+        const string good = """{"schema":"ys.instance/1","zone":"Keep","variants":[],"steps":[{"do":"zoneOut","op":"auto"}]}""";
+        Write("shipped/Keep.ysinstance.json", good);
+        var (bridge, next) = Bridge();
+
+        bridge.Enqueue("""{"op":"open","id":"shipped:Keep.ysinstance.json"}""");
+        var (kind, doc) = next();
+        Assert.Equal(("doc", "Keep", true), (kind, doc.GetProperty("name").GetString(), doc.GetProperty("shipped").GetBoolean()));
+        Assert.Contains("\"zoneOut\"", doc.GetProperty("text").GetString());
+
+        bridge.Enqueue(JsonSerializer.Serialize(new { op = "validate", sid = Upload(bridge, "a", good.Replace("\"op\":\"auto\"", "\"op\":\"auto\",\"onFail\":\"Fail\"")) }));
+        (kind, var v) = next();
+        Assert.Equal(("validation", "a", false), (kind, v.GetProperty("sid").GetString(), v.GetProperty("ok").GetBoolean()));
+        Assert.Contains("onFail", v.GetProperty("errors")[0].GetString());
+
+        bridge.Enqueue(JsonSerializer.Serialize(new { op = "validate", sid = Upload(bridge, "b", good) }));
+        Assert.True(next().Answer.GetProperty("ok").GetBoolean());
+        bridge.Enqueue("""{"op":"save","id":"user:Mine","sid":"b"}""");
+        Assert.Equal("validation", next().Kind);
+        (kind, var saved) = next();
+        Assert.Equal(("saved", "user:Mine.ysinstance.json", true), (kind, saved.GetProperty("id").GetString(), saved.GetProperty("ok").GetBoolean()));
+        Assert.Equal(2, next().Answer.GetProperty("files").GetArrayLength());
+        Assert.True(File.Exists(Path.Combine(_root, "user", "Mine.ysinstance.json")));
+
+        bridge.Dialogs = new Picks(Write("outside/Tower.json", """{"zone":"Tower","steps":[{"type":"wait","ms":5}]}"""));
+        bridge.Enqueue("""{"op":"import","group":"jb"}""");
+        (kind, var imported) = next();
+        Assert.Equal(("imported", "user:jb/Tower.ysinstance.json"), (kind, imported.GetProperty("id").GetString()));
+        Assert.Equal(3, next().Answer.GetProperty("files").GetArrayLength());
+    }
+
+    [Fact]
+    public void DesktopBridgeAnswersRefusalsAndBadMessages()
+    {
+        var (bridge, next) = Bridge();
+        bridge.Enqueue("""{"op":"open","id":"user:none.ysinstance.json"}""");
+        Assert.False(next().Answer.GetProperty("ok").GetBoolean());
+        bridge.Enqueue(JsonSerializer.Serialize(new { op = "save", id = "user:Bad", sid = Upload(bridge, "c", "{\"zone\":") }));
+        Assert.False(next().Answer.GetProperty("ok").GetBoolean());
+        var (kind, refused) = next();
+        Assert.Equal(("saved", "not saved: the file has errors"), (kind, refused.GetProperty("error").GetString()));
+        Assert.False(Directory.Exists(Path.Combine(_root, "user")));
+        bridge.Enqueue("""{"op":"import"}""");
+        Assert.True(next().Answer.GetProperty("cancelled").GetBoolean());
+        bridge.Enqueue("""{"op":"report","name":"../secret.txt"}""");
+        Assert.Equal("report", next().Kind);
+        bridge.Enqueue("not json");
+        Assert.Equal("error", next().Kind);
+        bridge.Enqueue("""{"op":"fly"}""");
+        Assert.Equal("unknown message", next().Answer.GetProperty("error").GetString());
     }
 }
