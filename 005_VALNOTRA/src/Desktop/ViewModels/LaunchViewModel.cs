@@ -556,7 +556,9 @@ namespace VALNOTRA.Desktop.ViewModels
                         _ => T("Launch_ImportOldAmbiguous", "held by more than one account, the first one is used"),
                     });
             }
-            if (!await _dialogs.ConfirmAsync(title, string.Join("\n", lines), T("Launch_ImportOldAccept", "Import"), T("Common_Cancel", "Cancel")))
+            var text = string.Join("\n", lines);
+            DesktopLog.Default.Shown("squads", text);
+            if (!await _dialogs.ConfirmAsync(title, text, T("Launch_ImportOldAccept", "Import"), T("Common_Cancel", "Cancel")))
                 return;
             // A squad that already exists is replaced only when the user says so; else it is skipped.
             var existing = plan.Teams.Where(t => _teams.FindTeam(t.Name) != null).Select(t => t.Name).ToList();
@@ -565,8 +567,9 @@ namespace VALNOTRA.Desktop.ViewModels
                 T("Launch_ImportOldReplace", "Replace"), T("Launch_ImportOldKeep", "Keep them"));
             var result = OldBotLoginImport.Apply(plan, _teams, overwrite);
             Refresh();
-            await _dialogs.AlertAsync(title, T("Launch_ImportOldDoneFmt", "{0} squads added, {1} skipped, {2} replaced.",
-                result.Written, result.Skipped, result.Replaced), Dialogs.AlertLevel.Success);
+            var done = T("Launch_ImportOldDoneFmt", "{0} squads added, {1} skipped, {2} replaced.", result.Written, result.Skipped, result.Replaced);
+            DesktopLog.Default.Shown("squads", done);
+            await _dialogs.AlertAsync(title, done, Dialogs.AlertLevel.Success);
         }
 
         private Task Go(string route) => _navigate?.Invoke(route) ?? Task.CompletedTask;
