@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ModelContextProtocol;
@@ -50,6 +51,8 @@ public static class ToolCatalog
         // names the policy allows at the end of Build, and a denied tool is never built. The order
         // of this list is the order the tools are returned in. The policy sees only the name and
         // the caller, so two entries under one name would be allowed or denied together.
+        // Every client argument may be left out (no name takes the single marked client, ClientDirectory):
+        // it defaults to null, through Optional/DefaultParameterValue where a required argument follows it.
         List<(string Name, Func<McpServerTool> Create)> defs =
         [
             ("list_clients", () => McpServerTool.Create(
@@ -57,40 +60,40 @@ public static class ToolCatalog
                 Opt("list_clients", "List the marked GarteTro clients ([YS:Character/Server] window title): pid, character, server, " +
                     "launched_by_session and adopted_by_session (only those are this QA session's test clients; every client is marked, released ones too).", readOnly: true))),
             ("status", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client) =>
+                ([Description("Character name or pid of a marked client")] string? client = null) =>
                     gate.Run("status", client, [], () => t.Status(client)),
                 Opt("status", "STATUS of one client as named fields (name, zone, health, level, ...).", readOnly: true))),
             ("exec", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Console command text")] string command,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
                     gate.Run("exec", client, [("command", Len(command))], () => t.Exec(client, command, allow_unowned)),
                 Opt("exec", "Run one console command in the client (EXEC). A command that is login, quit, exit or camp (first word, optional slash) is refused; huancombat camp here/clear is fine. " +
                     "Acts only on a client this QA session launched or adopted unless allow_unowned is true."))),
             ("eval", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Script expression, e.g. ${Me.Health}")] string expression) =>
                     gate.Run("eval", client, [("expression", Len(expression))], () => t.Eval(client, expression)),
                 Opt("eval", "Evaluate one read-only script expression in the client (EVAL). Position, health, combat, target and group values are read live at the call, not from a cached snapshot.", readOnly: true))),
             ("move_to", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  float x, float y, float z,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
                     gate.Run("move_to", client, [], () => t.MoveTo(client, x, y, z, allow_unowned)),
                 Opt("move_to", "Start point-and-run movement to x,y,z (MOVETO). The client's own guards apply. " +
                     "Acts only on a client this QA session launched or adopted unless allow_unowned is true."))),
             ("move_stop", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client")] string? client = null,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
                     gate.Run("move_stop", client, [], () => t.MoveStop(client, allow_unowned)),
                 Opt("move_stop", "Stop a MOVETO in progress. Acts only on a client this QA session launched or adopted unless allow_unowned is true."))),
             ("screenshot", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client")] string? client = null,
                  [Description("Maximum image width in px (default 1280)")] int maxWidth = 1280) =>
                     gate.Run("screenshot", client, [], () => t.Screenshot(client, maxWidth)),
                 Opt("screenshot", "Capture the client window as a PNG image.", readOnly: true, structured: false))),
             ("log_tail", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client")] string? client = null,
                  [Description("Number of lines (max 500)")] int lines = 50,
                  [Description("Only lines containing this text (case-insensitive)")] string? filter = null) =>
                     gate.Run("log_tail", client, [("filter", Len(filter))], () => t.LogTail(client, lines, filter)),
@@ -105,7 +108,7 @@ public static class ToolCatalog
             // description names 3000. No default or cap is applied here, so the value reaches
             // PressKey as given.
             defs.Add(("press_key", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Key name, e.g. w, space, f1")] string key,
                  [Description("tap | hold | release (default tap)")] string mode = "tap",
                  [Description("hold only: the server releases the key after this many ms (default 3000, max 10000) unless released first")] int holdMs = 0,
@@ -117,7 +120,7 @@ public static class ToolCatalog
             // applied in this method. value, window and selector reach the gate as lengths, but
             // condition is not among the pairs.
             defs.Add(("wait_for", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("in_combat | out_of_combat | in_world | zone_is | expression_true | log_line | chat_line | ui_text")] string condition,
                  [Description("zone name, EVAL expression or regex, for the conditions that need one (ui_text: regex on the text). expression_true holds only when the EVAL result is TRUE or 1: a number such as ${Me.Health} never does, write a comparison that evaluates to TRUE. log_line and chat_line see only lines written after this call; a timeout names the file watched and how many new lines were read")] string? value = null,
                  [Description("Hard timeout in ms (max 300000)")] int timeoutMs = 30000,
@@ -127,7 +130,7 @@ public static class ToolCatalog
                         () => g!.WaitFor(client, condition, value, timeoutMs, window, selector)),
                 Opt("wait_for", "Wait (polling every 500 ms) until a condition holds; returns what matched and the elapsed time. A character that has no marked window yet is polled for within the timeout.", readOnly: true))));
             defs.Add(("chat_tail", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client")] string? client = null,
                  [Description("Number of lines (max 500)")] int lines = 50,
                  [Description("Only lines containing this text (case-insensitive)")] string? filter = null) =>
                     gate.Run("chat_tail", client, [("filter", Len(filter))], () => g!.ChatTail(client, lines, filter)),
@@ -214,47 +217,47 @@ public static class ToolCatalog
         if (ui is not null)
         {
             defs.Add(("ui_windows", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client) =>
+                ([Description("Character name or pid of a marked client")] string? client = null) =>
                     gate.Run("ui_windows", client, [], () => ui!.Windows(client, 0)),
                 Opt("ui_windows", "List the open Bradetro app windows (page registry): name, title, hidden, minimized, mini, focused. Readout windows (Launch > Readouts: char, target, group, zone, console) are listed too, with readout:true. Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", readOnly: true, structured: true))));
             // ui_read and ui_eval forward the caller's timeoutMs in the last position, where every
             // other ui call passes a literal 0. timeoutMs itself defaults to 0 while the
             // description names 3000. No default or cap is applied in this method.
             defs.Add(("ui_read", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows), or * for the whole page")] string? window,
                  [Description("CSS selector (starts with . # [ or holds .#[]>:=) or visible text; text=Foo forces text")] string target,
                  [Description("Page wait in ms (default 3000, max 10000)")] int timeoutMs = 0) =>
                     gate.Run("ui_read", client, [("window", Len(window)), ("target", Len(target))], () => ui!.ReadTarget(client, window, target, timeoutMs)),
                 Opt("ui_read", "Read one element: its visible text and state (value, checked, on, disabled, visible). Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", readOnly: true, structured: true))));
             defs.Add(("ui_tabs", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows), or * for the whole page")] string? window) =>
                     gate.Run("ui_tabs", client, [("window", Len(window))], () => ui!.Tabs(client, window, 0)),
                 Opt("ui_tabs", "The visible tabs of a window: text, active, id, pane. Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", readOnly: true, structured: true))));
             defs.Add(("ui_pills", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows)")] string window) =>
                     gate.Run("ui_pills", client, [("window", Len(window))], () => ui!.Pills(client, window, 0)),
                 Opt("ui_pills", "The window's title pill (state, word, tone, reason, shown text) and every visible pill in it. Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", readOnly: true, structured: true))));
             defs.Add(("ui_overlays", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client) =>
+                ([Description("Character name or pid of a marked client")] string? client = null) =>
                     gate.Run("ui_overlays", client, [], () => ui!.Overlays(client, 0)),
                 Opt("ui_overlays", "Tooltips, toasts and confirm dialogs showing anywhere on the page, including the whole-window close question (Exit? with Exit / Cancel; window is null there). Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", readOnly: true, structured: true))));
             defs.Add(("ui_frame", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows)")] string window) =>
                     gate.Run("ui_frame", client, [("window", Len(window))], () => ui!.Frame(client, window, 0)),
                 Opt("ui_frame", "A window's frame: focus, opacity, hidden / minimized / mini, status text, position and size. Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", readOnly: true, structured: true))));
             defs.Add(("ui_click", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows), or * for the whole page")] string? window,
                  [Description("CSS selector (starts with . # [ or holds .#[]>:=) or visible text; text=Foo forces text")] string target,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
                     gate.Run("ui_click", client, [("window", Len(window)), ("target", Len(target))], () => ui!.Click(client, window, target, allow_unowned, 0)),
                 Opt("ui_click", "Click an element (DOM events, no OS input). A switch such as Combat or Harvest on starts game actions. Acts only on a client this QA session launched or adopted unless allow_unowned is true. Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", structured: true))));
             defs.Add(("ui_hover", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows), or * for the whole page")] string? window,
                  [Description("CSS selector (starts with . # [ or holds .#[]>:=) or visible text; text=Foo forces text")] string target,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
@@ -263,7 +266,7 @@ public static class ToolCatalog
             // value reaches the gate only as its length, like window and target, so the text being
             // set never appears in the pairs.
             defs.Add(("ui_set", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows), or * for the whole page")] string? window,
                  [Description("CSS selector (starts with . # [ or holds .#[]>:=) or visible text; text=Foo forces text")] string target,
                  [Description("Value: input text, true / false for a checkbox or switch, data-v or button text for a segment / tab list")] string value,
@@ -271,7 +274,7 @@ public static class ToolCatalog
                     gate.Run("ui_set", client, [("window", Len(window)), ("target", Len(target)), ("value", Len(value))], () => ui!.Set(client, window, target, value, allow_unowned, 0)),
                 Opt("ui_set", "Set an input, checkbox, switch or segment; returns its state. Acts only on a client this QA session launched or adopted unless allow_unowned is true. Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", structured: true))));
             defs.Add(("ui_scroll", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows), or * for the whole page")] string? window,
                  [Description("CSS selector (starts with . # [ or holds .#[]>:=) or visible text; text=Foo forces text")] string target,
                  [Description("Wheel delta in pixels (positive = down, negative = up)")] int dy,
@@ -279,7 +282,7 @@ public static class ToolCatalog
                     gate.Run("ui_scroll", client, [("window", Len(window)), ("target", Len(target)), ("dy", dy)], () => ui!.Scroll(client, window, target, dy, allow_unowned, 0)),
                 Opt("ui_scroll", "Send a real wheel event over an element. If the page does not take it (no preventDefault) the nearest scrollable ancestor scrolls by dy. Returns what scrolled and from / to. Zoom handlers (Blueprint, Map) take the event. Acts only on a client this QA session launched or adopted unless allow_unowned is true. Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", structured: true))));
             defs.Add(("ui_drag", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows)")] string window,
                  [Description("Client pixel the grab point ends at")] int to_x,
                  [Description("Client pixel the grab point ends at")] int to_y,
@@ -288,7 +291,7 @@ public static class ToolCatalog
                     gate.Run("ui_drag", client, [("window", Len(window)), ("from", Len(from)), ("to_x", to_x), ("to_y", to_y)], () => ui!.Drag(client, window, to_x, to_y, from, allow_unowned, 0)),
                 Opt("ui_drag", "Drag a window by its title bar (mousedown, moves, mouseup on the page's own handlers, so the clamp, snap and saved position apply). Returns the rect before and after. Acts only on a client this QA session launched or adopted unless allow_unowned is true. Needs the user setting 'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default), or a bundle staged with stage-payload.ps1 -QaTools.", structured: true))));
             defs.Add(("ui_resize", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows)")] string window,
                  [Description("Wanted width in the window's own pixels")] int width,
                  [Description("Wanted height in the window's own pixels")] int height,
@@ -300,7 +303,7 @@ public static class ToolCatalog
             // says it can click, which is why readOnly is left false even though it is listed
             // beside the read tools.
             defs.Add(("ui_eval", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Window name (the name field of ui_windows), or * for the whole page")] string? window,
                  [Description("Page script (ES5; T = the probe kit for the window; the value of the last statement is returned; no top-level return)")] string script,
                  [Description("Page wait in ms (default 3000, max 10000)")] int timeoutMs = 0,
@@ -315,14 +318,14 @@ public static class ToolCatalog
         if (mouse is not null)
         {
             defs.Add(("mouse_move", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Client-area pixel (0,0 = top left of the game view); must be inside the client area")] int x,
                  [Description("Client-area pixel (0,0 = top left of the game view); must be inside the client area")] int y,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
                     gate.Run("mouse_move", client, [], () => mouse!.Move(client, x, y, allow_unowned)),
                 Opt("mouse_move", "Move the game mouse to a client-area point. Acts only on a client this QA session launched or adopted unless allow_unowned is true. " + GameMouseNote))));
             defs.Add(("mouse_click", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Client-area pixel (0,0 = top left of the game view); must be inside the client area")] int x,
                  [Description("Client-area pixel (0,0 = top left of the game view); must be inside the client area")] int y,
                  [Description("left | right | middle (default left)")] string button = "left",
@@ -330,7 +333,7 @@ public static class ToolCatalog
                     gate.Run("mouse_click", client, [], () => mouse!.Click(client, x, y, button, allow_unowned)),
                 Opt("mouse_click", "Click in the game at a client-area point (move, down, up one frame later). A click can target, loot or open things in the world. Acts only on a client this QA session launched or adopted unless allow_unowned is true. " + GameMouseNote))));
             defs.Add(("mouse_drag", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Client-area pixel (0,0 = top left of the game view); must be inside the client area")] int x1,
                  [Description("Client-area pixel (0,0 = top left of the game view); must be inside the client area")] int y1,
                  [Description("Client-area pixel (0,0 = top left of the game view); must be inside the client area")] int x2,
@@ -343,7 +346,7 @@ public static class ToolCatalog
             // In the gate's pairs, down and up look the same: action is passed only to
             // ButtonAction. x, y and holdMs default to 0 and are passed for up as well.
             defs.Add(("mouse_button", () => McpServerTool.Create(
-                ([Description("Character name or pid of a marked client")] string? client,
+                ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("down | up")] string action,
                  [Description("left | right | middle (default left)")] string button = "left",
                  [Description("down only: Client-area pixel (0,0 = top left of the game view); must be inside the client area")] int x = 0,

@@ -91,6 +91,8 @@ public sealed class McpTests : IDisposable
         Assert.Equal("...", fields.GetProperty("health").GetString()); // vitals=unknown masks the vitals
         Assert.Equal("50", fields.GetProperty("level").GetString());
         Assert.Contains("\"launched_by_session\":false", (await Call(c, "list_clients")).Text);
+        Assert.Contains("Qeynos Harbor", (await Call(c, "status")).Text); // no client: the one marked client
+        Assert.Contains("was not launched or adopted", (await Call(c, "exec", new { command = "/who" })).Text);
         var unknown = await Call(c, "status", new { client = "Bob" });
         Assert.True(unknown.Error);
         Assert.Contains("no marked client with character Bob", unknown.Text);
