@@ -24,9 +24,81 @@ public sealed class DesktopAutomationUnavailable : IDesktopAutomation
     /// Require(). An empty or overlong target is refused before the stub is reached.
     /// </summary>
     public DesktopAppState Probe() { throw new ToolError(NotBuilt); }
-    public string ReadElement(string automationId) { throw new ToolError(NotBuilt); }
+    public string? ReadElement(string automationId) { throw new ToolError(NotBuilt); }
     public bool InvokeElement(string automationId) { throw new ToolError(NotBuilt); }
     public bool Running() { throw new ToolError(NotBuilt); }
+}
+
+/// <summary>
+/// The Desktop app's window over the OS's UI Automation: each call finds the running app's window afresh,
+/// walks its live tree with <see cref="DesktopTree"/>, and invokes an element through
+/// <see cref="InvokePlan"/>. Off Windows the UI Automation is the stand-in over the desktop head
+/// (stubs/Mcp/StandInUiAutomation.cs); this build has no Windows UI Automation client, so there it
+/// refuses as <see cref="DesktopAutomationUnavailable"/> does.
+/// </summary>
+public sealed class DesktopAutomation : IDesktopAutomation
+{
+    private readonly IUiAutomation? _uia;
+
+    public DesktopAutomation() : this(OperatingSystem.IsWindows() ? null : new StandInUiAutomation()) { }
+
+    internal DesktopAutomation(IUiAutomation? uia) => _uia = uia;
+
+    private IUiaElement? Window() => (_uia ?? throw new ToolError(DesktopAutomationUnavailable.NotBuilt)).AppWindow();
+
+    public bool Running() => Window() is not null;
+
+    /// <summary>
+    /// The window's title and element list; the version and About line are the shown version line
+    /// ("Version 1.2.3 ..."), the update state the text line just before the first button that names
+    /// updates ("Check for updates"). Each is null when the shown page has none.
+    /// </summary>
+    public DesktopAppState Probe()
+    {
+        var w = Window();
+        if (w is null) return new DesktopAppState(false, null, null, null, null, null);
+        var all = Elements(w).ToList();
+        var texts = all.Where(e => IsType(e, "Text")).Select(e => e.Name ?? "").ToList();
+        var about = texts.FirstOrDefault(t => VersionLine.IsMatch(t));
+        var button = all.FindIndex(e => IsType(e, "Button") && (e.Name ?? "").Contains("update", StringComparison.OrdinalIgnoreCase));
+        var update = button < 0 ? null : all.Take(button).LastOrDefault(e => IsType(e, "Text"))?.Name;
+        return new DesktopAppState(true, w.Name, about is null ? null : VersionLine.Match(about).Groups[1].Value, update, about, DesktopTree.Dump(w));
+    }
+
+    /// <summary>The element's value where it has one, else its text (Name); null when no element answers.</summary>
+    public string? ReadElement(string automationId) => Resolve(automationId) is { } e ? e.Value ?? e.Name ?? "" : null;
+
+    /// <summary>False when no element answers or its chosen pattern did nothing.</summary>
+    public bool InvokeElement(string automationId)
+    {
+        if (Resolve(automationId) is not { } e) return false;
+        e.TryScrollIntoView();
+        var how = InvokePlan.Choose(e);
+        return how != InvokeStrategy.None && e.Invoke(how);
+    }
+
+    private static readonly System.Text.RegularExpressions.Regex VersionLine = new(@"^(?:\S+\s+)?v?(\d+\.\d+\.\d+\S*)");
+
+    private static bool IsType(IUiaNode n, string type) => string.Equals(n.ControlTypeName?.Split('.')[^1], type, StringComparison.OrdinalIgnoreCase);
+
+    private IUiaElement? Resolve(string key)
+    {
+        if (Window() is not { } w) return null;
+        var t = DesktopTarget.Parse(key);
+        return (t.Scoped ? DesktopTree.ResolveScoped(w, t.Parent!, t.Child) : DesktopTree.Find(w, t.Child)) as IUiaElement;
+    }
+
+    /// <summary>The window's elements in walk order, within the tree walk's node budget.</summary>
+    private static IEnumerable<IUiaElement> Elements(IUiaElement root)
+    {
+        var stack = new Stack<IUiaNode>([root]);
+        for (var seen = 0; stack.Count > 0 && seen < DesktopTree.DefaultNodeBudget; seen++)
+        {
+            var n = stack.Pop();
+            if (n is IUiaElement e) yield return e;
+            foreach (var c in n.Children.Reverse()) stack.Push(c);
+        }
+    }
 }
 
 /// <summary>

@@ -33,7 +33,7 @@ public static class McpServerWiring {
         var qa = new QaTools(setup, store, directory, backend);
         var ui = new UiTools(directory, transport);
         var mouse = new MouseTools(directory, transport);
-        var desktop = new DesktopTools(store, new DesktopAutomationUnavailable()); // no UI Automation bridge in this build (DesktopAutomationUnavailable.NotBuilt)
+        var desktop = new DesktopTools(store, new DesktopAutomation());
         return new Wired(
             ToolCatalog.Build(tools, gate, policy, caller, game, qa, ui, mouse, desktop),
             () => { game.ReleaseAll(); mouse.ReleaseAll(); });              // reaped sessions must not leave a key down either

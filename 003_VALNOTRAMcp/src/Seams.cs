@@ -57,11 +57,11 @@ public interface ISessionOwnership
     bool IsAdopted(MarkedClient c);
 }
 
-/// <summary>The Desktop app's window over UI Automation (<see cref="DesktopAutomationUnavailable"/>).</summary>
+/// <summary>The Desktop app's window over UI Automation (<see cref="DesktopAutomation"/>).</summary>
 public interface IDesktopAutomation
 {
     DesktopAppState Probe();
-    string ReadElement(string automationId);
+    string? ReadElement(string automationId);
     bool InvokeElement(string automationId);
     bool Running();
 }
@@ -95,6 +95,21 @@ public interface IInvokeTarget
     bool HasSelectionItem { get; }
     bool HasExpandCollapse { get; }
     bool HasClickablePoint { get; }
+}
+
+/// <summary>The operating system's UI Automation as <see cref="DesktopAutomation"/> reads it.</summary>
+public interface IUiAutomation
+{
+    /// <summary>The running Desktop app's top-level window with its live element tree; null when the app is not running.</summary>
+    IUiaElement? AppWindow();
+}
+
+/// <summary>One live element: its place in the tree, the patterns it offers, its text or value, and each pattern's action.</summary>
+public interface IUiaElement : IUiaNode, IInvokeTarget
+{
+    /// <summary>The value (ValuePattern, toggle state) where the element has one, else null: its text is its Name.</summary>
+    string? Value { get; }
+    bool Invoke(InvokeStrategy how);
 }
 
 public enum InvokeStrategy { None, Invoke, DefaultAction, Toggle, SelectionItem, ExpandCollapse, ClickablePoint }

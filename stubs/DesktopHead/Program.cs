@@ -23,6 +23,7 @@ ui.Dispatch(() =>
     var app = MauiProgram.CreateMauiApp();
     HeadlessPlatform.Open(app, ui.Quit);
     HeadlessInput.Install();
+    HeadlessAutomation.Serve();
     DesktopLog.Default.Info("app", "window open (headless)");
 });
 

@@ -61,6 +61,11 @@ public sealed class McpTests : IDisposable
         var tools = ToolCatalog.Build(new YsMcpTools(dir, transport, new LogLocator(() => _dir), null!), gate, policy, caller,
             new GameTools(dir, transport, new LogLocator(() => _dir), null!), new QaTools(QaConfig.FromEnvironment(), _store, dir),
             new UiTools(dir, transport), new MouseTools(dir, transport), new DesktopTools(_store, new DesktopAutomationUnavailable()));
+        return await Session(tools);
+    }
+
+    internal static async Task<McpClient> Session(IReadOnlyList<ModelContextProtocol.Server.McpServerTool> tools)
+    {
         var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
         var fromClient = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
         var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
@@ -71,7 +76,7 @@ public sealed class McpTests : IDisposable
         return await McpClient.CreateAsync(new StreamClientTransport(toServer, fromServer));
     }
 
-    private static async Task<(bool Error, string Text)> Call(McpClient c, string tool, object? args = null)
+    internal static async Task<(bool Error, string Text)> Call(McpClient c, string tool, object? args = null)
     {
         var a = args == null ? new Dictionary<string, object?>()
             : JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(args))!;
@@ -201,5 +206,38 @@ public sealed class McpInAppHostTests
         }
         finally { host.Stop(); }
         Assert.False(host.IsRunning);
+    }
+}
+
+/// <summary>desktop_status/read/click as ys-mcp wires them, on the desktop tests' one open app through the head's
+/// UI Automation stand-in (the QA state goes under the desktop tests' temp data folder).</summary>
+[Collection("desktop")]
+public sealed class McpDesktopToolsTests(HeadlessUi fx)
+{
+    [Fact]
+    public async Task Desktop_tools_list_read_and_click_the_shown_page()
+    {
+        var ui = fx.Ui;
+        var shell = ui.Invoke(() => Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault()?.Page as Microsoft.Maui.Controls.Shell
+            ?? (Microsoft.Maui.Controls.Shell)VALNOTRA.Desktop.Head.HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
+        VALNOTRA.Desktop.Head.HeadlessAutomation.Serve();
+        await using var c = await McpTests.Session(McpServerWiring.BuildTools(CallerInfo.LocalStdio, NullLoggerFactory.Instance).Tools);
+        await McpTests.Call(c, "qa_session_open", new { note = "desktop" });
+        await ui.Invoke(() => shell.GoToAsync("//Launch")).WaitAsync(TimeSpan.FromSeconds(10));
+        try
+        {
+            Assert.Contains("| Settings | ControlType.Button", (await McpTests.Call(c, "desktop_status")).Text);
+            Assert.Equal((false, "{\"target\":\"Settings\",\"clicked\":true}"), await McpTests.Call(c, "desktop_click", new { target = "Settings" }));
+            for (var i = 0; i < 200 && ui.Invoke(() => shell.CurrentState.Location.OriginalString) != "//Settings"; i++) await Task.Delay(25);
+            Assert.Equal("//Settings", ui.Invoke(() => shell.CurrentState.Location.OriginalString));
+            var status = JsonDocument.Parse((await McpTests.Call(c, "desktop_status")).Text).RootElement;
+            var (version, update) = (status.GetProperty("version").GetString()!, status.GetProperty("updateState").GetString()!);
+            Assert.Matches(@"^\d+\.\d+\.\d+", version);
+            Assert.Contains(version, status.GetProperty("about").GetString());
+            Assert.Contains(update, (await McpTests.Call(c, "desktop_read", new { target = update })).Text);
+            Assert.Contains("no such element", (await McpTests.Call(c, "desktop_read", new { target = "NoSuchElement" })).Text);
+            Assert.Contains("could not click", (await McpTests.Call(c, "desktop_click", new { target = "NoSuchElement" })).Text);
+        }
+        finally { await McpTests.Call(c, "qa_session_close"); }
     }
 }
