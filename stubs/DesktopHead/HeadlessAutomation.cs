@@ -55,7 +55,7 @@ public static class HeadlessAutomation
     }
 
     /// <summary>One request on the UI thread: the tree, or an action on a live element by its runtime id.</summary>
-    public static JsonObject Handle(JsonNode request)
+    private static JsonObject Handle(JsonNode request)
     {
         var window = Application.Current?.Windows.FirstOrDefault();
         var op = (string?)request["op"];
