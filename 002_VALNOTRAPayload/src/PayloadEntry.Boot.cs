@@ -332,6 +332,26 @@ namespace VALNOTRA.Payload
                     // This returns at once; the summary is logged later from the task.
                     return 1;
                 });
+                // `/ys control` logs the pipe name; `/ys control health [json]` the summary, as
+                // the HEALTH opcode answers it (its args after "health"), also off the host pump.
+                Runtime.Api.Commands.AddCommand("ys", cmdArgs =>
+                {
+                    if (cmdArgs.Length < 2 || !string.Equals(cmdArgs[1], "control", StringComparison.OrdinalIgnoreCase)
+                        || (cmdArgs.Length > 2 && !string.Equals(cmdArgs[2], "health", StringComparison.OrdinalIgnoreCase)))
+                    {
+                        Log("usage: /ys control [health [json]]");
+                        return 0;
+                    }
+                    if (cmdArgs.Length == 2) { Log("control pipe: " + ControlPipeNameForHealth()); return 1; }
+                    var req = new ControlRequest(ControlOpcodes.Health, cmdArgs.Skip(3).ToArray());
+                    System.Threading.Tasks.Task.Run(() =>
+                    {
+                        var r = HandleControlHealth(req);
+                        foreach (string line in (r.Ok ? r.Field(0) ?? "" : r.Error).Split('\n'))
+                            Log(line.TrimEnd('\r'));
+                    });
+                    return 1;
+                });
             }
             catch { }
         }

@@ -33,7 +33,8 @@ namespace VALNOTRA.API.Commands
         public int ExecuteCommand(string line)
         {
             var words = Split(line);
-            if (words.Length == 0 || !_byName.TryGetValue(words[0], out var handler)) return -1;
+            // A leading '/' is the game console's slash form: "/ys" runs "ys".
+            if (words.Length == 0 || !_byName.TryGetValue(words[0].TrimStart('/'), out var handler)) return -1;
             return handler(words);
         }
 

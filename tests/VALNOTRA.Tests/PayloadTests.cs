@@ -152,5 +152,10 @@ public class PayloadTests
         Assert.Equal(1, Runtime.Api.Commands.ExecuteCommand("yshealth"));
         Assert.True(Echoed("  OK      control.pipe"));
         Assert.Equal(-1, Runtime.Api.Commands.ExecuteCommand("nosuchverb"));
+
+        Assert.Equal(1, Runtime.Api.Commands.ExecuteCommand("/ys control"));
+        Assert.True(Echoed("control pipe: " + Pipe.Value));
+        Assert.Equal(1, Runtime.Api.Commands.ExecuteCommand("/ys control health json"));
+        Assert.True(Echoed("\"side\": \"payload\""));
     }
 }
