@@ -117,6 +117,29 @@ public class HuanicTests
     }
 
     [Fact]
+    public void Huanic_skip_during_a_fixed_wait_ends_that_wait_and_the_next_step_runs()
+    {
+        var dir = Directory.CreateTempSubdirectory("huanic").FullName;
+        var log = new ConcurrentQueue<string>();
+        var said = new ConcurrentQueue<string>();
+        var sink = new LiveIcSink(null, line => { said.Enqueue(line); return true; }, log.Enqueue);
+        var mon = new BradetroIcRunMonitor(null, log.Enqueue);
+        var host = new BradetroIcHost(new BradetroExtension(BradetroStateProviderFactory.Create(null), null, new ScriptApi()), new LiveEncounterContext(), sink, log.Enqueue)
+        { BaseDirectory = dir, Monitor = mon };
+        host.App = new BradetroIcAppCommands(host, mon, null, log.Enqueue);
+        File.WriteAllText(Path.Combine(dir, "wait.json"), "{\"zone\":\"Keep\",\"variants\":[],\"steps\":[{\"wait\":\"ms\",\"limitMs\":6000,\"onTimeout\":\"proceed\",\"stepId\":\"w\"}," +
+            "{\"do\":\"announce\",\"message\":\"after\"}],\"exit\":[]}");
+
+        Assert.Equal(0, host.Command(new[] { "huanic", "run", "wait.json" }));
+        Assert.True(SpinWait.SpinUntil(() => host.ZoneCurrentStep == "w", 5000));
+        var waited = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Equal(0, host.Command(new[] { "huanic", "skip" }));
+        Assert.True(SpinWait.SpinUntil(() => !host.ZoneRunning && host.LastZoneResult != null, 10000));
+        Assert.True(waited.ElapsedMilliseconds < 3000, waited.ElapsedMilliseconds + " ms");
+        Assert.Contains("say after", said);
+    }
+
+    [Fact]
     public void Fleet_reporter_reports_into_the_host_roster_with_the_primary_it_was_told()
     {
         var bus = new RelayBus();

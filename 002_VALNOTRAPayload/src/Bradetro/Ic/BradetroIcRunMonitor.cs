@@ -114,7 +114,8 @@ public sealed class BradetroIcRunMonitor : IIcManualPrompter
 
         public IcStepSupport Classify(IcStep step) => _inner.Classify(step);
         public bool? Test(string kind, string body, IcStepContext ctx) => _inner.Test(kind, body, ctx);
-        public bool WaitCancelled => _inner.WaitCancelled || _stop() || _m.TakeSkip();
+        // The skip is taken first: the wait it ends is the step it skips, not the next one.
+        public bool WaitCancelled => _m.TakeSkip() || _inner.WaitCancelled || _stop();
 
         public IcStepOutcome Execute(IcStep step, IcStepContext ctx)
         {

@@ -316,8 +316,13 @@ public sealed class IcEngine
     private string Wait(IcStep step, IcStepContext ctx)
     {
         var w = step.Wait ?? new IcWait { IsFixed = true };
-        if (w.IsFixed) { ctx.Sleep(w.LimitMs); return null; }
         var until = Environment.TickCount64 + Math.Max(0, w.LimitMs);
+        if (w.IsFixed)
+        {
+            // A fixed wait runs out its time in slices; a stop or a skip ends it, as below.
+            while (Environment.TickCount64 < until && !_sink.WaitCancelled && ctx.Sleep(Math.Min(100, until - Environment.TickCount64))) { }
+            return null;
+        }
         while (true)
         {
             if (Condition(w.Condition, ctx) == true) return null;
