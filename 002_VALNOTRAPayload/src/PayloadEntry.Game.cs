@@ -168,9 +168,22 @@ namespace VALNOTRA.Payload
             {
                 RouteOverlayRenderTick(r);
                 if ((frame++ & 7) != 0) return;
+                // A panel's window is loaded into the HTML overlay when the panel first opens.
+                foreach (var page in _bradetroUi.OpenPages) _bradetroUiHtml.LoadWindow(page);
                 PushIcPanel();
                 PushTravelMap(Runtime.Bradetro != null && PanelActive(Runtime.Bradetro, "travel.html"));
+                PushPanel(() => _radarPanelFeed?.BuildPush(PanelActive(Runtime.Bradetro, "radar.html"), Environment.TickCount64));
+                PushPanel(() => _mapOverlayPanelFeed?.BuildPush(PanelActive(Runtime.Bradetro, "map.html"), Environment.TickCount64));
             };
+        }
+
+        // The radar and map overlay panels: their feed's push, when there is one, to the HTML overlay.
+        private static void PushPanel(Func<string> build)
+        {
+            string js;
+            try { js = build(); } catch { return; }
+            if (string.IsNullOrEmpty(js)) return;
+            try { _bradetroUiHtml.ExecuteJavaScript(js); } catch { }
         }
 
         private static bool PanelActive(BradetroExtension bradetro, string page) => _bradetroUi?.IsOpen(page) == true;

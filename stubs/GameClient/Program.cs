@@ -51,6 +51,11 @@ ClientState.GameCommand = line =>
     string rest = t.Length > verb.Length ? t[(verb.Length + 1)..].Trim() : "";
     switch (verb)
     {
+        // Stands in for a click on a panel's button in the in-game UI: `ui open|close <page>`.
+        case "ui" when rest.Split(' ', 2) is [var op, var page] && op.ToLowerInvariant() is "open" or "close":
+            VALNOTRA.UI.UiPage.Click(page.Trim(), op.ToLowerInvariant() == "open");
+            Console.WriteLine($"[game] ui: {op.ToLowerInvariant()} {page.Trim()}");
+            return true;
         case "say": Chat($"You say, \"{rest}\""); return true;
         case "camp": case "quit": case "exit": Chat("You have been logged out."); quit.Cancel(); return true;
         default: Chat($"Unknown command: '{verb}'"); return false;

@@ -22,13 +22,17 @@ namespace VALNOTRA.Bradetro.Pulse
             _sent = model; _sentAt = nowMs;
             return fn + "(" + model + ");";
         }
+
+        /// <summary>A closed panel forgets what it was sent: it gets the model again when it opens.</summary>
+        protected string Closed() { _sent = null; return null; }
     }
 
-    public sealed class RadarPanelFeed
+    public sealed class RadarPanelFeed : ChangeFeed
     {
         private readonly Func<string> _model;
         public RadarPanelFeed(Func<string> model) { _model = model; }
         public string Latest() => _model();
+        public string BuildPush(bool open, long nowMs) => open ? Push(_model(), nowMs, "radarPanel") : Closed();
 
         public static string BuildModel(float x, float y, float z, float heading, RadarInstance inst, IReadOnlyList<RadarEntity> entities, bool active) =>
             JsonSerializer.Serialize(new
@@ -38,11 +42,12 @@ namespace VALNOTRA.Bradetro.Pulse
             });
     }
 
-    public sealed class MapOverlayPanelFeed
+    public sealed class MapOverlayPanelFeed : ChangeFeed
     {
         private readonly Func<string> _status;
         public MapOverlayPanelFeed(Func<string> status) { _status = status; }
         public string Latest() => _status();
+        public string BuildPush(bool open, long nowMs) => open ? Push(_status(), nowMs, "mapPanel") : Closed();
     }
 
     public sealed class BradetroTravelMapSpot
@@ -128,7 +133,7 @@ namespace VALNOTRA.Bradetro.Pulse
     {
         private readonly Func<string> _latest;
         public BradetroTravelMapFeed(Func<string> latest) { _latest = latest; }
-        public string BuildPush(bool open, long nowMs) => open ? Push(_latest(), nowMs, "travelMap") : null;
+        public string BuildPush(bool open, long nowMs) => open ? Push(_latest(), nowMs, "travelMap") : Closed();
     }
 
     public static class AutoFollowResolver
@@ -166,7 +171,7 @@ namespace VALNOTRA.Bradetro.Pulse
     {
         private readonly Func<bool, string> _model;
         public BradetroIcPanelFeed(Func<bool, string> model) { _model = model; }
-        public string BuildPush(bool open, long nowMs) => open ? Push(_model(open), nowMs, "icPanel") : null;
+        public string BuildPush(bool open, long nowMs) => open ? Push(_model(open), nowMs, "icPanel") : Closed();
     }
 }
 

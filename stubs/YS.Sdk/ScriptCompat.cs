@@ -529,20 +529,68 @@ namespace VALNOTRA.Bradetro.Engines
 
 namespace VALNOTRA.UI
 {
-    /// <summary>The Bradetro UI page host: which panels are open.</summary>
+    /// <summary>The Bradetro UI page host: which panels are open. A click on a panel's button in
+    /// the in-game UI (the stand-in game's console line `ui open|close &lt;page&gt;`) reaches every
+    /// page host the game shows.</summary>
     public sealed class UiPage
     {
+        private static readonly List<UiPage> Shown = new();
         private readonly ConcurrentDictionary<string, bool> _open = new(StringComparer.OrdinalIgnoreCase);
+        public UiPage() { lock (Shown) Shown.Add(this); }
         public bool IsLive { get; set; } = true;
         public bool IsOpen(string page) => _open.TryGetValue(page, out var o) && o;
+        public IReadOnlyList<string> OpenPages => _open.Where(p => p.Value).Select(p => p.Key).ToList();
         public void Set(string page, bool open) => _open[page] = open;
+        public static void Click(string page, bool open) { lock (Shown) foreach (var p in Shown) p.Set(page, open); }
     }
 
-    /// <summary>The HTML overlay: keeps the last script it ran.</summary>
+    /// <summary>The HTML overlay on the game's renderer, which has no page engine here: it keeps
+    /// the windows loaded into it, logs each script it is handed, and answers a script run in a
+    /// window plainly with what that window was handed.</summary>
     public sealed class HtmlOverlay
     {
+        private sealed class Window { public int Handed; public string Last; }
+        private readonly object _gate = new();
+        private readonly Dictionary<string, Window> _windows = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The renderer's log: the game console.</summary>
+        public static Action<string> Log { get; set; } = line => ClientState.ConsoleOut("[renderer] " + line);
         public string LastScript { get; private set; }
         public long Scripts { get; private set; }
-        public void ExecuteJavaScript(string js) { LastScript = js; Scripts++; }
+
+        public void LoadWindow(string name)
+        {
+            lock (_gate) if (!_windows.TryAdd(name, new Window())) return;
+            Log("loaded window " + name);
+        }
+
+        /// <summary>A script for the page: every loaded window sees it.</summary>
+        public void ExecuteJavaScript(string js)
+        {
+            lock (_gate)
+            {
+                LastScript = js; Scripts++;
+                foreach (var w in _windows.Values) { w.Handed++; w.Last = js; }
+            }
+            Log("page <- " + Head(js));
+        }
+
+        /// <summary>Runs a script in a loaded window ("*" the whole page); the answer as JSON, or
+        /// null when no such window is loaded.</summary>
+        public string ExecuteJavaScript(string window, string script)
+        {
+            string answer;
+            lock (_gate)
+            {
+                if (window == "*")
+                    answer = JsonSerializer.Serialize(new { ran = script, windows = _windows.Select(w => new { name = w.Key, handed = w.Value.Handed }) });
+                else if (_windows.TryGetValue(window, out var w))
+                    answer = JsonSerializer.Serialize(new { window, ran = script, handed = w.Handed, last = Head(w.Last) });
+                else return null;
+            }
+            Log(window + " ran " + Head(script) + " -> " + Head(answer));
+            return answer;
+        }
+
+        private static string Head(string s) => s == null || s.Length <= 200 ? s : s[..200] + "... (" + s.Length + " chars)";
     }
 }
