@@ -203,8 +203,12 @@ namespace VALNOTRA.Payload
                     return ControlResponse.Okay("armed=" + (_backgroundInput ? "1" : "0"), "keyguard=0");
                 }
                 case ControlOpcodes.UiJs:
+                {
                     if (!AutomationToolsSetting.IsOn(YsPaths.UserDataDir)) return ControlResponse.Fail(AutomationToolsSetting.RefusalError);
-                    return ControlResponse.Fail("UIJS: no UI window '" + (req.Arg(0) ?? "") + "' is loaded");
+                    // The script runs in the named window of the HTML overlay ("*" the whole page).
+                    string answer = _bradetroUiHtml?.ExecuteJavaScript(req.Arg(0) ?? "", req.Arg(1) ?? "");
+                    return answer != null ? ControlResponse.Okay(answer) : ControlResponse.Fail("UIJS: no UI window '" + (req.Arg(0) ?? "") + "' is loaded");
+                }
                 case ControlOpcodes.QaMouse:
                 {
                     if (!AutomationToolsSetting.IsOn(YsPaths.UserDataDir)) return ControlResponse.Fail(AutomationToolsSetting.RefusalError);

@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Text;
+using System.Text.Json;
+using VALNOTRA.API.Paths;
 using VALNOTRA.Control;
 using VALNOTRA.DirectX;
 using VALNOTRA.Input.Binding;
@@ -157,5 +159,38 @@ public class PayloadTests
         Assert.True(Echoed("control pipe: " + Pipe.Value));
         Assert.Equal(1, Runtime.Api.Commands.ExecuteCommand("/ys control health json"));
         Assert.True(Echoed("\"side\": \"payload\""));
+    }
+
+    [Fact]
+    public void Open_panels_feed_the_renderer_and_UIJS_runs_in_a_loaded_window()
+    {
+        var c = new ControlClient(Pipe.Value, 60000);
+        // 'Allow automation tools' on in a temp user folder; the desktop tests may set theirs meanwhile.
+        if (Environment.GetEnvironmentVariable("YS_USER_DIR") == null)
+            Environment.SetEnvironmentVariable("YS_USER_DIR", Directory.CreateTempSubdirectory("ys-user").FullName);
+        ControlResponse Uijs(string window, string script)
+        {
+            ControlResponse r = null;
+            for (int i = 0; i < 3 && (r == null || AutomationToolsSetting.IsRefusal(r.Error)); i++)
+            {
+                AutomationToolsSetting.Write(YsPaths.UserDataDir, true);
+                r = c.Send(new ControlRequest("UIJS", window, script, "3000"), 5000);
+            }
+            return r;
+        }
+        Assert.Contains("no UI window 'radar.html' is loaded", Uijs("radar.html", "T.frame()").Error);
+
+        VALNOTRA.UI.UiPage.Click("radar.html", true);
+        VALNOTRA.UI.UiPage.Click("map.html", true);
+        for (int i = 0; i < 16; i++) DirectXHookManager.Instance.Present(new Frame());
+        Assert.True(Echoed("[renderer] page <- radarPanel({\"active\":true"));
+        Assert.True(Echoed("[renderer] page <- mapPanel("));
+
+        var read = Uijs("radar.html", "T.read({\"css\":\"#me\"})");
+        Assert.True(read.Ok, read.Error);
+        var answer = JsonDocument.Parse(string.Join(" ", read.Fields)).RootElement;
+        Assert.Equal("T.read({\"css\":\"#me\"})", answer.GetProperty("ran").GetString());
+        Assert.True(answer.GetProperty("handed").GetInt32() > 0);
+        Assert.Contains("map.html", Uijs("*", "T.windows()").Field(0));
     }
 }
