@@ -202,8 +202,12 @@ namespace VALNOTRA.Payload
                     return ControlResponse.Okay("armed=" + (_backgroundInput ? "1" : "0"), "keyguard=0");
                 }
                 case ControlOpcodes.UiJs:
+                {
                     if (!AutomationToolsSetting.IsOn(YsPaths.UserDataDir)) return ControlResponse.Fail(AutomationToolsSetting.RefusalError);
-                    return ControlResponse.Fail("UIJS: no UI window '" + (req.Arg(0) ?? "") + "' is loaded");
+                    // The script runs in the named window of the HTML overlay ("*" the whole page).
+                    string answer = _bradetroUiHtml?.ExecuteJavaScript(req.Arg(0) ?? "", req.Arg(1) ?? "");
+                    return answer != null ? ControlResponse.Okay(answer) : ControlResponse.Fail("UIJS: no UI window '" + (req.Arg(0) ?? "") + "' is loaded");
+                }
                 case ControlOpcodes.QaMouse:
                 {
                     if (!AutomationToolsSetting.IsOn(YsPaths.UserDataDir)) return ControlResponse.Fail(AutomationToolsSetting.RefusalError);
@@ -386,6 +390,26 @@ namespace VALNOTRA.Payload
                         catch (Exception e) { Log("health run failed: " + e.Message); }
                     });
                     // This returns at once; the summary is logged later from the task.
+                    return 1;
+                });
+                // `/ys control` logs the pipe name; `/ys control health [json]` the summary, as
+                // the HEALTH opcode answers it (its args after "health"), also off the host pump.
+                Runtime.Api.Commands.AddCommand("ys", cmdArgs =>
+                {
+                    if (cmdArgs.Length < 2 || !string.Equals(cmdArgs[1], "control", StringComparison.OrdinalIgnoreCase)
+                        || (cmdArgs.Length > 2 && !string.Equals(cmdArgs[2], "health", StringComparison.OrdinalIgnoreCase)))
+                    {
+                        Log("usage: /ys control [health [json]]");
+                        return 0;
+                    }
+                    if (cmdArgs.Length == 2) { Log("control pipe: " + ControlPipeNameForHealth()); return 1; }
+                    var req = new ControlRequest(ControlOpcodes.Health, cmdArgs.Skip(3).ToArray());
+                    System.Threading.Tasks.Task.Run(() =>
+                    {
+                        var r = HandleControlHealth(req);
+                        foreach (string line in (r.Ok ? r.Field(0) ?? "" : r.Error).Split('\n'))
+                            Log(line.TrimEnd('\r'));
+                    });
                     return 1;
                 });
             }
