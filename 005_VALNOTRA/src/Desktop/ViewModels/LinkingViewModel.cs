@@ -68,6 +68,9 @@ public sealed class LinkingViewModel : ObservableBase
         Reload();
         _relay.Changed += OnRelayChanged;
         _relay.BroadcastPausedChanged += OnPausedFromRelay;
+        // Clients report to the host only after they (re)connect, which raises no relay change:
+        // every roster poll rebuilds the rows, so a relink reads "linked" again once they report.
+        _roster.Refreshed += RefreshLinks;
     }
 
     /// <summary>
