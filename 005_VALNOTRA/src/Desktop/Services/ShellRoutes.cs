@@ -35,6 +35,10 @@ public static class ShellRoutes
     /// <summary>The retired RemoteLink page's route.</summary>
     public const string RemoteLink = "RemoteLink";
 
+    /// <summary>The route the setup guide and the health fix name for the game location, which
+    /// Settings' general section holds.</summary>
+    public const string Advanced = "Advanced";
+
     /// <summary>
     /// Decides how to execute a move: a known route that resolves to a Settings section, while
     /// the current location is Settings, swaps the section in place; everything else navigates.
@@ -57,7 +61,8 @@ public static class ShellRoutes
     /// </summary>
     /// <remarks>
     /// <para>"RemoteLink" and "//RemoteLink" resolve to "//Settings" with the
-    /// <see cref="SectionRemote"/> section; a bare page name resolves to "//" + name.</para>
+    /// <see cref="SectionRemote"/> section, "Advanced" to "//Settings" with the general section; a
+    /// bare page name resolves to "//" + name.</para>
     /// <para>".." (back a page) and anything unknown pass through unchanged.</para>
     /// </remarks>
     public static ShellTarget Resolve(string route)
@@ -66,6 +71,8 @@ public static class ShellRoutes
         // match is exact and case-sensitive.
         if (route == RemoteLink || route == "//RemoteLink")
             return new("//Settings", SectionRemote);
+        if (route == Advanced)
+            return new("//Settings", "general");
 
         // Only a bare tab name gains the "//" prefix. "//Launch" falls through unchanged, and
         // "launch" is not a tab.
@@ -78,7 +85,7 @@ public static class ShellRoutes
     }
 
     /// <summary>
-    /// Whether a route names a destination (a tab page, a pushed page, or RemoteLink).
+    /// Whether a route names a destination (a tab page, a pushed page, RemoteLink or Advanced).
     /// ".." also counts as known; empty and anything else return false.
     /// </summary>
     public static bool IsKnown(string route)
