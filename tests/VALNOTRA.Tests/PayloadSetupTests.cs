@@ -22,7 +22,7 @@ public sealed class PayloadSetupTests : IDisposable
     [Fact]
     public void RuntimeGate_ReadsThePayloadsRuntimeconfig()
     {
-        var probe = Probe("/dn/host/fxr/10.0.1/hostfxr.dll", "/dn/shared/Microsoft.NETCore.App/10.0.2/x", "/dn/shared/Microsoft.NETCore.App/9.0.9/x");
+        var probe = Probe("/dn/host/fxr/10.0.1/" + DotNetRuntimeProbe.HostFxrName, "/dn/shared/Microsoft.NETCore.App/10.0.2/x", "/dn/shared/Microsoft.NETCore.App/9.0.9/x");
         string? Config(string p) => p.EndsWith(RuntimeGate.RuntimeConfigName)
             ? """{"runtimeOptions":{"framework":{"name":"Microsoft.NETCore.App","version":"10.0.0"}}}""" : null;
 

@@ -10,7 +10,7 @@ public sealed record RuntimeProbeResult(
     /// (<c>DOTNET_ROOT_X64</c>/<c>DOTNET_ROOT</c>/<c>registry</c>/<c>default</c>), and what was wrong with
     /// the env var if one was set.</summary>
     string RootSource,
-    /// <summary>The highest version directory under <c>host/fxr</c> that has a <c>hostfxr.dll</c>.</summary>
+    /// <summary>The highest version directory under <c>host/fxr</c> that has the host resolver (<see cref="DotNetRuntimeProbe.HostFxrName"/>).</summary>
     string? HostFxrVersion,
     /// <summary>The runtime requirements probed.</summary>
     IReadOnlyList<RuntimeRequirement> Requirements,
@@ -44,18 +44,24 @@ public sealed class DotNetRuntimeProbe
         Func<string, bool> FileExists,
         /// <summary>Names (not paths) of the direct subdirectories of a folder.</summary>
         Func<string, IEnumerable<string>> ChildDirectoryNames);
-    /// <summary>The live probe: real env vars, the registry, <see cref="Directory"/>/<see cref="File"/>.</summary>
+    /// <summary>The live probe: real env vars, the registry, <see cref="Directory"/>/<see cref="File"/>. Off
+    /// Windows the dotnet host's own places stand for the registry and Program Files: the
+    /// <c>/etc/dotnet/install_location</c> file and <c>/usr/share</c> (<c>/usr/local/share</c> on macOS).</summary>
     public static DotNetRuntimeProbe System { get; } = new(new Seams(
         GetEnv: Environment.GetEnvironmentVariable,
-        RegisteredX64InstallLocation: ReadRegisteredX64InstallLocation,
-        ProgramFiles64: static () =>
-            Environment.GetEnvironmentVariable("ProgramW6432") is { Length: > 0 } v ? v
+        RegisteredX64InstallLocation: OperatingSystem.IsWindows() ? ReadRegisteredX64InstallLocation : ReadInstallLocationFile,
+        ProgramFiles64: static () => !OperatingSystem.IsWindows() ? (OperatingSystem.IsMacOS() ? "/usr/local/share" : "/usr/share")
+            : Environment.GetEnvironmentVariable("ProgramW6432") is { Length: > 0 } v ? v
             : Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
         DirectoryExists: Directory.Exists,
         FileExists: File.Exists,
         ChildDirectoryNames: static dir => !Directory.Exists(dir)
             ? []
             : Directory.EnumerateDirectories(dir).Select(Path.GetFileName).Where(n => n is not null)!));
+
+    /// <summary>The host resolver's file name under <c>host/fxr/&lt;version&gt;</c> on this system.</summary>
+    public static readonly string HostFxrName = OperatingSystem.IsWindows() ? "hostfxr.dll"
+        : OperatingSystem.IsMacOS() ? "libhostfxr.dylib" : "libhostfxr.so";
 
     /// <summary>The official download page for the runtime bundle.</summary>
     public const string DownloadUrl = "https://dotnet.microsoft.com/download/dotnet/10.0";
@@ -75,10 +81,10 @@ public sealed class DotNetRuntimeProbe
         if (root is not null)
         {
             // Versions are ordered by parsed value, not by name, so "10.0.0" ranks above "9.0.0".
-            // Folders without a hostfxr.dll are skipped, so an empty version folder never counts
+            // Folders without a hostfxr are skipped, so an empty version folder never counts
             // as found.
             hostfxr = SafeChildren(Path.Combine(root, "host", "fxr"))
-                .Where(v => TryParseVersion(v, out _) && _os.FileExists(Path.Combine(root, "host", "fxr", v, "hostfxr.dll")))
+                .Where(v => TryParseVersion(v, out _) && _os.FileExists(Path.Combine(root, "host", "fxr", v, HostFxrName)))
                 .OrderByDescending(v => ParseOrZero(v))
                 .FirstOrDefault();
             // Framework keys ignore case, so a repeated requirement overwrites the earlier entry
@@ -204,6 +210,12 @@ public sealed class DotNetRuntimeProbe
             return Array.Empty<string>();
         }
     }
+
+    /// <summary>The dotnet host's install location file off Windows: the x64 one first, then the plain
+    /// one; its first line is the root.</summary>
+    static string? ReadInstallLocationFile() =>
+        new[] { "/etc/dotnet/install_location_x64", "/etc/dotnet/install_location" }
+            .Where(File.Exists).Select(f => File.ReadLines(f).FirstOrDefault()).FirstOrDefault();
 
     static string? ReadRegisteredX64InstallLocation()
     {
