@@ -352,9 +352,10 @@ public sealed class OnboardingViewModel : ObservableBase
         {
             case OnboardingStepKind.AddCharacter when Characters is not null:
             {
-                // An untouched new form is skipped when characters already exist. With no rows,
-                // Save runs even on an empty form so that its validation explains what is missing.
-                bool empty = Characters.IsNew
+                // An untouched new form, or none (the step opens none once characters exist), is
+                // skipped when characters already exist. With no rows, Save runs even on an empty
+                // form so that its validation explains what is missing.
+                bool empty = !Characters.IsEditing || Characters.IsNew
                     && string.IsNullOrWhiteSpace(Characters.EditName)
                     && string.IsNullOrWhiteSpace(Characters.EditAccountName)
                     && string.IsNullOrEmpty(Characters.EditPassword);
