@@ -39,9 +39,10 @@ public partial class SquadEditPage : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
-        // Read on every appearance, so a squad chosen elsewhere is loaded each time the page is
-        // shown.
+        // Taken once per choice, so a squad chosen elsewhere is loaded when the page opens, and a
+        // form or dialog closing over the page does not reload it over unsaved edits.
         string? squad = LaunchViewModel.PendingEditSquad;
+        LaunchViewModel.PendingEditSquad = null;
         if (squad != null) (BindingContext as SquadEditViewModel)?.Load(squad);
     }
 }
