@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
@@ -74,6 +75,43 @@ public class DesktopAppTests(HeadlessUi fx)
             Assert.IsType(page, shown);
             if (vm != null) Assert.IsType(vm, ui.Invoke(() => shown.BindingContext));
         }
+    }
+
+    private static Shell OpenApp(HeadlessDispatcher ui) => ui.Invoke(() => Application.Current?.Windows.FirstOrDefault()?.Page as Shell
+        ?? (Shell)HeadlessPlatform.Open(VALNOTRA.Desktop.MauiProgram.CreateMauiApp(), () => { }).Page!);
+
+    [Fact]
+    public async Task Pick_game_location_fix_opens_the_settings_section_with_the_game_location()
+    {
+        var ui = fx.Ui;
+        var shell = OpenApp(ui);
+        var services = HeadlessPlatform.Current!.Services;
+        await ui.Invoke(() => shell.GoToAsync("//Settings")).WaitAsync(TimeSpan.FromSeconds(10));
+        var vm = ui.Invoke(() => (SettingsViewModel)shell.CurrentPage.BindingContext);
+        ui.Invoke(() => { vm.ShowSectionCommand.Execute(SettingsViewModel.SecAdvanced); return 0; });
+        await ui.Invoke(() => services.GetRequiredService<HealthFixes>().PickGame!()).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(SettingsViewModel.SecGeneral, ui.Invoke(() => vm.Section));
+        await ui.Invoke(() => shell.GoToAsync("//Launch")).WaitAsync(TimeSpan.FromSeconds(10));
+        await ui.Invoke(() => services.GetRequiredService<HealthFixes>().PickGame!()).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.IsType<SettingsPage>(ui.Invoke(() => shell.CurrentPage));
+    }
+
+    [Fact]
+    public async Task Squad_editor_keeps_unsaved_edits_when_a_dialog_over_it_closes()
+    {
+        var ui = fx.Ui;
+        var shell = OpenApp(ui);
+        var name = "Edit " + Guid.NewGuid().ToString("N")[..6];
+        Assert.True(HeadlessPlatform.Current!.Services.GetRequiredService<TeamStore>().AddTeam(new VALNOTRA.Desktop.Models.Team { Name = name }));
+        LaunchViewModel.PendingEditSquad = name;
+        await ui.Invoke(() => shell.GoToAsync("SquadEdit")).WaitAsync(TimeSpan.FromSeconds(10));
+        var vm = ui.Invoke(() => (SquadEditViewModel)shell.CurrentPage.BindingContext);
+        Assert.Equal(name, ui.Invoke(() => vm.SquadName));
+        ui.Invoke(() => vm.SquadName = "Renamed");
+        await ui.Invoke(() => shell.Navigation.PushModalAsync(new ContentPage())).WaitAsync(TimeSpan.FromSeconds(10));
+        await ui.Invoke(() => shell.Navigation.PopModalAsync()).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("Renamed", ui.Invoke(() => vm.SquadName));
+        await ui.Invoke(() => shell.GoToAsync("..")).WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]

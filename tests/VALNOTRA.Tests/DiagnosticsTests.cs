@@ -54,6 +54,9 @@ public sealed class DiagnosticsTests : IDisposable
         var limited = await sender.SendAsync(Path.Combine(_dir, "r.zip"), "again", CancellationToken.None);
         Assert.Equal("Report_ErrLimit", limited.ErrorKey);
         Assert.Single(ledger.Entries());
+        // Every failure the sender names reads as words on the report page, not as "an unexpected problem".
+        foreach (var key in new[] { "Report_ErrNetwork", "Report_ErrLimit", "Report_ErrOff", "Report_ErrTooLarge", "Report_ErrOther" })
+            Assert.NotEqual(key, VALNOTRA.Desktop.Localization.LocalizationResourceManager.Current[key]);
     }
 
     [Fact]

@@ -47,4 +47,14 @@ public sealed class ReleaseNotesTests
         }
         finally { Directory.Delete(app, true); }
     }
+
+    [Fact]
+    public void This_build_ships_its_notes_beside_the_app()
+    {
+        var info = typeof(VALNOTRA.Desktop.MauiProgram).Assembly
+            .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
+            .OfType<System.Reflection.AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion;
+        var version = VALNOTRA.Desktop.Services.AboutInfo.ParseInformationalVersion(info).Version;
+        Assert.True(ReleaseNotesBook.Load(AppContext.BaseDirectory, version).HasNotes);
+    }
 }

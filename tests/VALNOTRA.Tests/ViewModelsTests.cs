@@ -1,3 +1,4 @@
+using VALNOTRA.Bradetro.Relay;
 using VALNOTRA.Control;
 using VALNOTRA.Desktop.Diagnostics.Logs;
 using VALNOTRA.Detection;
@@ -174,6 +175,10 @@ public sealed class ViewModelsTests : IDisposable
         await vm.NextCmd.ExecuteAsync(null);
         Assert.True(vm.ShowSquad);
         Assert.NotNull(new AccountStore(P("accounts.json")).FindByAccountName("acct1"));
+        vm.Go(1);                                             // a character saved, its form closed: no form opens
+        await chars.CancelCmd.ExecuteAsync(null);
+        await vm.NextCmd.ExecuteAsync(null);
+        Assert.True(vm.ShowSquad);
 
         await vm.NextCmd.ExecuteAsync(null);                  // finish (confirmed past what is still blocked here)
         Assert.Equal(OnboardingOutcome.Completed, state.Load()!.Outcome);
@@ -194,6 +199,35 @@ public sealed class ViewModelsTests : IDisposable
         await vm.AddCmd.ExecuteAsync(null);
         Assert.Contains("SETBIND assist ctrl+f1 assist me", game.Got);
         Assert.Equal("assist", new BindStore(P("binds.json")).Binds.Single().Name);
+    }
+
+    [Fact]
+    public async Task Linking_RelinkReadsLinkedAgainOnceTheClientReportsToTheNewHost()
+    {
+        using var game = new LiveClient();
+        var roster = new SessionRoster(game, ControlClientAdapter.ForPid);
+        var pipe = "ysl" + Guid.NewGuid().ToString("N")[..8];
+        using var relay = new SquadRelayManager(setEnv: _ => { }) { SampleDataRun = () => false };
+        Assert.True(relay.Apply(true, pipe).Hosting);
+        var vm = new LinkingViewModel(new LinkConfigStore(P("link.json")), relay, roster, new AccountStore(P("accounts.json")), new ScriptedDialogs());
+        var bus = new RelayBus();
+        using var client = RelayService.CreateClient(bus, pipe);
+        var reporter = new FleetClientReporter(bus, new FleetPrimary(bus), () => "Aria", () => "Aria", () => "", null, () => new FleetVitals());
+        ((NamedPipeRelayClient)client.Transport).Connected += reporter.NoteConnected;   // as the payload wires it
+        reporter.Start();
+        client.Start();
+
+        async Task Reported()
+        {
+            await Until(() => { reporter.Pump(); return relay.ConnectedClients.Count == 1; });
+            await roster.RefreshAsync();
+        }
+        await Reported();
+        Assert.Equal("1 of 1 linked.", vm.LinkSummary);
+        await vm.RelinkAllCmd.ExecuteAsync(null);
+        Assert.Equal("0 of 1 linked.", vm.LinkSummary);
+        await Reported();                                      // the roster's next poll, not a relay change
+        Assert.Equal("1 of 1 linked.", vm.LinkSummary);
     }
 
     [Fact]
