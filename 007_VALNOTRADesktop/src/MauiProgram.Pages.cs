@@ -11,6 +11,7 @@ using VALNOTRA.Desktop.Dialogs;
 using VALNOTRA.Desktop.Notifications;
 using VALNOTRA.Desktop.RemoteLink;
 using VALNOTRA.Desktop.Health;
+using VALNOTRA.Desktop.Ic;
 using VALNOTRA.Desktop.Localization;
 using VALNOTRA.Desktop.Pages;
 using VALNOTRA.Desktop.Services;
@@ -32,7 +33,8 @@ public static partial class MauiProgram
                 DesktopPlatform.Toasts(tray), sp.GetRequiredService<AccountStore>(),
                 sp.GetRequiredService<AppSessionRelauncher>().RelaunchAsync,
                 name => sp.GetRequiredService<SessionRoster>().Entries.Any(e => string.Equals(e.Character, name, StringComparison.OrdinalIgnoreCase)),
-                text: sp.GetRequiredService<Func<string, string>>())));
+                text: sp.GetRequiredService<Func<string, string>>())
+            { RelaunchNotify = sp.GetRequiredService<NotificationHub>().OnRelaunch }));
         s.AddSingleton<IToastNotifier>(sp => new TrayToasts(() => DesktopPlatform.Toasts(sp.GetRequiredService<TrayService>())));
 
         // View models the container builds from the services above (text, navigate, ui included).
@@ -56,12 +58,12 @@ public static partial class MauiProgram
         s.AddSingleton<HealthViewModel>();
         s.AddSingleton(sp => new LayoutsViewModel(sp.GetRequiredService<LayoutStore>(), sp.GetRequiredService<TeamStore>(),
             sp.GetRequiredService<IDialogService>(), sp.GetRequiredService<IUiDispatcher>(), sp.GetRequiredService<Func<string, string>>(),
-            ScreenCatalog.Screens));
+            ScreenCatalog.Screens, arranger: sp.GetRequiredService<LayoutArranger>()));
         s.AddSingleton(sp => new SessionsViewModel(sp.GetRequiredService<ControlCenterViewModel>(), sp.GetRequiredService<TeamStore>(),
             sp.GetRequiredService<IDialogService>(), sp.GetRequiredService<IPrimaryAnnouncer>(), sp.GetRequiredService<IUiDispatcher>(),
             sp.GetRequiredService<Func<string, string>>(), sp.GetRequiredService<Func<string, Task>>(), () => DesktopLog.Default.Tail(200),
             launch: sp.GetRequiredService<LaunchFlow>(), squad: sp.GetRequiredService<SquadViewModel>(),
-            dash: sp.GetRequiredService<DashboardViewModel>(), ops: sp.GetRequiredService<SquadOps>()));
+            dash: sp.GetRequiredService<DashboardViewModel>(), ops: sp.GetRequiredService<SquadOps>(), arranger: sp.GetRequiredService<LayoutArranger>()));
         s.AddSingleton(sp =>
         {
             var flow = sp.GetRequiredService<LaunchFlow>();
@@ -200,7 +202,23 @@ public static partial class MauiProgram
         started("update checks", () => sp.GetRequiredService<UpdateService>().StartPeriodicChecks());
         started("client exit recorder", () => DiagnosticsWiring.AttachClientExitRecorder(sp.GetRequiredService<SessionRoster>(),
             sp.GetRequiredService<SessionHealthMonitor>(), Version, m => DesktopLog.Default.Info("crash", m)));
-        started("notifications", () => sp.GetRequiredService<NotificationHub>());
+        started("notifications", () =>
+        {
+            // A client's "report this run" opens the report page with the named IC run report; its
+            // "report a problem" opens the report page for that client.
+            var hub = sp.GetRequiredService<NotificationHub>();
+            var reports = sp.GetRequiredService<ReportProblemLauncher>();
+            var runReports = new IcRunReportRequest(IcRunReportRequest.Dir(), paths => reports.ShowAsync(30, attachments: paths));
+            hub.RunReportRequested += (_, _, name) => runReports.Handle(name);
+            hub.ReportProblemRequested += (pid, character) => _ = reports.ShowForClientAsync(pid, character);
+        });
+        // Hotkey binds and the pause-key bind reach clients that join later, Settings or Linking opened or not.
+        started("bind pushes to joining clients", () =>
+        {
+            sp.GetRequiredService<BindManagerViewModel>();
+            var pauseBinds = sp.GetRequiredService<BroadcastPauseBinds>();
+            sp.GetRequiredService<SessionRoster>().Refreshed += () => pauseBinds.SyncAsync();
+        });
         started("automatic reports", () => sp.GetRequiredService<AutoReportService>().Start(TimeSpan.FromMinutes(2), TimeSpan.FromHours(1)));
         started("install check-in", () => sp.GetRequiredService<InstallCheckInClient>().Start(TimeSpan.FromSeconds(30)));
     }

@@ -119,7 +119,15 @@ public static partial class MauiProgram
         s.AddSingleton<IPrimaryAnnouncer>(sp => new PrimaryAnnouncementService(sp.GetRequiredService<SquadRelayManager>()));
         s.AddSingleton(sp => new SessionRoster(sp.GetRequiredService<IGameProcessControl>(),
             sp.GetRequiredService<Func<int, ISessionControl>>(), sp.GetRequiredService<IUiDispatcher>(),
-            text: sp.GetRequiredService<Func<string, string>>()));
+            collectPerf: true, text: sp.GetRequiredService<Func<string, string>>()));
+        // Layouts applied to the running squads' windows (the Layouts page and the Sessions page's arrange).
+        s.AddSingleton(sp =>
+        {
+            var roster = sp.GetRequiredService<SessionRoster>();
+            return new LayoutArranger(sp.GetRequiredService<TeamStore>(), sp.GetRequiredService<LayoutStore>(),
+                sp.GetRequiredService<IWindowMover>(), () => roster.Entries.ToList().Select(e => new LiveSessionRef(e.Pid, e.Hwnd, e.Character, e.Account)).ToList(),
+                ScreenCatalog.Screens, sp.GetRequiredService<IWindowStyler>(), sp.GetRequiredService<Func<string, string>>());
+        });
         s.AddSingleton(sp => new SessionActions(sp.GetRequiredService<IGameProcessControl>(),
             sp.GetRequiredService<Func<int, ISessionControl>>(), sp.GetRequiredService<IWindowFocuser>(),
             sp.GetRequiredService<Func<string, string>>()));
@@ -147,7 +155,8 @@ public static partial class MauiProgram
             { InterLaunchDelayMs = sp.GetRequiredService<AppSettings>().WaitBetweenCharactersMs });
         s.AddSingleton(sp => new SquadOps(sp.GetRequiredService<LaunchFlow>(), sp.GetRequiredService<TeamStore>(),
             sp.GetRequiredService<AccountStore>(), sp.GetRequiredService<IGameProcessControl>(),
-            sp.GetRequiredService<Func<int, ISessionControl>>(), sp.GetRequiredService<Func<string, string>>()));
+            sp.GetRequiredService<Func<int, ISessionControl>>(), sp.GetRequiredService<Func<string, string>>(),
+            sp.GetRequiredService<SessionHealthMonitor>()));
         s.AddSingleton(sp => new AppSessionRelauncher(sp.GetRequiredService<TeamLaunchCoordinator>(), sp.GetRequiredService<AccountStore>(),
             sp.GetRequiredService<GameInstanceService>(), sp.GetRequiredService<LaunchFlow>()));
         s.AddSingleton(sp => new McpHostService(sp.GetRequiredService<AppSettings>(), sp.GetRequiredService<ILoggerFactory>(),

@@ -16,11 +16,13 @@ public sealed class SquadOps
     private readonly IGameProcessControl _procs;
     private readonly Func<int, ISessionControl> _controlFor;
     private readonly Func<string, string>? _text;
+    private readonly SessionHealthMonitor? _health;
 
     public SquadOps(LaunchFlow flow, TeamStore teams, AccountStore accounts, IGameProcessControl procs,
-        Func<int, ISessionControl> controlFor, Func<string, string>? text = null)
+        Func<int, ISessionControl> controlFor, Func<string, string>? text = null, SessionHealthMonitor? health = null)
     {
         _flow = flow; _teams = teams; _accounts = accounts; _procs = procs; _controlFor = controlFor; _text = text;
+        _health = health;
     }
 
     /// <summary>Seconds a camped client gets to exit before it is stopped.</summary>
@@ -98,8 +100,17 @@ public sealed class SquadOps
         return MarkedClients.Find(_procs).Where(p => want.Contains(MarkedClients.ParseMarker(p.WindowTitle).Character)).Select(p => p.Pid).ToHashSet();
     }
 
-    private MarkedClientCloser.Result Close(HashSet<int> pids) => MarkedClientCloser.Close(_procs, pids,
-        pid => { try { return _controlFor(pid).Exec("camp desktop").Ok; } catch { return false; } },
-        Sleep, GraceSec, m => DesktopLog.Default.Info("squad-ops", m),
-        pid => { try { return SwimmingProbe.Probe(_controlFor(pid)); } catch { return null; } });
+    private MarkedClientCloser.Result Close(HashSet<int> pids)
+    {
+        // The exits are announced first, so the health watch logs them as closes (no lost-session
+        // alert, no auto-relaunch); a client still running afterwards is withdrawn.
+        foreach (var pid in pids) _health?.ExpectExit(pid);
+        var r = MarkedClientCloser.Close(_procs, pids,
+            pid => { try { return _controlFor(pid).Exec("camp desktop").Ok; } catch { return false; } },
+            Sleep, GraceSec, m => DesktopLog.Default.Info("squad-ops", m),
+            pid => { try { return SwimmingProbe.Probe(_controlFor(pid)); } catch { return null; } });
+        foreach (var pid in pids.Where(p => !r.Exited.Contains(p) && !r.Forced.Contains(p) && !r.ForcedSwimming.Contains(p)))
+            _health?.CancelExpectedExit(pid);
+        return r;
+    }
 }
