@@ -18,7 +18,7 @@ public partial class KeyMapsSection : ContentView
         // Header: intro text and "new keymap" button.
         var header = new Grid
         {
-            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             ColumnSpacing = 12
         };
         var intro = new Label { Style = (Style)Res("PageIntro"), VerticalOptions = LayoutOptions.End };
@@ -28,6 +28,10 @@ public partial class KeyMapsSection : ContentView
         newKeyMap.SetBinding(Button.TextProperty, Tr("KeyMaps_NewKeyMap"));
         newKeyMap.SetBinding(Button.CommandProperty, static (KeyMapsViewModel vm) => vm.AddKeyMapCmd);
         header.Add(newKeyMap, 1);
+        var sendKey = new Button { Style = (Style)Res("BtnSecondary") };
+        sendKey.SetBinding(Button.TextProperty, Tr("Km_SendKeyTitle"));
+        sendKey.SetBinding(Button.CommandProperty, static (KeyMapsViewModel vm) => vm.SendKeyCmd);
+        header.Add(sendKey, 2);
         root.Add(header);
 
         root.Add(new BoxView { Style = (Style)Res("Hairline") });
@@ -198,6 +202,27 @@ public partial class KeyMapsSection : ContentView
         send.SetBinding(Button.CommandProperty, static (KeyMapsViewModel vm) => vm.TrySendCmd);
         tryRow.Add(send, 1);
         stepsColumn.Add(tryRow);
+
+        // The key sent to a chosen target: "Send to" and the action's keystrokes fired there.
+        var fireRow = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
+            ColumnSpacing = 10,
+            MinimumHeightRequest = 48
+        };
+        var sendToLabel = new Label { Style = (Style)Res("RowDetail"), VerticalOptions = LayoutOptions.Center };
+        sendToLabel.SetBinding(Label.TextProperty, Tr("KeyMaps_SendTo"));
+        fireRow.Add(sendToLabel, 0);
+        var sendToPicker = new Picker { WidthRequest = 180, VerticalOptions = LayoutOptions.Center };
+        sendToPicker.SetBinding(SemanticProperties.DescriptionProperty, Tr("KeyMaps_SendTo"));
+        sendToPicker.SetBinding(Picker.ItemsSourceProperty, static (KeyMapsViewModel vm) => vm.BroadcastTargets);
+        sendToPicker.SetBinding(Picker.SelectedItemProperty, static (KeyMapsViewModel vm) => vm.SelectedBroadcastTarget);
+        fireRow.Add(sendToPicker, 1);
+        var fire = new Button { Style = (Style)Res("BtnSecondary"), VerticalOptions = LayoutOptions.Center };
+        fire.SetBinding(Button.TextProperty, Tr("Km_FireAction"));
+        fire.SetBinding(Button.CommandProperty, static (KeyMapsViewModel vm) => vm.FireActionCmd);
+        fireRow.Add(fire, 2);
+        stepsColumn.Add(fireRow);
         columns.Add(stepsColumn, 2);
 
         root.Add(columns);
