@@ -97,6 +97,7 @@ public class CliSquadTests
         using var cts = new CancellationTokenSource();
         _ = Task.Run(() => CliPipe.Serve(Get<SquadOps>().ExecuteAsync, cts.Token, pipe));
         Task<string?> Send(CliVerb v, string arg = "") => CliPipe.TrySendAsync(new CliCommand(v, arg), pipe, 5000, 180_000);
+        var health = Get<SessionHealthMonitor>();
         try
         {
             Assert.Equal("ok: Squad 'Alpha': launched 2/2, in world 2/2", await Send(CliVerb.LaunchSquad, "Alpha"));
@@ -108,10 +109,19 @@ public class CliSquadTests
             var roster = Get<SessionRoster>();
             await roster.RefreshAsync();
             Assert.Equal(new[] { "Ann", "Bob" }, roster.Entries.Select(e => e.Character).Order());
+            // The roster collects PERF, and the arranger puts a moved window back on its slot.
+            Assert.All(roster.Entries, e => Assert.True(e.Status.Perf.Available, e.Status.Perf.Error));
+            var ann = roster.Entries.Single(e => e.Character == "Ann");
+            Get<IWindowMover>().Move(ann.Hwnd, 100, 50, 640, 480);
+            Get<LayoutArranger>().Arrange(team);
+            Assert.Equal((0, 0, 960, 1080), StandInWindowRows.Find(ann.Hwnd) is { } row ? (row.X, row.Y, row.Width, row.Height) : default);
 
             Assert.Equal("error: 'Zed' is in no squad and under no saved account", await Send(CliVerb.Relaunch, "Zed"));
             Get<SquadOps>().GraceSec = 2;
             Assert.Equal("ok: closed 2 of 2 client(s) of squad 'Alpha'", await Send(CliVerb.CloseSquad, "Alpha"));
+            // The health watch counts the squad's exits as closes: no lost session, nothing for auto-relaunch.
+            await roster.RefreshAsync();
+            Assert.Equal((0, 2), (health.LostCount, health.Events.Count(e => e.Kind == SessionHealthKind.Closed)));
             Assert.Equal("ok: no marked clients running", await Send(CliVerb.List));
         }
         finally

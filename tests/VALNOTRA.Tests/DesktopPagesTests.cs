@@ -156,6 +156,48 @@ public class DesktopPagesTests(HeadlessUi fx)
     }
 
     [Fact]
+    public async Task Settings_hotkey_switch_turns_a_bind_off_and_Replace_opens_the_bind_form()
+    {
+        var page = await Open<SettingsPage>("//Settings");
+        var binds = Service<BindManagerViewModel>();
+        Service<BindStore>().Add(new HotkeyBind { Name = "wave", Combo = "ctrl+w", Command = "say wave" });
+        fx.Ui.Invoke(() => { binds.Reload(); return 0; });
+        fx.Ui.Invoke(() => Tree(page).OfType<CheckBox>().First(c => SemanticProperties.GetDescription(c) == "wave").IsChecked = false);
+        await Until(() => new BindStore().Find("wave")?.Enabled == false);
+        Press(page, binds.ReplaceCmd, binds.PayloadDefaults[0]);
+        await CloseModal<FormModalPage>(form => ((IButtonController)Tree(form).OfType<Button>().First(b => b.Text == "Cancel")).SendClicked());
+    }
+
+    [Fact]
+    public async Task A_relaunch_outcome_reaches_the_history_and_a_client_report_request_opens_the_report_page()
+    {
+        App();
+        Seed("acct-rl", "Relan", "Relaunch me");
+        var alerts = Service<AlertSettings>();
+        alerts.AutoRelaunchEnabled = true;
+        try
+        {
+            // No game is set up here, so the relaunch fails; its outcome is still a notification.
+            Service<SessionHealthMonitor>().RecoveryHook!(new SessionHealthEvent(DateTime.UtcNow, SessionHealthKind.Lost, 999999, "Relan", "Relan", "Antonia"));
+            await Until(() => Service<VALNOTRA.Desktop.Notifications.NotificationHub>().History.Entries
+                .Any(e => e.AlertId == "system.relaunch_failed" && e.Character == "Relan"));
+        }
+        finally { alerts.AutoRelaunchEnabled = false; }
+        Service<VALNOTRA.Desktop.Notifications.NotificationHub>().OnClientAlerts(0, "Relan",
+            [new VALNOTRA.Control.ClientAlert { Id = "bradetro.overlay.report_problem" }]);
+        await CloseModal<ReportProblemPage>(report => ((VALNOTRA.Desktop.Diagnostics.Bundle.ReportProblemViewModel)report.BindingContext).CloseCmd.Execute(null));
+    }
+
+    /// <summary>Waits for the modal page of type <typeparamref name="T"/>, closes it as its user would and waits until it is gone.</summary>
+    private async Task CloseModal<T>(Action<T> close) where T : Page
+    {
+        T? modal = null;
+        await Until(() => (modal = fx.Ui.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.OfType<T>().FirstOrDefault())) != null);
+        fx.Ui.Invoke(() => { close(modal!); return 0; });
+        await Until(() => fx.Ui.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.Count) == 0);
+    }
+
+    [Fact]
     public async Task Notifications_send_a_test_to_the_ntfy_stand_in()
     {
         var store = Directory.CreateTempSubdirectory("ntfy-").FullName;
