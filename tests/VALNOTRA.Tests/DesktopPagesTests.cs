@@ -138,6 +138,9 @@ public class DesktopPagesTests(HeadlessUi fx)
         var name = vm.SelectedLayout!.Name;
         Press(page, vm.SaveCmd);
         await Until(() => new LayoutStore().FindLayout(name)?.Slots.Count == vm.SelectedLayout!.Slots.Count);
+        // Applying to running windows reaches the arranger (no squad uses a new layout).
+        Press(page, vm.ApplyRunningCmd);
+        await Until(() => vm.Status == $"No squad uses the layout '{name}'.");
     }
 
     [Fact]
@@ -183,9 +186,22 @@ public class DesktopPagesTests(HeadlessUi fx)
                 .Any(e => e.AlertId == "system.relaunch_failed" && e.Character == "Relan"));
         }
         finally { alerts.AutoRelaunchEnabled = false; }
-        Service<VALNOTRA.Desktop.Notifications.NotificationHub>().OnClientAlerts(0, "Relan",
-            [new VALNOTRA.Control.ClientAlert { Id = "bradetro.overlay.report_problem" }]);
+        var hub = Service<VALNOTRA.Desktop.Notifications.NotificationHub>();
+        hub.OnClientAlerts(0, "Relan", [new VALNOTRA.Control.ClientAlert { Id = "bradetro.overlay.report_problem" }]);
         await CloseModal<ReportProblemPage>(report => ((VALNOTRA.Desktop.Diagnostics.Bundle.ReportProblemViewModel)report.BindingContext).CloseCmd.Execute(null));
+        // A "report this run" request opens the report page with the named IC run report attached.
+        var run = Path.Combine(VALNOTRA.Desktop.Ic.IcRunReportRequest.Dir(), "run-1.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(run)!);
+        File.WriteAllText(run, "run report");
+        hub.OnClientAlerts(0, "Relan", [new VALNOTRA.Control.ClientAlert { Id = "bradetro.instances.report_run", Body = "run-1.txt" }]);
+        IReadOnlyList<string> attached = [];
+        await CloseModal<ReportProblemPage>(report =>
+        {
+            var vm = (VALNOTRA.Desktop.Diagnostics.Bundle.ReportProblemViewModel)report.BindingContext;
+            attached = vm.Attachments;
+            vm.CloseCmd.Execute(null);
+        });
+        Assert.Equal([run], attached);
     }
 
     /// <summary>Waits for the modal page of type <typeparamref name="T"/>, closes it as its user would and waits until it is gone.</summary>
