@@ -182,6 +182,9 @@ public class DesktopPagesTests(HeadlessUi fx)
         var name = vm.SelectedLayout!.Name;
         Press(page, vm.SaveCmd);
         await Until(() => new LayoutStore().FindLayout(name)?.Slots.Count == vm.SelectedLayout!.Slots.Count);
+        // Applying to running windows reaches the arranger (no squad uses a new layout).
+        Press(page, vm.ApplyRunningCmd);
+        await Until(() => vm.Status == $"No squad uses the layout '{name}'.");
     }
 
     [Fact]
@@ -197,6 +200,61 @@ public class DesktopPagesTests(HeadlessUi fx)
         fx.Ui.Invoke(() => Tree(page).OfType<CheckBox>().First(c =>
             SemanticProperties.GetDescription(c) == LocalizationResourceManager.Current["Settings_CloseClientsOnExit"]).IsChecked = !was);
         await Until(() => new AppSettingsStore().Load().CloseClientsOnExit == !was);
+    }
+
+    [Fact]
+    public async Task Settings_hotkey_switch_turns_a_bind_off_and_Replace_opens_the_bind_form()
+    {
+        var page = await Open<SettingsPage>("//Settings");
+        var binds = Service<BindManagerViewModel>();
+        Service<BindStore>().Add(new HotkeyBind { Name = "wave", Combo = "ctrl+w", Command = "say wave" });
+        fx.Ui.Invoke(() => { binds.Reload(); return 0; });
+        fx.Ui.Invoke(() => Tree(page).OfType<CheckBox>().First(c => SemanticProperties.GetDescription(c) == "wave").IsChecked = false);
+        await Until(() => new BindStore().Find("wave")?.Enabled == false);
+        Press(page, binds.ReplaceCmd, binds.PayloadDefaults[0]);
+        await CloseModal<FormModalPage>(form => ((IButtonController)Tree(form).OfType<Button>().First(b => b.Text == "Cancel")).SendClicked());
+    }
+
+    [Fact]
+    public async Task A_relaunch_outcome_reaches_the_history_and_a_client_report_request_opens_the_report_page()
+    {
+        App();
+        Seed("acct-rl", "Relan", "Relaunch me");
+        var alerts = Service<AlertSettings>();
+        alerts.AutoRelaunchEnabled = true;
+        try
+        {
+            // No game is set up here, so the relaunch fails; its outcome is still a notification.
+            Service<SessionHealthMonitor>().RecoveryHook!(new SessionHealthEvent(DateTime.UtcNow, SessionHealthKind.Lost, 999999, "Relan", "Relan", "Antonia"));
+            await Until(() => Service<VALNOTRA.Desktop.Notifications.NotificationHub>().History.Entries
+                .Any(e => e.AlertId == "system.relaunch_failed" && e.Character == "Relan"));
+        }
+        finally { alerts.AutoRelaunchEnabled = false; }
+        var hub = Service<VALNOTRA.Desktop.Notifications.NotificationHub>();
+        hub.OnClientAlerts(0, "Relan", [new VALNOTRA.Control.ClientAlert { Id = "bradetro.overlay.report_problem" }]);
+        await CloseModal<ReportProblemPage>(report => ((VALNOTRA.Desktop.Diagnostics.Bundle.ReportProblemViewModel)report.BindingContext).CloseCmd.Execute(null));
+        // A "report this run" request opens the report page with the named IC run report attached.
+        var run = Path.Combine(VALNOTRA.Desktop.Ic.IcRunReportRequest.Dir(), "run-1.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(run)!);
+        File.WriteAllText(run, "run report");
+        hub.OnClientAlerts(0, "Relan", [new VALNOTRA.Control.ClientAlert { Id = "bradetro.instances.report_run", Body = "run-1.txt" }]);
+        IReadOnlyList<string> attached = [];
+        await CloseModal<ReportProblemPage>(report =>
+        {
+            var vm = (VALNOTRA.Desktop.Diagnostics.Bundle.ReportProblemViewModel)report.BindingContext;
+            attached = vm.Attachments;
+            vm.CloseCmd.Execute(null);
+        });
+        Assert.Equal([run], attached);
+    }
+
+    /// <summary>Waits for the modal page of type <typeparamref name="T"/>, closes it as its user would and waits until it is gone.</summary>
+    private async Task CloseModal<T>(Action<T> close) where T : Page
+    {
+        T? modal = null;
+        await Until(() => (modal = fx.Ui.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.OfType<T>().FirstOrDefault())) != null);
+        fx.Ui.Invoke(() => { close(modal!); return 0; });
+        await Until(() => fx.Ui.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.Count) == 0);
     }
 
     [Fact]
