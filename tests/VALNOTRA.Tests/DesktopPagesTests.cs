@@ -158,6 +158,7 @@ public class DesktopPagesTests(HeadlessUi fx)
         await fx.Ui.Invoke(() => HeadlessInput.RunAsync("pick " + xml + ".missing"));
         Press(page, vm.ImportOldBotCmd);
         await Answer("Close", "No squads to import");
+        await Until(() => fx.Ui.Invoke(() => vm.ImportOldBotCmd.CanExecute(null)));
 
         await fx.Ui.Invoke(() => HeadlessInput.RunAsync("pick " + xml));
         Press(page, vm.ImportOldBotCmd);
