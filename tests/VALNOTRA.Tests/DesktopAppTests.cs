@@ -15,15 +15,18 @@ namespace VALNOTRA.Tests;
 /// <summary>One headless UI thread for the desktop tests (MAUI's dispatcher is process-wide).</summary>
 public sealed class HeadlessUi
 {
-    public HeadlessUi()
+    // The app's data folder under a temp "local app data" (YS_DESKTOP_DATA_DIR would make it a
+    // sample-data run, which keeps the relay off for every test in the process); set before any
+    // test runs, as the stores take their default paths once.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void TempDataHome()
     {
         var dir = Directory.CreateTempSubdirectory("ys-desktop-").FullName;
-        // The app's data folder under a temp "local app data" (YS_DESKTOP_DATA_DIR would make it a
-        // sample-data run, which keeps the relay off for every test in the process).
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         Environment.SetEnvironmentVariable("YS_USER_DIR", dir);
-        Ui = HeadlessDispatcher.StartOnOwnThread();
     }
+
+    public HeadlessUi() => Ui = HeadlessDispatcher.StartOnOwnThread();
 
     public HeadlessDispatcher Ui { get; }
 }
