@@ -15,7 +15,7 @@ public sealed class KeyFilePasswordProtector : IPasswordProtector
 
     /// <summary>The user's own config folder, outside the app's data folder (which exports copy).</summary>
     public static string DefaultKeyPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarteTro", "password.key");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "GarteTro", "password.key");
 
     public string Protect(string plain)
     {
