@@ -1,11 +1,18 @@
-// Stand-in for the user's mouse on the Windows head's screen and tray, and for the Windows file
-// dialog: lines on standard input run on the UI thread.
+// Stand-in for the user's mouse and keyboard on the Windows head's screen and tray, and for the
+// Windows file dialog: lines on standard input run on the UI thread. The controls are those the
+// open popup/dialog (else the shown page) shows: visible ones, list rows made from their templates.
 //   tray                          list the tray menu          tray <Action> [arg] [arg2]  click an entry
 //   go <route>                    open a tab or page          run <Command> [arg]         a command of the shown page's view model
-//   press <button text>           a button of the open dialog pick <file>                 the next file the file dialog returns
-//   show <Property[.Property]>    a value of the shown page's view model
+//   press <text> [n]              the n-th visible button     pick <file>                 the next file the file dialog returns
+//   type <n|placeholder> <text>   fill the n-th entry/editor (or the one with that placeholder)
+//   tick <label> [on|off]         the check box or switch beside that label (no on/off: flip it)
+//   tap <text>                    the row or item showing that text (its tap, its list selection, a picker's choice)
+//   show <Property[.Property]>    a value of the shown page's view model (Rows[1].Name: an index into a list)
 //   set <Property> <value>        a box or a choice of the shown page's view model
+using System.Collections;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
@@ -58,7 +65,7 @@ public static class HeadlessInput
                 else cmd.Execute(arg);
                 break;
             case "show":
-                Console.WriteLine($"{rest} = {rest.Split('.').Aggregate(page?.BindingContext, (o, p) => o?.GetType().GetProperty(p)?.GetValue(o))}");
+                Console.WriteLine($"{rest} = {rest.Split('.').Aggregate(page?.BindingContext, Member)}");
                 break;
             case "set":
                 var (pname, text) = (rest.Split(' ', 2)[0], rest.Split(' ', 2).ElementAtOrDefault(1) ?? "");
@@ -67,9 +74,39 @@ public static class HeadlessInput
                 else prop.SetValue(page!.BindingContext, Convert.ChangeType(text, prop.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
                 break;
             case "press":
-                var button = page is null ? null : Buttons(page).FirstOrDefault(b => string.Equals(b.Text, rest, StringComparison.OrdinalIgnoreCase));
-                if (button is null) Console.WriteLine("no button " + rest);
-                else ((IButtonController)button).SendClicked();
+                var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var buttons = Shown(page).OfType<Button>().ToList();
+                var k = 1;
+                var byN = words.Length > 1 && int.TryParse(words[^1], out k) && !buttons.Any(b => Is(b.Text, rest));
+                var (label, nth) = byN ? (string.Join(' ', words[..^1]), k) : (rest, 1);
+                var button = buttons.Where(b => Is(b.Text, label)).ElementAtOrDefault(nth - 1);
+                if (button is null) Console.WriteLine($"no button {label} ({nth})");
+                else if (!button.IsEnabled) Console.WriteLine($"button {label} is disabled");
+                else { ((IButtonController)button).SendClicked(); Console.WriteLine("pressed " + label); }
+                break;
+            case "type":
+                var inputs = Shown(page).OfType<InputView>().ToList();
+                var tw = rest.Split(' ');
+                var (box, typed) = int.TryParse(tw[0], out var n) ? (inputs.ElementAtOrDefault(n - 1), string.Join(' ', tw[1..]))
+                    : Enumerable.Range(1, tw.Length).Reverse().Select(c => (inputs.FirstOrDefault(e =>
+                        Is(e.Placeholder, string.Join(' ', tw[..c])) || Is(SemanticProperties.GetDescription(e), string.Join(' ', tw[..c]))),
+                        string.Join(' ', tw[c..]))).FirstOrDefault(p => p.Item1 is not null);
+                if (box is null) Console.WriteLine($"no entry {tw[0]} ({inputs.Count} shown)");
+                else { box.Text = typed; Console.WriteLine($"typed into {box.GetType().Name} {box.Placeholder}: {typed}"); }
+                break;
+            case "tick":
+                var on = rest.EndsWith(" on") ? true : rest.EndsWith(" off") ? false : (bool?)null;
+                var tlabel = on is null ? rest : rest[..rest.LastIndexOf(' ')];
+                var shown = Shown(page).ToList();
+                var toggle = shown.FirstOrDefault(e => e is CheckBox or Switch && Is(SemanticProperties.GetDescription(e), tlabel))
+                    ?? shown.Where(e => e is Label l && Is(l.Text, tlabel)).Select(l => Beside(l, shown)).FirstOrDefault(t => t is not null);
+                if (toggle is CheckBox cb) cb.IsChecked = on ?? !cb.IsChecked;
+                else if (toggle is Switch sw) sw.IsToggled = on ?? !sw.IsToggled;
+                var state = toggle switch { CheckBox c => c.IsChecked, Switch t => t.IsToggled, _ => (bool?)null };
+                Console.WriteLine(state is null ? "no check box or switch by " + tlabel : $"{tlabel}: {(state.Value ? "on" : "off")}");
+                break;
+            case "tap":
+                Console.WriteLine(Tap(Shown(page).ToList(), rest) ?? "nothing shows " + rest);
                 break;
             case "pick":
                 Picker.Next = rest;
@@ -80,8 +117,74 @@ public static class HeadlessInput
         }
     }
 
-    private static IEnumerable<Button> Buttons(Element root) =>
-        (root is Button b ? [b] : Array.Empty<Button>()).Concat(root.LogicalChildren.OfType<Element>().SelectMany(Buttons));
+    private static readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> Rows = new();
+
+    private static bool Is(string? shown, string text) => string.Equals(shown?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>A property of <paramref name="o"/>, then the n-th item of it for <c>Name[n]</c>.</summary>
+    private static object? Member(object? o, string step)
+    {
+        var m = Regex.Match(step, @"^(\w*)(?:\[(\d+)\])?$");
+        if (m.Groups[1].Value != "") o = o?.GetType().GetProperty(m.Groups[1].Value)?.GetValue(o);
+        return m.Groups[2].Success && o is IEnumerable list ? list.Cast<object?>().ElementAtOrDefault(int.Parse(m.Groups[2].Value)) : o;
+    }
+
+    /// <summary>What a user sees of <paramref name="root"/>, in order: visible elements only; a list's
+    /// rows are made from its item template the first time (as the platform list would).</summary>
+    private static IEnumerable<Element> Shown(Element? root)
+    {
+        if (root is null || root is VisualElement { IsVisible: false }) return [];
+        IEnumerable<Element> children = root.LogicalChildren.OfType<Element>();
+        if (root is ItemsView { ItemsSource: { } items, ItemTemplate: { } template } list)
+        {
+            var made = Rows.GetOrCreateValue(list);
+            children = items.Cast<object>().Select(item =>
+            {
+                if (made.TryGetValue(item, out var row)) return row;
+                row = (View)(template is DataTemplateSelector s ? s.SelectTemplate(item, list) : template).CreateContent();
+                row.BindingContext = item;
+                list.AddLogicalChild(row);
+                return made[item] = row;
+            }).ToList();
+        }
+        return new[] { root }.Concat(children.SelectMany(Shown));
+    }
+
+    /// <summary>The check box or switch nearest <paramref name="label"/> in the smallest layout holding both.</summary>
+    private static Element? Beside(Element label, List<Element> shown)
+    {
+        var at = shown.IndexOf(label);
+        for (var box = label.Parent; box is not null; box = box.Parent)
+            if (Shown(box).Where(e => e is CheckBox or Switch).MinBy(e => Math.Abs(shown.IndexOf(e) - at)) is { } t) return t;
+        return null;
+    }
+
+    /// <summary>Clicks what shows <paramref name="text"/> (exactly, else containing it): the nearest tap
+    /// gesture above it, else its list row's selection; else a picker's choice of that text.</summary>
+    private static string? Tap(List<Element> shown, string text)
+    {
+        string? Text(Element e) => e is Label l ? l.FormattedText?.ToString() ?? l.Text : null;
+        var hits = shown.Where(e => Is(Text(e), text)).Concat(shown.Where(e => Text(e)?.Contains(text, StringComparison.OrdinalIgnoreCase) == true));
+        foreach (var hit in hits)
+            for (Element? e = hit; e is not null; e = e.Parent)
+            {
+                if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().OrderBy(t => t.NumberOfTapsRequired).FirstOrDefault() is { } tap)
+                {
+                    typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
+                        .Invoke(tap, [v, null]);
+                    return "tapped " + Text(hit);
+                }
+                if (e.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None } list && e.BindingContext is { } item)
+                {
+                    if (list.SelectionMode == SelectionMode.Single) list.SelectedItem = item;
+                    else if (!list.SelectedItems.Contains(item)) list.SelectedItems.Add(item);
+                    return "selected " + Text(hit);
+                }
+            }
+        if (shown.OfType<Picker>().FirstOrDefault(p => p.Items.Any(i => Is(i, text))) is not { } picker) return null;
+        picker.SelectedIndex = picker.Items.ToList().FindIndex(i => Is(i, text));
+        return "chose " + text;
+    }
 
     private sealed class PickedFile : IFilePicker
     {
