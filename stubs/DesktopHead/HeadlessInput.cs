@@ -8,6 +8,7 @@
 //   tick <label> [on|off]         the check box or switch beside that label (no on/off: flip it)
 //   tap <text>                    the row or item showing that text (its tap, its list selection, a picker's choice)
 //   show <Property[.Property]>    a value of the shown page's view model (Rows[1].Name: an index into a list)
+//   show                          the texts, [buttons] and <boxes> shown
 //   set <Property> <value>        a box or a choice of the shown page's view model
 using System.Collections;
 using System.Reflection;
@@ -64,6 +65,11 @@ public static class HeadlessInput
                 else if (cmd is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand a) _ = a.ExecuteAsync(arg);
                 else cmd.Execute(arg);
                 break;
+            case "show" when rest == "":
+                foreach (var e in Shown(page))
+                    if (e switch { Label l => l.FormattedText?.ToString() ?? l.Text, Button b => $"[{b.Text}]", InputView i => $"<{i.Text}|{i.Placeholder}>", _ => null } is { Length: > 0 } t)
+                        Console.WriteLine("  " + t);
+                break;
             case "show":
                 Console.WriteLine($"{rest} = {rest.Split('.').Aggregate(page?.BindingContext, Member)}");
                 break;
@@ -80,7 +86,7 @@ public static class HeadlessInput
                 var byN = words.Length > 1 && int.TryParse(words[^1], out k) && !buttons.Any(b => Is(b.Text, rest));
                 var (label, nth) = byN ? (string.Join(' ', words[..^1]), k) : (rest, 1);
                 var button = buttons.Where(b => Is(b.Text, label)).ElementAtOrDefault(nth - 1);
-                if (button is null) Console.WriteLine($"no button {label} ({nth})");
+                if (button is null) Console.WriteLine($"no button {label} ({nth}); shown: {string.Join(" | ", buttons.Select(b => b.Text))}");
                 else if (!button.IsEnabled) Console.WriteLine($"button {label} is disabled");
                 else { ((IButtonController)button).SendClicked(); Console.WriteLine("pressed " + label); }
                 break;
@@ -92,7 +98,7 @@ public static class HeadlessInput
                         Is(e.Placeholder, string.Join(' ', tw[..c])) || Is(SemanticProperties.GetDescription(e), string.Join(' ', tw[..c]))),
                         string.Join(' ', tw[c..]))).FirstOrDefault(p => p.Item1 is not null);
                 if (box is null) Console.WriteLine($"no entry {tw[0]} ({inputs.Count} shown)");
-                else { box.Text = typed; Console.WriteLine($"typed into {box.GetType().Name} {box.Placeholder}: {typed}"); }
+                else { box.Text = typed; Console.WriteLine($"typed into {box.Placeholder ?? SemanticProperties.GetDescription(box)}: {typed}"); }
                 break;
             case "tick":
                 var on = rest.EndsWith(" on") ? true : rest.EndsWith(" off") ? false : (bool?)null;
