@@ -67,7 +67,8 @@ public static class HeadlessInput
                 break;
             case "show" when rest == "":
                 foreach (var e in Shown(page))
-                    if (e switch { Label l => l.FormattedText?.ToString() ?? l.Text, Button b => $"[{b.Text}]", InputView i => $"<{i.Text}|{i.Placeholder}>", _ => null } is { Length: > 0 } t)
+                    if (e switch { Label l => l.FormattedText?.ToString() ?? l.Text, Button b => $"[{Name(b)}]", InputView i => $"<{i.Text}|{i.Placeholder}>",
+                                 Picker p => $"{p.Title} ‹{p.SelectedItem}› ({string.Join(", ", p.Items)})", _ => null } is { Length: > 0 } t)
                         Console.WriteLine("  " + t);
                 break;
             case "show":
@@ -83,10 +84,10 @@ public static class HeadlessInput
                 var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 var buttons = Shown(page).OfType<Button>().ToList();
                 var k = 1;
-                var byN = words.Length > 1 && int.TryParse(words[^1], out k) && !buttons.Any(b => Is(b.Text, rest));
+                var byN = words.Length > 1 && int.TryParse(words[^1], out k) && !buttons.Any(b => Is(Name(b), rest));
                 var (label, nth) = byN ? (string.Join(' ', words[..^1]), k) : (rest, 1);
-                var button = buttons.Where(b => Is(b.Text, label)).ElementAtOrDefault(nth - 1);
-                if (button is null) Console.WriteLine($"no button {label} ({nth}); shown: {string.Join(" | ", buttons.Select(b => b.Text))}");
+                var button = buttons.Where(b => Is(Name(b), label)).ElementAtOrDefault(nth - 1);
+                if (button is null) Console.WriteLine($"no button {label} ({nth}); shown: {string.Join(" | ", buttons.Select(Name))}");
                 else if (!button.IsEnabled) Console.WriteLine($"button {label} is disabled");
                 else { ((IButtonController)button).SendClicked(); Console.WriteLine("pressed " + label); }
                 break;
@@ -124,6 +125,9 @@ public static class HeadlessInput
     }
 
     private static readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> Rows = new();
+
+    /// <summary>A button's text, or for an icon button its accessible name.</summary>
+    private static string? Name(Button b) => string.IsNullOrEmpty(b.Text) ? SemanticProperties.GetDescription(b) : b.Text;
 
     private static bool Is(string? shown, string text) => string.Equals(shown?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase);
 
@@ -187,9 +191,10 @@ public static class HeadlessInput
                     return "selected " + Text(hit);
                 }
             }
-        if (shown.OfType<Picker>().FirstOrDefault(p => p.Items.Any(i => Is(i, text))) is not { } picker) return null;
-        picker.SelectedIndex = picker.Items.ToList().FindIndex(i => Is(i, text));
-        return "chose " + text;
+        foreach (var near in new Func<string, bool>[] { i => Is(i, text), i => i.Contains(text, StringComparison.OrdinalIgnoreCase) })
+            if (shown.OfType<Picker>().FirstOrDefault(p => p.Items.Any(near)) is { } picker)
+                return "chose " + picker.Items[picker.SelectedIndex = picker.Items.ToList().FindIndex(i => near(i))];
+        return null;
     }
 
     private sealed class PickedFile : IFilePicker
