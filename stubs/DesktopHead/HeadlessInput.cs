@@ -4,7 +4,7 @@
 //   tray                          list the tray menu          tray <Action> [arg] [arg2]  click an entry
 //   go <route>                    open a tab or page          run <Command> [arg]         a command of the shown page's view model
 //   press <text> [n]              the n-th visible button     pick <file>                 the next file the file dialog returns
-//   type <n|placeholder> <text>   fill the n-th entry/editor (or the one with that placeholder)
+//   type <n|placeholder> <text>   fill the n-th entry/editor (or the one with that placeholder, name or label)
 //   tick <label> [on|off]         the check box or switch beside that label (no on/off: flip it)
 //   tap <text>                    the row or item showing that text (its tap, its list selection, a picker's choice)
 //   show <Property[.Property]>    a value of the shown page's view model (Rows[1].Name: an index into a list)
@@ -92,11 +92,13 @@ public static class HeadlessInput
                 else { ((IButtonController)button).SendClicked(); Console.WriteLine("pressed " + label); }
                 break;
             case "type":
-                var inputs = Shown(page).OfType<InputView>().ToList();
+                var shown1 = Shown(page).ToList();
+                var inputs = shown1.OfType<InputView>().ToList();
                 var tw = rest.Split(' ');
                 var (box, typed) = int.TryParse(tw[0], out var n) ? (inputs.ElementAtOrDefault(n - 1), string.Join(' ', tw[1..]))
                     : Enumerable.Range(1, tw.Length).Reverse().Select(c => (inputs.FirstOrDefault(e =>
-                        Is(e.Placeholder, string.Join(' ', tw[..c])) || Is(SemanticProperties.GetDescription(e), string.Join(' ', tw[..c]))),
+                        Is(e.Placeholder, string.Join(' ', tw[..c])) || Is(SemanticProperties.GetDescription(e), string.Join(' ', tw[..c])))
+                        ?? shown1.Where(e => e is Label l && Is(l.Text, string.Join(' ', tw[..c]))).Select(l => Beside(l, shown1, e => e is InputView)).FirstOrDefault() as InputView,
                         string.Join(' ', tw[c..]))).FirstOrDefault(p => p.Item1 is not null);
                 if (box is null) Console.WriteLine($"no entry {tw[0]} ({inputs.Count} shown)");
                 else { box.Text = typed; Console.WriteLine($"typed into {box.Placeholder ?? SemanticProperties.GetDescription(box)}: {typed}"); }
@@ -106,7 +108,7 @@ public static class HeadlessInput
                 var tlabel = on is null ? rest : rest[..rest.LastIndexOf(' ')];
                 var shown = Shown(page).ToList();
                 var toggle = shown.FirstOrDefault(e => e is CheckBox or Switch && Is(SemanticProperties.GetDescription(e), tlabel))
-                    ?? shown.Where(e => e is Label l && Is(l.Text, tlabel)).Select(l => Beside(l, shown)).FirstOrDefault(t => t is not null);
+                    ?? shown.Where(e => e is Label l && Is(l.Text, tlabel)).Select(l => Beside(l, shown, e => e is CheckBox or Switch)).FirstOrDefault(t => t is not null);
                 if (toggle is CheckBox cb) cb.IsChecked = on ?? !cb.IsChecked;
                 else if (toggle is Switch sw) sw.IsToggled = on ?? !sw.IsToggled;
                 var state = toggle switch { CheckBox c => c.IsChecked, Switch t => t.IsToggled, _ => (bool?)null };
@@ -160,12 +162,12 @@ public static class HeadlessInput
         return new[] { root }.Concat(children.SelectMany(Shown));
     }
 
-    /// <summary>The check box or switch nearest <paramref name="label"/> in the smallest layout holding both.</summary>
-    private static Element? Beside(Element label, List<Element> shown)
+    /// <summary>The control nearest <paramref name="label"/> (after it before before it) in the smallest layout holding both.</summary>
+    private static Element? Beside(Element label, List<Element> shown, Func<Element, bool> kind)
     {
         var at = shown.IndexOf(label);
         for (var box = label.Parent; box is not null; box = box.Parent)
-            if (Shown(box).Where(e => e is CheckBox or Switch).MinBy(e => Math.Abs(shown.IndexOf(e) - at)) is { } t) return t;
+            if (Shown(box).Where(kind).MinBy(e => Math.Abs(shown.IndexOf(e) - at) + (shown.IndexOf(e) < at ? 0.5 : 0)) is { } t) return t;
         return null;
     }
 
