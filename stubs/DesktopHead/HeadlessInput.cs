@@ -92,16 +92,16 @@ public static class HeadlessInput
                 else { ((IButtonController)button).SendClicked(); Console.WriteLine("pressed " + label); }
                 break;
             case "type":
-                var shown1 = Shown(page).ToList();
-                var inputs = shown1.OfType<InputView>().ToList();
+                var all = Shown(page).ToList();
+                var inputs = all.OfType<InputView>().ToList();
                 var tw = rest.Split(' ');
-                var (box, typed) = int.TryParse(tw[0], out var n) ? (inputs.ElementAtOrDefault(n - 1), string.Join(' ', tw[1..]))
-                    : Enumerable.Range(1, tw.Length).Reverse().Select(c => (inputs.FirstOrDefault(e =>
-                        Is(e.Placeholder, string.Join(' ', tw[..c])) || Is(SemanticProperties.GetDescription(e), string.Join(' ', tw[..c])))
-                        ?? shown1.Where(e => e is Label l && Is(l.Text, string.Join(' ', tw[..c]))).Select(l => Beside(l, shown1, e => e is InputView)).FirstOrDefault() as InputView,
-                        string.Join(' ', tw[c..]))).FirstOrDefault(p => p.Item1 is not null);
+                InputView? Named(string name) => inputs.FirstOrDefault(e => Is(e.Placeholder, name) || Is(SemanticProperties.GetDescription(e), name))
+                    ?? all.Where(e => e is Label l && Is(l.Text, name)).Select(l => Beside(l, all, e => e is InputView)).FirstOrDefault() as InputView;
+                var took = int.TryParse(tw[0], out var n) ? 1 : Enumerable.Range(1, tw.Length).Reverse().FirstOrDefault(w => Named(string.Join(' ', tw[..w])) is not null);
+                var box = n > 0 ? inputs.ElementAtOrDefault(n - 1) : took > 0 ? Named(string.Join(' ', tw[..took])) : null;
+                var typed = string.Join(' ', tw[Math.Max(took, 1)..]);
                 if (box is null) Console.WriteLine($"no entry {tw[0]} ({inputs.Count} shown)");
-                else { box.Text = typed; Console.WriteLine($"typed into {box.Placeholder ?? SemanticProperties.GetDescription(box)}: {typed}"); }
+                else { box.Text = typed; Console.WriteLine($"typed into {string.Join(' ', tw[..Math.Max(took, 1)])}: {typed}"); }
                 break;
             case "tick":
                 var on = rest.EndsWith(" on") ? true : rest.EndsWith(" off") ? false : (bool?)null;
