@@ -127,6 +127,23 @@ public class DesktopPagesTests(HeadlessUi fx)
     }
 
     [Fact]
+    public async Task SquadEdit_move_the_second_member_up_and_make_it_primary_through_head_input()
+    {
+        App();
+        Seed("acct-hi", "Dara", "Head pair");
+        Service<AccountStore>().AddCharacter("acct-hi", new Character { Name = "Eli", Server = "Antonia" });
+        Service<TeamStore>().FindTeam("Head pair")!.Members.Add(new TeamMember { AccountName = "acct-hi", CharacterName = "Eli" });
+        LaunchViewModel.PendingEditSquad = "Head pair";
+        var page = await Open<SquadEditPage>("SquadEdit");
+        await Until(() => fx.Ui.Invoke(() => Tree(page).OfType<Label>().Any(l => l.Text == "Eli")));
+        // Each row has its own move and primary buttons; the primary row's "Make primary" is hidden.
+        var t = LocalizationResourceManager.Current;
+        foreach (var line in new[] { $"press {t["SquadEdit_MoveUp"]} 2", $"press {t["SquadEdit_MakePrimary"]}", $"press {t["SquadEdit_Save"]}" })
+            await fx.Ui.Invoke(() => HeadlessInput.RunAsync(line));
+        await Until(() => new TeamStore().FindTeam("Head pair") is { PrimaryCharacterName: "Eli" } team && team.Members[0].CharacterName == "Eli");
+    }
+
+    [Fact]
     public async Task Layouts_apply_a_preset_and_save_through_the_page()
     {
         var page = await Open<LayoutsPage>("//Layouts");
