@@ -150,7 +150,7 @@ public static class HeadlessInput
         if (root is ItemsView { ItemsSource: { } items, ItemTemplate: { } template } list)
         {
             var made = Rows.GetOrCreateValue(list);
-            children = items.Cast<object>().Select(item =>
+            children = items.OfType<object>().Select(item =>
             {
                 if (made.TryGetValue(item, out var row)) return row;
                 row = (View)(template is DataTemplateSelector s ? s.SelectTemplate(item, list) : template).CreateContent();
@@ -162,7 +162,7 @@ public static class HeadlessInput
         return new[] { root }.Concat(children.SelectMany(Shown));
     }
 
-    /// <summary>The control nearest <paramref name="label"/> (after it before before it) in the smallest layout holding both.</summary>
+    /// <summary>The control nearest <paramref name="label"/> (one after it before one before it) in the smallest layout holding both.</summary>
     private static Element? Beside(Element label, List<Element> shown, Func<Element, bool> kind)
     {
         var at = shown.IndexOf(label);
