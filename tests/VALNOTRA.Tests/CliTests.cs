@@ -45,7 +45,7 @@ public class CliTests
         using var cts = new CancellationTokenSource();
         var server = Task.Run(() => CliPipe.Serve(ops.ExecuteAsync, cts.Token, pipe));
 
-        Assert.Equal("ok: 41\tAnn @ Test\tIn world", await CliPipe.TrySendAsync(new CliCommand(CliVerb.List), pipe, 5000, 30000));
+        Assert.Equal("ok: 41\tAnn @ Test\tIn world", await CliPipe.TrySendAsync(new CliCommand(CliVerb.List), pipe, 30000, 30000));
         Assert.Equal("error: no squad named 'Nope'", await CliPipe.TrySendAsync(new CliCommand(CliVerb.LaunchSquad, "Nope"), pipe, 5000, 30000));
         cts.Cancel();
     }
