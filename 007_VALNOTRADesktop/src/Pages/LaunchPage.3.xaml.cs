@@ -21,6 +21,7 @@ public partial class LaunchPage : ContentPage
 
             var chips = new HorizontalStackLayout { Spacing = 4 };
             chips.SetBinding(BindableLayout.ItemsSourceProperty, nameof(SquadRow.Chips));
+            chips.SetValue(BindableLayout.ItemTemplateProperty, SquadsPage.CreateSquadChipTemplate());
 
             var rowTap = new TapGestureRecognizer();
             // A tap launches the squad: the command is the page view model's, found up the tree.

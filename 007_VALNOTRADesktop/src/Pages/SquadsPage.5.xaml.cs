@@ -11,7 +11,7 @@ public partial class SquadsPage : ContentPage
     /// Quick-start chip template: each <see cref="SquadChip"/> is shown
     /// as a <see cref="StatusChip"/> bound to its text and kind.
     /// </summary>
-    private static DataTemplate CreateSquadChipTemplate() => new DataTemplate(() =>
+    internal static DataTemplate CreateSquadChipTemplate() => new DataTemplate(() =>
     {
         // Gaps only on the right and bottom, so wrapped chips stay spaced while the first one sits
         // flush.
