@@ -72,7 +72,7 @@ public partial class LayoutsPage : ContentPage
         var layoutList = new CollectionView
         {
             SelectionMode = SelectionMode.Single,
-            ItemTemplate = new DataTemplate(CreateLayoutRowTemplate),
+            ItemTemplate = CreateLayoutRowTemplate(),
         };
         layoutList.SetBinding(ItemsView.ItemsSourceProperty, "LayoutRows");
         layoutList.SetBinding(SelectableItemsView.SelectedItemProperty, "SelectedRow");
