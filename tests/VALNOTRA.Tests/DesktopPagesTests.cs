@@ -200,6 +200,13 @@ public class DesktopPagesTests(HeadlessUi fx)
         var name = vm.SelectedLayout!.Name;
         Press(page, vm.SaveCmd);
         await Until(() => new LayoutStore().FindLayout(name)?.Slots.Count == vm.SelectedLayout!.Slots.Count);
+        // The saved layout's row, as the list makes it.
+        Assert.Contains(name, fx.Ui.Invoke(() =>
+        {
+            var row = (View)Tree(page).OfType<CollectionView>().Single().ItemTemplate.CreateContent();
+            row.BindingContext = vm.LayoutRows.Single(r => r.Name == name);
+            return Tree(row).OfType<Label>().Select(l => l.Text).ToList();
+        }));
         // Applying to running windows reaches the arranger (no squad uses a new layout).
         Press(page, vm.ApplyRunningCmd);
         await Until(() => vm.Status == $"No squad uses the layout '{name}'.");
