@@ -149,7 +149,7 @@ public static class HeadlessInput
         IEnumerable<Element> children = root.LogicalChildren.OfType<Element>();
         if (root is ItemsView { ItemsSource: { } items, ItemTemplate: { } template } list)
         {
-            var made = Rows.GetOrCreateValue(list);
+            var made = Rows.GetValue(list, _ => new(ReferenceEqualityComparer.Instance));
             children = items.OfType<object>().Select(item =>
             {
                 if (made.TryGetValue(item, out var row)) return row;
