@@ -241,6 +241,23 @@ public class DesktopPagesTests(HeadlessUi fx)
     }
 
     [Fact]
+    public async Task KeyMaps_pick_every_character_returns_and_saves_it()
+    {
+        var page = await Open<SettingsPage>("//Settings");
+        Press(page, ((SettingsViewModel)fx.Ui.Invoke(() => page.BindingContext)).ShowSectionCommand, "keymaps");
+        var keyMaps = Service<KeyMapsViewModel>();
+        fx.Ui.Invoke(() =>
+        {
+            Service<LinkConfigStore>().AddKeyMap(new VALNOTRA.MultiBox.Config.KeyMap("Everyone's"));
+            keyMaps.Reload();
+            return keyMaps.SelectedKeyMap = keyMaps.KeyMaps.Single(r => r.Name == "Everyone's");
+        });
+        // The pick looped on the UI thread, rewriting links.json, and never returned.
+        await Task.Run(() => fx.Ui.Invoke(() => HeadlessInput.RunAsync("tap Every character"))).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("Everyone's", new LinkConfigStore().Config.BroadcastKeyMapName);
+    }
+
+    [Fact]
     public async Task A_relaunch_outcome_reaches_the_history_and_a_client_report_request_opens_the_report_page()
     {
         App();

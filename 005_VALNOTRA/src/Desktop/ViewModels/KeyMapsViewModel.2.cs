@@ -659,9 +659,14 @@ namespace VALNOTRA.Desktop.ViewModels
             _loadingApplies = true;
             try
             {
-                AppliesOptions.Clear();
-                AppliesOptions.Add(EveryLabel);
-                foreach (LinkGroup g in _store.Groups) { AppliesOptions.Add(g.Name); }
+                // Refilled only when the options differ: a picker still setting the user's pick
+                // queues the null a refill sends, then replays it and the pick back and forth forever.
+                List<string> options = [EveryLabel, .. _store.Groups.Select(g => g.Name)];
+                if (!AppliesOptions.SequenceEqual(options))
+                {
+                    AppliesOptions.Clear();
+                    foreach (string o in options) { AppliesOptions.Add(o); }
+                }
                 KeyMap? sel = SelectedKeyMap?.Map;
                 // The backing field is set without the setter, so showing the current assignment
                 // never calls ApplyAssignment. When the map is used by several squads, only the
