@@ -228,6 +228,7 @@ public sealed class ViewModelsTests : IDisposable
         Assert.Equal("0 of 1 linked.", vm.LinkSummary);
         await Reported();                                      // the roster's next poll, not a relay change
         Assert.Equal("1 of 1 linked.", vm.LinkSummary);
+        Assert.EndsWith("- 1 client", vm.RelayBadge);          // the badge too, as the rows
     }
 
     [Fact]

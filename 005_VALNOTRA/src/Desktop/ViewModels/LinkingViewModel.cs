@@ -69,8 +69,9 @@ public sealed class LinkingViewModel : ObservableBase
         _relay.Changed += OnRelayChanged;
         _relay.BroadcastPausedChanged += OnPausedFromRelay;
         // Clients report to the host only after they (re)connect, which raises no relay change:
-        // every roster poll rebuilds the rows, so a relink reads "linked" again once they report.
-        _roster.Refreshed += RefreshLinks;
+        // every roster poll rebuilds the badge and the rows, so a relink reads "linked" (and the
+        // badge its client count) again once they report.
+        _roster.Refreshed += OnRelayChanged;
     }
 
     /// <summary>
