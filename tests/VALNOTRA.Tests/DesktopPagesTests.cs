@@ -228,6 +228,19 @@ public class DesktopPagesTests(HeadlessUi fx)
     }
 
     [Fact]
+    public async Task Settings_health_rows_show_their_status_sentence_and_fix()
+    {
+        var page = await Open<SettingsPage>("//Settings");
+        var vm = (SettingsViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        Press(page, vm.ShowSectionCommand, "advanced");
+        Press(page, vm.Health.RunNowCmd);
+        // No game is set up here, so a check fails with a fix (Pick game location).
+        await Until(() => fx.Ui.Invoke(() => vm.Health.Groups.SelectMany(g => g.Rows).FirstOrDefault(r => r.HasFix) is { } row
+            && Tree(page).OfType<Label>().Count(l => l.Text == row.StatusText || l.Text == row.Sentence) >= 2
+            && Tree(page).OfType<Button>().Any(b => b.Text == row.FixText && b.Command == vm.Health.FixCmd && b.CommandParameter == row)));
+    }
+
+    [Fact]
     public async Task Settings_hotkey_switch_turns_a_bind_off_and_Replace_opens_the_bind_form()
     {
         var page = await Open<SettingsPage>("//Settings");
