@@ -241,6 +241,24 @@ public class DesktopPagesTests(HeadlessUi fx)
     }
 
     [Fact]
+    public async Task Settings_import_shows_the_imported_values_and_a_later_change_keeps_them()
+    {
+        var page = await Open<SettingsPage>("//Settings");
+        var vm = (SettingsViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        var zip = Path.Combine(Directory.CreateTempSubdirectory("settings-").FullName, "settings.zip");
+        using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+        using (var entry = new StreamWriter(archive.CreateEntry("app-settings.json").Open()))
+            entry.Write("{ \"WaitBetweenCharactersSec\": 0 }");
+        fx.Ui.Invoke(() => { HeadlessInput.Install(); return 0; });
+        await fx.Ui.Invoke(() => HeadlessInput.RunAsync("pick " + zip));
+        Press(page, vm.ImportSettingsCommand);
+        await Answer("Import", "Your current settings are replaced.");
+        await Until(() => fx.Ui.Invoke(() => vm.SelectedWaitIndex) == 0);
+        fx.Ui.Invoke(() => vm.CloseToTray = !vm.CloseToTray);
+        Assert.Equal(0, new AppSettingsStore().Load().WaitBetweenCharactersSec);
+    }
+
+    [Fact]
     public async Task Settings_hotkey_switch_turns_a_bind_off_and_Replace_opens_the_bind_form()
     {
         var page = await Open<SettingsPage>("//Settings");

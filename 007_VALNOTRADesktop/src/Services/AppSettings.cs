@@ -27,9 +27,11 @@ public sealed class AppSettings
 
     public bool IsDetailedLog => LogDetail == "detailed";
 
-    public void ResetToDefaults()
+    public void ResetToDefaults() => CopyFrom(new AppSettings());
+
+    /// <summary>Takes <paramref name="d"/>'s values into this shared instance (a reset's defaults, an import's file).</summary>
+    public void CopyFrom(AppSettings d)
     {
-        var d = new AppSettings();
         WaitBetweenCharactersSec = d.WaitBetweenCharactersSec;
         CloseClientsOnExit = d.CloseClientsOnExit;
         StartWithWindows = d.StartWithWindows;

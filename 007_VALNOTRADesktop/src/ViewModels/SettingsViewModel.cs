@@ -993,6 +993,17 @@ public sealed partial class SettingsViewModel : ObservableObject
                 return;
             // The archive is imported only after the user confirms the destructive step.
             var result = SettingsArchive.Import(pick.FullPath, About.DataDirectory, DateTime.UtcNow);
+            // The shared settings are re-read from the imported files and re-announced, as Reset
+            // does with its defaults, so the page shows them and a later change saves them.
+            App.CopyFrom(_appStore.Load());
+            ApplyWait();
+            DesktopLog.Default.Detailed = App.IsDetailedLog;
+            _feedUrlSave.Cancel();
+            Updates.Settings.CopyFrom(new UpdateSettingsStore().Load());
+            Updates.SaveSettings();
+            _feedUrlDraft = Updates.Settings.FeedUrl;
+            _mcpHost.ApplyFromSettings();
+            AnnounceValues();
             DataStatus = Tr("Settings_ImportedFmt", result.Written, result.Skipped);
         }
         catch (Exception ex)
@@ -1049,7 +1060,13 @@ public sealed partial class SettingsViewModel : ObservableObject
         _remoteSettings.RelayUrl = "";
         _remoteStore.Save(_remoteSettings);
         _probe = null;
-        // Every reset value is re-announced, so each bound control rereads its now-default value.
+        AnnounceValues();
+        DataStatus = Tr("Settings_ResetDone");
+    }
+
+    /// <summary>Every reset or imported value is re-announced, so each bound control rereads it.</summary>
+    private void AnnounceValues()
+    {
         foreach (var p in new[]
                  {
                      nameof(SelectedWaitIndex), nameof(CloseClientsOnExit), nameof(CloseToTray), nameof(StartWithWindows),
@@ -1059,7 +1076,6 @@ public sealed partial class SettingsViewModel : ObservableObject
                      nameof(UpdateFeedUrl), nameof(RelayAddress)
                  })
             OnPropertyChanged(p);
-        DataStatus = Tr("Settings_ResetDone");
     }
 
     [RelayCommand]

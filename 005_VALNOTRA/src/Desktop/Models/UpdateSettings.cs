@@ -39,11 +39,14 @@ public sealed class UpdateSettings
     }
 
     /// <summary>Resets every persisted key to its built-in default.</summary>
-    public void ResetToDefaults()
+    public void ResetToDefaults() => CopyFrom(new UpdateSettings());
+
+    /// <summary>Takes every persisted key of <paramref name="s"/> (a reset's defaults, an import's file).</summary>
+    public void CopyFrom(UpdateSettings s)
     {
-        Enabled = true;
-        FeedUrl = "";
-        AllowPrerelease = false;
-        Channel = ChannelStable;
+        Enabled = s.Enabled;
+        FeedUrl = s.FeedUrl;
+        AllowPrerelease = s.AllowPrerelease;
+        Channel = s.Channel;
     }
 }
