@@ -201,6 +201,7 @@ public static partial class MauiProgram
         started("command-line pipe", () => CliHost.Start(sp));
         started("tray", () => sp.GetRequiredService<TrayService>().Start());
         started("remote diagnostics wiring", () => RemoteBundleWiring.Wire(app, sp.GetRequiredService<RemoteLinkViewModel>(), sp.GetRequiredService<TrayService>()));
+        started("trusted presence", () => sp.GetRequiredService<RemoteLinkService>().StartPresence());
         started("update checks", () => sp.GetRequiredService<UpdateService>().StartPeriodicChecks());
         started("client exit recorder", () => DiagnosticsWiring.AttachClientExitRecorder(sp.GetRequiredService<SessionRoster>(),
             sp.GetRequiredService<SessionHealthMonitor>(), Version, m => DesktopLog.Default.Info("crash", m)));

@@ -6,6 +6,7 @@ using VALNOTRA.Desktop.Dialogs;
 using VALNOTRA.Desktop.Head;
 using VALNOTRA.Desktop.Localization;
 using VALNOTRA.Desktop.Pages;
+using VALNOTRA.Desktop.RemoteLink;
 using VALNOTRA.Desktop.ViewModels;
 using VALNOTRA.Desktop.Services;
 using Xunit;
@@ -160,5 +161,24 @@ public class DesktopAppTests(HeadlessUi fx)
             return seen;
         });
         Assert.Equal(new[] { "Settings", "设置", "Settings" }, text);
+    }
+
+    [Fact]
+    public async Task App_start_keeps_this_computer_reachable_for_a_trusted_controller()
+    {
+        OpenApp(fx.Ui);
+        var services = HeadlessPlatform.Current!.Services;
+        var relay = VALNOTRA.Stubs.RelayServer.Relay.Build([]);
+        await relay.StartAsync();
+        var trust = services.GetRequiredService<RemoteTrustStore>();
+        services.GetRequiredService<RemoteLinkSettings>().RelayUrl = VALNOTRA.Stubs.RelayServer.Relay.WsUrl(relay);
+        var fp = trust.Upsert("Hall PC", LinkIdentity.Create().PublicKey, TrustedComputer.ControlledBy)!;
+        try
+        {
+            var service = services.GetRequiredService<RemoteLinkService>();
+            for (var i = 0; i < 300 && !service.IsReachable; i++) await Task.Delay(50);
+            Assert.True(service.IsReachable);
+        }
+        finally { trust.Remove(fp, TrustedComputer.ControlledBy); await relay.StopAsync(); }
     }
 }
