@@ -3,12 +3,16 @@ using System.Text.Json.Nodes;
 using System.Collections.Concurrent;
 using VALNOTRA.Bradetro.Ic;
 using VALNOTRA.Desktop.Ic;
+using VALNOTRA.Desktop.Services;
 using Xunit;
 
 namespace VALNOTRA.Tests;
 
+[Collection(nameof(LaunchTests))]   // the fill test sets YS_WINDOW_TABLE and starts a stand-in client: never beside a launch
 public sealed class IcTests : IDisposable
 {
+    private static readonly string GameDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
+        "../../../../../stubs/GameClient/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0"));
     private readonly string _root = Directory.CreateTempSubdirectory("ic-").FullName;
     public void Dispose() { try { Directory.Delete(_root, true); } catch { } }
 
@@ -272,5 +276,23 @@ public sealed class IcTests : IDisposable
         Assert.Equal("error", next().Kind);
         bridge.Enqueue("""{"op":"fly"}""");
         Assert.Equal("unknown message", next().Answer.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void DesktopBridgeFillsFromTheClientInWorld()
+    {
+        Environment.SetEnvironmentVariable("YS_WINDOW_TABLE", Path.Combine(_root, "windows"));
+        var (ok, pid, detail) = new StandInGameInjector().LaunchAndInject(Path.Combine(GameDir, "GameClient"), Path.Combine(GameDir, "payload", "VALNOTRA.Payload.dll"));
+        Assert.True(ok, detail);
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => ControlClientAdapter.ForPid(pid).Status().Ok, 30_000));
+            var (bridge, next) = Bridge();
+            bridge.Enqueue("""{"op":"fill","kind":"zone"}""");
+            var fill = next().Answer;
+            Assert.Equal((true, 100f, 0f, -200f, "Qeynos Harbor"), (fill.GetProperty("ok").GetBoolean(),
+                fill.GetProperty("x").GetSingle(), fill.GetProperty("y").GetSingle(), fill.GetProperty("z").GetSingle(), fill.GetProperty("name").GetString()));
+        }
+        finally { new StandInGameProcessControl().Kill(pid); }
     }
 }

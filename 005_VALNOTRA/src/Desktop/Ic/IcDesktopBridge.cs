@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Threading.Channels;
 using VALNOTRA.Bradetro.Ic;
+using VALNOTRA.Desktop.Models;
 using VALNOTRA.Desktop.Services;
 
 namespace VALNOTRA.Desktop.Ic;
@@ -22,7 +24,7 @@ public sealed class IcDesktopBridge
     {
         Store = store;
         Library = new BradetroIcLibrary(store);
-        Host = new BradetroIcEditorHost(store, BradetroIcYsInstanceFormat.DefaultClassify) { ZoneMaps = zoneMaps };
+        Host = new BradetroIcEditorHost(store, BradetroIcYsInstanceFormat.DefaultClassify) { ZoneMaps = zoneMaps, Locate = _ => LocateFirstInWorld() };
         // A report is opened on the page: its text is pushed back.
         Reports = new IcRunReportRequest(reportsDir, paths =>
         {
@@ -42,6 +44,17 @@ public sealed class IcDesktopBridge
         maps.Log = m => DesktopLog.Default.Info("ic", m);
         return new IcDesktopBridge(new BradetroIcFileStore(IcDesktopPaths.ShippedInstancesDir(payloadDir), IcDesktopPaths.UserInstancesDir()),
             maps, IcRunReportRequest.Dir());
+    }
+
+    /// <summary>The first running client in world, asked over its control pipe for its position and zone; none is not found.</summary>
+    private static (bool, float, float, float, string) LocateFirstInWorld()
+    {
+        var control = DesktopPlatform.Processes().ListEverQuest2().Select(p => ControlClientAdapter.ForPid(p.Pid))
+            .FirstOrDefault(c => SessionStateClassifier.Classify(true, c.Status()) is SessionState.InWorld or SessionState.Populated);
+        var r = control?.Send(new VALNOTRA.Control.ControlRequest("EVAL", "${Me.X} ${Me.Y} ${Me.Z} ${Zone.Name}"));
+        var f = r is { Ok: true } ? (r.Field(0) ?? "").Split(' ', 4) : [];
+        bool F(int i, out float v) => float.TryParse(f[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+        return f.Length == 4 && F(0, out var x) && F(1, out var y) && F(2, out var z) ? (true, x, y, z, f[3]) : (false, 0f, 0f, 0f, null!);
     }
 
     public BradetroIcFileStore Store { get; }
