@@ -175,10 +175,14 @@ public sealed class ViewModelsTests : IDisposable
         await vm.NextCmd.ExecuteAsync(null);
         Assert.True(vm.ShowSquad);
         Assert.NotNull(new AccountStore(P("accounts.json")).FindByAccountName("acct1"));
-        vm.Go(1);                                             // a character saved, its form closed: no form opens
+        vm.Go(1);                                             // a character saved: an untouched form is skipped
         await chars.CancelCmd.ExecuteAsync(null);
         await vm.NextCmd.ExecuteAsync(null);
         Assert.True(vm.ShowSquad);
+        vm.Go(1);                                             // a second character typed with one saved is saved too
+        (chars.EditName, chars.EditAccountName) = ("Bea", "acct2");
+        await vm.NextCmd.ExecuteAsync(null);
+        Assert.True(vm.ShowSquad && new AccountStore(P("accounts.json")).FindByAccountName("acct2") is not null);
 
         await vm.NextCmd.ExecuteAsync(null);                  // finish (confirmed past what is still blocked here)
         Assert.Equal(OnboardingOutcome.Completed, state.Load()!.Outcome);

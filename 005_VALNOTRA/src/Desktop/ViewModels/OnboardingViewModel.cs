@@ -338,9 +338,9 @@ public sealed class OnboardingViewModel : ObservableBase
             return;
         }
 
-        // A new form opens only when there are no rows and a new entry is not already being
-        // edited, so returning to the step keeps half-typed input.
-        if (Characters.Rows.Count == 0 && (!Characters.IsEditing || !Characters.IsNew))
+        // A new form opens only when a new entry is not already being edited, so returning to
+        // the step keeps half-typed input.
+        if (!Characters.IsEditing || !Characters.IsNew)
         {
             Characters.AddCmd.Execute(null);
         }
@@ -352,9 +352,8 @@ public sealed class OnboardingViewModel : ObservableBase
         {
             case OnboardingStepKind.AddCharacter when Characters is not null:
             {
-                // An untouched new form, or none (the step opens none once characters exist), is
-                // skipped when characters already exist. With no rows, Save runs even on an empty
-                // form so that its validation explains what is missing.
+                // An untouched new form, or none, is skipped when characters already exist. With no
+                // rows, Save runs even on an empty form so that its validation explains what is missing.
                 bool empty = !Characters.IsEditing || Characters.IsNew
                     && string.IsNullOrWhiteSpace(Characters.EditName)
                     && string.IsNullOrWhiteSpace(Characters.EditAccountName)
