@@ -115,6 +115,8 @@ public class CliSquadTests
             Get<IWindowMover>().Move(ann.Hwnd, 100, 50, 640, 480);
             Get<LayoutArranger>().Arrange(team);
             Assert.Equal((0, 0, 960, 1080), StandInWindowRows.Find(ann.Hwnd) is { } row ? (row.X, row.Y, row.Width, row.Height) : default);
+            // Self test runs the payload's shipped l1-selftest script in the client.
+            Assert.Equal(new ActionResult(true, "script-scheduled\nl1-selftest"), Get<SessionActions>().RunSelfTest(ann));
 
             Assert.Equal("error: 'Zed' is in no squad and under no saved account", await Send(CliVerb.Relaunch, "Zed"));
             Get<SquadOps>().GraceSec = 2;
