@@ -2,9 +2,10 @@
 // window's shown controls. It serves the live element tree on the Unix socket "ys-desktop-uia.<user>"
 // under TMPDIR (ys-mcp's stubs/Mcp/StandInUiAutomation.cs reads it), one JSON line each way, and carries an
 // invoke back to the element on the UI thread. The tree is what the window shows: the shell's rail, its
-// footer, the shown page and any dialog over it, visible elements only. Each element keeps one runtime id
-// while it lives. Controls map as WinUI's peers do: a button invokes, a check box or switch toggles, a radio
-// button is selected, an entry or picker has a value, a view with a tap gesture takes a click.
+// footer, the shown page and any dialog over it, visible elements only; a list's rows as the head's input
+// makes them. Each element keeps one runtime id while it lives. Controls map as WinUI's peers do: a button
+// invokes, a check box or switch toggles, a radio button or a row of a selectable list is selected (a row is
+// a list item named by its first text), an entry or picker has a value, a view with a tap gesture takes a click.
 using System.IO.Pipes;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
@@ -72,6 +73,7 @@ public static class HeadlessAutomation
         {
             Window w => [w.Page, .. w.Navigation.ModalStack.Where(m => m != (w.Page as Shell)?.CurrentPage)], // the shell shows its own
             Shell s => [s.FlyoutContent as Element, s.FlyoutFooter as Element, s.CurrentPage],
+            ItemsView l => HeadlessInput.Children(l), // its rows, as the head's input makes them
             _ => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>(),
         };
         return kids.OfType<Element>().Where(k => k is not VisualElement { IsVisible: false });
@@ -84,7 +86,7 @@ public static class HeadlessAutomation
         var patterns = new JsonArray();
         if (e is IButtonController) patterns.Add("Invoke");
         if (e is CheckBox or Switch) patterns.Add("Toggle");
-        if (e is RadioButton) patterns.Add("SelectionItem");
+        if (e is RadioButton || e.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None }) patterns.Add("SelectionItem");
         if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) patterns.Add("ClickablePoint");
         return new JsonObject
         {
@@ -94,6 +96,7 @@ public static class HeadlessAutomation
             {
                 Window w => w.Title ?? (w.Page as Shell)?.Title,
                 Page p => p.Title,
+                View when e.Parent is ItemsView => Walk(e).OfType<Label>().Select(l => l.FormattedText?.ToString() ?? l.Text).FirstOrDefault(t => !string.IsNullOrEmpty(t)),
                 Button x => x.Text,
                 Label x => x.FormattedText?.ToString() ?? x.Text,
                 RadioButton x => x.Content as string,
@@ -106,6 +109,7 @@ public static class HeadlessAutomation
             {
                 Window => "Window",
                 Page or ScrollView => "Pane",
+                View when e.Parent is ItemsView => "ListItem",
                 Button or ImageButton or Switch => "Button",
                 Label => "Text",
                 Entry or Editor or SearchBar => "Edit",
@@ -150,6 +154,8 @@ public static class HeadlessAutomation
             case ("SelectionItem", RadioButton r):
                 r.IsChecked = true;
                 return true;
+            case ("SelectionItem", _):
+                return HeadlessInput.Select(e);
             case ("ClickablePoint", View v):
                 var taps = v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
                 // The recognizer's own tap (command and Tapped event); MAUI keeps it internal.

@@ -142,24 +142,27 @@ public static class HeadlessInput
     }
 
     /// <summary>What a user sees of <paramref name="root"/>, in order: visible elements only; a list's
-    /// rows are made from its item template the first time (as the platform list would).</summary>
+    /// rows as <see cref="Children"/> makes them.</summary>
     private static IEnumerable<Element> Shown(Element? root)
     {
         if (root is null || root is VisualElement { IsVisible: false }) return [];
-        IEnumerable<Element> children = root.LogicalChildren.OfType<Element>();
-        if (root is ItemsView { ItemsSource: { } items, ItemTemplate: { } template } list)
+        return new[] { root }.Concat(Children(root).SelectMany(Shown));
+    }
+
+    /// <summary>The children of <paramref name="root"/>; a list's rows are made from its item template the
+    /// first time (as the platform list would).</summary>
+    internal static IEnumerable<Element> Children(Element root)
+    {
+        if (root is not ItemsView { ItemsSource: { } items, ItemTemplate: { } template } list) return root.LogicalChildren.OfType<Element>();
+        var made = Rows.GetValue(list, _ => new(ReferenceEqualityComparer.Instance));
+        return items.OfType<object>().Select(item =>
         {
-            var made = Rows.GetValue(list, _ => new(ReferenceEqualityComparer.Instance));
-            children = items.OfType<object>().Select(item =>
-            {
-                if (made.TryGetValue(item, out var row)) return row;
-                row = (View)(template is DataTemplateSelector s ? s.SelectTemplate(item, list) : template).CreateContent();
-                row.BindingContext = item;
-                list.AddLogicalChild(row);
-                return made[item] = row;
-            }).ToList();
-        }
-        return new[] { root }.Concat(children.SelectMany(Shown));
+            if (made.TryGetValue(item, out var row)) return row;
+            row = (View)(template is DataTemplateSelector s ? s.SelectTemplate(item, list) : template).CreateContent();
+            row.BindingContext = item;
+            list.AddLogicalChild(row);
+            return made[item] = row;
+        }).ToList();
     }
 
     /// <summary>The control nearest <paramref name="label"/> (one after it before one before it) in the smallest layout holding both.</summary>
@@ -186,17 +189,21 @@ public static class HeadlessInput
                         .Invoke(tap, [v, null]);
                     return "tapped " + Text(hit);
                 }
-                if (e.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None } list && e.BindingContext is { } item)
-                {
-                    if (list.SelectionMode == SelectionMode.Single) list.SelectedItem = item;
-                    else if (!list.SelectedItems.Contains(item)) list.SelectedItems.Add(item);
-                    return "selected " + Text(hit);
-                }
+                if (Select(e)) return "selected " + Text(hit);
             }
         foreach (var near in new Func<string, bool>[] { i => Is(i, text), i => i.Contains(text, StringComparison.OrdinalIgnoreCase) })
             if (shown.OfType<Picker>().FirstOrDefault(p => p.Items.Any(near)) is { } picker)
                 return "chose " + picker.Items[picker.SelectedIndex = picker.Items.ToList().FindIndex(i => near(i))];
         return null;
+    }
+
+    /// <summary>Selects the item of a list row (false when <paramref name="row"/> is none of a selectable list).</summary>
+    internal static bool Select(Element row)
+    {
+        if (row.Parent is not SelectableItemsView { SelectionMode: not SelectionMode.None } list || row.BindingContext is not { } item) return false;
+        if (list.SelectionMode == SelectionMode.Single) list.SelectedItem = item;
+        else if (!list.SelectedItems.Contains(item)) list.SelectedItems.Add(item);
+        return true;
     }
 
     private sealed class PickedFile : IFilePicker

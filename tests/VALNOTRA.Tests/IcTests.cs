@@ -266,8 +266,15 @@ public sealed class IcTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(_root, "user")));
         bridge.Enqueue("""{"op":"import"}""");
         Assert.True(next().Answer.GetProperty("cancelled").GetBoolean());
+        // A report outside the reports folder is refused though the file is there; one inside is read.
+        Write("secret.txt", "secret");
+        Write("reports/run1.txt", "run 1: done");
         bridge.Enqueue("""{"op":"report","name":"../secret.txt"}""");
-        Assert.Equal("report", next().Kind);
+        (kind, var report) = next();
+        Assert.Equal(("report", false), (kind, report.GetProperty("ok").GetBoolean()));
+        bridge.Enqueue("""{"op":"report","name":"run1.txt"}""");
+        (kind, report) = next();
+        Assert.Equal(("report", true, "run 1: done"), (kind, report.GetProperty("ok").GetBoolean(), report.GetProperty("text").GetString()));
         bridge.Enqueue("not json");
         Assert.Equal("error", next().Kind);
         bridge.Enqueue("""{"op":"fly"}""");

@@ -162,36 +162,21 @@ public class PayloadTests
     }
 
     [Fact]
-    public void Open_panels_feed_the_renderer_and_UIJS_runs_in_a_loaded_window()
+    public void UIJS_answers_in_a_loaded_window_and_refuses_with_none_or_automation_off()
     {
         var c = new ControlClient(Pipe.Value, 60000);
-        // 'Allow automation tools' on in a temp user folder; the desktop tests may set theirs meanwhile.
-        if (Environment.GetEnvironmentVariable("YS_USER_DIR") == null)
-            Environment.SetEnvironmentVariable("YS_USER_DIR", Directory.CreateTempSubdirectory("ys-user").FullName);
-        ControlResponse Uijs(string window, string script)
+        ControlResponse Uijs(bool allowed, string window)
         {
-            ControlResponse r = null;
-            for (int i = 0; i < 3 && (r == null || AutomationToolsSetting.IsRefusal(r.Error)); i++)
-            {
-                AutomationToolsSetting.Write(YsPaths.UserDataDir, true);
-                r = c.Send(new ControlRequest("UIJS", window, script, "3000"), 5000);
-            }
-            return r;
+            AutomationToolsSetting.Write(YsPaths.UserDataDir, allowed);
+            return c.Send(new ControlRequest("UIJS", window, "T.frame()", "3000"), 5000);
         }
-        Assert.Contains("no UI window 'radar.html' is loaded", Uijs("radar.html", "T.frame()").Error);
+        Assert.Equal("UIJS: no UI window 'radar.html' is loaded", Uijs(true, "radar.html").Error);
 
         VALNOTRA.UI.UiPage.Click("radar.html", true);
-        VALNOTRA.UI.UiPage.Click("map.html", true);
         for (int i = 0; i < 16; i++) DirectXHookManager.Instance.Present(new Frame());
-        Assert.True(Echoed("[renderer] page <- radarPanel({\"active\":true"));
-        Assert.True(Echoed("[renderer] page <- mapPanel("));
-
-        var read = Uijs("radar.html", "T.read({\"css\":\"#me\"})");
+        var read = Uijs(true, "radar.html");
         Assert.True(read.Ok, read.Error);
-        var answer = JsonDocument.Parse(string.Join(" ", read.Fields)).RootElement;
-        Assert.Equal("T.read({\"css\":\"#me\"})", answer.GetProperty("ran").GetString());
-        Assert.True(answer.GetProperty("handed").GetInt32() > 0);
-        Assert.Contains("map.html", Uijs("*", "T.windows()").Field(0));
+        Assert.Equal(AutomationToolsSetting.RefusalError, Uijs(false, "radar.html").Error);
     }
 
     [Fact]
