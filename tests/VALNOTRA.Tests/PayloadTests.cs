@@ -162,7 +162,7 @@ public class PayloadTests
     }
 
     [Fact]
-    public void UIJS_answers_in_a_loaded_window_and_refuses_with_none_or_automation_off()
+    public void An_open_panel_is_fed_on_the_render_tick_and_UIJS_answers_in_its_window_and_refuses_with_none_or_automation_off()
     {
         var c = new ControlClient(Pipe.Value, 60000);
         ControlResponse Uijs(bool allowed, string window)
@@ -174,6 +174,7 @@ public class PayloadTests
 
         VALNOTRA.UI.UiPage.Click("radar.html", true);
         for (int i = 0; i < 16; i++) DirectXHookManager.Instance.Present(new Frame());
+        Assert.True(Echoed("[renderer] page <- radarPanel({\"active\":true"));  // the payload's feed, as the renderer got it
         var read = Uijs(true, "radar.html");
         Assert.True(read.Ok, read.Error);
         Assert.Equal(AutomationToolsSetting.RefusalError, Uijs(false, "radar.html").Error);
