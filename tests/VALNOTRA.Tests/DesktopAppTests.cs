@@ -25,6 +25,9 @@ public sealed class HeadlessUi
         var dir = Directory.CreateTempSubdirectory("ys-desktop-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         Environment.SetEnvironmentVariable("YS_USER_DIR", dir);
+        // Many tests block pool threads in waits at once; the pool's slow growth would let a pipe read's
+        // completion wait past its timeout in a full run.
+        ThreadPool.SetMinThreads(64, 64);
     }
 
     public HeadlessUi() => Ui = HeadlessDispatcher.StartOnOwnThread();
