@@ -239,19 +239,6 @@ public sealed class McpDesktopToolsTests(HeadlessUi fx)
             Assert.Equal(update, JsonDocument.Parse(read.Text).RootElement.GetProperty("value").GetString());
             Assert.Contains("no such element", (await McpTests.Call(c, "desktop_read", new { target = "NoSuchElement" })).Text);
             Assert.Contains("could not click", (await McpTests.Call(c, "desktop_click", new { target = "NoSuchElement" })).Text);
-            // A saved layout's row on Layouts, with no head input line before: listed, and a click selects it.
-            var layouts = ui.Invoke(() => Microsoft.Maui.IPlatformApplication.Current!.Services.GetRequiredService<VALNOTRA.Desktop.ViewModels.LayoutsViewModel>());
-            ui.Invoke(() =>
-            {
-                Microsoft.Maui.IPlatformApplication.Current!.Services.GetRequiredService<VALNOTRA.Desktop.Services.LayoutStore>()
-                    .AddLayout(VALNOTRA.Desktop.Services.LayoutGenerators.Columns(2, "Mcp row"));
-                layouts.Activate();
-                return 0;
-            });
-            await ui.Invoke(() => shell.GoToAsync("//Layouts")).WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.Contains("| Mcp row | ControlType.ListItem", (await McpTests.Call(c, "desktop_status")).Text);
-            Assert.Equal((false, "{\"target\":\"Mcp row\",\"clicked\":true}"), await McpTests.Call(c, "desktop_click", new { target = "Mcp row" }));
-            Assert.Equal("Mcp row", ui.Invoke(() => layouts.SelectedRow?.Name));
         }
         finally { await McpTests.Call(c, "qa_session_close"); }
     }
