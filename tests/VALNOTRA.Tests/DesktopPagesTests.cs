@@ -241,19 +241,33 @@ public class DesktopPagesTests(HeadlessUi fx)
     }
 
     [Fact]
-    public async Task Settings_import_shows_the_imported_values_and_a_later_change_keeps_them()
+    public async Task Settings_import_replaces_what_the_app_holds_and_a_later_change_keeps_it()
     {
         var page = await Open<SettingsPage>("//Settings");
         var vm = (SettingsViewModel)fx.Ui.Invoke(() => page.BindingContext);
+        var (accounts, game) = (Service<AccountStore>(), Service<GameInstanceService>());
         var zip = Path.Combine(Directory.CreateTempSubdirectory("settings-").FullName, "settings.zip");
-        using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
-        using (var entry = new StreamWriter(archive.CreateEntry("app-settings.json").Open()))
-            entry.Write("{ \"WaitBetweenCharactersSec\": 0 }");
+        // Exported with the wait 0, an account and the game path; then changed before the import.
+        var exe = fx.Ui.Invoke(() =>
+        {
+            vm.SelectedWaitIndex = 0;
+            accounts.AddAccount(new Account { Name = "acct-imp", AccountName = "acct-imp" });
+            game.SaveConfigCopy();
+            SettingsArchive.Export(vm.About.DataDirectory, zip);
+            vm.SelectedWaitIndex = 1;
+            accounts.RemoveAccount("acct-imp");
+            var exe = game.Config.GameExePath;
+            game.Config.GameExePath = "/nowhere/other.exe";
+            game.SaveConfigCopy();
+            return exe;
+        });
         fx.Ui.Invoke(() => { HeadlessInput.Install(); return 0; });
         await fx.Ui.Invoke(() => HeadlessInput.RunAsync("pick " + zip));
         Press(page, vm.ImportSettingsCommand);
         await Answer("Import", "Your current settings are replaced.");
         await Until(() => fx.Ui.Invoke(() => vm.SelectedWaitIndex) == 0);
+        Assert.NotNull(accounts.FindAccount("acct-imp"));
+        Assert.Equal(exe, fx.Ui.Invoke(() => vm.GameLocation));
         fx.Ui.Invoke(() => vm.CloseToTray = !vm.CloseToTray);
         Assert.Equal(0, new AppSettingsStore().Load().WaitBetweenCharactersSec);
     }

@@ -33,6 +33,13 @@ public partial class LayoutsPage : ContentPage
     /// </summary>
     LayoutsViewModel ViewModel => (LayoutsViewModel)BindingContext;
 
+    /// <summary>The list follows the store on every appearance (a settings import reloads it).</summary>
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        ViewModel.Activate();
+    }
+
     GraphicsView Diagram;
 
     /// <summary>

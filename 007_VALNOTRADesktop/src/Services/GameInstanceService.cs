@@ -21,6 +21,15 @@ public sealed class GameInstanceService
 
     public GlobalConfig Config { get; }
 
+    public string Path => _path;
+
+    /// <summary>Takes the saved file's values into the shared <see cref="Config"/> (a settings import wrote it).</summary>
+    public void Reload()
+    {
+        var c = Load(_path);
+        (Config.GameExePath, Config.LaunchArgs, Config.NativeDllPath, Config.Ordinal) = (c.GameExePath, c.LaunchArgs, c.NativeDllPath, c.Ordinal);
+    }
+
     public static void Log(string message) => DesktopLog.Default.Info("game", message);
 
     /// <summary>Saves the in-memory config to the data folder.</summary>

@@ -328,6 +328,15 @@ public sealed partial class TrayService : IToastNotifier, IDisposable
     /// </summary>
     private void Persist() { _store.Save(_settings); _alerts.ApplySettings(); }
 
+    /// <summary>Takes the saved alert settings into the shared instance (a settings import wrote them) and applies them.</summary>
+    public void ReloadSettings()
+    {
+        var s = _store.Load();
+        (_settings.ToastsEnabled, _settings.AutoRelaunchEnabled, _settings.MaxRelaunchAttempts, _settings.RelaunchWindowMinutes) =
+            (s.ToastsEnabled, s.AutoRelaunchEnabled, s.MaxRelaunchAttempts, s.RelaunchWindowMinutes);
+        _alerts.ApplySettings();
+    }
+
     /// <summary>Raised when the tray icon is left-clicked or a balloon is clicked (the main window is shown as well).</summary>
     public event Action? NotificationClicked;
 

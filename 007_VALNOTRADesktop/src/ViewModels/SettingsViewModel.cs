@@ -85,6 +85,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     private readonly RemoteLinkSettingsStore _remoteStore;
     private readonly LaunchFlow _launchFlow;
     private readonly McpHostService _mcpHost;
+    // Each store a settings import can write, with how it takes its file again.
+    private readonly (string Path, Action Load)[] _stores;
     private ReleaseNotesBook? _notesBook;
     private RelayReachability? _probe;
 
@@ -166,8 +168,12 @@ public sealed partial class SettingsViewModel : ObservableObject
         TeamStore teams, RemoteLinkSettings remoteSettings,
         RemoteLinkSettingsStore remoteStore, LaunchFlow launchFlow,
         HealthViewModel health, SentReportsViewModel sent,
-        McpHostService mcpHost)
+        McpHostService mcpHost, AccountStore accounts, LayoutStore layouts, LinkConfigStore links,
+        BindStore binds, CommandHistoryStore history, AlertSettingsStore alertStore, TrayService tray)
     {
+        _stores = [(svc.Path, svc.Reload), (accounts.Path, accounts.Load), (teams.Path, () => teams.ReloadIfChanged(TimeSpan.Zero)),
+            (layouts.Path, layouts.Load), (links.Path, links.Load), (binds.Path, binds.Load), (history.Path, history.Load),
+            (alertStore.Path, tray.ReloadSettings)];
         _appSettings = appSettings;
         _appStore = appStore;
         _startup = startup;
@@ -992,7 +998,12 @@ public sealed partial class SettingsViewModel : ObservableObject
                     Tr("Settings_ImportAccept"), Tr("Settings_Cancel"), ConfirmKind.FarReaching))
                 return;
             // The archive is imported only after the user confirms the destructive step.
-            var result = SettingsArchive.Import(pick.FullPath, About.DataDirectory, DateTime.UtcNow);
+            var files = new HashSet<string>();
+            var result = SettingsArchive.Import(pick.FullPath, About.DataDirectory, DateTime.UtcNow, files);
+            // Each store whose file was imported takes its contents; the others keep what they hold.
+            foreach (var (path, load) in _stores)
+                if (files.Contains(Path.GetFullPath(path))) load();
+            RefreshShown();
             // The shared settings are re-read from the imported files and re-announced, as Reset
             // does with its defaults, so the page shows them and a later change saves them.
             App.CopyFrom(_appStore.Load());

@@ -87,8 +87,8 @@ public static class SettingsArchive
 
     public readonly record struct ImportResult(int Written, int Skipped);
 
-    /// <summary>Write exported JSON over <paramref name="dataDir"/>; files that already exist keep their credential values and are copied aside as .bak-import-* first. Relative paths are confined to dataDir (zip-slip guard).</summary>
-    public static ImportResult Import(string zipPath, string dataDir, DateTime nowUtc)
+    /// <summary>Write exported JSON over <paramref name="dataDir"/>; files that already exist keep their credential values and are copied aside as .bak-import-* first. Relative paths are confined to dataDir (zip-slip guard); each file written is added to <paramref name="files"/> by its full path.</summary>
+    public static ImportResult Import(string zipPath, string dataDir, DateTime nowUtc, ICollection<string>? files = null)
     {
         int written = 0, skipped = 0;
         // Second resolution, so two imports within one second share backup names and the later
@@ -117,6 +117,7 @@ public static class SettingsArchive
             }
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.WriteAllText(target, json, new System.Text.UTF8Encoding(false));
+            files?.Add(target);
             written++;
         }
         return new ImportResult(written, skipped);
