@@ -34,21 +34,18 @@ public static class OverlayDragPollBlind
         // already suppresses.
         if (guardEnabled && dragActive)
         {
-            // Records that the poll saw the drag, so the next non-drag observation can release.
+            if (currentlySuppressed) return OverlayDragPollBlindAction.None;
+            // Records that the poll pushed the envelope, so the next non-drag observation can release it.
             held = true;
-            return currentlySuppressed
-                ? OverlayDragPollBlindAction.None
-                : OverlayDragPollBlindAction.Engage;
+            return OverlayDragPollBlindAction.Engage;
         }
         // Release happens once per held drag, since held clears here and later idle polls return
         // None. Turning the guard off mid-drag also takes this path and releases as a drag end
         // would.
         if (!held) return OverlayDragPollBlindAction.None;
         held = false;
-        // A surface that is capturing keeps its envelope and releases it
-        // itself; release here only when none is.
-        return surfaceCaptured
-            ? OverlayDragPollBlindAction.None
-            : OverlayDragPollBlindAction.Release;
+        // A surface that is capturing keeps its own envelope and releases it
+        // itself; the poll releases only the envelope it pushed.
+        return OverlayDragPollBlindAction.Release;
     }
 }
