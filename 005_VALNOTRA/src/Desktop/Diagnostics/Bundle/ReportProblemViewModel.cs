@@ -177,7 +177,7 @@ public sealed class ReportProblemViewModel : ObservableBase
     public bool IsLoading
     {
         get => _loading;
-        private set { if (Set(ref _loading, value)) { Raise(nameof(HasFiles)); } }
+        private set { if (Set(ref _loading, value)) { Raise(nameof(HasFiles)); Raise(nameof(IsEmpty)); } }
     }
     /// <summary>
     /// Starts true so the dialog shows loading, not "empty", until the first LoadAsync posts its
@@ -266,8 +266,12 @@ public sealed class ReportProblemViewModel : ObservableBase
     /// The UI shows it as a notification and logs it.</summary>
     public Action<string, string, string> Sent { get; set; }
 
+    /// <summary>Counts started loads; only the most recent one may post its result.</summary>
+    int _loadGen;
+
     public Task LoadAsync()
     {
+        var gen = ++_loadGen;
         return Task.Run(() =>
         {
             BundleReviewModel model = null;
@@ -291,6 +295,8 @@ public sealed class ReportProblemViewModel : ObservableBase
             // Bound state is touched only inside this post, on the UI thread.
             _ui.Post(() =>
             {
+                // A newer load has started since this one; its result supersedes this one.
+                if (gen != _loadGen) return;
                 // Assigned even when null. A failed reload drops the old model, so Save and Send
                 // turn off.
                 _model = model;
