@@ -128,7 +128,7 @@ public static class LogLineParser
                         Match a = AreaTag.Match(rest);
                         string area = a.Success ? a.Groups["area"].Value : "";
                         string msg = a.Success ? a.Groups["msg"].Value : rest;
-                        return new ParsedLine(when, InferLevel(msg), area, msg, true);
+                        return new ParsedLine(when, InferLevel(rest), area, msg, true);
                     }
 
                     // No stamp of either form: the line is a continuation, with no time and
