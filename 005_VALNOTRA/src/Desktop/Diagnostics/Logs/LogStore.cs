@@ -314,14 +314,15 @@ public sealed class LogStore
             // Only a read from byte 0 can carry a BOM.
             var text = Decode(buf, cut, buf.Length - cut, start == 0);
             var lastNl = text.LastIndexOf('\n');
-            var completeLen = lastNl < 0 ? 0 : lastNl + 1;
-            var complete = text[..completeLen];
+            var byteNl = Array.LastIndexOf(buf, (byte)'\n');
+            var completeLen = byteNl < cut ? 0 : byteNl + 1 - cut;
+            var complete = Decode(buf, cut, completeLen, start == 0);
             // The offset stops after the last newline, so a half-written final line is read next
-            // tick. Bytes are recounted from the decoded text: start 1000 + cut 40 + 5000 complete
+            // tick. Bytes are counted in the raw buffer: start 1000 + cut 40 + 5000 complete
             // bytes gives 6040.
-            st.Offset = start + cut + System.Text.Encoding.UTF8.GetByteCount(complete);
+            st.Offset = start + cut + completeLen;
             // A file that never closes its final line is still parsed.
-            if (lastNl < 0 && start == 0 && text.Length > 0 && len == st.Offset + text.Length)
+            if (lastNl < 0 && start == 0 && text.Length > 0 && len == st.Offset + buf.Length)
             {
                 complete = text;
                 st.Offset = len;
