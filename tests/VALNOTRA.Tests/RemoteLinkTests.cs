@@ -83,6 +83,8 @@ public sealed class RemoteLinkTests : IAsyncLifetime
     public async Task Code_pairing_with_approval_carries_a_launch_command_to_the_actions()
     {
         Assert.Equal((true, true), await new RelayReachability(() => Relay.WsUrl(_relay)).ProbeOnceAsync(default));
+        // A relay that does not answer within the client's time, as HttpClient reports it, reads as unreachable.
+        Assert.Equal((true, false), await new RelayReachability(() => Relay.WsUrl(_relay), (_, _) => throw new TaskCanceledException()).ProbeOnceAsync(default));
         var s = await PairAsync();
         Assert.Equal((RemoteControllerState.Connected, "Den PC", 1), (s.Controller.State, s.Controller.PeerName, s.Prompts));
 

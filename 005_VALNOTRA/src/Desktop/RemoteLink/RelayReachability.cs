@@ -60,10 +60,10 @@ public sealed class RelayReachability : IDisposable
         var ok = false;
         if (u is not null)
         {
-            // Cancellation is rethrown so Start's loop can stop; any other probe failure counts as
+            // Cancellation of ct is rethrown so Start's loop can stop; any other probe failure counts as
             // unreachable.
             try { ok = await _probe(u, ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch { ok = false; }
         }
         if (ok != Reachable) { Reachable = ok; Changed?.Invoke(); }
