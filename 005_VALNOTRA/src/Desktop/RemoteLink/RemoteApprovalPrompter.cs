@@ -90,7 +90,9 @@ public sealed class RemoteApprovalPrompter
                 lock (_gate) _notified = true;            // only a surfaced ask can expire into the friendly notice; an in-window ask denies silently
                 try { _toast.Show(title, body, AlertLevel.Warning); } catch { }
             }
-            var answered = await _showPopup(who, deadline, ct).ConfigureAwait(false);
+            bool answered;
+            try { answered = await _showPopup(who, deadline, ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { answered = false; }
 
             // If the wait was cancelled, cancellation wins: no guessed Deny decision is reported afterwards.
             if (!answered && ct.IsCancellationRequested)
