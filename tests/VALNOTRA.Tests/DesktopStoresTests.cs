@@ -64,7 +64,11 @@ public sealed class DesktopStoresTests : IDisposable
         Assert.Equal("3", back.GetPoolSetting("SPREAD"));
         Assert.Equal("Heals", back.Config.BroadcastKeyMapName);
 
-        Assert.True(back.RemoveKeyMap("heals"));
+        Assert.True(back.AddGroup(new LinkGroup("Raid") { KeyMapName = "Heals" }));
+        Assert.True(back.RenameKeyMap("heals", "Cures"));
+        back = new LinkConfigStore(P("links.json"));
+        Assert.Equal(("Cures", "Cures"), (back.FindGroup("Raid")!.KeyMapName, back.Config.BroadcastKeyMapName));
+        Assert.True(back.RemoveKeyMap("cures"));
         Assert.Empty(new LinkConfigStore(P("links.json")).KeyMaps);
     }
 

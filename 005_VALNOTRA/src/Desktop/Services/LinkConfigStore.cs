@@ -172,6 +172,11 @@ public sealed class LinkConfigStore
         if (k is null || string.IsNullOrWhiteSpace(newName)) return false;
         var clash = FindKeyMap(newName);
         if (clash is not null && !ReferenceEquals(clash, k)) return false;
+        foreach (var g in Config.Groups)
+            if (string.Equals(g.KeyMapName, oldName, StringComparison.OrdinalIgnoreCase))
+                g.KeyMapName = newName.Trim();
+        if (string.Equals(Config.BroadcastKeyMapName, oldName, StringComparison.OrdinalIgnoreCase))
+            Config.BroadcastKeyMapName = newName.Trim();
         k.Name = newName.Trim();
         Save();
         return true;
