@@ -49,14 +49,14 @@ public static class SettingsArchive
     {
         try
         {
-            var node = System.Text.Json.Nodes.JsonNode.Parse(json);
+            var node = System.Text.Json.Nodes.JsonNode.Parse(json, documentOptions: new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true });
             if (node is null) return json;
             ScrubNode(node);
             return node.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
         }
         catch
         {
-            return json;
+            return string.Empty;
         }
     }
 
