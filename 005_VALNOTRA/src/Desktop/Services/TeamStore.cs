@@ -116,6 +116,8 @@ public sealed class TeamStore
         // Matches by name ignoring case; the new instance takes the old one's slot.
         if (index < 0) return false;
 
+        if (_legacy.Remove(_teams[index], out var leg) && team.LayoutName is null)
+            _legacy[team] = leg;
         _teams[index] = team;
         Save();
         return true;
@@ -196,6 +198,8 @@ public sealed class TeamStore
 
         _stamp = fresh._stamp;
         Timing = fresh.Timing;
+        LoadFailed = false;
+        _saveBlocked = false;
 
         // Merge into the *existing* Team instances rather than swapping in the new list.
         var merged = new List<Team>();
