@@ -95,6 +95,7 @@ public sealed class UpdateEngine
                 Set(UpdateState.Disabled, IdleKey());
                 return;
             }
+            State = UpdateState.Checking;
         }
 
         try
