@@ -51,11 +51,12 @@ namespace VALNOTRA.Desktop.ViewModels
             Remote = remote;
             if (remote != null)
                 remote.PropertyChanged += (_, e) => {
-                    // Either property change raises both, since the banner title and the active
+                    // Any of these property changes raises all three, since the banner text and the active
                     // flag are shown together.
                     if (e.PropertyName == nameof(RemoteLinkViewModel.IsRemoteActive)
-                        || e.PropertyName == nameof(RemoteLinkViewModel.BannerTitle))
-                    { Raise(nameof(IsRemoteActive)); Raise(nameof(BannerTitle)); }
+                        || e.PropertyName == nameof(RemoteLinkViewModel.BannerTitle)
+                        || e.PropertyName == nameof(RemoteLinkViewModel.BannerDetail))
+                    { Raise(nameof(IsRemoteActive)); Raise(nameof(BannerTitle)); Raise(nameof(BannerDetail)); }
                 };
             _cc = cc;
             _accounts = accounts;
