@@ -99,7 +99,8 @@ public sealed class ViewModelsTests : IDisposable
     {
         var store = new LayoutStore(P("layouts.json"));
         var screens = new List<ScreenInfo> { new(1, 0, 0, 1920, 1080, true), new(2, 1920, 0, 1280, 1024, false) };
-        var vm = new LayoutsViewModel(store, new TeamStore(P("teams.json")), new ScriptedDialogs(), screens: () => screens);
+        var dialogs = new ScriptedDialogs();
+        var vm = new LayoutsViewModel(store, new TeamStore(P("teams.json")), dialogs, screens: () => screens);
 
         vm.PresetSlotsText = "4";
         vm.NewDraftCmd!.Execute(null);
@@ -121,6 +122,11 @@ public sealed class ViewModelsTests : IDisposable
         Assert.Equal(0, vm.SelectedLayout.Screen);
         var px = vm.SelectedLayout.ToWindowLayout(ScreenCatalog.WorkAreaFor(screens, 0));
         Assert.Equal(1920, px.Slots[2].Bounds.X);
+
+        // A preset whose replace is cancelled leaves the layout as it was, its screen too.
+        dialogs.Confirm = false;
+        await vm.GridCmd!.ExecuteAsync(null);
+        Assert.Equal(0, vm.SelectedLayout.Screen);
     }
 
     [Fact]

@@ -642,12 +642,11 @@ public sealed class LayoutsViewModel : ObservableBase
         { Status = T("Lay2_NeedTwoScreens", "Two screens needs two monitors."); return; }
 
         // Two screens spans all monitors; any monitor-bound preset needs a concrete screen.
-        if (which == PresetTwoScreens) l.Screen = 0;
-        else if (l.Screen == 0) l.Screen = 1;
+        var screen = which == PresetTwoScreens ? 0 : l.Screen == 0 ? 1 : l.Screen;
 
         // Taken after the screen correction, so Grid is sized for the monitor the layout will act
         // on.
-        var wa = ScreenCatalog.WorkAreaFor(screens, l.Screen);
+        var wa = ScreenCatalog.WorkAreaFor(screens, screen);
         var generated = which switch
         {
             PresetPrimaryLarge => LayoutPresetGenerator.PrimaryLarge(n, l.Name),
@@ -666,6 +665,7 @@ public sealed class LayoutsViewModel : ObservableBase
 
         // Deselects first, so no chip or watcher keeps pointing at a slot the copy replaces.
         SelectedSlot = null;
+        l.Screen = screen;
         LayoutPresetGenerator.CopySlots(generated, l);
         SyncRows();
         SyncEditor();
