@@ -233,7 +233,7 @@ namespace VALNOTRA.Desktop.ViewModels
 
             void Rebuild()
             {
-                PropertyChangedEventHandler statusChanged = (_, _) => RefreshLive();
+                PropertyChangedEventHandler statusChanged = (_, _) => _ui.Post(RefreshLive);
                 foreach (var entry in _cc.Entries.ToList())
                 {
                     // Rebuild runs on every refresh, so an entry is subscribed to only the first
