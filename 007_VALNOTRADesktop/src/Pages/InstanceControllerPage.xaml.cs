@@ -36,7 +36,12 @@ public partial class InstanceControllerPage : ContentPage
         base.OnAppearing();
         // Handler is gone → the control was disposed and rebuilt; never trust a
         // stale _wired.
-        if (_wired && !StillWired())
+        if (_wired && !StillWired()
+#if WINDOWS
+            // No view is recorded while a wiring is still running; that wiring is not stale.
+            && _wiredView is not null
+#endif
+            )
         {
             _wired = false;
 #if WINDOWS
