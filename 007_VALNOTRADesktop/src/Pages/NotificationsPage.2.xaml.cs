@@ -55,7 +55,8 @@ public partial class NotificationsPage : ContentPage
         var servicesTab = new VerticalStackLayout { Children = { toastNote } };
         servicesTab.SetBinding(IsVisibleProperty, static (NotificationsViewModel vm) => vm.IsServices);
 
-        var tabs = new Picker();
+        var tabs = new Picker { Items = { "History", "Services", "Manage Alerts" } };
+        // The items follow NotificationsTab's order, as SelectedTabIndex is its numeric value.
         // TwoWay lets a picker choice update SelectedTabIndex, which in turn drives the
         // IsServices, IsHistory and IsManage visibility bindings.
         tabs.SetBinding(Picker.SelectedIndexProperty, static (NotificationsViewModel vm) => vm.SelectedTabIndex, BindingMode.TwoWay);
