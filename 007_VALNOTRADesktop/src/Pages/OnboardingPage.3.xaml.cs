@@ -81,7 +81,7 @@ public partial class OnboardingPage : ContentPage
             Spacing = 6,
             Children = { editName, editServer, knownServers, editAccount, editPassword, status }
         };
-        characterPanel.SetBinding(IsVisibleProperty, static (OnboardingViewModel vm) => vm.ShowCharacter);
+        characterPanel.SetBinding(IsVisibleProperty, new Binding("BindingContext.ShowCharacter", source: this));
         characterPanel.SetBinding(BindingContextProperty, static (OnboardingViewModel vm) => vm.Characters);
 
         // Squad
