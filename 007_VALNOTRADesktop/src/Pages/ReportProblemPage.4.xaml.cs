@@ -24,12 +24,12 @@ public partial class ReportProblemPage : ContentPage
     // ── Observable child collections (bound via x:Reference) ──────────────
     public IList<ReportGroup> DescGroups { get; } = [BundleGroups.Of("headline", includeByDefault: true, "Headline", "i1", "i3", "i4", "i5", "i6")];
     /// <summary>
-    /// These three are properties with a getter, so each read calls BundleGroups.Groups again;
-    /// RebuildAll clears and refills whatever list that call returns.
+    /// These three hold the lists returned by BundleGroups.Groups when the page is built;
+    /// RebuildAll clears and refills those same lists.
     /// </summary>
-    public IList<ReportGroup> SystemGroups => BundleGroups.Groups("sys");
-    public IList<ReportGroup> AppGroups => BundleGroups.Groups("app");
-    public IList<ReportGroup> DiagGroups => BundleGroups.Groups("diag");
+    public IList<ReportGroup> SystemGroups { get; } = BundleGroups.Groups("sys");
+    public IList<ReportGroup> AppGroups { get; } = BundleGroups.Groups("app");
+    public IList<ReportGroup> DiagGroups { get; } = BundleGroups.Groups("diag");
     public IList<MessageAction> ActionMenu { get; } = MessageCatalog.Actions;
     public DataTemplate GroupRowTemplate { get; } = CreateGroupRowTemplate();
 
@@ -266,12 +266,15 @@ public partial class ReportProblemPage : ContentPage
         DescGroups.Add(BundleGroups.Of("headline", includeByDefault: true, "Headline", "i1", "i3", "i4", "i5", "i6"));
         DescGroups[0].Included = inc;
 
+        var sys = BundleGroups.Groups("sys").ToList();
+        var app = BundleGroups.Groups("app").ToList();
+        var diag = BundleGroups.Groups("diag").ToList();
         SystemGroups.Clear();
         AppGroups.Clear();
         DiagGroups.Clear();
-        foreach (var g in BundleGroups.Groups("sys")) SystemGroups.Add(g);
-        foreach (var g in BundleGroups.Groups("app")) AppGroups.Add(g);
-        foreach (var g in BundleGroups.Groups("diag")) DiagGroups.Add(g);
+        foreach (var g in sys) SystemGroups.Add(g);
+        foreach (var g in app) AppGroups.Add(g);
+        foreach (var g in diag) DiagGroups.Add(g);
     }
 
     // ── Asset opening ─────────────────────────────────────────────────────
