@@ -107,11 +107,11 @@ public partial class SettingsPage : ContentPage, ITabPage {
 
     private async Task OnAppearingCoreAsync() {
         // _loaded is set before any await, so OnAppearing and OnTabShownAsync racing each other
-        // load only once; if the control state is null the page stays unloaded for good.
+        // load only once; if the control state is null the flag is cleared so a later appearance retries.
         if (_loaded) return;
         _loaded = true;
         var control = await Endpoint.GetDesktopControlStateAsync();
-        if (control == null) return;
+        if (control == null) { _loaded = false; return; }
         await MainThread.InvokeOnMainThreadAsync(() => {
             ApplyControlState(control);
             // The "turn on" button is shown only while desktop control is unavailable.
@@ -138,11 +138,11 @@ public partial class SettingsPage : ContentPage, ITabPage {
     /// </summary>
     private void ApplyLockedSwitchState(DesktopAppSettings settings) {
         bool stopperLocked = DesktopLockState.HostBrowserStopperLocked;
-        // An unlocked stopper, or a locked one with no stored value, falls back to Title, so the
-        // switch only reads on when the lock forces Browser.
+        // A locked stopper with no stored value falls back to Title; an unlocked stopper keeps the
+        // saved host choice.
         DesktopUiHost stopperValue = stopperLocked
             ? (DesktopLockState.HostBrowserStopperValue ?? DesktopUiHost.Title)
-            : DesktopUiHost.Title;
+            : settings.HostBrowser;
         settings.HostBrowser = stopperValue;
         // Switches are touched only after the first load has started; before that only the
         // settings object is adjusted, and ApplySettings later pushes it to the UI.
@@ -150,9 +150,9 @@ public partial class SettingsPage : ContentPage, ITabPage {
 
         // 验证域名门禁开关
         bool dom = DesktopLockState.VerificationDomainFlagLocked;
-        // A flag counts as on only when it is locked and its value is exactly true; a null value
-        // reads as off.
-        bool domValue = dom && DesktopLockState.VerificationDomainFlagValue == true;
+        // A locked flag counts as on only when its value is exactly true; a null value reads as
+        // off. An unlocked flag keeps the saved value.
+        bool domValue = dom ? DesktopLockState.VerificationDomainFlagValue == true : settings.EnableVerificationDomain;
         settings.EnableVerificationDomain = domValue;
         // When not yet loaded, this returns before the test-flag and game-gate values are written
         // into settings, so those two fields keep their disk values on that path.
@@ -161,7 +161,7 @@ public partial class SettingsPage : ContentPage, ITabPage {
 
         // 版本验证开关
         bool tf = DesktopLockState.TestFlagFlagLocked;
-        bool tfValue = tf && DesktopLockState.TestFlagFlagValue == true;
+        bool tfValue = tf ? DesktopLockState.TestFlagFlagValue == true : settings.EnableTestFlagCheck;
         settings.EnableTestFlagCheck = tfValue;
         SwTestFlagCheck.IsOn = tfValue;
 
