@@ -15,7 +15,7 @@ public partial class SquadEditPage
             numberEntry.SetBinding(Entry.TextProperty, nameof(EditMember.Number), BindingMode.TwoWay);
 
             var characterEntry = new Entry { Placeholder = "캐릭터" };
-            characterEntry.SetBinding(Entry.TextProperty, nameof(EditMember.CharacterName), BindingMode.OneWay);
+            characterEntry.SetBinding(Entry.TextProperty, nameof(EditMember.CharacterName), BindingMode.TwoWay);
 
             var detailLabel = new Label();
             detailLabel.SetBinding(Label.TextProperty, nameof(EditMember.Detail));
