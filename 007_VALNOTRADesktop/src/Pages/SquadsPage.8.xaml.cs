@@ -214,8 +214,8 @@ public partial class SquadsPage : ContentPage
     private async void OnTplLoadClicked(object? sender, EventArgs e)
     {
         // Only file names are offered. The chosen name is recombined with the preset directory
-        // below.
-        var files = new DirectoryInfo(Ys.PersonalPresetDir)
+        // below. A missing preset directory reads as an empty one.
+        var files = !Directory.Exists(Ys.PersonalPresetDir) ? Array.Empty<string>() : new DirectoryInfo(Ys.PersonalPresetDir)
             .EnumerateFiles("*.json")
             .Select(f => f.Name).ToArray();
         if (files.Length == 0)
@@ -279,7 +279,15 @@ public partial class SquadsPage : ContentPage
         // This writes the same "actions" shape that OnTplLoadClicked reads.
         var obj = new { actions = actions.ToArray() };
         var json = System.Text.Json.JsonSerializer.Serialize(obj, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
-        File.WriteAllText(path, json);
+        try
+        {
+            File.WriteAllText(path, json);
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync("失败", "保存失败：" + ex.Message, "确认");
+            return;
+        }
         await DisplayAlertAsync("成功", $"已保存至：{name}.json", "确认");
     }
 
