@@ -201,6 +201,7 @@ public sealed class DiagnosticsTests : IDisposable
         var late = LogLineParser.Parse(LogKind.Desktop, "[23:58:00] [Tracker] x", new DateTime(2026, 3, 15, 0, 5, 0));
         Assert.Equal(new DateTime(2026, 3, 14, 23, 58, 0), late.Time);
         Assert.Equal(LogLevel.Error, LogLineParser.InferLevel("WARN NullReferenceException"));
+        Assert.Equal(LogLevel.Warn, LogLineParser.Parse(LogKind.Desktop, "[23:10:27] [WARNING] disk low", t).Level);
     }
 
     [Fact]
@@ -215,10 +216,11 @@ public sealed class DiagnosticsTests : IDisposable
         ]);
         var user = Path.Combine(_dir, "user");
         Directory.CreateDirectory(user);
-        File.WriteAllLines(Path.Combine(user, "VALNOTRA.Payload.42.log"), [
+        var payload = Path.Combine(user, "VALNOTRA.Payload.42.log");
+        File.WriteAllLines(payload, [
             "2026-03-14 10:00:02 [WARNING] offsets drifted",
             "2026-03-14 10:00:03 hello",
-        ]);
+        ], new System.Text.UTF8Encoding(true));
         File.WriteAllText(Path.Combine(user, "notes.txt"), "ignored");
 
         var store = new LogStore(user, desktop);
@@ -237,5 +239,11 @@ public sealed class DiagnosticsTests : IDisposable
         Assert.Single(LogQuery.Apply(all, new LogFilter(null!, LogLevelFilter.ErrorsOnly, since, ""), 10, out _));
         Assert.Empty(LogQuery.Apply(all, new LogFilter(null!, LogLevelFilter.Everything, new DateTime(2026, 3, 15), ""), 10, out _));
         Assert.Equal(new LogCounts(1, 1), LogQuery.Count(all, since));
+
+        // A line appended after a file that starts with a byte order mark is read from where the
+        // first read ended.
+        File.AppendAllText(payload, "2026-03-14 10:00:04 bye\n");
+        Assert.True(store.Refresh());
+        Assert.Equal(["offsets drifted", "hello", "bye"], store.Snapshot().Where(e => e.FilePath == payload).Select(e => e.Message));
     }
 }
