@@ -188,7 +188,7 @@ public class DesktopAppTests(HeadlessUi fx)
     [Fact]
     public void Every_text_key_the_pages_look_up_has_a_text()
     {
-        var src = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../007_VALNOTRADesktop/src"));
+        var src = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../VALNOTRA.Desktop/src"));
         var keys = Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories).Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml"))
             .SelectMany(f => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(f), @"\b(?:loc|L)\[""(\w+)""\]|Translate\(""(\w+)""\)|Translate (?:Key=)?(\w+)\}"))
             .Select(m => m.Groups.Values.Skip(1).First(g => g.Success).Value).Distinct().ToList();

@@ -163,7 +163,7 @@ public sealed class McpTests : IDisposable
         await using var host = new InProcessMcpHost(pipeName: pipe);
         host.Start();
         using var p = Process.Start(new ProcessStartInfo("dotnet", [Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-            "../../../../../003_VALNOTRAMcp/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "ys-mcp.dll")), "--attach", "--pipe", pipe])
+            "../../../../../VALNOTRA.Mcp/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "ys-mcp.dll")), "--attach", "--pipe", pipe])
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
         try
         {
