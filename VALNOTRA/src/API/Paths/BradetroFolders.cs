@@ -114,8 +114,8 @@ internal static class BradetroFolders
         // separators work too: for "a\b/OgreBot_Guild_Hall.json" the separator index is 4, and
         // "a\b/" is kept in front of "BradetroBot_Guild_Hall.json".
         int separator = Math.Max(path.LastIndexOf('\\'), path.LastIndexOf('/')) + 1;
-        return FileAliases.TryGetValue(path.Substring(separator), out var ship)
-            ? path.Substring(0, separator) + ship
+        return FileAliases.TryGetValue(path.Substring(separator), out var shipped)
+            ? path.Substring(0, separator) + shipped
             : path;
     }
 
@@ -197,10 +197,10 @@ internal static class BradetroFolders
 
             var oldSave = Path.Combine(userDataDir, LegacyUserSaveName);
             var newSave = Path.Combine(userDataDir, UserSaveName);
-            var savedHere = MigrateFolder(oldSave, newSave, log);
+            var settledSave = MigrateFolder(oldSave, newSave, log);
             // The save folder is decided on its own. A failed config copy does not stop the save
             // copy, and each field can end up on a different name.
-            Volatile.Write(ref _userSave, SameDir(savedHere, oldSave) ? LegacyUserSaveName : UserSaveName);
+            Volatile.Write(ref _userSave, SameDir(settledSave, oldSave) ? LegacyUserSaveName : UserSaveName);
         }
         catch (Exception ex)
         {

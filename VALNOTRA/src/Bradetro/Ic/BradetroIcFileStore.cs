@@ -309,13 +309,13 @@ public sealed class BradetroIcFileStore
         // "shipped:a/b.ysinstance.json" gives <UserRoot>/.layouts/shipped/a/b.layout.json. Layouts
         // for shipped files live under the user root because the shipped root is read-only. Layout
         // files never match Pattern, so they are not listed.
-        string id2 = id[(id.IndexOf(':') + 1)..];
-        if (id2.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase))
-            id2 = id2[..^Suffix.Length];
-        else if (id2.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
-            id2 = id2[..^5];
+        string stem = id[(id.IndexOf(':') + 1)..];
+        if (stem.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase))
+            stem = stem[..^Suffix.Length];
+        else if (stem.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+            stem = stem[..^5];
 
-        return Under(UserRoot, (shipped ? ".layouts/shipped/" : "") + id2 + LayoutSuffix);
+        return Under(UserRoot, (shipped ? ".layouts/shipped/" : "") + stem + LayoutSuffix);
     }
 
     public const string LayoutSuffix = ".layout.json", LayoutFolder = ".layouts";

@@ -172,13 +172,13 @@ public sealed class BradetroIcZoneMaps
         for (var i = 0; i < levels.Count; i++)
         {
             var l = levels[i];
-            var uri = DataUri(zone, l, out var why2);
+            var uri = DataUri(zone, l, out var why);
             if (uri == null)
             {
-                Log?.Invoke($"[ic-zonemap] {zone}: the zone picture '{l.Image}' is not sent ({why2}); the Map keeps the plain plot");
+                Log?.Invoke($"[ic-zonemap] {zone}: the zone picture '{l.Image}' is not sent ({why}); the Map keeps the plain plot");
                 // One failing level refuses the whole zone. A partial list of levels is never
                 // sent.
-                return ",\"ok\":false,\"reason\":" + JsonSerializer.Serialize(why2) + "}";
+                return ",\"ok\":false,\"reason\":" + JsonSerializer.Serialize(why) + "}";
             }
 
             if (i > 0) sb.Append(',');
