@@ -149,7 +149,7 @@ public sealed class BradetroIcFileStore
             {
                 // The schema key goes first so it leads the written file. It is added only when
                 // missing, because any other schema was refused above.
-                merged.Insert(0, "schema", (JsonNode)"ys.instance/1");
+                merged.Insert(0, "schema", "ys.instance/1");
                 afterSanitize = Serialize(merged);
             }
         }

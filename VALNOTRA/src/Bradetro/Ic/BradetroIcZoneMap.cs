@@ -225,7 +225,7 @@ public sealed class BradetroIcZoneMaps
     /// An absent or non-integer value reads as 0, which then fails the size check in Parse.
     /// </summary>
     private static int Int(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : 0;
-    private static double? Dbl(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : (double?)null;
+    private static double? Dbl(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
 
     private static double[] Pair(JsonElement e, string n)
     {

@@ -390,7 +390,7 @@ public static class IcStepLint
                 foreach (var c in a.Choices)
                     if (string.Equals(c, choice, StringComparison.OrdinalIgnoreCase)) return null;
                 return IcMsg.Of(kind, "oneOf", a.Name, Choices(a), Show(val))
-                    .Suggest(DidYouMean(choice, (IEnumerable<string>)a.Choices));
+                    .Suggest(DidYouMean(choice, a.Choices));
 
             case BradetroIcArgType.Point:
                 return IsPoint(val) ? null : IcMsg.Of(kind, "mustPoint", a.Name, Show(val));
@@ -456,8 +456,7 @@ public static class IcStepLint
         // Plain text such as "1,2,3" is not a point. Only deferred expressions are.
         if (p.ValueKind == JsonValueKind.String) return Deferred(p.GetString());
         if (p.ValueKind != JsonValueKind.Array) return false;
-        var n = p.GetArrayLength();
-        if (n < 3) return false;
+        if (p.GetArrayLength() < 3) return false;
         foreach (var el in p.EnumerateArray())
         {
             if (el.ValueKind == JsonValueKind.Number) continue;

@@ -236,11 +236,10 @@ public static class IcDryRun
                 // line.
                 var fake = new IcStep { Kind = IcStepKind.Raw, RawKind = "run", StepId = "run" };
                 fake.Args.Set("script", file.RunIss);
-                var s = Safe(classify, fake);
                 rows.Add(new IcDryRunRow
                 {
                     List = "run", Path = "run", Kind = "run:iss", StepId = "run",
-                    EffectiveOnFail = "fail", Support = s,
+                    EffectiveOnFail = "fail", Support = Safe(classify, fake),
                 });
             }
             else
