@@ -87,23 +87,23 @@ public static class HealthRows
     /// </summary>
     public static string SentenceOf(string? detail, Func<string, string>? text = null)
     {
-        // A null or blank detail yields "", and Cap leaves "" unchanged.
+        // A null or blank detail yields "", and CapitalizeFirst leaves "" unchanged.
         var s = (detail ?? "").Trim();
         // With a localizer that changes nothing, "payload hash differs. | next: run setup" becomes
         // "Payload hash differs. Run setup".
         var i = s.IndexOf(NextMarker, StringComparison.Ordinal);
-        if (i < 0) return Cap(HealthDetailText.Localize(s, text));
+        if (i < 0) return CapitalizeFirst(HealthDetailText.Localize(s, text));
         // Trailing periods and spaces are dropped so the join below adds exactly one ". ".
         var what = HealthDetailText.Localize(s[..i].TrimEnd('.', ' '), text);
         var next = HealthDetailText.Localize(s[(i + NextMarker.Length)..].Trim(), text);
-        return Cap(next.Length == 0 ? what : what + ". " + Cap(next));
+        return CapitalizeFirst(next.Length == 0 ? what : what + ". " + CapitalizeFirst(next));
     }
 
     /// <summary>
     /// Only the first character is raised, using invariant casing. A leading digit, symbol or
     /// capital passes through untouched.
     /// </summary>
-    private static string Cap(string s) => s.Length > 0 && char.IsLower(s[0]) ? char.ToUpperInvariant(s[0]) + s[1..] : s;
+    private static string CapitalizeFirst(string s) => s.Length > 0 && char.IsLower(s[0]) ? char.ToUpperInvariant(s[0]) + s[1..] : s;
 
     /// <summary>Dialog status wording. Bad reads "Failed", not the wire word "Fail".</summary>
     public static string StatusText(HealthLevel l, Func<string, string>? text) => l switch

@@ -53,7 +53,7 @@ public sealed record SessionPerf
       int eq = f.IndexOf('='); if (eq <= 0) continue;
       kv[f.Substring(0, eq)] = f.Substring(eq + 1);
     }
-    static double? Ms(System.Collections.Generic.Dictionary<string, string> d, string k)
+    static double? Number(System.Collections.Generic.Dictionary<string, string> d, string k)
       => d.TryGetValue(k, out string v) && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double x) ? x : (double?)null;
     static string Txt(System.Collections.Generic.Dictionary<string, string> d, string k)
       => d.TryGetValue(k, out string v) ? v : "";
@@ -61,18 +61,18 @@ public sealed record SessionPerf
     {
       Available = true,
       WarmingUp = warmingUp,
-      Fps = Ms(kv, "fps"),
-      FrameAvgMs = Ms(kv, "ft_avg"),
-      FrameP95Ms = Ms(kv, "ft_p95"),
-      FrameMaxMs = Ms(kv, "ft_max"),
-      StaleMs = Ms(kv, "stale"),
-      UptimeMs = Ms(kv, "uptime"),
+      Fps = Number(kv, "fps"),
+      FrameAvgMs = Number(kv, "ft_avg"),
+      FrameP95Ms = Number(kv, "ft_p95"),
+      FrameMaxMs = Number(kv, "ft_max"),
+      StaleMs = Number(kv, "stale"),
+      UptimeMs = Number(kv, "uptime"),
       Top = Txt(kv, "top"),
       Overlay = Txt(kv, "overlay"),
       Pulse = Txt(kv, "pulse"),
       AutoHunt = Txt(kv, "autohunt"),
-      Fibers = Ms(kv, "fibers") is double fb ? (int?)fb : null,
-      Frames = Ms(kv, "frames") is double fr ? (long?)fr : null,
+      Fibers = Number(kv, "fibers") is double fb ? (int?)fb : null,
+      Frames = Number(kv, "frames") is double fr ? (long?)fr : null,
       AtUtc = atUtc,
     };
     return p;

@@ -66,12 +66,12 @@ public sealed record UltralightPins(string Version, string Platform, string Edit
     public IReadOnlyList<string> Verify(string ultralightDir, Func<string, bool> fileExists,
         Func<string, string> sha256, Func<string, string?>? imageHash = null)
     {
-        var closures = new List<string>();
+        var mismatched = new List<string>();
         foreach (var (name, expected) in Files)
         {
             // Manifest names use '/' and are converted to the host separator before joining.
             string path = Path.Combine(ultralightDir, name.Replace('/', Path.DirectorySeparatorChar));
-            if (!fileExists(path)) { closures.Add(name); continue; }
+            if (!fileExists(path)) { mismatched.Add(name); continue; }
             string actual;
             // A throwing or null hash counts as a mismatch; .dll files still get the image-hash
             // check below.
@@ -85,9 +85,9 @@ public sealed record UltralightPins(string Version, string Platform, string Edit
                 && string.Equals(image, expected, StringComparison.OrdinalIgnoreCase))
                 continue;
             // The manifest name is reported, not the host path.
-            closures.Add(name);
+            mismatched.Add(name);
         }
-        return closures;
+        return mismatched;
     }
 
     static string? StrippedHash(string path, Func<string, string?>? imageHash)

@@ -530,14 +530,14 @@ public sealed class RemoteLinkService
                     }
                     SetReachable(true);
                     _log.Info(LogArea, "reachable for trusted computers");
-                    var paired2 = await client.WaitForPairedAsync(ct).ConfigureAwait(false);
+                    var pairing = await client.WaitForPairedAsync(ct).ConfigureAwait(false);
                     paired = true;
                     // After pairing, the connection belongs to the session. Clearing
                     // _presenceClient keeps StopPresenceAsync and OnTrustRemoved from closing it
                     // as a presence connection.
                     SetReachable(false);
                     _presenceClient = null;
-                    await HandleTrustedAsync(client, paired2, ct).ConfigureAwait(false);
+                    await HandleTrustedAsync(client, pairing, ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
                 catch (Exception ex)

@@ -27,7 +27,7 @@ public sealed class RemoteLinkSettingsStore
     public RemoteLinkSettingsStore(string? path = null) =>
         _path = path ?? Path.Combine(DesktopPaths.DataDir, "remote-link.json");
 
-    public string Path_ => _path;
+    public string FilePath => _path;
 
     public RemoteLinkSettings Load()
     {

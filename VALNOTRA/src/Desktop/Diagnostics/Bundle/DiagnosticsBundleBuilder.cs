@@ -363,20 +363,20 @@ public sealed class DiagnosticsBundleBuilder
         {
             return all;
         }
-        // Sorted ascending by time, so index 0 is the oldest item despite the list's name.
-        var newestFirst = raw.OrderBy(i => i.LastWriteUtc).ToList();
+        // Sorted ascending by time, so index 0 is the oldest item.
+        var oldestFirst = raw.OrderBy(i => i.LastWriteUtc).ToList();
         // Never removes the last remaining item. For example, with a 10 MB cap and items of 4, 5
         // and 6 MB from oldest to newest: 15 MB drops the 4 MB item, 11 MB drops the 5 MB item,
         // and the 6 MB item fits.
-        while (newestFirst.Count > 1 && newestFirst.Sum(i => i.Size) > cap)
+        while (oldestFirst.Count > 1 && oldestFirst.Sum(i => i.Size) > cap)
         {
-            notes.Add($"trimmed (size cap): dropped {newestFirst[0].EntryName} ({newestFirst[0].Size} bytes, oldest first)");
-            newestFirst.RemoveAt(0);
+            notes.Add($"trimmed (size cap): dropped {oldestFirst[0].EntryName} ({oldestFirst[0].Size} bytes, oldest first)");
+            oldestFirst.RemoveAt(0);
         }
         // Reached only when one item is left and it alone exceeds the cap.
-        if (newestFirst.Count == 1 && newestFirst[0].Size > cap)
+        if (oldestFirst.Count == 1 && oldestFirst[0].Size > cap)
         {
-            var only = newestFirst[0];
+            var only = oldestFirst[0];
             // Only items carrying scrubbed text can be trimmed. Dumps and binary lag recordings
             // have none.
             if (only.ScrubbedText is not null)
@@ -387,7 +387,7 @@ public sealed class DiagnosticsBundleBuilder
                 var nl = tail.IndexOf('\n');
                 if (nl >= 0 && nl < tail.Length - 1) tail = tail[(nl + 1)..];
                 notes.Add($"trimmed (size cap): kept only the last {Encoding.UTF8.GetByteCount(tail)} bytes of {only.EntryName}");
-                newestFirst[0] = new BundleItem
+                oldestFirst[0] = new BundleItem
                 {
                     EntryName = only.EntryName, SourcePath = only.SourcePath, Kind = only.Kind, LastWriteUtc = only.LastWriteUtc,
                     ScrubbedText = tail, Scrubbed = only.Scrubbed, Size = Encoding.UTF8.GetByteCount(tail), TrimNote = "tail only (size cap)",
@@ -396,11 +396,11 @@ public sealed class DiagnosticsBundleBuilder
             else
             {
                 notes.Add($"trimmed (size cap): {only.EntryName} alone exceeds the cap and is a binary file; dropped");
-                newestFirst.Clear();
+                oldestFirst.Clear();
             }
         }
         // After trimming, entries are sorted by name, case-insensitive.
-        return newestFirst.Concat(fixedTail).OrderBy(i => i.EntryName, StringComparer.OrdinalIgnoreCase).ToList();
+        return oldestFirst.Concat(fixedTail).OrderBy(i => i.EntryName, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     private static bool IsDesktopRecord(string json)

@@ -394,9 +394,9 @@ public sealed class ReportProblemViewModel : ObservableBase
             model.Items.Where(i => i.Kind == BundleItemKind.Log && i.Pid == null).ToList());
         // One group per Payload client, ordered by pid ascending. The Pid != null filter makes
         // Value safe here.
-        foreach (var pid in model.Items.Where(i => i.Kind == BundleItemKind.Log && i.Pid != null)
+        foreach (var client in model.Items.Where(i => i.Kind == BundleItemKind.Log && i.Pid != null)
             .GroupBy(i => i.Pid.Value).OrderBy(g => g.Key))
-            add(ClientLabel(pid.Key, pid.ToList()), pid.ToList());
+            add(ClientLabel(client.Key, client.ToList()), client.ToList());
         add(T("Report_Dumps", "Crash dumps"), model.Items.Where(i => i.Kind == BundleItemKind.Dump).ToList());
         add(T("Report_Lag", "Lag recordings"),
             model.Items.Where(i => i.Kind == BundleItemKind.LagRecording).ToList());
@@ -422,14 +422,14 @@ public sealed class ReportProblemViewModel : ObservableBase
                 : T("Report_CharLogsFmt", "Character logs ({0} logs)", items.Count);
         // ClientName is tried first, then the logs, then the bare PID. A named client with 3 logs
         // reads "Name (3 logs)".
-        var name = LogPidNamesFromItems(items) ?? T("Logs_ClientPidFmt", "Client (PID {0})", pid);
+        var name = ClientNameFromItems(items) ?? T("Logs_ClientPidFmt", "Client (PID {0})", pid);
         return items.Count <= 1 ? name : T("Report_LogsFmt", "{0} ({1} logs)", name, items.Count);
     }
 
     /// <summary>Name lookup for a client by PID, supplied by the UI; tried before the logs.</summary>
     public Func<int, string> ClientName { get; set; }
 
-    string LogPidNamesFromItems(List<BundleItem> items)
+    string ClientNameFromItems(List<BundleItem> items)
     {
         // items is never empty and every row has a Pid, since it comes from a GroupBy group of
         // rows with Pid set.
@@ -437,8 +437,8 @@ public sealed class ReportProblemViewModel : ObservableBase
         try
         {
             // A lookup that throws counts as no name, and the logs are tried next.
-            var catalog = ClientName?.Invoke(pid);
-            if (!string.IsNullOrWhiteSpace(catalog)) return catalog;
+            var name = ClientName?.Invoke(pid);
+            if (!string.IsNullOrWhiteSpace(name)) return name;
         }
         catch { }
         // Only Payload log files, picked by path, are read for names, each as a Payload log with

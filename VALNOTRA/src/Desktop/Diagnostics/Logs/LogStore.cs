@@ -118,12 +118,12 @@ public sealed class LogStore
     // changed, or their write settles near now and a change may still follow.
     private bool TakeDirStamps()
     {
-        var now = DirStamps();
-        var changed = _dirRacy || !now.AsSpan().SequenceEqual(_dirStamps);
-        _dirStamps = now;
+        var stamps = DirStamps();
+        var changed = _dirRacy || !stamps.AsSpan().SequenceEqual(_dirStamps);
+        _dirStamps = stamps;
         // Duration() also catches stamps ahead of the clock. A stamp 1.5 s old makes the next call
         // rescan even if nothing moves. An unreadable directory's default stamp is never racy.
-        _dirRacy = now.Any(t => (DateTime.UtcNow - t).Duration() < TimeSpan.FromSeconds(2));
+        _dirRacy = stamps.Any(t => (DateTime.UtcNow - t).Duration() < TimeSpan.FromSeconds(2));
         return changed;
     }
 

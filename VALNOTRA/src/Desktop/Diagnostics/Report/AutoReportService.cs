@@ -192,17 +192,17 @@ public sealed class AutoReportService : IDisposable
             if (ReportBuild.IsDesktopWritten(rec) && !string.IsNullOrWhiteSpace(rec.Version))
                 fields["appBuild"] = rec.Version;
 
-            var out2 = await _sender.UploadAsync(zip, fields, ct).ConfigureAwait(false);
-            if (out2.Ok)
+            var outcome = await _sender.UploadAsync(zip, fields, ct).ConfigureAwait(false);
+            if (outcome.Ok)
             {
-                _ledger.Add(new SentEntry { TimeUtc = _now().ToString("o", CultureInfo.InvariantCulture), Kind = isHealth ? "health" : "crash", Code = out2.Code ?? "", Fingerprint = rec.Fingerprint, Auto = true, Usage = usageSent });
-                Note("auto report sent: " + rec.Fingerprint + " code " + out2.Code);
+                _ledger.Add(new SentEntry { TimeUtc = _now().ToString("o", CultureInfo.InvariantCulture), Kind = isHealth ? "health" : "crash", Code = outcome.Code ?? "", Fingerprint = rec.Fingerprint, Auto = true, Usage = usageSent });
+                Note("auto report sent: " + rec.Fingerprint + " code " + outcome.Code);
                 return true;
             }
             VALNOTRA.Desktop.Diagnostics.Usage.UsageCounterStore.Default.Error("report");
             // These failures are what FailedToday counts toward MaxFailedTriesPerDay.
             _ledger.NoteFailure(rec.Fingerprint, _now());
-            Note("auto report not sent (" + out2.ErrorKey + " " + out2.Detail + "): " + rec.Fingerprint);
+            Note("auto report not sent (" + outcome.ErrorKey + " " + outcome.Detail + "): " + rec.Fingerprint);
             return false;
         }
         catch (OperationCanceledException) { throw; }

@@ -112,17 +112,17 @@ public sealed class HttpReportSender : IReportSender
         try
         {
             var ctx = _context();
-            var appBuild = ctx.AppBuild; var bilder = ctx.AddinBuild; var game = ctx.GameBuild;
+            var appBuild = ctx.AppBuild; var addinBuild = ctx.AddinBuild; var game = ctx.GameBuild;
             // A caller appBuild whose display form differs from the context's build replaces it.
             // In that case the current add-in and game builds are blanked, so they are not paired
             // with a different app build.
             if (fields.TryGetValue("appBuild", out var a) && a is string own && own.Length > 0
                 && !string.Equals(ReportBuild.Display(own), ReportBuild.Display(ctx.AppBuild), StringComparison.OrdinalIgnoreCase))
-            { var d = ReportBuild.Display(own); game = ""; bilder = ""; appBuild = d; }
+            { var d = ReportBuild.Display(own); game = ""; addinBuild = ""; appBuild = d; }
             // The context keys overwrite caller fields that have the same name.
             var meta = new Dictionary<string, object>(fields)
             {
-                ["appBuild"] = appBuild, ["addinBuild"] = bilder, ["language"] = ctx.Language,
+                ["appBuild"] = appBuild, ["addinBuild"] = addinBuild, ["language"] = ctx.Language,
                 ["installId"] = ctx.InstallId, ["mg"] = ctx.Mg, ["hw"] = ctx.Hw,
             };
             // A non-empty gameBuild string from the caller is kept; otherwise the value from the
