@@ -57,7 +57,7 @@ public sealed record SessionPerf
       => d.TryGetValue(k, out string v) && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double x) ? x : (double?)null;
     static string Txt(System.Collections.Generic.Dictionary<string, string> d, string k)
       => d.TryGetValue(k, out string v) ? v : "";
-    var p = new SessionPerf
+    return new SessionPerf
     {
       Available = true,
       WarmingUp = warmingUp,
@@ -75,7 +75,6 @@ public sealed record SessionPerf
       Frames = Number(kv, "frames") is double fr ? (long?)fr : null,
       AtUtc = atUtc,
     };
-    return p;
   }
 
   public static SessionPerf Unavailable(string error, System.DateTime atUtc) => new() { Available = false, Error = error ?? "", AtUtc = atUtc };

@@ -471,10 +471,9 @@ public sealed class ReportProblemViewModel : ObservableBase
         SendCmd.RaiseCanExecuteChanged();
         try
         {
-            var dir = _saveDir;
             // Local time to the second, so two saves within the same second share one file name.
             var stamp = _env.UtcNow().ToLocalTime().ToString("yyyyMMdd-HHmmss");
-            var path = Path.Combine(dir, $"GarteTro-report-{stamp}.zip");
+            var path = Path.Combine(_saveDir, $"GarteTro-report-{stamp}.zip");
             // Copied so that a reload replacing _model mid-save still writes the model this save
             // began with.
             var model = _model;

@@ -118,7 +118,7 @@ public sealed class HttpReportSender : IReportSender
             // with a different app build.
             if (fields.TryGetValue("appBuild", out var a) && a is string own && own.Length > 0
                 && !string.Equals(ReportBuild.Display(own), ReportBuild.Display(ctx.AppBuild), StringComparison.OrdinalIgnoreCase))
-            { var d = ReportBuild.Display(own); game = ""; addinBuild = ""; appBuild = d; }
+            { game = ""; addinBuild = ""; appBuild = ReportBuild.Display(own); }
             // The context keys overwrite caller fields that have the same name.
             var meta = new Dictionary<string, object>(fields)
             {
