@@ -230,10 +230,10 @@ internal static class DesktopTree
 
     private static bool Contains(IUiaNode root, IUiaNode target, int budget)
     {
-        return Walks(root, target, budget);
+        return ContainsWithinBudget(root, target, budget);
     }
 
-    private static bool Walks(IUiaNode root, IUiaNode target, int budget)
+    private static bool ContainsWithinBudget(IUiaNode root, IUiaNode target, int budget)
     {
         var seen = 0;
         var stack = new Stack<IUiaNode>();

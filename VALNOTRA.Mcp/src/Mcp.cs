@@ -48,15 +48,15 @@ namespace VALNOTRA.Mcp {
             return For(pid, ResponseMs).StopMoveTo(ConnectMs);
         }
         public ControlResponse Press(int pid, string key, string mode) {
-            bool a;
+            bool allowed;
             // Checked here before any pipe is opened. Anything other than tap, hold or release
             // fails without contacting the client.
             if (mode == "tap" || mode == "hold" || mode == "release") {
-                a = true;
+                allowed = true;
             } else {
-                a = false;
+                allowed = false;
             }
-            if (!a) {
+            if (!allowed) {
                 return ControlResponse.Fail("press mode not allowed");
             }
             return For(pid, ResponseMs).Send(new ControlRequest("PRESS", new[] {
@@ -131,21 +131,21 @@ namespace VALNOTRA.Mcp {
         /// Changes the given dictionary in place and returns it. Only keys already present are
         /// replaced, and "unknown" must match exactly, case included.
         /// </summary>
-        public static Dictionary<string, string> MaskUnknownVitals(Dictionary<string, string> h) {
-            string a;
-            if (h.TryGetValue("vitals", out a) && string.Equals(a, "unknown", StringComparison.Ordinal)) {
+        public static Dictionary<string, string> MaskUnknownVitals(Dictionary<string, string> status) {
+            string vitals;
+            if (status.TryGetValue("vitals", out vitals) && string.Equals(vitals, "unknown", StringComparison.Ordinal)) {
                 foreach (string key in new string[] {
                             "health",
                             "maxHealth",
                             "power",
                             "maxPower"
                         }) {
-                    if (h.ContainsKey(key)) {
-                        h[key] = "...";
+                    if (status.ContainsKey(key)) {
+                        status[key] = "...";
                     }
                 }
             }
-            return h;
+            return status;
         }
         public static Dictionary<string, string> Parse(IReadOnlyList<string> fields) {
             Dictionary<string, string> result = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -66,7 +66,7 @@ public sealed class MouseTools
         return v is "left" or "right" or "middle" ? v : throw new ToolError("button must be left, right or middle");
     }
 
-    private static string C(int v)
+    private static string Coord(int v)
     {
         // Checked before the client is resolved, so an out-of-range coordinate (0 to 16384) never
         // reaches an engine.
@@ -76,7 +76,7 @@ public sealed class MouseTools
 
     public MouseResult Move(string? client, int x, int y, bool allowUnowned = false)
     {
-        var cx = C(x); var cy = C(y);
+        var cx = Coord(x); var cy = Coord(y);
         var c = _clients.ResolveForAction(client, allowUnowned);
         return Send(c, "move", "", cx, cy);
     }
@@ -84,7 +84,7 @@ public sealed class MouseTools
     public MouseResult Click(string? client, int x, int y, string? button = null, bool allowUnowned = false)
     {
         var b = Button(button);
-        var cx = C(x); var cy = C(y);
+        var cx = Coord(x); var cy = Coord(y);
         var c = _clients.ResolveForAction(client, allowUnowned);
         return Send(c, "click", b, b, cx, cy);
     }
@@ -92,13 +92,13 @@ public sealed class MouseTools
     public MouseResult Drag(string? client, int x1, int y1, int x2, int y2, string? button = null, int steps = 0, bool allowUnowned = false)
     {
         var b = Button(button);
-        var a = C(x1); var aa = C(y1); var bx = C(x2); var by = C(y2);
+        var ax = Coord(x1); var ay = Coord(y1); var bx = Coord(x2); var by = Coord(y2);
         // 0 sends no step count at all, leaving the step count to the engine.
         if (steps < 0 || steps > 20) throw new ToolError("steps must be 1 to 20 (0 = default 8)");
         var c = _clients.ResolveForAction(client, allowUnowned);
         return steps == 0
-            ? Send(c, "drag", b, b, a, aa, bx, by)
-            : Send(c, "drag", b, b, a, aa, bx, by, steps.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            ? Send(c, "drag", b, b, ax, ay, bx, by)
+            : Send(c, "drag", b, b, ax, ay, bx, by, steps.ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 
     public MouseResult ButtonAction(string? client, string? action, string? button = null, int x = 0, int y = 0, int holdMs = 0, bool allowUnowned = false)
@@ -107,19 +107,19 @@ public sealed class MouseTools
         var act = (action ?? "").Trim().ToLowerInvariant();
         if (act == "up")
         {
-            var up = _clients.Resolve(client); // release touches no foreign app
-            var rr = _control.Mouse(up.Pid, "up", b);
+            var target = _clients.Resolve(client); // release touches no foreign app
+            var reply = _control.Mouse(target.Pid, "up", b);
             // A refused up leaves the hold tracked, so its timer still tries to release the
             // button.
-            if (rr.Ok) Cancel(up.Pid, b);
-            return Result(up, "up", b, rr);
+            if (reply.Ok) Cancel(target.Pid, b);
+            return Result(target, "up", b, reply);
         }
         if (act != "down") throw new ToolError("action must be down or up");
         // 0 means the 1000 ms default; negative values are rejected below.
         if (holdMs == 0) holdMs = DefaultHoldMs;
         if (holdMs < 1 || holdMs > MaxHoldMs)
             throw new ToolError($"holdMs must be 1 to {MaxHoldMs} (the server releases the button after it)");
-        var cx = C(x); var cy = C(y);
+        var cx = Coord(x); var cy = Coord(y);
         var c = _clients.ResolveForAction(client, allowUnowned);
         VALNOTRA.Control.ControlResponse r;
         try        {            r = _control.Mouse(c.Pid, "down", b, cx, cy);        }

@@ -78,11 +78,11 @@ public sealed class QaTools
 
     public QaSessionResult Open(string? note, string? payload = null, IReadOnlyList<string>? roster = null)
     {
-        var installed = QaPayload.Parse(payload);
+        var payloadChoice = QaPayload.Parse(payload);
         var names = CleanRoster(roster);
         // Only an installed payload is checked against the config; a staged one is not.
-        if (QaPayload.IsInstalled(installed)) _cfg.RequirePayload(installed);
-        _session.Open(note, Environment.UserName + " via " + CallerInfo.LocalStdio.Id, installed, names);
+        if (QaPayload.IsInstalled(payloadChoice)) _cfg.RequirePayload(payloadChoice);
+        _session.Open(note, Environment.UserName + " via " + CallerInfo.LocalStdio.Id, payloadChoice, names);
         return Status();
     }
 
@@ -250,9 +250,9 @@ public sealed class QaTools
             // A new window whose title does not parse yet makes the whole check false, so the wait
             // goes on until every new window is stamped. The scan below would otherwise skip a
             // client still stamping its title.
-            if (!TitleMarker.TryParse(w.Title, out var squadUid, out _)) return false;
-            if (!roster.Contains(squadUid, StringComparer.OrdinalIgnoreCase)) continue;
-            if (character == null || string.Equals(squadUid, character, StringComparison.OrdinalIgnoreCase))
+            if (!TitleMarker.TryParse(w.Title, out var markedName, out _)) return false;
+            if (!roster.Contains(markedName, StringComparer.OrdinalIgnoreCase)) continue;
+            if (character == null || string.Equals(markedName, character, StringComparison.OrdinalIgnoreCase))
                 marked = true;
         }
         return marked;
@@ -280,10 +280,10 @@ public sealed class QaTools
         foreach (var w in _clients.ListGameWindows())
         {
             if (w.StartedAtUtc is not { } started) continue;
-            if (!TitleMarker.TryParse(w.Title, out var squadUid, out _)) continue;
+            if (!TitleMarker.TryParse(w.Title, out var markedName, out _)) continue;
             var startedAt = started.ToUnixTimeMilliseconds();
             if (before.Contains((w.Pid, startedAt))) continue;
-            if (roster.Contains(squadUid, StringComparer.OrdinalIgnoreCase)) found.Add(new LaunchedClient(w.Pid, startedAt, squadUid));
+            if (roster.Contains(markedName, StringComparer.OrdinalIgnoreCase)) found.Add(new LaunchedClient(w.Pid, startedAt, markedName));
         }
         _owned.RecordLaunched(found);
     }
@@ -358,9 +358,9 @@ public sealed class QaTools
         var ownedAll = _owned.Running(_clients.ListMarked());
         // These are the owned clients that are not adopted; with no name given, they are the
         // targets.
-        var keptByName = ownedAll.Where(r => !_owned.IsAdopted(r.Client)).ToList();
+        var launchedOwned = ownedAll.Where(r => !_owned.IsAdopted(r.Client)).ToList();
         // Adopted clients are listed only for an unnamed close, to report them as left running.
-        var namedButAdopted = string.IsNullOrWhiteSpace(client)
+        var adoptedLeftRunning = string.IsNullOrWhiteSpace(client)
             ? ownedAll.Where(r => _owned.IsAdopted(r.Client)).Select(r => Who(r.Client)).ToList()
             : [];
         List<(MarkedClient Client, long StartedAt)> targets;
@@ -369,8 +369,8 @@ public sealed class QaTools
             var n = client.Trim();
             // A client still logging in has no mark in its title yet and is matched by pid from the
             // session's launch record, so a named close can stop it before it is in world.
-            var pending = n.All(char.IsAsciiDigit) && int.TryParse(n, out var wpid)
-                ? ownedAll.Where(r => r.Client.Pid == wpid).Concat(_owned.RunningUnmarked(_clients.ListGameWindows()).Where(r => r.Client.Pid == wpid)).ToList()
+            var pending = n.All(char.IsAsciiDigit) && int.TryParse(n, out var pid)
+                ? ownedAll.Where(r => r.Client.Pid == pid).Concat(_owned.RunningUnmarked(_clients.ListGameWindows()).Where(r => r.Client.Pid == pid)).ToList()
                 : [];
             // A name, or a pid not found above, is resolved to a marked client. It is accepted
             // only if that client's pid is among the owned ones, adopted included.
@@ -384,7 +384,7 @@ public sealed class QaTools
             }
             targets = pending;
         }
-        else targets = keptByName;
+        else targets = launchedOwned;
         var owned = targets.Select(t => new OwnedClient(t.Client.Pid, t.StartedAt, t.Client.Character)).ToList();
         var outcome = backend.Close(owned);
         // Close times are kept only when the close was recorded. A target with an empty character
@@ -394,11 +394,11 @@ public sealed class QaTools
                 foreach (var (c, _) in targets)
                     if (c.Character.Length > 0) _closedAt[c.Character] = Clock();
         var output = outcome.Output;
-        if (namedButAdopted.Count > 0)
+        if (adoptedLeftRunning.Count > 0)
             output = (IReadOnlyList<string>)new[]
                 {
-                    "left running: " + namedButAdopted.Count + " adopted client(s) (" +
-                    string.Join(", ", namedButAdopted) + "); close_clients closes an adopted client only " +
+                    "left running: " + adoptedLeftRunning.Count + " adopted client(s) (" +
+                    string.Join(", ", adoptedLeftRunning) + "); close_clients closes an adopted client only " +
                     "when it is named"
                 }.Concat(outcome.Output).ToList();
         return new QaRunResult("close_clients", outcome.ExitCode, outcome.Running, outcome.Pid, output,

@@ -39,12 +39,12 @@ public static class ToolCatalog
         "'Allow automation tools' switched on (GarteTro Desktop app, Settings, Advanced; off by default) or a bundle staged with stage-payload.ps1 -QaTools.";
 
     /// <summary>
-    /// t, gate, policy and caller are always used, and the eight base tools are always defined.
-    /// Each optional group (g, qa, desktop, ui, mouse) adds its tools only when it is not null.
+    /// observe, gate, policy and caller are always used, and the eight base tools are always defined.
+    /// Each optional group (game, qa, desktop, ui, mouse) adds its tools only when it is not null.
     /// Passing null leaves those tool names out entirely, whatever the policy would allow.
     /// </summary>
-    public static IReadOnlyList<McpServerTool> Build(YsMcpTools t, ToolGate gate, IToolPolicy policy,
-        CallerInfo caller, GameTools? g = null, QaTools? qa = null, UiTools? ui = null,
+    public static IReadOnlyList<McpServerTool> Build(YsMcpTools observe, ToolGate gate, IToolPolicy policy,
+        CallerInfo caller, GameTools? game = null, QaTools? qa = null, UiTools? ui = null,
         MouseTools? mouse = null, DesktopTools? desktop = null)
     {
         // Each entry pairs a tool name with a factory, so McpServerTool.Create runs only for the
@@ -56,54 +56,54 @@ public static class ToolCatalog
         List<(string Name, Func<McpServerTool> Create)> defs =
         [
             ("list_clients", () => McpServerTool.Create(
-                () => gate.Run("list_clients", null, [], () => t.ListClients()),
+                () => gate.Run("list_clients", null, [], () => observe.ListClients()),
                 Opt("list_clients", "List the marked GarteTro clients ([YS:Character/Server] window title): pid, character, server, " +
                     "launched_by_session and adopted_by_session (only those are this QA session's test clients; every client is marked, released ones too).", readOnly: true))),
             ("status", () => McpServerTool.Create(
                 ([Description("Character name or pid of a marked client")] string? client = null) =>
-                    gate.Run("status", client, [], () => t.Status(client)),
+                    gate.Run("status", client, [], () => observe.Status(client)),
                 Opt("status", "STATUS of one client as named fields (name, zone, health, level, ...).", readOnly: true))),
             ("exec", () => McpServerTool.Create(
                 ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Console command text")] string command,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
-                    gate.Run("exec", client, [("command", Len(command))], () => t.Exec(client, command, allow_unowned)),
+                    gate.Run("exec", client, [("command", Len(command))], () => observe.Exec(client, command, allow_unowned)),
                 Opt("exec", "Run one console command in the client (EXEC). A command that is login, quit, exit or camp (first word, optional slash) is refused; huancombat camp here/clear is fine. " +
                     "Acts only on a client this QA session launched or adopted unless allow_unowned is true."))),
             ("eval", () => McpServerTool.Create(
                 ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  [Description("Script expression, e.g. ${Me.Health}")] string expression) =>
-                    gate.Run("eval", client, [("expression", Len(expression))], () => t.Eval(client, expression)),
+                    gate.Run("eval", client, [("expression", Len(expression))], () => observe.Eval(client, expression)),
                 Opt("eval", "Evaluate one read-only script expression in the client (EVAL). Position, health, combat, target and group values are read live at the call, not from a cached snapshot.", readOnly: true))),
             ("move_to", () => McpServerTool.Create(
                 ([Description("Character name or pid of a marked client"), Optional, DefaultParameterValue(null)] string? client,
                  float x, float y, float z,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
-                    gate.Run("move_to", client, [], () => t.MoveTo(client, x, y, z, allow_unowned)),
+                    gate.Run("move_to", client, [], () => observe.MoveTo(client, x, y, z, allow_unowned)),
                 Opt("move_to", "Start point-and-run movement to x,y,z (MOVETO). The client's own guards apply. " +
                     "Acts only on a client this QA session launched or adopted unless allow_unowned is true."))),
             ("move_stop", () => McpServerTool.Create(
                 ([Description("Character name or pid of a marked client")] string? client = null,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
-                    gate.Run("move_stop", client, [], () => t.MoveStop(client, allow_unowned)),
+                    gate.Run("move_stop", client, [], () => observe.MoveStop(client, allow_unowned)),
                 Opt("move_stop", "Stop a MOVETO in progress. Acts only on a client this QA session launched or adopted unless allow_unowned is true."))),
             ("screenshot", () => McpServerTool.Create(
                 ([Description("Character name or pid of a marked client")] string? client = null,
                  [Description("Maximum image width in px (default 1280)")] int maxWidth = 1280) =>
-                    gate.Run("screenshot", client, [], () => t.Screenshot(client, maxWidth)),
+                    gate.Run("screenshot", client, [], () => observe.Screenshot(client, maxWidth)),
                 Opt("screenshot", "Capture the client window as a PNG image.", readOnly: true, structured: false))),
             ("log_tail", () => McpServerTool.Create(
                 ([Description("Character name or pid of a marked client")] string? client = null,
                  [Description("Number of lines (max 500)")] int lines = 50,
                  [Description("Only lines containing this text (case-insensitive)")] string? filter = null) =>
-                    gate.Run("log_tail", client, [("filter", Len(filter))], () => t.LogTail(client, lines, filter)),
+                    gate.Run("log_tail", client, [("filter", Len(filter))], () => observe.LogTail(client, lines, filter)),
                 Opt("log_tail", "Last lines of the client's YS payload log.", readOnly: true)))
         ];
 
-        if (g is not null)
+        if (game is not null)
         {
-            // The null-forgiving g! holds even though the factory runs later, during the filter:
-            // this closure is added only inside the g check, and g is never reassigned. qa!,
+            // The null-forgiving game! holds even though the factory runs later, during the filter:
+            // this closure is added only inside the game check, and game is never reassigned. qa!,
             // desktop!, ui! and mouse! below rely on the same rule. holdMs defaults to 0 while its
             // description names 3000. No default or cap is applied here, so the value reaches
             // PressKey as given.
@@ -113,7 +113,7 @@ public static class ToolCatalog
                  [Description("tap | hold | release (default tap)")] string mode = "tap",
                  [Description("hold only: the server releases the key after this many ms (default 3000, max 10000) unless released first")] int holdMs = 0,
                  [Description("true = act on a client this QA session did NOT launch (the operator's own or a released one); only on the operator's word")] bool allow_unowned = false) =>
-                    gate.Run("press_key", client, [("key", Len(key))], () => g!.PressKey(client, key, mode, holdMs, allow_unowned)),
+                    gate.Run("press_key", client, [("key", Len(key))], () => game!.PressKey(client, key, mode, holdMs, allow_unowned)),
                 Opt("press_key", "Press one key in the client (PRESS tap / hold / release). Keyboard only. Works on a background client while its background input is armed (the default); a hold returns at once and is released by the server after holdMs or on shutdown. " +
                     "Tap and hold act only on a client this QA session launched unless allow_unowned is true; release is never refused."))));
             // timeoutMs defaults to 30000 here. The 300000 maximum named in the description is not
@@ -127,13 +127,13 @@ public static class ToolCatalog
                  [Description("ui_text only: window name (ui_windows) or *")] string? window = null,
                  [Description("ui_text only: CSS selector or visible text of the element to read")] string? selector = null) =>
                     gate.Run("wait_for", client, [("value", Len(value)), ("window", Len(window)), ("selector", Len(selector))],
-                        () => g!.WaitFor(client, condition, value, timeoutMs, window, selector)),
+                        () => game!.WaitFor(client, condition, value, timeoutMs, window, selector)),
                 Opt("wait_for", "Wait (polling every 500 ms) until a condition holds; returns what matched and the elapsed time. A character that has no marked window yet is polled for within the timeout.", readOnly: true))));
             defs.Add(("chat_tail", () => McpServerTool.Create(
                 ([Description("Character name or pid of a marked client")] string? client = null,
                  [Description("Number of lines (max 500)")] int lines = 50,
                  [Description("Only lines containing this text (case-insensitive)")] string? filter = null) =>
-                    gate.Run("chat_tail", client, [("filter", Len(filter))], () => g!.ChatTail(client, lines, filter)),
+                    gate.Run("chat_tail", client, [("filter", Len(filter))], () => game!.ChatTail(client, lines, filter)),
                 Opt("chat_tail", "Recent chat and system lines from the client's EQ2 chat log (needs /log on).", readOnly: true))));
         }
 
