@@ -432,12 +432,12 @@ public sealed class BradetroIcHost : IDisposable, IBradetroIcRunControl
             }
             // The group check before step 1, when the run options ask for it.
             if (runOptions != null && runOptions.TryGetValue("check_group", out var cw) && cw == "true"
-                && GroupWatch is BradetroIcGroupWatch hw)
+                && GroupWatch is BradetroIcGroupWatch groupWatch)
             {
-                hw.LeaderInCombat = () => Sink.InCombat?.Invoke();
+                groupWatch.LeaderInCombat = () => Sink.InCombat?.Invoke();
                 // The linked characters, read live.
-                hw.Linked = () => BradetroIcTravelPhase.LinkedNames(Payload.Runtime.Bradetro?.Sessions, CharacterName?.Invoke());
-                if (hw.AwaitStartReady(mon, () => _zoneStop) == IcManualAnswer.Stop)
+                groupWatch.Linked = () => BradetroIcTravelPhase.LinkedNames(Payload.Runtime.Bradetro?.Sessions, CharacterName?.Invoke());
+                if (groupWatch.AwaitStartReady(mon, () => _zoneStop) == IcManualAnswer.Stop)
                 {
                     var stopped = new IcRunResult { State = IcRunState.Stopped, LastMessage = "stopped at the group check before step 1" };
                     LastZoneResult = stopped;

@@ -68,7 +68,7 @@ namespace VALNOTRA.Payload
                     }
                     try
                     {
-                        ext_WireWidgetDump(bradetro, bradetroGameData);
+                        WireWidgetDump(bradetro, bradetroGameData);
                     }
                     catch (Exception wdEx)
                     {
@@ -104,15 +104,15 @@ namespace VALNOTRA.Payload
 
         // Widget/children probe rendering goes through the queued dump; the
         // metadata verbs stay direct.
-        private static void ext_WireWidgetDump(BradetroExtension bradetro, YS.EQ2.Data.IGameDataProvider bradetroGameData)
+        private static void WireWidgetDump(BradetroExtension bradetro, YS.EQ2.Data.IGameDataProvider bradetroGameData)
         {
             // The dump run is queued, while the summary and tree JSON are read directly when asked
             // for.
-            bradetro.WidgetDumpRun = args => QueueVtableDump(bradetroGameData, args);
-            bradetro.WidgetDumpSummaryJson = VtableDumpSummaryJson;
-            bradetro.WidgetDumpTreeJson = VtableDumpTreeJson;
+            bradetro.WidgetDumpRun = args => QueueWidgetDump(bradetroGameData, args);
+            bradetro.WidgetDumpSummaryJson = WidgetDumpSummaryJson;
+            bradetro.WidgetDumpTreeJson = WidgetDumpTreeJson;
             // Exposes the dump summary as the "widgetdump" combat-status node.
-            bradetro.CombatStatusNodes.Register("widgetdump", VtableDumpSummaryJson);
+            bradetro.CombatStatusNodes.Register("widgetdump", WidgetDumpSummaryJson);
         }
 
         /// <summary>
@@ -196,9 +196,9 @@ namespace VALNOTRA.Payload
                         add.SquadRoster = fleetManager;
                         add.SquadSessionRegistry = Runtime.Bradetro.Sessions;
                     }
-                    catch (Exception habEx)
+                    catch (Exception selfIdEx)
                     {
-                        Log("fleet self-id set failed (non-fatal): " + habEx.Message);
+                        Log("fleet self-id set failed (non-fatal): " + selfIdEx.Message);
                     }
                 }
                 add.SquadRelayBus = bus;
@@ -501,21 +501,21 @@ namespace VALNOTRA.Payload
                     Log("ADD u1nav bridges wired (CPos*" + (add.RtsSampler != null ? ", Rts*" : "") + ")");
                 }
             }
-            catch (Exception napEx)
+            catch (Exception bridgeEx)
             {
-                Log("ADD u1nav bridge wiring failed (non-fatal): " + napEx.Message);
+                Log("ADD u1nav bridge wiring failed (non-fatal): " + bridgeEx.Message);
             }
 
             // Camp wipe on zoning, so post-zone recall never acts on a stale
             // old-zone record.
             try
             {
-                VALNOTRA.API.Events.ScriptEvents oev = Runtime.Api?.Events;
-                if (oev != null)
+                VALNOTRA.API.Events.ScriptEvents events = Runtime.Api?.Events;
+                if (events != null)
                 {
                     // The event must be registered before a target can be attached to it.
-                    oev.RegisterEvent("EQ2_FinishedZoning");
-                    oev.AttachEventTarget("EQ2_FinishedZoning", (_, _) => { try { add.Camp?.ClearAll(); } catch { } });
+                    events.RegisterEvent("EQ2_FinishedZoning");
+                    events.AttachEventTarget("EQ2_FinishedZoning", (_, _) => { try { add.Camp?.ClearAll(); } catch { } });
                 }
             }
             catch (Exception zeEx)
@@ -537,9 +537,9 @@ namespace VALNOTRA.Payload
                     Log("Map overlay wired to Bradetro (`bradetro map` panel + verbs; TLO ${MegaMap} shares the controller)");
                 }
             }
-            catch (Exception movEx)
+            catch (Exception mapWireEx)
             {
-                Log("Map overlay Bradetro wiring failed (non-fatal): " + movEx.Message);
+                Log("Map overlay Bradetro wiring failed (non-fatal): " + mapWireEx.Message);
             }
 
             // With no overlay there is no Present hook, so none of the tick, map or render wiring

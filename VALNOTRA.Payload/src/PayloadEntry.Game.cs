@@ -25,7 +25,7 @@ namespace VALNOTRA.Payload
     /// </summary>
     public partial class PayloadEntry
     {
-        private const int TitleReapplyMs = 2000;
+        private const int PollIntervalMs = 2000;
         private const long CameraStaleMs = 500;
 
         private static readonly object _schedLock = new();
@@ -119,7 +119,7 @@ namespace VALNOTRA.Payload
             StartRouteOverlay(_gameData);
             WireSkinUI();
             WirePanels();
-            new Thread(() => { Thread.Sleep(TitleReapplyMs); DumpLiveVerification(_gameData); }) { IsBackground = true, Name = "VALNOTRA.LiveVerify" }.Start();
+            new Thread(() => { Thread.Sleep(PollIntervalMs); DumpLiveVerification(_gameData); }) { IsBackground = true, Name = "VALNOTRA.LiveVerify" }.Start();
         }
 
         /// <summary>`huanic`: the IC host over the live sink, its run monitor and history.</summary>
@@ -244,15 +244,15 @@ namespace VALNOTRA.Payload
             events.AttachEventTarget("EQ2_FinishedZoning", (_, _) => bradetro.Navigator?.Stop());
         }
 
-        private static string QueueVtableDump(IGameDataProvider gameData, string[] args)
+        private static string QueueWidgetDump(IGameDataProvider gameData, string[] args)
         {
-            ThreadPool.QueueUserWorkItem(_ => Log("[widgetdump] " + VtableDumpTreeJson()));
+            ThreadPool.QueueUserWorkItem(_ => Log("[widgetdump] " + WidgetDumpTreeJson()));
             return "queued";
         }
 
-        private static string VtableDumpSummaryJson() => JsonSerializer.Serialize(new { roots = Runtime.UI?.RootCount ?? 0 });
+        private static string WidgetDumpSummaryJson() => JsonSerializer.Serialize(new { roots = Runtime.UI?.RootCount ?? 0 });
 
-        private static string VtableDumpTreeJson() => JsonSerializer.Serialize(Runtime.UI?.Elements.GetRoots() ?? Array.Empty<object>());
+        private static string WidgetDumpTreeJson() => JsonSerializer.Serialize(Runtime.UI?.Elements.GetRoots() ?? Array.Empty<object>());
 
         private static void FrameTimed(string name, Action work)
         {

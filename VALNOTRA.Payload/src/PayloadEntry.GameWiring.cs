@@ -140,10 +140,10 @@ public partial class PayloadEntry
                 var src = _chatLog = new ChatLogEventSource(tailer, Runtime.Api.Events, true);
                 // Coin readouts: a HOST forwarding hook beside Publish; the
                 // LootCoinReader predicate is the canonical test for coin lines.
-                var _coinReader = new VALNOTRA.Bradetro.Loot.LootCoinReader(() => _coinLootEngine);
+                var coinReader = new VALNOTRA.Bradetro.Loot.LootCoinReader(() => _coinLootEngine);
                 // The engine is read through a lambda on every line, so an engine created after
                 // wiring is still picked up.
-                src.EntryForwarded += e => _coinReader.OnLine(e?.Text);
+                src.EntryForwarded += e => coinReader.OnLine(e?.Text);
                 // P6.2b: fame (display points line) + server local/group adjust
                 // lines. The predicates run INSIDE OnSystemLine on the tailer
                 // thread; the engine methods are try-wrapped. Non-chat only.
@@ -366,7 +366,7 @@ public partial class PayloadEntry
                     consecutive = pass ? consecutive + 1 : 0;
                     // The sleep also follows the final pass, so the gate opens one interval after
                     // the second consecutive pass.
-                    Thread.Sleep(TitleReapplyMs);
+                    Thread.Sleep(PollIntervalMs);
                 }
                 if (_readerGate!.OpenGate())
                     Log($"READER GATE OPEN (t+{sw.Elapsed.TotalSeconds:0.#}s) - full reader unlocked; stays open for this boot");
@@ -471,9 +471,9 @@ public partial class PayloadEntry
         if (_travelMapPump != null || compat?.MapOverlay == null || gameData == null) return;
         var eng = compat.MapOverlay.Engine;
         VALNOTRA.Bradetro.Ic.BradetroIcZoneMaps? zoneMaps = null;
-        Func<VALNOTRA.Bradetro.Pulse.BradetroTravelMapInput> laneInput = () =>
+        Func<VALNOTRA.Bradetro.Pulse.BradetroTravelMapInput> buildInput = () =>
         {
-            var bradetroLane = Runtime.Bradetro;
+            var bradetro = Runtime.Bradetro;
             // Positions come from the map overlay engine.
             var p = eng.Positions;
             var z0 = gameData.GetZone();
@@ -500,7 +500,7 @@ public partial class PayloadEntry
             // "spot" layer.
             try
             {
-                var spotStore = bradetroLane?.SavedCampSpots;
+                var spotStore = bradetro?.SavedCampSpots;
                 if (spotStore != null && zk.Length > 0)
                     input.Spots = spotStore.List()
                         .Where(s => s != null && string.Equals((s.Zone ?? "").Trim(), zk,
@@ -514,7 +514,7 @@ public partial class PayloadEntry
             // Follow-route stream: the route being followed, if any.
             try
             {
-                if (bradetroLane?.Routes is { } rs &&
+                if (bradetro?.Routes is { } rs &&
                     rs.FollowView(out var fp, out int fc, out var fn))
                 {
                     input.RoutePoints = fp; input.RouteAt = fc; input.RouteName = fn;
@@ -524,7 +524,7 @@ public partial class PayloadEntry
             // Zone overlay switches remembered for the Travel window.
             try
             {
-                input.Layers = bradetroLane?.RememberedTravelLayers() ?? "";
+                input.Layers = bradetro?.RememberedTravelLayers() ?? "";
             }
             catch { }
             // Zone routes: every route matching this zone with more than one
@@ -533,8 +533,8 @@ public partial class PayloadEntry
             // TravelRoutesOn is false.
             try
             {
-                bool rterr = bradetroLane?.TravelRoutesOn == true;
-                if (rterr && bradetroLane?.Routes is { } rsvc && zk.Length > 0)
+                bool routesOn = bradetro?.TravelRoutesOn == true;
+                if (routesOn && bradetro?.Routes is { } rsvc && zk.Length > 0)
                 {
                     long rnow = Environment.TickCount64;
                     // The route list is rebuilt on a zone change or once more than 2000 ms have
@@ -564,16 +564,16 @@ public partial class PayloadEntry
             // Walk-here marker: the destination the walker is currently servicing.
             try
             {
-                var tww = bradetroLane?.TravelWalk;
-                if (tww != null && tww.Running)
+                var travelWalk = bradetro?.TravelWalk;
+                if (travelWalk != null && travelWalk.Running)
                 {
                     input.Walking = true;
-                    input.WalkTo = tww.To;
+                    input.WalkTo = travelWalk.To;
                 }
             }
             catch { }
             // Nearby-spawns overlay: the radar panel model, built only while On.
-            bool anyOn = bradetroLane?.TravelNearbyOn == true;
+            bool anyOn = bradetro?.TravelNearbyOn == true;
             input.NearbyOn = anyOn;
             if (anyOn)
                 try
@@ -603,7 +603,7 @@ public partial class PayloadEntry
             return zoneMaps.Json(seq, z);
         };
         // A local is captured so the feed reads this pump, not the field.
-        var newPump = new VALNOTRA.Bradetro.Pulse.BradetroTravelMapPump(laneInput, buildZoneMapJs, 250);
+        var newPump = new VALNOTRA.Bradetro.Pulse.BradetroTravelMapPump(buildInput, buildZoneMapJs, 250);
         _travelMapFeed = new VALNOTRA.Bradetro.Pulse.BradetroTravelMapFeed(() => newPump.Latest)
         {
             ResendUnchangedAfterMs = 5000

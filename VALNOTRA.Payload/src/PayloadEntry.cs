@@ -60,14 +60,14 @@ namespace VALNOTRA.Payload
                 } catch (Exception ex) { Log("  Actors read failed: " + ex.Message); }
 
                 try {
-                    var abs = p.GetAbilities();
+                    var abilities = p.GetAbilities();
                     int named = 0;
                     // Only abilities with a non-empty name are counted as named.
-                    if (abs != null) foreach (var a in abs) if (!string.IsNullOrEmpty(a.Name)) named++;
-                    Log($"  Abilities: {(abs != null ? abs.Count : 0)} ({named} named)");
-                    if (abs != null)
-                        for (int i = 0; i < abs.Count && i < 6; i++)
-                            Log($"    ability[{i}] id={abs[i].ID} name='{abs[i].Name}' ready={abs[i].IsReady}");
+                    if (abilities != null) foreach (var a in abilities) if (!string.IsNullOrEmpty(a.Name)) named++;
+                    Log($"  Abilities: {(abilities != null ? abilities.Count : 0)} ({named} named)");
+                    if (abilities != null)
+                        for (int i = 0; i < abilities.Count && i < 6; i++)
+                            Log($"    ability[{i}] id={abilities[i].ID} name='{abilities[i].Name}' ready={abilities[i].IsReady}");
                     var call = p.GetAbilityByName("Call to Home");
                     Log("    GetAbilityByName(\"Call to Guild Hall\") => " +
                         (call != null ? $"id={call.ID} ready={call.IsReady}" : "<not found>"));
@@ -152,13 +152,13 @@ namespace VALNOTRA.Payload
                         consecutive = inWorld ? consecutive + 1 : 0;
                         // The sleep also runs after the final in-world poll, so the gate opens one
                         // interval after the second good reading.
-                        Thread.Sleep(TitleReapplyMs);
+                        Thread.Sleep(PollIntervalMs);
                     }
-                    var gateMgr = Runtime.Overlay;
+                    var overlay = Runtime.Overlay;
                     // With no overlay, the thread exits and this watcher never clears
                     // RenderSuppressed.
-                    if (gateMgr == null) { Log("HOLD-OVERLAY gate: overlay unavailable - gate cannot open"); return; }
-                    gateMgr.RenderSuppressed = false;
+                    if (overlay == null) { Log("HOLD-OVERLAY gate: overlay unavailable - gate cannot open"); return; }
+                    overlay.RenderSuppressed = false;
                     Log($"OVERLAY GATE OPEN (t+{w.Elapsed.TotalSeconds:0.#}s) - rendering resumes on the next Present");
                 }
                 catch (Exception e) { Log("Hold-overlay watcher failed: " + e.Message); }

@@ -376,6 +376,6 @@ public sealed class IcLootForcer
 
 internal static class IcNumbers
 {
-    public static float F(string s, float dflt) =>
+    public static float FloatOr(string s, float dflt) =>
         float.TryParse((s ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : dflt;
 }

@@ -150,37 +150,37 @@ public sealed class LiveIcSink : IIcSink, IIcActorQuery, IIcResultSource
     {
         if (DeathCheck != null && Environment.CurrentManagedThreadId == DeathCheckThread && DeathCheck() is { } dead)
             return IcStepOutcome.Fail(dead);
-        string A(string key) => ctx.Expand(step.Args.Get(key));
+        string Arg(string key) => ctx.Expand(step.Args.Get(key));
         switch (step.Kind)
         {
             case IcStepKind.Announce:
             {
-                var msg = A("message") ?? "";
+                var msg = Arg("message") ?? "";
                 _log("[ic] announce: " + msg);
                 return Command("say " + msg) ? IcStepOutcome.Done : IcStepOutcome.Fail("announce: the line was not taken");
             }
             case IcStepKind.Raw:
             {
-                var line = A("command");
+                var line = Arg("command");
                 if (string.IsNullOrWhiteSpace(line)) return IcStepOutcome.Fail("raw: no command");
                 if (line.Contains("${") && Evaluate != null) line = Evaluate(line);
                 return Command(line) ? IcStepOutcome.Done : IcStepOutcome.Fail("raw: '" + line + "' was not taken");
             }
             case IcStepKind.GameCommand:
-                return BradetroFleetGameCommands.TryNormalize(A("command"), out var gc) && Command("/" + gc)
+                return BradetroFleetGameCommands.TryNormalize(Arg("command"), out var gc) && Command("/" + gc)
                     ? IcStepOutcome.Done : IcStepOutcome.Fail("gameCommand: refused");
             case IcStepKind.Progress:
-                lock (_gate) _progress.Add(A("id") ?? step.StepId ?? ctx.Path);
+                lock (_gate) _progress.Add(Arg("id") ?? step.StepId ?? ctx.Path);
                 return IcStepOutcome.Done;
             case IcStepKind.WaitForCombat:
             {
-                long limit = (long)IcNumbers.F(A("limitMs"), 60000);
+                long limit = (long)IcNumbers.FloatOr(Arg("limitMs"), 60000);
                 var until = Environment.TickCount64 + limit;
                 while (InCombat?.Invoke() == true)
                 {
                     if (Environment.TickCount64 >= until)
                     {
-                        var onTimeout = A("onNoProgress") ?? A("onTimeout") ?? "fail";
+                        var onTimeout = Arg("onNoProgress") ?? Arg("onTimeout") ?? "fail";
                         return onTimeout is "proceed" or "moveOn" ? IcStepOutcome.Done : IcStepOutcome.Fail($"still in combat after {limit} ms");
                     }
                     if (!ctx.Sleep(100) || WaitCancelled) return IcStepOutcome.Done;
@@ -194,7 +194,7 @@ public sealed class LiveIcSink : IIcSink, IIcActorQuery, IIcResultSource
                 return Revive?.Invoke() == true ? IcStepOutcome.Done : IcStepOutcome.Fail("revive: not taken");
             case IcStepKind.ActorInteract:
             {
-                var name = A("name");
+                var name = Arg("name");
                 if (FindActor(name) == null) return IcStepOutcome.Fail($"actor '{name}' is not here");
                 Target = name;
                 return IcStepOutcome.Done;
@@ -209,8 +209,8 @@ public sealed class LiveIcSink : IIcSink, IIcActorQuery, IIcResultSource
     {
         var spots = Points(ctx.Expand(step.Args.Get("spots")));
         if (spots.Count == 0) return IcStepOutcome.Fail("path: no spots");
-        float close = IcNumbers.F(step.Args.Get("howClose"), 2f);
-        long limit = (long)IcNumbers.F(step.Args.Get("spotLimitMs"), 30000);
+        float close = IcNumbers.FloatOr(step.Args.Get("howClose"), 2f);
+        long limit = (long)IcNumbers.FloatOr(step.Args.Get("spotLimitMs"), 30000);
         var onTimeout = (step.Args.Get("onSpotTimeout") ?? "retry").Trim();
         foreach (var p in spots)
         {
@@ -230,11 +230,11 @@ public sealed class LiveIcSink : IIcSink, IIcActorQuery, IIcResultSource
         if (step.Args.Get("navTo") == "true" && spot.Count > 0
             && !WalkTo(new Point3(spot[0][0], spot[0][1], spot[0][2]), 5f, 60000, ctx))
             return IcStepOutcome.Fail($"named: could not walk to '{name}'");
-        if (RunOption?.Invoke("precast_named") == "true") ctx.Sleep((long)(IcNumbers.F(RunOption("precast_wait_s"), 0) * 1000));
+        if (RunOption?.Invoke("precast_named") == "true") ctx.Sleep((long)(IcNumbers.FloatOr(RunOption("precast_wait_s"), 0) * 1000));
         if (FindActor(name) == null) return IcStepOutcome.Fail($"named: '{name}' is not here");
         Target = name;
         _groupCamp = true;
-        long limit = (long)IcNumbers.F(step.Args.Get("limitMs"), 120000);
+        long limit = (long)IcNumbers.FloatOr(step.Args.Get("limitMs"), 120000);
         var until = Environment.TickCount64 + limit;
         while (FindActor(name) != null)
         {
@@ -280,7 +280,7 @@ public sealed class LiveIcSink : IIcSink, IIcActorQuery, IIcResultSource
 
     public bool? Test(string kind, string body, IcStepContext ctx)
     {
-        string S()
+        string BodyText()
         {
             try { using var d = JsonDocument.Parse(body); return d.RootElement.ValueKind == JsonValueKind.String ? d.RootElement.GetString() : d.RootElement.GetRawText(); }
             catch (JsonException) { return body; }
@@ -298,21 +298,21 @@ public sealed class LiveIcSink : IIcSink, IIcActorQuery, IIcResultSource
             }
             case "incombat":
             {
-                var want = S();
+                var want = BodyText();
                 bool fighting = InCombat?.Invoke() == true;
                 return want is "false" ? !fighting : fighting;
             }
             case "zone":
             {
-                var z = S();
+                var z = BodyText();
                 return string.Equals(z, CurrentZone?.Invoke(), StringComparison.OrdinalIgnoreCase)
                     || string.Equals(z, CurrentZoneShortName?.Invoke(), StringComparison.OrdinalIgnoreCase);
             }
             case "actorpresent":
-                return FindActors(S(), ctx).Count > 0;
+                return FindActors(BodyText(), ctx).Count > 0;
             case "event":
             {
-                var text = S();
+                var text = BodyText();
                 lock (_gate) return _chat.Any(l => l.Contains(text, StringComparison.OrdinalIgnoreCase));
             }
             case "nearspot":
