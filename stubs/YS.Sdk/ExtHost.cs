@@ -73,7 +73,7 @@ public sealed class ExtensionHost : IExtensionHost
     /// A file that fails is echoed and skipped.</summary>
     public IReadOnlyList<LoadedExtension> LoadAll(IEnumerable<string> paths)
     {
-        var now = new List<LoadedExtension>();
+        var loadedNow = new List<LoadedExtension>();
         foreach (var path in paths ?? Array.Empty<string>())
         {
             try
@@ -93,12 +93,12 @@ public sealed class ExtensionHost : IExtensionHost
                     ext.Initialize(this);
                     var le = new LoadedExtension(new ExtensionInfo(ext.Name, ext.Version, domain), ext);
                     _loaded.Add(le);
-                    now.Add(le);
+                    loadedNow.Add(le);
                 }
             }
             catch (Exception e) { Echo($"extension load failed for {Path.GetFileName(path)}: {e.Message}"); }
         }
-        return now;
+        return loadedNow;
     }
 
     // Shares every assembly the host already has (the contract above above all), so the

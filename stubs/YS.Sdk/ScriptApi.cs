@@ -80,9 +80,9 @@ namespace VALNOTRA.API.Events
         public void Raise(string name, params string[] args)
         {
             if (!_targets.TryGetValue(name, out var list)) return;
-            Action<string, string[]>[] now;
-            lock (list) now = list.ToArray();
-            foreach (var t in now) t(name, args);
+            Action<string, string[]>[] targets;
+            lock (list) targets = list.ToArray();
+            foreach (var t in targets) t(name, args);
         }
     }
 }

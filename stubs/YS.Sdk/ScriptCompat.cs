@@ -289,9 +289,9 @@ namespace VALNOTRA.Scripting.Runtime
 
         public void Tick(long nowMs)
         {
-            KeyValuePair<string, Queue<string>>[] now;
-            lock (_running) now = _running.ToArray();
-            foreach (var (name, lines) in now)
+            KeyValuePair<string, Queue<string>>[] snapshot;
+            lock (_running) snapshot = _running.ToArray();
+            foreach (var (name, lines) in snapshot)
             {
                 if (!lines.TryDequeue(out var line)) { lock (_running) _running.Remove(name); ClientState.ConsoleOut($"[script] {name} done"); continue; }
                 ClientState.ConsoleOut($"[script] {name}: {line}");
