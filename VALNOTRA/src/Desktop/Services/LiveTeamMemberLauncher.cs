@@ -50,7 +50,7 @@ public sealed class LiveTeamMemberLauncher : ITeamMemberLauncher
     public TeamMemberLaunchResult Launch(TeamLaunchItem item)
     {
         TeamMemberLaunchResult Fail(int pid, string why) => new() { Item = item, Success = false, Pid = pid, Message = _redactor.Scrub(why) };
-        int started = 0;
+        int startedPid = 0;
         try
         {
             // With a stored blob the plan carries no plain password: it is read here, for this login only.
@@ -66,20 +66,20 @@ public sealed class LiveTeamMemberLauncher : ITeamMemberLauncher
             Environment.SetEnvironmentVariable(ServerEnv, item.Server);
             var (ok, pid, detail) = _injector.LaunchAndInject(_exe, _dll);
             if (!ok) return Fail(pid, T("Launch_InjectFailedFmt", "start/inject failed: {0}", detail));
-            started = pid;
+            startedPid = pid;
             Phase?.Invoke(item, LaunchStage.Injected);
             _log(T("Launch_LogInjectedFmt", "{0}: started pid {1}, payload injected", item.CharacterName, pid));
 
             var control = _controlFor(pid);
             if (!WaitForControl(control))
             {
-                started = 0;
+                startedPid = 0;
                 lock (_launched) _launched.Add(new LaunchedMember(item, pid, false, control));
                 return Fail(pid, T("Launch_NoControlFmt", "the payload did not answer on its control pipe within {0} s", ControlReadyTimeoutMs / 1000));
             }
             Phase?.Invoke(item, LaunchStage.AtLogin);
             var login = control.Login(item.StationLogin, password);
-            started = 0;
+            startedPid = 0;
             lock (_launched) _launched.Add(new LaunchedMember(item, pid, login.Ok, control));
             if (!login.Ok) return Fail(pid, T("Launch_LoginFailedFmt", "login failed: {0}", login.Error ?? ""));
             _log(T("Launch_LogLoginSentFmt", "{0}: login sent", item.CharacterName));
@@ -88,8 +88,8 @@ public sealed class LiveTeamMemberLauncher : ITeamMemberLauncher
         catch (Exception ex)
         {
             // A client already started stays listed as launched (left running, not logged in).
-            if (started != 0) lock (_launched) _launched.Add(new LaunchedMember(item, started, false, _controlFor(started)));
-            return Fail(started, ex.Message);
+            if (startedPid != 0) lock (_launched) _launched.Add(new LaunchedMember(item, startedPid, false, _controlFor(startedPid)));
+            return Fail(startedPid, ex.Message);
         }
     }
 

@@ -80,10 +80,10 @@ public static class LogRetention
                 // path to the live log is still skipped.
                 if (liveLog is not null && string.Equals(FullOrNull(f), liveLog, StringComparison.OrdinalIgnoreCase))
                     continue;
-                DateTime stale;
-                try { stale = File.GetLastWriteTimeUtc(f); } catch { continue; }
+                DateTime lastWriteUtc;
+                try { lastWriteUtc = File.GetLastWriteTimeUtc(f); } catch { continue; }
                 // A file written exactly at the cutoff is kept.
-                if (stale >= cutoff) continue;
+                if (lastWriteUtc >= cutoff) continue;
                 File.Delete(f);
                 removed++;
             }

@@ -15,7 +15,7 @@ public sealed class SessionAlertService : IDisposable
     private readonly Func<string, bool> _isRunning;
     private readonly Func<DateTime> _clock;
     private readonly Func<string, string>? _text;
-    private readonly System.Threading.SemaphoreSlim _one = new(1, 1);
+    private readonly System.Threading.SemaphoreSlim _relaunchGate = new(1, 1);
     private readonly AutoRelaunchPolicy _policy = new();
 
     /// <param name="relaunch">The standing respawn operation (captured launch params).</param>
@@ -99,7 +99,7 @@ public sealed class SessionAlertService : IDisposable
         LastRelaunch = System.Threading.Tasks.Task.Run(async () =>
         {
             // one at a time: two simultaneous relaunches of the same account step on its .ss files
-            await _one.WaitAsync().ConfigureAwait(false);
+            await _relaunchGate.WaitAsync().ConfigureAwait(false);
             try
             {
                 // Settings is read when the task runs, so a toast switch changed while waiting for
@@ -121,7 +121,7 @@ public sealed class SessionAlertService : IDisposable
                                 result.Message, result.Ok ? AlertLevel.Success : AlertLevel.Error);
             }
             catch { /* never surface as a roster error */ }
-            finally { _one.Release(); }
+            finally { _relaunchGate.Release(); }
         });
     }
 

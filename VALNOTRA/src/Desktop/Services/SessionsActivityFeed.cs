@@ -89,14 +89,14 @@ namespace VALNOTRA.Desktop.Services
             _baselined = true;
 
             // Names compare case-insensitively. A name seen twice keeps its last state.
-            var now = new Dictionary<string, (bool dead, bool paused, bool present)>(StringComparer.OrdinalIgnoreCase);
+            var current = new Dictionary<string, (bool dead, bool paused, bool present)>(StringComparer.OrdinalIgnoreCase);
             foreach (var c in connected)
             {
                 // Prefer the character: the operator knows these by name, and it is the same
                 // addressing the commands themselves accept.
                 string who = string.IsNullOrEmpty(c.Character) ? c.Session : c.Character;
                 bool paused = c.Doing.StartsWith("paused", StringComparison.Ordinal);
-                now[who] = (c.Dead, paused, true);
+                current[who] = (c.Dead, paused, true);
 
                 // A name with no previous snapshot is not narrated until its next change.
                 if (first || !_prev.TryGetValue(who, out var before)) continue;
@@ -115,15 +115,15 @@ namespace VALNOTRA.Desktop.Services
             // client stays silent.
             if (!first)
                 foreach (var who in _prev.Keys)
-                    if (!now.ContainsKey(who) && isRunning(who))
+                    if (!current.ContainsKey(who) && isRunning(who))
                         Add(_t("Sessions_ActDroppedFmt", "{0} dropped its link", new object[] { who }), bad: true);
             _prev.Clear();
-            foreach (var kv in now) _prev[kv.Key] = kv.Value;
+            foreach (var kv in current) _prev[kv.Key] = kv.Value;
 
             // This needs at least two running clients. It is announced once each time the fleet
             // becomes fully linked. For example, running 3 with 3 present announces once until
             // that stops being true.
-            bool all = running >= 2 && now.Count >= running;
+            bool all = running >= 2 && current.Count >= running;
             if (all && !_allLinked)
                 Add(_t("Sessions_ActAllLinkedFmt", "All {0} linked", new object[] { running }));
             _allLinked = all;

@@ -91,14 +91,14 @@ public static class ShellRoutes
     public static bool IsKnown(string route)
     {
         // The resolved route is judged, so "RemoteLink" counts as known through "//Settings".
-        var base_ = Resolve(route).Route;
-        if (base_ == "..")
+        var resolved = Resolve(route).Route;
+        if (resolved == "..")
             return true;
         // "//X" is known only when X is a tab page, so "//SquadEdit" is not.
-        if (base_.StartsWith("//", StringComparison.Ordinal))
-            return Pages.Contains(base_[2..], StringComparer.Ordinal);
+        if (resolved.StartsWith("//", StringComparison.Ordinal))
+            return Pages.Contains(resolved[2..], StringComparer.Ordinal);
         // Bare names left over here can only be pushed pages. An empty route returns false.
-        return Pushed.Contains(base_, StringComparer.Ordinal);
+        return Pushed.Contains(resolved, StringComparer.Ordinal);
     }
 }
 

@@ -184,7 +184,7 @@ public sealed class TeamLaunchCoordinator
         // and the summary then pass through a redactor that already holds them.
         var redactor = new Redactor();
         foreach (var it in plan) redactor.Register(it.Password);                  // scrub credentials from all log output
-        void p(string m) => progress?.Invoke(redactor.Scrub(m));
+        void log(string line) => progress?.Invoke(redactor.Scrub(line));
 
         // F9: translated operator messages; falls back to English. Captured once for the whole run.
         Func<string, string> lookup = Text;
@@ -208,12 +208,12 @@ public sealed class TeamLaunchCoordinator
             foreach (var r in rows)
                 _ui.Post(() => { r.Stage = LaunchStage.Cancelled; r.Message = T("Launch_RowCancelledBefore", "cancelled before launch"); });
             LastLaunched = Array.Empty<LaunchedMember>();
-            p(T("Launch_LogCancelledBefore", "launch cancelled before any client was started"));
+            log(T("Launch_LogCancelledBefore", "launch cancelled before any client was started"));
             // Launched and InWorld stay 0; Total still reports the full plan.
             return new TeamLaunchReport { Team = team.Name, SingleCharacter = singleCharacter, Cancelled = true, Total = plan.Count, Kind = LaunchReportKind.CancelledBeforeStart };
         }
 
-        TeamLaunchReport fail(string msg, IReadOnlyList<string>? w = null, IReadOnlyList<TeamLaunchIssue>? wi = null)
+        TeamLaunchReport fail(string msg, IReadOnlyList<string>? warningTexts = null, IReadOnlyList<TeamLaunchIssue>? issues = null)
         {
             // Only rows still Pending are marked failed; every call to fail happens before any
             // client has been started.
@@ -221,13 +221,13 @@ public sealed class TeamLaunchCoordinator
                 _ui.Post(() => { r.Stage = LaunchStage.Failed; r.Message = T("Launch_RowNotLaunched", "not launched"); });
             // FatalError is scrubbed like the log lines, and the warnings gathered so far travel
             // with it.
-            return new TeamLaunchReport { Team = team.Name, SingleCharacter = singleCharacter, FatalError = redactor.Scrub(msg), Warnings = w ?? Array.Empty<string>(), WarningIssues = wi ?? Array.Empty<TeamLaunchIssue>(), Total = plan.Count, Kind = LaunchReportKind.Aborted };
+            return new TeamLaunchReport { Team = team.Name, SingleCharacter = singleCharacter, FatalError = redactor.Scrub(msg), Warnings = warningTexts ?? Array.Empty<string>(), WarningIssues = issues ?? Array.Empty<TeamLaunchIssue>(), Total = plan.Count, Kind = LaunchReportKind.Aborted };
         }
         var warnings = new List<string>();
         var warningIssues = new List<TeamLaunchIssue>();
         // Text and issue are added together so the two lists keep the same length and order, which
         // WarningTexts relies on to translate.
-        void warn(TeamLaunchIssue issue) { warnings.Add(issue.Message); warningIssues.Add(issue); p(T("Launch_WarnFmt", "WARN: {0}", issue.Text(lookup))); }
+        void warn(TeamLaunchIssue issue) { warnings.Add(issue.Message); warningIssues.Add(issue); log(T("Launch_WarnFmt", "WARN: {0}", issue.Text(lookup))); }
 
         // preflight (structured): the single source of truth is TeamLaunchValidator.Check, which both
         // squad teams and detached packs share; this caller only decides how to SURFACE each issue
@@ -255,7 +255,7 @@ public sealed class TeamLaunchCoordinator
             var rt = _runtimeGate(s.DllPath);
             if (!rt.Ok) return fail(T("Gate_RuntimeMissingFmt", ".NET 10 x64 runtime missing - {0}", rt.Message), warnings, warningIssues);
             // A faulted check is only logged; it is not added to the report's warnings.
-            if (rt.CheckFaulted) p(T("Launch_WarnFmt", "WARN: {0}", rt.Summary));
+            if (rt.CheckFaulted) log(T("Launch_WarnFmt", "WARN: {0}", rt.Summary));
         }
 
         // already-running collision scan (GOTCHA F12): a running marked client for one of this pack's EXACT
@@ -278,46 +278,46 @@ public sealed class TeamLaunchCoordinator
                 $"squad relay failed to host ({relayStatus.Error}); clients will run single-box (NOT linked)"));
         }
         else if (relayStatus.Healthy)
-            p(T("Launch_LogRelayHostingFmt", "squad relay: hosting '{0}'", relayStatus.PipeName));
+            log(T("Launch_LogRelayHostingFmt", "squad relay: hosting '{0}'", relayStatus.PipeName));
 
-        SavedLayout? profile = null;
+        SavedLayout? layout = null;
         // The layout is looked up only when the run asks for it and the team names one; otherwise
-        // profile stays null. With no layout store, the name resolves to null before LayoutIssue
+        // layout stays null. With no layout store, the name resolves to null before LayoutIssue
         // judges it.
         if (s.ApplyLayout && !string.IsNullOrWhiteSpace(team.LayoutName))
         {
-            profile = _layouts?.FindLayout(team.LayoutName);
-            var layoutIssue = TeamLaunchValidator.LayoutIssue(team, profile);
+            layout = _layouts?.FindLayout(team.LayoutName);
+            var layoutIssue = TeamLaunchValidator.LayoutIssue(team, layout);
             if (layoutIssue != null) warn(layoutIssue);
         }
 
-        var direct = new LiveTeamMemberLauncher(_injector, _controlFor, s.ExePath, s.DllPath, redactor, _sleep, p, lookup)
+        var liveLauncher = new LiveTeamMemberLauncher(_injector, _controlFor, s.ExePath, s.DllPath, redactor, _sleep, log, lookup)
             { Phase = (item, stage) => { var r = rows[item.Index]; _ui.Post(() => r.Stage = stage); } };
 
         // The token also short-circuits inside the launcher, so a Cancel stops the pause between
         // launches and skips everything not yet brought up.
-        var progressLauncher = new ProgressLauncher(direct, rows, _ui, ct, lookup, skipByIndex);
+        var progressLauncher = new ProgressLauncher(liveLauncher, rows, _ui, ct, lookup, skipByIndex);
         // After Cancel, the window lookup returns zero instead of calling resolveWindow, so no
         // further window is searched for.
         var outcome = TeamLauncher.LaunchTeam(team, plan, progressLauncher, mover, r => ct.IsCancellationRequested ? IntPtr.Zero : resolveWindow(r),
-            s.ScreenWidth, s.ScreenHeight, s.OffsetX, s.OffsetY, profile, _styler, s.InterLaunchDelayMs, ms => Pause(ms, ct), p,
+            s.ScreenWidth, s.ScreenHeight, s.OffsetX, s.OffsetY, layout, _styler, s.InterLaunchDelayMs, ms => Pause(ms, ct), log,
             lookup);
         // Set before the in-world wait, so it holds the launch results even if the wait is
         // cancelled.
-        LastLaunched = direct.Launched;
+        LastLaunched = liveLauncher.Launched;
 
         // PHASE 3.3: spawn no longer implies world/playable ready. Wait for the real client to reach
         // a populated world - but only among the chars the launcher ACTUALLY logged in (a char that
         // failed to even launch was never leased, so it just reports Not-In-World).
-        var loggedMembers = direct.Launched.Where(m => m.LoginSent).ToList();
+        var loggedMembers = liveLauncher.Launched.Where(m => m.LoginSent).ToList();
         // Filled only from the waiter callback, which runs on this thread, so it needs no lock.
         var done = new HashSet<int>();
 
         if (!ct.IsCancellationRequested)
         {
-            // rO is a per-member local, so each posted closure updates its own row.
-            foreach (var m in loggedMembers) { var rO = rows[m.Item.Index]; _ui.Post(() => rO.Stage = LaunchStage.WaitingInWorld); }
-            p(T("Launch_LogWaitingFmt", "waiting up to {0}s for {1} member(s) to reach a populated world...", s.InWorldTimeoutSec, loggedMembers.Count));
+            // row is a per-member local, so each posted closure updates its own row.
+            foreach (var m in loggedMembers) { var row = rows[m.Item.Index]; _ui.Post(() => row.Stage = LaunchStage.WaitingInWorld); }
+            log(T("Launch_LogWaitingFmt", "waiting up to {0}s for {1} member(s) to reach a populated world...", s.InWorldTimeoutSec, loggedMembers.Count));
         }
         // Example: a 120 s budget is 120000 ms. Values above 2,147,483 seconds overflow int.
         int inWorldMs = s.InWorldTimeoutSec * 1000;
@@ -337,20 +337,20 @@ public sealed class TeamLaunchCoordinator
                         done.Add(st.Member.Item.Index);
                         // Values are copied to locals so the posted closure does not read st after
                         // the callback returns.
-                        string z0 = st.Zone ?? "";
-                        int l0 = st.Level;
+                        string zone = st.Zone ?? "";
+                        int level = st.Level;
                         // Integer division truncates: 2999 ms shows as 2 s.
-                        int sec0 = st.ElapsedMs / 1000;
-                        _ui.Post(() => { row.Zone = z0; row.Level = l0; row.ElapsedSec = sec0; row.IsSlow = false; row.Message = ""; row.Stage = LaunchStage.InWorld; });
+                        int elapsedSec = st.ElapsedMs / 1000;
+                        _ui.Post(() => { row.Zone = zone; row.Level = level; row.ElapsedSec = elapsedSec; row.IsSlow = false; row.Message = ""; row.Stage = LaunchStage.InWorld; });
                     }
                     else
                     {
-                        string z = st.Zone ?? "";
-                        int l = st.Level;
-                        int sec = st.ElapsedMs / 1000;
+                        string zone = st.Zone ?? "";
+                        int level = st.Level;
+                        int elapsedSec = st.ElapsedMs / 1000;
                         bool slow = st.Slow;
-                        string msg = slow ? T("Launch_RowSlowFmt", "slow: still loading after {0} s (squad budget {1} s)", sec, s.InWorldTimeoutSec) : "";
-                        _ui.Post(() => { row.Zone = z; row.Level = l; row.ElapsedSec = sec; row.IsSlow = slow; row.Message = msg; });
+                        string msg = slow ? T("Launch_RowSlowFmt", "slow: still loading after {0} s (squad budget {1} s)", elapsedSec, s.InWorldTimeoutSec) : "";
+                        _ui.Post(() => { row.Zone = zone; row.Level = level; row.ElapsedSec = elapsedSec; row.IsSlow = slow; row.Message = msg; });
                     }
                 });
 
@@ -374,8 +374,8 @@ public sealed class TeamLaunchCoordinator
         }
 
         // give the relay a short moment to see the launched clients connect
-        if (!cancelled && relayStatus.Healthy && direct.Launched.Count > 0)
-            _relay.WaitForClients(direct.Launched.Count, TimeSpan.FromSeconds(5));
+        if (!cancelled && relayStatus.Healthy && liveLauncher.Launched.Count > 0)
+            _relay.WaitForClients(liveLauncher.Launched.Count, TimeSpan.FromSeconds(5));
 
         // ProgressLauncher returns Success = false for both kinds of skip, so LaunchTeam counts
         // them as failures; they are taken back out here. Example: 4 failed, 2 cancelled and 1
@@ -397,11 +397,11 @@ public sealed class TeamLaunchCoordinator
             Cancelled = cancelled,
             Failed = failed > 0 ? failed : 0,
             NotStarted = progressLauncher.Skipped,
-            LeftRunning = direct.Launched.Count,
+            LeftRunning = liveLauncher.Launched.Count,
             AlreadyRunning = skipByIndex.Count
         };
-        // Logged through p, so the summary is scrubbed like every other line.
-        p(report.SummaryText(lookup));
+        // Logged through log, so the summary is scrubbed like every other line.
+        log(report.SummaryText(lookup));
         return report;
     }
 

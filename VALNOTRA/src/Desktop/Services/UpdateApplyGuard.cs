@@ -70,10 +70,10 @@ public sealed class UpdateApplyGuard
         foreach (var p in payload.Where(p => !string.IsNullOrWhiteSpace(p))
                                  .Select(p => SafeFullPath(p)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            bool l;
+            bool isLocked;
             // A payload file that does not exist is never counted as locked.
-            try { l = File.Exists(p) && _isFileLocked(p); } catch { l = false; }
-            if (l) locked.Add(p);
+            try { isLocked = File.Exists(p) && _isFileLocked(p); } catch { isLocked = false; }
+            if (isLocked) locked.Add(p);
         }
 
         // Applying is allowed only when both lists are empty.
@@ -107,12 +107,12 @@ public sealed class UpdateApplyGuard
         {
             var who = running.Select(p =>
             {
-                var (chr, map) = MarkedClients.ParseMarker(p.WindowTitle);
-                // An empty map marks a pre-login client. Otherwise map "X" with empty chr shows
-                // "X", and with chr "Y" it shows "X @ Y".
-                var spot = map.Length == 0
+                var (server, character) = MarkedClients.ParseMarker(p.WindowTitle);
+                // An empty character marks a pre-login client. Otherwise character "X" with empty server shows
+                // "X", and with server "Y" it shows "X @ Y".
+                var spot = character.Length == 0
                     ? VALNOTRA.Desktop.Localization.LocFormat.Text(_text, "Update_PreLoginClient", "pre-login client", Array.Empty<object>())
-                    : (chr.Length == 0 ? map : map + " @ " + chr);
+                    : (server.Length == 0 ? character : character + " @ " + server);
                 return VALNOTRA.Desktop.Localization.LocFormat.Text(_text, "Update_ClientPidFmt", "{0} (pid {1})", spot, p.Pid);
             });
             parts.Add(VALNOTRA.Desktop.Localization.LocFormat.Text(_text, "Update_ClientsRunningFmt", "{0} GarteTro game client(s) still running: {1}", running.Count, string.Join(VALNOTRA.Desktop.Localization.LocFormat.Text(_text, "Health_BadgeSeparator", ", ", Array.Empty<object>()), who)));
