@@ -49,13 +49,12 @@ public sealed class MouseTools
         _control = control;
         _schedule = schedule ?? ((ms, act) =>
         {
-            var timer = new System.Threading.Timer(_ =>
+            return new System.Threading.Timer(_ =>
             {
                 // An exception escaping a thread-pool timer callback would end the process, so
                 // callback errors are dropped here.
                 try { act(); } catch { }
             }, null, ms, System.Threading.Timeout.Infinite);
-            return timer;
         });
     }
 

@@ -395,7 +395,7 @@ public sealed class QaTools
                     if (c.Character.Length > 0) _closedAt[c.Character] = Clock();
         var output = outcome.Output;
         if (adoptedLeftRunning.Count > 0)
-            output = (IReadOnlyList<string>)new[]
+            output = new[]
                 {
                     "left running: " + adoptedLeftRunning.Count + " adopted client(s) (" +
                     string.Join(", ", adoptedLeftRunning) + "); close_clients closes an adopted client only " +
