@@ -314,12 +314,12 @@ public sealed class GameTools {
     public ChatTailResult ChatTail(string? client, int lines, string? filter) {
         var c = _clients.Resolve(client);
         var path = ChatLog.PathFor(c, _facts);
-        IEnumerable<ChatLine> all = LogTail.Read(path, PollMs, null).Select(ChatLog.Parse);
+        IEnumerable<ChatLine> all = LogTail.Read(path, LogTail.MaxLines, null).Select(ChatLog.Parse);
         // The filter runs before the line cap, so the cap counts matching lines only.
         if (!string.IsNullOrEmpty(filter)) all = all.Where(l => l.Text.Contains(filter, StringComparison.OrdinalIgnoreCase));
         // Zero or negative means 50; above 500 the count is clamped to 500.
         if (lines <= 0) lines = 50;
-        if (lines > PollMs) lines = PollMs;
+        if (lines > LogTail.MaxLines) lines = LogTail.MaxLines;
         var list = all.ToList();
         // Keeps the newest entries: with 120 lines and lines = 50 the result is entries 70 to 119.
         return new ChatTailResult(c.Pid, c.Character, path, list.Count <= lines ? list : list.GetRange(list.Count - lines, lines));
@@ -385,7 +385,7 @@ public sealed class GameTools {
 
     private Func<string?> UiText(MarkedClient c, string window, string target, Regex rx) {
         return () => {
-            var reply = _control.UiJs(c.Pid, window, UiScript.Text(target), DefaultHoldMs);
+            var reply = _control.UiJs(c.Pid, window, UiScript.Text(target), UiScript.DefaultTimeoutMs);
             if (UiScript.IsNotAvailable(reply)) {
                 // Thrown rather than returning null: polling again cannot succeed while the
                 // setting is off, so the wait ends now with the reason.
@@ -403,7 +403,7 @@ public sealed class GameTools {
             if (text == null) return null;
             try {
                 // The text returned on a match is cut to its first 500 characters.
-                return rx.IsMatch(text) ? (text.Length > PollMs ? text.Substring(0, PollMs) : text) : null;
+                return rx.IsMatch(text) ? (text.Length > 500 ? text.Substring(0, 500) : text) : null;
             } catch (RegexMatchTimeoutException) {
                 return null;
             }
