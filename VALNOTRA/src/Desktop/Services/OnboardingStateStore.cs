@@ -38,8 +38,7 @@ public sealed class OnboardingStateStore
             if (!File.Exists(_path)) return null;
             var json = File.ReadAllText(_path);
             // A file holding only JSON null yields null here and is handled like a missing file.
-            var state = JsonSerializer.Deserialize<OnboardingState>(json);
-            return state;
+            return JsonSerializer.Deserialize<OnboardingState>(json);
         }
         catch (Exception ex)
         {

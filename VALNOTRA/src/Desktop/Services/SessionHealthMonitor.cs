@@ -272,7 +272,7 @@ public sealed class SessionHealthMonitor : IDisposable
                     // sighting does not count toward StaleMinObservations. It is also not
                     // EverHealthy, so it cannot be reported until it has once been responsive and
                     // not Playing.
-                    seen = new Seen { Stale = isStale, StaleSince = isStale ? now : (DateTime?)null,
+                    seen = new Seen { Stale = isStale, StaleSince = isStale ? now : null,
                         EverHealthy = !isStale && e.Status.State != SessionState.Unknown };
                     _seen[e.Pid] = seen;
                 }

@@ -112,8 +112,7 @@ public sealed class TeamLaunchReport
         // be used. For example, 2 stored lines with 3 issues returns the 2 stored lines. Both
         // lists empty also returns the (empty) stored list.
         if (WarningIssues.Count != Warnings.Count || WarningIssues.Count <= 0) return Warnings;
-        IReadOnlyList<string> rendered = WarningIssues.Select(i => i.Text(text)).ToList();
-        return rendered;
+        return WarningIssues.Select(i => i.Text(text)).ToList();
     }
 
     /// <summary>Single-character summary in the operator's language - the counterpart of

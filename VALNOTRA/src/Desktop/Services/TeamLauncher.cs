@@ -54,7 +54,6 @@ public static class TeamLauncher
             // AccountResolved alone.
             Character? ch = acct?.Characters.FirstOrDefault(c =>
                 string.Equals(c.Name, m.CharacterName, StringComparison.OrdinalIgnoreCase));
-            bool charKnown = ch is not null;
 
             // Password is copied only when the account stores no PasswordBlob; with a blob present
             // it stays empty and only PasswordBlob carries the secret.
@@ -65,7 +64,7 @@ public static class TeamLauncher
                 AccountLabel = m.AccountName ?? "",
                 CharacterName = m.CharacterName ?? "",
                 AccountResolved = acct is not null,
-                CharacterKnown = charKnown,
+                CharacterKnown = ch is not null,
                 StationLogin = acct?.AccountName ?? "",
                 Server = ch?.Server ?? "",
                 LoginCharacters = LoginCharactersOf(acct?.AccountName, accounts),

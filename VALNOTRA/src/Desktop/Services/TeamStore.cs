@@ -543,14 +543,10 @@ public sealed class TeamStore
     {
         // A missing Kind deserializes as Grid, the enum's zero value.
         var manual = d.Kind == LegacyLayoutKind.Manual;
-        var rows = d.Rows;
-        var cols = d.Cols;
-        var originX = d.OriginX;
-        var originY = d.OriginY;
         var windows = new List<LegacyTeamWindowRect>();
         windows.AddRange((d.Windows ?? []).Select(w => new LegacyTeamWindowRect(w.Name ?? "", w.X, w.Y, w.Width, w.Height)));
         // A missing layout name becomes "Layout"; missing window names become empty.
-        return new LegacyTeamLayout(d.Name ?? "Layout", manual, rows, cols, originX, originY, windows.AsReadOnly());
+        return new LegacyTeamLayout(d.Name ?? "Layout", manual, d.Rows, d.Cols, d.OriginX, d.OriginY, windows.AsReadOnly());
     }
     /// <summary>Legacy stored layouts still embedded Teams, keyed by the Team they belonged to.</summary>
     public IReadOnlyDictionary<Team, LegacyTeamLayout> PendingLegacyLayouts => _legacy;
