@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using VALNOTRA.RemoteLink.Protocol;
 
 namespace VALNOTRA.Desktop.RemoteLink;
 
@@ -17,7 +18,7 @@ public sealed class CodeEntryModel
     /// This string is only an entry filter. A character not in it never reaches a box.
     /// </summary>
     private const string Alphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";
-    private const int CodeLength = 8;
+    private const int CodeLength = LinkCode.Length;
 
     // One character per box.
     private readonly char[] _boxes = new char[CodeLength];

@@ -22,7 +22,7 @@ public sealed class DesktopRemoteLinkActions : IRemoteLinkActions
     /// <summary>Thumbnail caps: capture width, starting JPEG quality and the largest encoded tile sent.</summary>
     private const int ThumbTargetWidth = 480;
     private const int ThumbJpegQuality = 70;
-    private const int ThumbMaxBytes = 262144;
+    private const int ThumbMaxBytes = Limits.MaxThumbnailJpegBytes;
 
     /// <summary>Session ids are the client pid with a prefix: stable for a roster entry's lifetime, never a full process image name.</summary>
     public static string SessionId(int pid) => "s" + pid;

@@ -19,7 +19,7 @@ public sealed class RemoteBundleResponder
     /// The size is checked against this before the header goes out. 8 * 1024 * 1024 is 8,388,608
     /// bytes.
     /// </summary>
-    private const int MaxBundleBytes = 8 * 1024 * 1024;
+    private const int MaxBundleBytes = Limits.MaxBundleBytes;
 
     /// <summary>Ask the human, and wait for an answer. Null is a decline.</summary>
     public delegate Task<byte[]?> AskFn(string peer, CancellationToken ct);

@@ -46,7 +46,7 @@ public sealed class RemoteCommandExecutor
         catch (Exception ex) { r = RemoteActionResult.Fail("error: " + ex.GetType().Name); }
 
         // Bound the echoed message and strip control chars / newlines for the log + relay status.
-        string msg = r.Message.Length > 200 ? r.Message[..200] : r.Message;
+        string msg = r.Message.Length > Limits.MaxMessageLength ? r.Message[..Limits.MaxMessageLength] : r.Message;
         // Filtering runs after the 200-character cut, so the final message can be shorter than
         // 200.
         msg = new string(msg.Where(ch => !char.IsControl(ch)).ToArray());

@@ -47,7 +47,7 @@ public static class RemoteLinkDisplayName
             || ch == '\'' || ch == '(' || ch == ')').ToArray()).Trim();
         // Trims again because the cut can leave a trailing space. For example, a 70-character name
         // keeps its first 64 characters.
-        if (s.Length > 64) s = s[..64].Trim();
+        if (s.Length > Limits.MaxNameLength) s = s[..Limits.MaxNameLength].Trim();
         // Safe therefore never returns an empty string.
         return s.Length == 0 ? Fallback : s;
     }

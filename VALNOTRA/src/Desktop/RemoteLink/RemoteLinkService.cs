@@ -400,15 +400,15 @@ public sealed class RemoteLinkService
         var roster = _actions.GetRoster();
         var r = new Roster
         {
-            Characters = roster.Characters.Where(TextRules.IsName).Take(200).ToList()
+            Characters = roster.Characters.Where(TextRules.IsName).Take(Limits.MaxRosterEntries).ToList()
         };
-        foreach (var (name, members) in roster.Squads.Take(200))
+        foreach (var (name, members) in roster.Squads.Take(Limits.MaxRosterEntries))
         {
             if (!TextRules.IsName(name)) continue;
             r.Squads.Add(new RosterSquad
             {
                 Name = name,
-                Members = members.Where(TextRules.IsName).Take(50).ToList()
+                Members = members.Where(TextRules.IsName).Take(Limits.MaxSquadMembers).ToList()
             });
         }
         await client.SendAsync(r, ct).ConfigureAwait(false);
@@ -427,7 +427,7 @@ public sealed class RemoteLinkService
                 {
                     // Thumbnails over 262144 bytes (256 KiB) and sessions with an invalid id are
                     // skipped without notice.
-                    if (!TextRules.IsId(session) || jpeg.Length > 262144) continue;
+                    if (!TextRules.IsId(session) || jpeg.Length > Limits.MaxThumbnailJpegBytes) continue;
                     await client.SendAsync(new Thumbnail { Session = session, Jpeg = jpeg }, ct).ConfigureAwait(false);
                 }
             }

@@ -301,7 +301,7 @@ public sealed class ClientExitRecorder : IDisposable
         0x80131506 => ".NET runtime fatal error",
         0x80000003 => "breakpoint",
         0x40010004 => "terminated by debugger",
-        0xFFFFFFFF => "ended from outside (killed with exit code -1)",
+        ForcedExitCode => "ended from outside (killed with exit code -1)",
         _ => null
     };
 

@@ -54,7 +54,7 @@ public sealed class WerLocalDumps
     public static string EnableRegText(int dumpType = MiniDump, int dumpCount = 3)
     {
         // Only the DumpType values WER knows are accepted.
-        if (dumpType is < 0 or > 2) throw new ArgumentOutOfRangeException(nameof(dumpType));
+        if (dumpType is < 0 or > FullDump) throw new ArgumentOutOfRangeException(nameof(dumpType));
         if (dumpCount < 1) throw new ArgumentOutOfRangeException(nameof(dumpCount));
         // DWORDs are eight hex digits: dumpCount 3 becomes dword:00000003. DumpFolder is written
         // as hex(2), REG_EXPAND_SZ, so %LOCALAPPDATA% stays unexpanded in the value.
