@@ -4,7 +4,7 @@ namespace VALNOTRA.Mcp;
 
 /// <summary>
 /// Scrub of launcher output before it reaches Claude: any line that may name an
-/// account or credential is hidden, everything else passes (baseline §1).
+/// account or credential is hidden, everything else passes.
 /// </summary>
 public static class OutputFilter
 {

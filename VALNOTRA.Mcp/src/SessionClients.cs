@@ -9,7 +9,7 @@ namespace VALNOTRA.Mcp;
 public sealed record LaunchedClient(int Pid, long StartedUnixMs, string Character);
 
 /// <summary>
-/// Every account or client this session launched (baseline §1). Owned launches are
+/// Every account or client this session launched. Owned launches are
 /// recorded in canonical state under the session's state dir, and any read that could
 /// name one fails closed when that state is unavailable. <c>session_stop</c> ends the
 /// owned set even when its QA note is corrupt, and never stops any other instance.

@@ -56,7 +56,7 @@ public static class ToolNames
     // Game mouse automation.
     public const string MouseMove = "mouse_move";
     /// <summary>
-    /// A name only passes a default InternalToolPolicy if it is also listed in Phase1.
+    /// A name only passes a default InternalToolPolicy if it is also listed in All.
     /// </summary>
     public const string MouseClick = "mouse_click";
     public const string MouseDrag = "mouse_drag";
@@ -68,8 +68,8 @@ public static class ToolNames
     public static readonly IReadOnlyList<string> QaGated = [LaunchTeam, LaunchCharacter, CloseClients, Restage, AdoptClient,
         DesktopStatus, DesktopRead, DesktopClick];
 
-    /// <summary>Every Phase 1 tool.</summary>
-    public static readonly IReadOnlyList<string> Phase1 =
+    /// <summary>Every tool.</summary>
+    public static readonly IReadOnlyList<string> All =
     [
         ListClients, Status, Exec, Eval, MoveTo, MoveStop, Screenshot, LogTail,
         PressKey, WaitFor, ChatTail, QaSessionOpen, QaSessionClose, QaSessionStatus,

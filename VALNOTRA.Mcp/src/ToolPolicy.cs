@@ -23,14 +23,14 @@ public sealed class InternalToolPolicy : IToolPolicy
     private readonly HashSet<string> _allowed;
     private readonly CallerInfo _caller;
 
-    /// <summary>For the local stdio caller; defaults to every Phase 1 tool.</summary>
+    /// <summary>For the local stdio caller; defaults to every tool.</summary>
     public InternalToolPolicy(IEnumerable<string>? allowed = null) : this(CallerInfo.LocalStdio, allowed) { }
 
     public InternalToolPolicy(CallerInfo caller, IEnumerable<string>? allowed = null)
     {
         _caller = caller;
-        // Null allows every Phase 1 tool; an empty list allows none. Names are case-sensitive.
-        _allowed = new HashSet<string>(allowed ?? ToolNames.Phase1, StringComparer.Ordinal);
+        // Null allows every tool; an empty list allows none. Names are case-sensitive.
+        _allowed = new HashSet<string>(allowed ?? ToolNames.All, StringComparer.Ordinal);
     }
 
     public bool IsAllowed(string tool, CallerInfo caller)

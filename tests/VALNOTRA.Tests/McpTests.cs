@@ -88,7 +88,7 @@ public sealed class McpTests : IDisposable
     public async Task Stdio_tools_list_and_status_fields_from_the_game()
     {
         await using var c = await Connect(CallerInfo.LocalStdio);
-        Assert.Equal(ToolNames.Phase1.Order(), (await c.ListToolsAsync()).Select(t => t.Name).Order());
+        Assert.Equal(ToolNames.All.Order(), (await c.ListToolsAsync()).Select(t => t.Name).Order());
         var (err, text) = await Call(c, "status", new { client = "ann" });
         Assert.False(err, text);
         var fields = JsonDocument.Parse(text).RootElement.GetProperty("fields");
