@@ -1,7 +1,7 @@
 // Stand-ins for ys-mcp's Windows seams off Windows (McpServerWiring picks them when !OperatingSystem.IsWindows()):
 // the game window list (user32 enumeration) over the stand-in window table, the window facts
 // (GetForegroundWindow / QueryFullProcessImageName) from the table and /proc, and the window capture
-// (PrintWindow + GDI) as a PNG of the stand-in window's size. The table is stubs/WindowTable (/work/notes/window-table.md).
+// (PrintWindow + GDI) as a PNG of the stand-in window's size. The table is stubs/WindowTable.
 using System.Diagnostics;
 using System.Drawing;
 using System.Text.Json;
