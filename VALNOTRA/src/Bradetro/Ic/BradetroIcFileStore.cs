@@ -6,7 +6,7 @@ using VALNOTRA.API.Paths;
 namespace VALNOTRA.Bradetro.Ic;
 
 //
-//   Bradetro Instance Composer, designer/instance-composer-spec.md §10:
+//   Bradetro Instance Composer:
 //   the filesystem half of the template manager. Two roots: the SHIPPED root is the
 //   app-bundled <YsAppRoot>/data/templates/instances folder (read-only), the USER root
 //   is the roaming <YsPaths.UserDataDir>/Instances folder (read/write). Every request
@@ -34,7 +34,7 @@ public sealed class BradetroIcFileStore
     public string ShippedRoot { get; }
     public string UserRoot { get; }
 
-    // ---- spec §10.3: the live roots --------------------------------------
+    // ---- the live roots --------------------------------------
     public static BradetroIcFileStore ForRuntime() =>
         new(YsInstanceLibrary.DefaultRoot(), Path.Combine(YsPaths.UserDataDir, "Instances"));
 
@@ -118,7 +118,7 @@ public sealed class BradetroIcFileStore
         }
     }
 
-    // spec §10.3: shipped files are read-only. Save accepts a user file only.
+    // Shipped files are read-only. Save accepts a user file only.
     public string Save(string id, string json, out string error)
     {
         error = null;
@@ -166,7 +166,7 @@ public sealed class BradetroIcFileStore
     public Task<(string id, string error)> SaveAsync(string id, string json) =>
         Task.Run(() => (Save(id, json, out string e), e));
 
-    // spec §10.3 Duplicate: copy into the user's own folder, give it provenance so the
+    // Duplicate: copy into the user's own folder, give it provenance so the
     // new editor knows where it came from, and never touch the source.
     public string Duplicate(string id, string newName, out string error)
     {
@@ -213,7 +213,7 @@ public sealed class BradetroIcFileStore
         return UserId(path);
     }
 
-    // own files only (spec §10.3: shipped files are duplicated before they can be edited)
+    // own files only (shipped files are duplicated before they can be edited)
     public string Rename(string id, string newName, out string error)
     {
         error = null;
@@ -371,7 +371,7 @@ public sealed class BradetroIcFileStore
         return WriteAtomic(path, json, out error);
     }
 
-    // ---- import / export (spec §10.3) ------------------------------------
+    // ---- import / export ------------------------------------
     //
     // A file chosen outside the roots is read once and copied in; it never becomes a
     // dependency.

@@ -95,7 +95,7 @@ public static class BradetroIcStepCatalog
             I("spawnWaitMs", N, "How long to wait for the mob to spawn. Not used by the run yet."),
             I("aliases", TL, "Other names the mob may appear under. Not used by the run yet."),
             A("limitMs", N, "Give up the fight after this many milliseconds."),
-            // For #2149 files: imported, not yet used by the run.
+            // Fields kept from imported files; not yet used by the run.
             I("killOrder", J, "Imported (#2149): kill these, in order, before the step ends. Not used by the run yet."),
             I("extraTargets", J, "Imported (#2149): also kill these, lower priority. Not used by the run yet."),
             I("positionAround", T, "Imported (#2149): spread around the mob after the pull. Not used by the run yet."),

@@ -15,7 +15,7 @@ namespace VALNOTRA.MultiBox.Input;
 /// </para>
 /// <para>
 /// A failed route (target session gone, transport refused) surfaces via a
-/// tray-log entry (§8.6); no modal dialog and the rest of the broadcast
+/// tray-log entry; no modal dialog and the rest of the broadcast
 /// continues.
 /// </para>
 /// </remarks>
