@@ -92,7 +92,7 @@ public static class HeadlessAutomation
         {
             ["id"] = (int)Ids.GetValue(e, _ => Interlocked.Increment(ref _next)),
             ["aid"] = e.AutomationId,
-            ["name"] = (e as BindableObject is { } b ? SemanticProperties.GetDescription(b) : null) ?? e switch
+            ["name"] = SemanticProperties.GetDescription(e) ?? e switch
             {
                 Window w => w.Title ?? (w.Page as Shell)?.Title,
                 Page p => p.Title,

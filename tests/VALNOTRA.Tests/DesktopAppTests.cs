@@ -155,7 +155,7 @@ public class DesktopAppTests(HeadlessUi fx)
         var text = fx.Ui.Invoke(() =>
         {
             var label = new Label();
-            label.SetBinding(Label.TextProperty, ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = "AppShell_Settings" }).ProvideValue(null!));
+            label.SetBinding(Label.TextProperty, new TranslateExtension { Key = "AppShell_Settings" }.ProvideValue(null!));
             var seen = new List<string> { label.Text };
             LocalizationResourceManager.Current.SetLocale("zh-Hans");
             seen.Add(label.Text);

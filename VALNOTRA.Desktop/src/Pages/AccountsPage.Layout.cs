@@ -286,7 +286,7 @@ namespace VALNOTRA.Desktop.Pages
         /// ProvideValue is given no service provider, so each key becomes a standalone binding.
         /// </summary>
         private static BindingBase Translate(string key) =>
-            ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null);
+            new TranslateExtension { Key = key }.ProvideValue(null!);
 
         /// <summary>
         /// Page-level resources win over application resources. A key missing from both makes the

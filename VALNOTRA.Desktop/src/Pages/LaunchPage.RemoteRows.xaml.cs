@@ -50,10 +50,10 @@ public partial class LaunchPage : ContentPage
             // The translate extension yields a binding, so the button text follows the current
             // language instead of being fixed when the row is built.
             launchButton.SetBinding(Button.TextProperty,
-                ((IMarkupExtension<BindingBase>)new TranslateExtension
+                new TranslateExtension
                 {
                     Key = "Launch_LaunchCharacter"
-                }).ProvideValue(null));
+                }.ProvideValue(null!));
             // The command is looked up on the nearest ancestor whose binding context is a
             // LaunchViewModel, because the row's own context is the character item, which has no
             // such command.

@@ -95,7 +95,7 @@ namespace VALNOTRA.Desktop.Pages {
         private static BindingBase Translate(string key) {
             // Calls the markup extension directly with no service provider, so it must not depend
             // on XAML parse context.
-            return ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null);
+            return new TranslateExtension { Key = key }.ProvideValue(null!);
         }
 
         /// <summary>

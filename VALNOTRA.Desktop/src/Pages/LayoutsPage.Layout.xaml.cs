@@ -255,7 +255,7 @@ public partial class LayoutsPage : ContentPage
     /// Passes a null service provider, so TranslateExtension must not depend on it.
     /// </summary>
     static BindingBase Translate(string key) =>
-        ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+        new TranslateExtension { Key = key }.ProvideValue(null!);
 
     /// <summary>
     /// Throws if the style key is missing from the application resources.

@@ -13,7 +13,7 @@ public partial class OnboardingPage : ContentPage
     private void InitializeComponent()
     {
         BindingBase Tr(string key) =>
-            ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+            new TranslateExtension { Key = key }.ProvideValue(null!);
 
         object? Res(string key)
         {

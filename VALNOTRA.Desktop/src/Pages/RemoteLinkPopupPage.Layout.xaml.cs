@@ -12,7 +12,7 @@ public partial class RemoteLinkPopupPage : ContentPage
     FlexLayout Boxes;
 
     static BindingBase Translate(string key) =>
-        ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null);
+        new TranslateExtension { Key = key }.ProvideValue(null!);
 
     static object? Resource(string key) =>
         Application.Current != null && Application.Current.Resources.TryGetValue(key, out var value) ? value : null;

@@ -287,5 +287,5 @@ public partial class ReportProblemPage : ContentPage
     /// of sharing one.
     /// </summary>
     private static BindingBase Tr(string key) =>
-        ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+        new TranslateExtension { Key = key }.ProvideValue(null!);
 }

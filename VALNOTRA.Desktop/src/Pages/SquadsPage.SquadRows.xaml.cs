@@ -94,7 +94,7 @@ public partial class SquadsPage
         /// key alone.
         /// </summary>
         static BindingBase Translate(string key) =>
-            ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+            new TranslateExtension { Key = key }.ProvideValue(null!);
 
         /// <summary>
         /// A missing resource key or a non-Style value gives null, which leaves the control on its

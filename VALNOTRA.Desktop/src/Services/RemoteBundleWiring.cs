@@ -62,7 +62,7 @@ public static class RemoteBundleWiring
             // The summary lists only the groups the user left included, one line each as label
             // plus size, for example two included groups give two lines.
             setLastSent(string.Join(Environment.NewLine,
-                (vm?.Groups ?? (IEnumerable<ReportGroup>)Array.Empty<ReportGroup>())
+                (vm?.Groups ?? Array.Empty<ReportGroup>())
                     .Where(g => g.Included)
                     .Select(g => g.Label + "  " + g.SizeText)));
             return zip;

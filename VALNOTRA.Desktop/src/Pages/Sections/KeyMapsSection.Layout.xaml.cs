@@ -233,7 +233,7 @@ public partial class KeyMapsSection : ContentView
     /// Passes null as the service provider.
     /// </summary>
     private static BindingBase Tr(string key) =>
-        ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+        new TranslateExtension { Key = key }.ProvideValue(null!);
 
     private object Res(string key)
     {

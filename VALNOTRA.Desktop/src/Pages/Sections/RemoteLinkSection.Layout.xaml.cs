@@ -15,7 +15,7 @@ public partial class RemoteLinkSection : ContentView
     private void InitializeComponent()
     {
         BindingBase Tr(string key) =>
-            ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+            new TranslateExtension { Key = key }.ProvideValue(null!);
 
         object Resource(string key) =>
             Resources.TryGetValue(key, out object? value) ? value : Application.Current!.Resources[key];

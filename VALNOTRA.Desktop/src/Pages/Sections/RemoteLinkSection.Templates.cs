@@ -12,7 +12,7 @@ public partial class RemoteLinkSection
         internal object LoadDataTemplate()
         {
             Style? S(string key) => Application.Current?.Resources.TryGetValue(key, out var v) == true ? v as Style : null;
-            BindingBase Tr(string key) => ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+            BindingBase Tr(string key) => new TranslateExtension { Key = key }.ProvideValue(null!);
 
             var name = new Label { Style = S("RowName") };
             name.SetBinding(Label.TextProperty, nameof(TrustedRow.Name));
