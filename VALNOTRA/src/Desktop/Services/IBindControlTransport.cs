@@ -8,7 +8,7 @@ namespace VALNOTRA.Desktop.Services;
 /// family carries no session state and runs once per distinct mapping (bounded
 /// by distinct HOTKEYs, not a busy per-packet payload) in an explicit,
 /// non-performance-critical push step, so connect-per-request is acceptable
-/// here regardless. It moves with the client to VALNOTRA.Desktop in stage 3.
+/// here regardless.
 public static class BindControlOpcodes
 {
     /// <summary>
@@ -26,7 +26,7 @@ public static class BindControlOpcodes
     public const string UnknownOpcodePrefix = "unknown opcode";
 }
 
-/// Transport seam for the input-bind opcodes (Stage 8 §3) — injected into
+/// Transport seam for the input-bind opcodes — injected into
 /// <see cref="VirtualInputService"/> so the push orchestration is testable
 /// without the relay binary, matching how <c>VirtualInputService</c> is tested
 /// with the null transport. The production <c>BindPipeTransport</c> (VALNOTRA.Desktop)

@@ -4,7 +4,7 @@ namespace VALNOTRA.Desktop.Services;
 /// so the stale-session monitor's focus-based ping pause is testable. Returns the
 /// HWND as an <see cref="nint"/> so the Win32-only core never references
 /// <c>System.Windows</c> (<c>IntPtr</c>); <see cref="nint"/> is <c>System.IntPtr</c>,
-/// so the <c>new WindowInteropHelper(window).Handle</c> rulebook call target at the
+/// so the <c>new WindowInteropHelper(window).Handle</c> call at the
 /// <c>ObtaNor.Window</c> call site is unchanged.
 public interface IForegroundSource
 {

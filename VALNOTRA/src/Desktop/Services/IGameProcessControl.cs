@@ -5,8 +5,7 @@ namespace VALNOTRA.Desktop.Services;
 /// Seam over the EverQuest 2 process control the gamut body's Processes section
 /// drives — list the running client(s), kill one — so the process-control VM's
 /// presentation is testable without a real process. <see cref="NullGameProcessControl"/>
-/// is the pure no-op fallback an earlier process-health slice wires in until the
-/// first injected client is the single watched one; <see cref="ProcessGameProcessControl"/>
+/// is the no-op fallback used until the first injected client is the single watched one; <see cref="ProcessGameProcessControl"/>
 /// is the live <see cref="System.Diagnostics.Process"/>-backed implementation.
 public interface IGameProcessControl
 {

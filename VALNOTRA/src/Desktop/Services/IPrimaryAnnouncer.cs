@@ -1,7 +1,7 @@
 namespace VALNOTRA.Desktop.Services;
 
 /// <summary>Seam for announcing a squad's primary character to other clients
-/// via the ping channel (proposal-ys-grp-primary-announce.md). The production
+/// via the ping channel. The production
 /// service is <c>PrimaryAnnouncementService</c>.</summary>
 public interface IPrimaryAnnouncer
 {

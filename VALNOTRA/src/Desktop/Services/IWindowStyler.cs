@@ -10,8 +10,7 @@ public interface IWindowStyler
 {
     /// Apply a slot's style. Returns whether the call reported success — false
     /// counts as a failure (most often auto-tiler-relaunched <c>ObtaNorTile</c>
-    /// windows, which Windows' foreground lock blocks the shell store from — see
-    /// the cached-editing-window UIPI gap in the tiler rulebook §11).
+    /// windows, which Windows' foreground lock blocks the shell store from).
     bool ApplyStyle(nint hwnd, LayoutWindowStyle style, WindowBounds bounds);
 
     /// Bring a window to the top of the z-order without activating it.

@@ -1,6 +1,6 @@
 namespace VALNOTRA.Desktop.Services;
 
-/// A per-squad note surfaced while importing an exported manifest (rulebook §11).
+/// A per-squad note surfaced while importing an exported manifest.
 public enum ImportNote
 {
     /// A character's host is a machine other than this PC — VALNOTRA is Windows-only.

@@ -10,7 +10,7 @@ namespace VALNOTRA.Desktop.Services;
 /// UI-agnostic squad/team multi-launch: wires the injector + control protocol + window
 /// mover + squad relay + layout engine into the proven <see cref="TeamLauncher"/> loop,
 /// ON THE VALIDATED REMOTE PATH (per-character mem-shm; the old global mem-shm was
-/// abandoned for per-character - see RemoteLaunch.md). GOTCHA F7: a launch requires the vendored
+/// abandoned for per-character). A launch requires the vendored
 /// <c>RemoteLink\YSRemoteLink.dll</c> + <c>ysrelay.exe</c> - surfaced via the file-existence
 /// preflight instead of assuming a developer workstation layout.
 /// </summary>
@@ -26,14 +26,14 @@ public sealed class TeamLaunchCoordinator
     private readonly Func<string, RuntimeGateResult>? _runtimeGate;
 
     /// <param name="styler">When set, the layout engine strips the borderless-fullscreen guide's client
-    /// chrome (icon/caption/border) on each launch - GOTCHA F8. Optional so existing constructions remain valid.</param>
+    /// chrome (icon/caption/border) on each launch. Optional so existing constructions remain valid.</param>
     public TeamLaunchCoordinator(IGameInjector injector, Func<int, IPayloadControl> controlFor, IGameProcessControl procs, SquadRelayManager relay, PayloadFlagsService flags,
         IUiDispatcher? ui = null, Func<string, bool>? fileExists = null, Action<int>? sleep = null, Func<string, RuntimeGateResult>? runtimeGate = null,
         LayoutStore? layouts = null, IWindowStyler? styler = null)
     {
         _injector = injector; _controlFor = controlFor; _procs = procs;
         _relay = relay; _fileExists = fileExists; _layouts = layouts; _styler = styler;
-        _runtimeGate = runtimeGate;        // Phase 5: x64 runtime gate injection seam (null by default)
+        _runtimeGate = runtimeGate;        // x64 runtime gate injection seam (null by default)
         _ui = ui ?? InlineUiDispatcher.Instance;                     // GOTCHA: marshal UI writes via _ui, not BeginInvoke
         _sleep = sleep ?? System.Threading.Thread.Sleep;            // integration (non-test) default: real blocking pause
         _customSleep = sleep != null;                                // an injected sleep replaces the cancellable wait in Pause
@@ -41,7 +41,7 @@ public sealed class TeamLaunchCoordinator
         LastLaunched = Array.Empty<LaunchedMember>();
     }
 
-    /// <summary>Operator-message lookup (Phase 3). Null = English; the operator's language in the app.
+    /// <summary>Operator-message lookup. Null = English; the operator's language in the app.
     /// Lives on the coordinator so every warning / preflight / failure message is translated without
     /// changing the data models (they carry structured issues, not display text).</summary>
     public Func<string, string>? Text { get; set; }
@@ -52,14 +52,14 @@ public sealed class TeamLaunchCoordinator
     private string T(string key, string english, params object[] args)
         => LocFormat.Text(Text, key, english, args);
 
-    /// <summary>Game exe preflight (wiring F7): the fourth required artefact. The launch can go green
+    /// <summary>Game exe preflight: the fourth required artefact. The launch can go green
     /// while the client is then missing its data folders, which is confusing after a clean
     /// "launched N/N". Returns null if present, otherwise the operator-facing blocker.</summary>
     public string? CheckGameExe(string exePath) => TeamLaunchValidator.GameExePreflight(exePath, _fileExists, Text);
 
     /// <summary>File-existence validation + preflight for the launch artefacts ONLY
     /// (game exe + payload dll + squad relay exe). Used by the harness/headless flow and by the
-    /// new Phase 3.3 orchestration view-model's pre-launch button gating: a path that does not
+    /// orchestration view-model's pre-launch button gating: a path that does not
     /// exist is reported up-front as a blocking issue rather than discovered mid-launch when
     /// <c>CreateProcess</c> would fail.
     /// </summary>
@@ -72,7 +72,7 @@ public sealed class TeamLaunchCoordinator
         => TeamLaunchValidator.LaunchFileIssues(exePath, dllPath, _fileExists, null);
 
     /// <summary>
-    /// Plan-dependent launch gates (GOTCHA F7) BEYOND the squad/file checks: the in-process .NET 10
+    /// Plan-dependent launch gates BEYOND the squad/file checks: the in-process .NET 10
     /// runtime preflight (<see cref="IRuntimeGate"/>) and the "already running" collision scan
     /// (<c>MarkedClients.FindAlreadyRunning</c>), reported as blocker issues. Like
     /// <see cref="CheckLaunchFiles"/> it is side-effect-free (process read + in-process CLR load
@@ -113,7 +113,7 @@ public sealed class TeamLaunchCoordinator
     }
 
     /// <summary>
-    /// Already-running collision scan (GOTCHA F12): pack members that already have a visible marked
+    /// Already-running collision scan: pack members that already have a visible marked
     /// client. The app shows a blocking prompt and Run deliberately filters these indices (NON-DEFAULT);
     /// direct <c>LaunchTeam</c>/headless callers use the same scan when their settings choose skip mode.
     /// </summary>
@@ -121,7 +121,7 @@ public sealed class TeamLaunchCoordinator
         => MarkedClients.FindAlreadyRunning(_procs.ListEverQuest2(), plan);
 
     /// <summary>
-    /// Per-client progress rows surfaced verbatim by the launch UI (Phase 3.1c). Replaced (not
+    /// Per-client progress rows surfaced verbatim by the launch UI. Replaced (not
     /// mutated in place) at the top of each launch so a ListView bound to it shows one row per
     /// active character with its live stage.
     /// </summary>
@@ -145,7 +145,7 @@ public sealed class TeamLaunchCoordinator
     }
 
     /// <summary>
-    /// Per-unit outcome of the last <see cref="Run"/> (GOTCHA F8): carries each launched
+    /// Per-unit outcome of the last <see cref="Run"/>: carries each launched
     /// process's CREDENTIALS so a caller can safely re-layout on later UI events without any
     /// protocol command. Empty until a launch has run.
     ///
@@ -186,7 +186,7 @@ public sealed class TeamLaunchCoordinator
         foreach (var it in plan) redactor.Register(it.Password);                  // scrub credentials from all log output
         void log(string line) => progress?.Invoke(redactor.Scrub(line));
 
-        // F9: translated operator messages; falls back to English. Captured once for the whole run.
+        // Translated operator messages; falls back to English. Captured once for the whole run.
         Func<string, string> lookup = Text;
 
         // preflight: publish one row per active character up-front so a UI ListView bound
@@ -248,7 +248,7 @@ public sealed class TeamLaunchCoordinator
         // From here on, aborts carry the team warnings collected above.
         if (fatal != null) return fail(fatal, warnings, warningIssues);
 
-        // x64 .NET 10 runtime hard gate (Phase 5): an x86 host machine-hangs.
+        // x64 .NET 10 runtime hard gate: an x86 host machine-hangs.
         // A crashed runtime check only warns, matching the existing preflight convention.
         if (_runtimeGate != null)
         {
@@ -258,7 +258,7 @@ public sealed class TeamLaunchCoordinator
             if (rt.CheckFaulted) log(T("Launch_WarnFmt", "WARN: {0}", rt.Summary));
         }
 
-        // already-running collision scan (GOTCHA F12): a running marked client for one of this pack's EXACT
+        // Already-running collision scan: a running marked client for one of this pack's EXACT
         // name+server members is left ALONE and SKIPPED - never a second copy (that is how an
         // identical name yielded the engine's '(0:0)' mailbox failure). The app presents the same scan and
         // requires Restart on the NON-DEFAULT filter. Direct callers choose skip/fail-fast here.
@@ -306,7 +306,7 @@ public sealed class TeamLaunchCoordinator
         // cancelled.
         LastLaunched = liveLauncher.Launched;
 
-        // PHASE 3.3: spawn no longer implies world/playable ready. Wait for the real client to reach
+        // Spawn does not imply world/playable ready. Wait for the real client to reach
         // a populated world - but only among the chars the launcher ACTUALLY logged in (a char that
         // failed to even launch was never leased, so it just reports Not-In-World).
         var loggedMembers = liveLauncher.Launched.Where(m => m.LoginSent).ToList();
@@ -427,7 +427,7 @@ public sealed class TeamLaunchCoordinator
         private readonly CancellationToken _ct;
         private readonly Func<string, string> _text;
 
-        // GOTCHA F9: skip-not-failure cancellation semantics.
+        // Already-running pids by plan index: these members are skipped, not failed.
         private readonly IReadOnlyDictionary<int, int> _alreadyRunningPidByIndex;
 
         public ProgressLauncher(ITeamMemberLauncher inner, List<LaunchRow> rows, IUiDispatcher ui,
@@ -437,7 +437,7 @@ public sealed class TeamLaunchCoordinator
             _alreadyRunningPidByIndex = alreadyRunningPidByIndex;
         }
 
-        // GOTCHA F9: UI-thread writes only via _ui.Post.
+        // UI-thread writes only via _ui.Post.
         public int Skipped { get; private set; }
 
         public int SkippedAlready { get; private set; }
@@ -446,7 +446,7 @@ public sealed class TeamLaunchCoordinator
         {
             // Indexes rows by item.Index, the same position rule as in Run.
             var row = _rows[item.Index];
-            // GOTCHA F12: skip-not-failure. A pack member already running is left alone and reported as skipped.
+            // Skip, not failure: a pack member already running is left alone and reported as skipped.
             if (_alreadyRunningPidByIndex.TryGetValue(item.Index, out int runningPid))
             {
                 SkippedAlready++;

@@ -36,7 +36,7 @@ public sealed class TeamLaunchReport
     /// operator's language.</summary>
     public IReadOnlyList<TeamLaunchIssue> WarningIssues { get; init; } = Array.Empty<TeamLaunchIssue>();
 
-    /// <summary>The relay degradation signal (F6): the squad was launched WITHOUT linked ability use
+    /// <summary>The relay degradation signal: the squad was launched WITHOUT linked ability use
     /// if this manager failed to host - surface it verbatim rather than silently.</summary>
     public RelayStatus? Relay { get; init; }
 
