@@ -41,14 +41,14 @@ public sealed class Account : ObservableModel
     }
 
     /// <summary>
-    /// The at-rest form (0006 section 5). The store decrypts at load and encrypts at save, so nothing above the store ever
+    /// The at-rest form. The store decrypts at load and encrypts at save, so nothing above the store ever
     /// holds or writes this - `Password` is the live secret. Editing `Password` clears the blob.
     /// </summary>
     public string PasswordBlob { get => _passwordBlob; set => _passwordBlob = value ?? ""; }
 
     /// <summary>
     /// True when this account HAD a protected password it could not decrypt - wrong machine or OS user, for instance. The
-    /// flag exists so the DECRYPTED-EMPTY result (ADR 0002 D3) is visible rather than being indistinguishable from an
+    /// flag exists so the DECRYPTED-EMPTY result is visible rather than being indistinguishable from an
     /// account that never had one.
     /// </summary>
     public bool PasswordDecryptFailed { get; set; }

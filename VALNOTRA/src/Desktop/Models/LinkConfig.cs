@@ -46,7 +46,7 @@ public sealed class LinkConfig
   /// <summary>The control pipe name (default YSFleetRelay).</summary>
   public string FleetRelayPipeName { get; set; } = "YSFleetRelay";
 
-  /// <summary>Keyboard broadcast (F2).</summary>
+  /// <summary>Keyboard broadcast.</summary>
   public bool BroadcastKeys { get; set; } = true;
 
   /// <summary>Keyboard broadcast kill key. Default Scroll Lock.</summary>

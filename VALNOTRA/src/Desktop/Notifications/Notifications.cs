@@ -6,7 +6,7 @@ namespace VALNOTRA.Desktop.Notifications;
 public sealed record EffectiveAlert(AlertDefinition Definition, bool On, AlertPriority Priority,
     IReadOnlySet<NotifyService> Services);
 
-/// <summary>Desktop-owned notification configuration (ADR 0018). Persisted by `NotificationSettingsStore`; secrets are protected at
+/// <summary>Desktop-owned notification configuration. Persisted by `NotificationSettingsStore`; secrets are protected at
 /// rest there. `Pushover` defaults from the `pushover_*` keys in the game profile once; after that Desktop is authoritative.</summary>
 public sealed class NotificationSettings
 {

@@ -6,8 +6,7 @@ namespace VALNOTRA.Desktop.RemoteLink;
 
 /// <summary>
 /// State for the eight single-character fields the protocol establishes with: typed, pasted
-/// whole into the first box, spoken aloud, read off the other machine's screen
-/// (spec/remote-link-security.md §5.1, §2.2).
+/// whole into the first box, spoken aloud, read off the other machine's screen.
 ///
 /// <para>The alphabet is what the code is generated from; a character outside it is dropped at
 /// entry rather than shown in a box, because the code can never contain it.</para>
@@ -41,7 +40,7 @@ public sealed class CodeEntryModel
     /// </summary>
     public bool IsComplete => _boxes.All(c => c != '\0');
 
-    /// <summary>Never for anything but a complete code (spec/spike-remote-auth/FINDINGS.md §2).</summary>
+    /// <summary>Never for anything but a complete code.</summary>
     public string? Canonical => IsComplete ? new string(_boxes) : null;
 
     /// <summary>

@@ -7,7 +7,7 @@ namespace VALNOTRA.Desktop.RemoteLink;
 
 /// <summary>
 /// Produces the bundle exactly as the local Save bundle… button would, from the caller's
-/// environment (spec/remote-link-security.md §12.1; Task 1.3).
+/// environment.
 ///
 /// <para>Going through the local builder keeps the reviewed privacy path in the one place it
 /// lived, rather than in a second builder that would drift from it.</para>

@@ -6,7 +6,7 @@ using VALNOTRA.RemoteLink.Protocol;
 namespace VALNOTRA.Desktop.RemoteLink;
 
 /// <summary>
-/// The requesting side of bundle transfer (Task 1.3). Holds the one outstanding request, the
+/// The requesting side of bundle transfer. Holds the one outstanding request, the
 /// offer the other computer approved, and the bundle when it arrives — and nothing else.
 ///
 /// <para>The bundle is written to disk only after every part has arrived and checked out;

@@ -6,7 +6,7 @@ using VALNOTRA.RemoteLink.Protocol;
 namespace VALNOTRA.Desktop.RemoteLink;
 
 /// <summary>
-/// The computer that holds the data answering a bundle request (Task 1.3).
+/// The computer that holds the data answering a bundle request.
 ///
 /// <para>When the requesting computer is not trusted, the ask is the whole point: until the
 /// answer comes back no bundle exists, and one that does not leave is neither built nor sized.

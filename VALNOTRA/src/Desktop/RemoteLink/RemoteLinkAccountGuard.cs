@@ -7,8 +7,7 @@ using VALNOTRA.RemoteLink.Protocol;
 namespace VALNOTRA.Desktop.RemoteLink;
 
 /// <summary>
-/// Wires the account words this app owns into the link's outbound guard
-/// (spec/remote-link-security.md §15.3, Task 1.3).
+/// Wires the account words this app owns into the link's outbound guard.
 ///
 /// <para>The guard lives in <c>YS.RemoteLink.Protocol</c>, but the text it is checking for is
 /// this app's data — <see cref="AccountStore"/> — so the configuration step lives here.</para>

@@ -53,7 +53,7 @@ public sealed partial class RemoteLinkController
     public static string DefaultBundleDir() => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarteTro", "remote-bundles");
 
-    /// <summary>Sends the one enrolled command (Bundle.md). False unless there is a live controlling link.</summary>
+    /// <summary>Sends the one enrolled command. False unless there is a live controlling link.</summary>
     public async Task<bool> RequestBundleAsync()
     {
         var s = System.Threading.Volatile.Read(ref _session);

@@ -4,8 +4,8 @@ using VALNOTRA.RemoteLink.Protocol;
 namespace VALNOTRA.Desktop.RemoteLink;
 
 /// <summary>
-/// The ONE place a computer's own name becomes a displayable, non-command-colliding string
-/// (gist C6). Every site that surfaces a name to the user goes through
+/// The ONE place a computer's own name becomes a displayable, non-command-colliding string.
+/// Every site that surfaces a name to the user goes through
 /// <see cref="Safe"/>, so a name that would collide with a command word can never
 /// reach a confirmation surface, peer list, or picker.
 ///
@@ -18,8 +18,7 @@ public static class RemoteLinkDisplayName
     public const string Fallback = "Computer";
 
     /// <summary>
-    /// A name safe to show: control-stripped and colliding names replaced by <see cref="Fallback"/>
-    /// (gist C6).
+    /// A name safe to show: control-stripped and colliding names replaced by <see cref="Fallback"/>.
     /// </summary>
     public static string Safe(string? n)
     {

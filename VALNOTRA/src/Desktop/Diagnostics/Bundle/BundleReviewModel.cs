@@ -43,7 +43,7 @@ namespace VALNOTRA.Desktop.Diagnostics.Bundle
         }
 
         /// <summary>
-        /// B-D5: write the zip to a .tmp next to the target and only reveal the
+        /// Write the zip to a .tmp next to the target and only reveal the
         /// final name once the archive (and manifest) is complete, so a killed
         /// export never leaves a plausible-looking truncated bundle.
         /// </summary>
@@ -94,8 +94,8 @@ namespace VALNOTRA.Desktop.Diagnostics.Bundle
                         }
                         else
                         {
-                            // file entry is written FIRST and hashed from the same stream
-                            // (B-D3): the archive then always holds exactly the bytes that
+                            // file entry is written FIRST and hashed from the same stream:
+                            // the archive then always holds exactly the bytes that
                             // were hashed, with no second read to diverge from the first.
                             using (var s = zip.CreateEntry(it.EntryName, CompressionLevel.Optimal).Open())
                             using (var src = new FileStream(it.SourcePath, FileMode.Open, FileAccess.Read,
