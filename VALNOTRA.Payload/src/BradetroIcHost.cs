@@ -359,7 +359,7 @@ public sealed class BradetroIcHost : IDisposable, IBradetroIcRunControl
             Cancelled = () => _zoneStop || (mon?.SkipPending ?? false),
             StopRequested = () => _zoneStop,
         };
-        var engine = new IcEngine(file, mon == null ? (IIcSink)guard : mon.Wrap(guard, () => _zoneStop), runOptions: runOptions, log: _log)
+        var engine = new IcEngine(file, mon == null ? guard : mon.Wrap(guard, () => _zoneStop), runOptions: runOptions, log: _log)
         {
             // Positions over the live world.
             ActorQuery = Sink,

@@ -351,8 +351,7 @@ public sealed class BradetroLogSink : IDisposable
         // is empty.
         Flush(2000);
         lock (_gate) { _stop = true; Monitor.PulseAll(_gate); }
-        var t = _thread;
-        try { t?.Join(500); } catch { }     // bounded wait; never block exit
+        try { _thread?.Join(500); } catch { }     // bounded wait; never block exit
         try { _file?.Dispose(); } catch { }
         _file = null;
     }

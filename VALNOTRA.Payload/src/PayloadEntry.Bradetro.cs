@@ -219,15 +219,12 @@ namespace VALNOTRA.Payload
                     relayClient.ConnectAttemptTimeout = System.TimeSpan.FromMilliseconds(100);
                     relayClient.StateLog = state => Log(state);
                 }
-                {
-                    // Pipe name and last error ride the fleet status doc.
-                    NamedPipeRelayClient squadRelayClient = relayClient;
-                    BradetroFleetStatus.RelayConnected = () => squadRelayClient?.IsConnected;
-                    BradetroFleetStatus.RelayDetail = () =>
-                        squadRelayClient is null
-                            ? null
-                            : $"{squadRelayClient.State.ToString().ToLowerInvariant()} pipe '{squadRelayClient.PipeName}'" + (squadRelayClient.LastError is null ? "" : $" (last error: {squadRelayClient.LastError})");
-                }
+                // Pipe name and last error ride the fleet status doc.
+                BradetroFleetStatus.RelayConnected = () => relayClient?.IsConnected;
+                BradetroFleetStatus.RelayDetail = () =>
+                    relayClient is null
+                        ? null
+                        : $"{relayClient.State.ToString().ToLowerInvariant()} pipe '{relayClient.PipeName}'" + (relayClient.LastError is null ? "" : $" (last error: {relayClient.LastError})");
                 bus.Breadcrumb = msg => Log(msg);
             }
             try

@@ -737,7 +737,7 @@ public partial class PayloadEntry
         };
         AttachPrimitiveSurface();
 
-        var renderer = new UIRenderer((UITheme)null);   // Civ-2 defaults
+        var renderer = new UIRenderer(null);   // Civ-2 defaults
         // Text expansion falls back to the raw string when there is no evaluator or it throws.
         renderer.ExpandText = s =>
         {

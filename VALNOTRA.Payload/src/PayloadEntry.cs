@@ -222,7 +222,7 @@ namespace VALNOTRA.Payload
 
                 // Own health is clamped to 0..100, so 130 becomes 100 and -5 becomes 0.
                 var myVitals = new BradetroIcMemberVitals(me.IsDead, Math.Max(0, Math.Min(100, me.Health)), me.InCombat,
-                                                      (bool?)null, (string)null);
+                                                      null, null);
                 return BradetroIcGroupFeed.Json(true, me.Name, me.X, me.Z, board?.HasOf(me.Name), myVitals, members);
             }
             catch { return notLive; }

@@ -369,8 +369,7 @@ namespace VALNOTRA.Payload
             var checks = new List<HealthCheck>();
             foreach (var r in recorded)
             {
-                var copy = r;
-                checks.Add(new HealthCheck(copy.Id, true, () => copy));
+                checks.Add(new HealthCheck(r.Id, true, () => r));
             }
             // Config files are re-read rather than cached, so a heal that wrote the file is reflected in the
             // next periodic run without its caller having to know the payload health layout.

@@ -19,7 +19,7 @@ namespace VALNOTRA.Payload
             if (!Allows(gate)) return false;
             // Without a shared lock, the scheduler itself serializes ticks; true still means the
             // tick ran, even if it threw.
-            lock (schedLock ?? (object)scheduler) { try { scheduler.Tick(nowMs); } catch { } }
+            lock (schedLock ?? scheduler) { try { scheduler.Tick(nowMs); } catch { } }
             return true;
         }
 
