@@ -3,7 +3,7 @@ using YS.ExtHost;
 
 namespace VALNOTRA.Ext.HostProbe;
 
-// Minimal human-facing proof for the robustness slice:
+// Minimal human-facing proof of the extension host contract:
 //   * get an entry instance that implements the ExtHost CONTRACT (not concrete Yuki types),
 //   * initialize it through that contract, and let IT call back through
 //     IExtensionHost.RegisterCommand -> IExtensionCommand so a command registered by the extension

@@ -59,7 +59,7 @@ public partial class PayloadEntry
             // and later calls do not retry.
             _pushoverChatAttached = true;
 
-            // Bind AT the predicate's invocation site (read-depth fix):
+            // Bind at the predicate's invocation site:
             // the provider is stored on the static field by WireChatLog
             // before the tailer starts, and the AttachChat call (here)
             // already runs outside the ~13-deep reader chain a staged
@@ -131,7 +131,7 @@ public partial class PayloadEntry
                 }
 
                 var tailer = new Eq2LogTailer(path, false, 150);
-                // start-products fault-gate fix: an unhandled Error event on
+                // An unhandled Error event on
                 // the tailer would otherwise (fail-fast) kill the whole game
                 // process, so every tailer error is only logged.
                 tailer.Error += ex => Log("ChatLog tailer error: " + ex.Message);
@@ -144,7 +144,7 @@ public partial class PayloadEntry
                 // The engine is read through a lambda on every line, so an engine created after
                 // wiring is still picked up.
                 src.EntryForwarded += e => coinReader.OnLine(e?.Text);
-                // P6.2b: fame (display points line) + server local/group adjust
+                // Fame (display points line) and server local/group adjust
                 // lines. The predicates run INSIDE OnSystemLine on the tailer
                 // thread; the engine methods are try-wrapped. Non-chat only.
                 src.EntryForwarded += e =>
@@ -154,12 +154,12 @@ public partial class PayloadEntry
                     // the line.
                     try { if (e != null && !e.IsChat) _coinLootEngine?.OnSystemLine(e.Text); } catch { }
                 };
-                // META.16: the Timewarp engine reads the chat tail.
+                // The Timewarp engine reads the chat tail.
                 src.EntryForwarded += e =>
                 {
                     try { _timewarpEngine?.OnChatLine(e?.Text); } catch { }
                 };
-                // P3.1 Repair Mender: the chat tail tells the driver when its
+                // Repair Mender: the chat tail tells the driver when its
                 // delegated scan has resolved. Inert unless the driver is armed.
                 src.EntryForwarded += e =>
                 {
@@ -190,7 +190,7 @@ public partial class PayloadEntry
                     }
                     catch { }
                 };
-                // MEM-L.2: feed the Events producers the chat tail.
+                // Feed the Events producers the chat tail.
                 src.EntryForwarded += e =>
                 {
                     try { _eventsEngine?.OnChatLine(e?.Text); } catch { }
@@ -203,7 +203,7 @@ public partial class PayloadEntry
                 {
                     try { _confrontFearEngine?.OnChatRequest(e); } catch { }
                 };
-                // P6.1: Combat_Production turn keywords (group/raid chat only,
+                // Combat_Production turn keywords (group/raid chat only,
                 // the turnsayoff/turnsayon/turnstart/roles mechanism).
                 src.EntryForwarded += e =>
                 {
@@ -226,7 +226,7 @@ public partial class PayloadEntry
                 {
                     try { if (e != null && !e.IsChat) _combatPulse?.CastOutcomes?.OnChatLine(e.Text); } catch { }
                 };
-                // P8.INPUT.CAPTURE_BIND_LIVE: ic sink for system lines.
+                // The IC sink gets the system lines.
                 src.EntryForwarded += e =>
                 {
                     try { if (e != null && !e.IsChat) _icSink?.NoteChatLine(e.Text); } catch { }
@@ -680,7 +680,7 @@ public partial class PayloadEntry
     }
 
     /// <summary>
-    /// LGUI-1 boot wiring: bind the skin surface to the module's live registry,
+    /// Skin UI boot wiring: bind the skin surface to the module's live registry,
     /// click and handler paths, the end-script hook and the confirmation
     /// presenter; register the ysuiconfirm test command; plug the real
     /// renderer onto the skin overlay's OnRender.
@@ -737,7 +737,7 @@ public partial class PayloadEntry
         };
         AttachPrimitiveSurface();
 
-        var renderer = new UIRenderer(null);   // Civ-2 defaults
+        var renderer = new UIRenderer(null);   // default theme
         // Text expansion falls back to the raw string when there is no evaluator or it throws.
         renderer.ExpandText = s =>
         {
