@@ -60,34 +60,34 @@ namespace VALNOTRA.Control
 			{
 				throw new ArgumentException("login field too long");
 			}
-			int num = 8 + (accountChars + passwordChars) * 2;
-			byte[] array = new byte[num];
+			int length = 8 + (accountChars + passwordChars) * 2;
+			byte[] block = new byte[length];
 			// Pinned so the collector cannot move the array and leave an unwiped copy of the
 			// secret elsewhere in memory.
-			GCHandle gCHandle = GCHandle.Alloc(array, GCHandleType.Pinned);
+			GCHandle pin = GCHandle.Alloc(block, GCHandleType.Pinned);
 			try
 			{
-				WriteInt32(array, 0, accountChars);
-				WriteInt32(array, 4, passwordChars);
-				int num2 = 8;
+				WriteInt32(block, 0, accountChars);
+				WriteInt32(block, 4, passwordChars);
+				int pos = 8;
 				for (int i = 0; i < accountChars; i++)
 				{
-					array[num2++] = (byte)account[i];
-					array[num2++] = (byte)(account[i] >> 8);
+					block[pos++] = (byte)account[i];
+					block[pos++] = (byte)(account[i] >> 8);
 				}
 				for (int j = 0; j < passwordChars; j++)
 				{
-					array[num2++] = (byte)password[j];
-					array[num2++] = (byte)(password[j] >> 8);
+					block[pos++] = (byte)password[j];
+					block[pos++] = (byte)(password[j] >> 8);
 				}
-				write(array, num);
+				write(block, length);
 			}
 			finally
 			{
 				// Wiped while still pinned, and also when write throws. A reference kept by write
 				// sees only zeros afterwards.
-				Array.Clear(array, 0, array.Length);
-				gCHandle.Free();
+				Array.Clear(block, 0, block.Length);
+				pin.Free();
 			}
 		}
 
@@ -111,73 +111,73 @@ namespace VALNOTRA.Control
 			}
 			// Every char becomes at most two, so twice the length always fits. For example,
 			// "a<TAB>b" becomes "a\tb", which is 4 chars.
-			char[] array = new char[passwordChars * 2];
-			GCHandle gCHandle = GCHandle.Alloc(array, GCHandleType.Pinned);
-			byte[] array2 = null;
-			GCHandle gCHandle2 = default(GCHandle);
+			char[] escaped = new char[passwordChars * 2];
+			GCHandle escapedPin = GCHandle.Alloc(escaped, GCHandleType.Pinned);
+			byte[] line = null;
+			GCHandle linePin = default(GCHandle);
 			try
 			{
-				int num = 0;
+				int escapedLength = 0;
 				for (int i = 0; i < passwordChars; i++)
 				{
 					char c = password[i];
 					switch (c)
 					{
 					case '\t':
-						array[num] = '\\';
-						num++;
-						array[num] = 't';
-						num++;
+						escaped[escapedLength] = '\\';
+						escapedLength++;
+						escaped[escapedLength] = 't';
+						escapedLength++;
 						continue;
 					case '\n':
-						array[num] = '\\';
-						num++;
-						array[num] = 'n';
-						num++;
+						escaped[escapedLength] = '\\';
+						escapedLength++;
+						escaped[escapedLength] = 'n';
+						escapedLength++;
 						continue;
 					case '\r':
-						array[num] = '\\';
-						num++;
-						array[num] = 'r';
-						num++;
+						escaped[escapedLength] = '\\';
+						escapedLength++;
+						escaped[escapedLength] = 'r';
+						escapedLength++;
 						continue;
 					case '\\':
-						array[num] = '\\';
-						num++;
-						array[num] = '\\';
-						num++;
+						escaped[escapedLength] = '\\';
+						escapedLength++;
+						escaped[escapedLength] = '\\';
+						escapedLength++;
 						continue;
 					case '\v':
 						break;
 					case '\f':
 						break;
 					}
-					array[num] = c;
-					num++;
+					escaped[escapedLength] = c;
+					escapedLength++;
 				}
-				UTF8Encoding uTF8Encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
-				int byteCount = uTF8Encoding.GetByteCount(array, 0, num);
+				UTF8Encoding utf8 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
+				int byteCount = utf8.GetByteCount(escaped, 0, escapedLength);
 				// One extra byte holds the trailing newline. GetBytes fills exactly byteCount, so
-				// num2 then lands on that last slot.
-				array2 = new byte[prefix.Length + byteCount + 1];
-				gCHandle2 = GCHandle.Alloc(array2, GCHandleType.Pinned);
-				Buffer.BlockCopy(prefix, 0, array2, 0, prefix.Length);
-				int num2 = prefix.Length;
-				num2 += uTF8Encoding.GetBytes(array, 0, num, array2, num2);
-				array2[num2] = 10;
-				write(array2, array2.Length);
+				// pos then lands on that last slot.
+				line = new byte[prefix.Length + byteCount + 1];
+				linePin = GCHandle.Alloc(line, GCHandleType.Pinned);
+				Buffer.BlockCopy(prefix, 0, line, 0, prefix.Length);
+				int pos = prefix.Length;
+				pos += utf8.GetBytes(escaped, 0, escapedLength, line, pos);
+				line[pos] = 10;
+				write(line, line.Length);
 			}
 			finally
 			{
-				Array.Clear(array, 0, array.Length);
-				gCHandle.Free();
-				if (array2 != null)
+				Array.Clear(escaped, 0, escaped.Length);
+				escapedPin.Free();
+				if (line != null)
 				{
-					Array.Clear(array2, 0, array2.Length);
+					Array.Clear(line, 0, line.Length);
 				}
-				if (gCHandle2.IsAllocated)
+				if (linePin.IsAllocated)
 				{
-					gCHandle2.Free();
+					linePin.Free();
 				}
 			}
 		}
@@ -192,36 +192,36 @@ namespace VALNOTRA.Control
 			{
 				throw new ArgumentNullException("write");
 			}
-			string text = account ?? "";
-			string text2 = password ?? "";
-			if (!ValidLengths(text.Length, text2.Length))
+			string accountText = account ?? "";
+			string passwordText = password ?? "";
+			if (!ValidLengths(accountText.Length, passwordText.Length))
 			{
 				throw new ArgumentException("login field too long");
 			}
-			int num = 8 + (text.Length + text2.Length) * 2;
-			byte[] array = new byte[num];
-			GCHandle gCHandle = GCHandle.Alloc(array, GCHandleType.Pinned);
+			int length = 8 + (accountText.Length + passwordText.Length) * 2;
+			byte[] block = new byte[length];
+			GCHandle pin = GCHandle.Alloc(block, GCHandleType.Pinned);
 			try
 			{
-				WriteInt32(array, 0, text.Length);
-				WriteInt32(array, 4, text2.Length);
-				int num2 = 8;
-				for (int i = 0; i < text.Length; i++)
+				WriteInt32(block, 0, accountText.Length);
+				WriteInt32(block, 4, passwordText.Length);
+				int pos = 8;
+				for (int i = 0; i < accountText.Length; i++)
 				{
-					array[num2++] = (byte)text[i];
-					array[num2++] = (byte)(text[i] >> 8);
+					block[pos++] = (byte)accountText[i];
+					block[pos++] = (byte)(accountText[i] >> 8);
 				}
-				for (int j = 0; j < text2.Length; j++)
+				for (int j = 0; j < passwordText.Length; j++)
 				{
-					array[num2++] = (byte)text2[j];
-					array[num2++] = (byte)(text2[j] >> 8);
+					block[pos++] = (byte)passwordText[j];
+					block[pos++] = (byte)(passwordText[j] >> 8);
 				}
-				write(array, num);
+				write(block, length);
 			}
 			finally
 			{
-				Array.Clear(array, 0, array.Length);
-				gCHandle.Free();
+				Array.Clear(block, 0, block.Length);
+				pin.Free();
 			}
 		}
 	}

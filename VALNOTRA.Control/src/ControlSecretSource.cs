@@ -36,33 +36,33 @@ namespace VALNOTRA.Control
 			{
 				return false;
 			}
-			DateTime? dateTime = ((_timeoutMs >= 0) ? new DateTime?(DateTime.UtcNow.AddMilliseconds(_timeoutMs)) : ((DateTime?)null));
+			DateTime? deadline = ((_timeoutMs >= 0) ? new DateTime?(DateTime.UtcNow.AddMilliseconds(_timeoutMs)) : ((DateTime?)null));
 			try
 			{
 				using CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 				while (count > 0)
 				{
 					int millisecondsTimeout = -1;
-					if (dateTime.HasValue)
+					if (deadline.HasValue)
 					{
 						// Less than 1 ms left truncates to 0 and counts as expired.
-						millisecondsTimeout = (int)Math.Max(0.0, (dateTime.Value - DateTime.UtcNow).TotalMilliseconds);
+						millisecondsTimeout = (int)Math.Max(0.0, (deadline.Value - DateTime.UtcNow).TotalMilliseconds);
 						if (millisecondsTimeout == 0)
 						{
 							return false;
 						}
 					}
 					Task<int> task = _stream.ReadAsync(dest, offset, count, cancellationTokenSource.Token);
-					bool num2;
+					bool completed;
 					try
 					{
-						num2 = task.Wait(millisecondsTimeout);
+						completed = task.Wait(millisecondsTimeout);
 					}
 					catch (AggregateException)
 					{
 						return false;
 					}
-					if (!num2)
+					if (!completed)
 					{
 						cancellationTokenSource.Cancel();
 						// Observes the abandoned read's fault so it does not surface as an
@@ -73,13 +73,13 @@ namespace VALNOTRA.Control
 						}, TaskContinuationOptions.ExecuteSynchronously);
 						return false;
 					}
-					int result = task.Result;
-					if (result <= 0)
+					int read = task.Result;
+					if (read <= 0)
 					{
 						return false;
 					}
-					offset += result;
-					count -= result;
+					offset += read;
+					count -= read;
 				}
 				return true;
 			}

@@ -166,7 +166,7 @@ namespace VALNOTRA.Control
 			while (_running)
 			{
 				NamedPipeServerStream namedPipeServerStream = null;
-				bool flag;
+				bool stillRunning;
 				try
 				{
 					namedPipeServerStream = CreateInstance();
@@ -177,13 +177,13 @@ namespace VALNOTRA.Control
 					// waiting.
 					lock (_gate)
 					{
-						flag = _running;
-						if (flag)
+						stillRunning = _running;
+						if (stillRunning)
 						{
 							_current = namedPipeServerStream;
 						}
 					}
-					if (!flag)
+					if (!stillRunning)
 					{
 						break;
 					}
@@ -237,7 +237,7 @@ namespace VALNOTRA.Control
 					}
 					break;
 				}
-				bool flag = false;
+				bool wasSecretLogin = false;
 				ControlResponse controlResponse;
 				try
 				{
@@ -259,7 +259,7 @@ namespace VALNOTRA.Control
 						{
 							break;
 						}
-						flag = true;
+						wasSecretLogin = true;
 						controlResponse = secretLoginHandler(controlRequest, new ControlSecretSource(server, _requestIdleTimeoutMs)) ?? ControlResponse.Fail("handler returned null");
 					}
 					else
@@ -279,7 +279,7 @@ namespace VALNOTRA.Control
 				}
 				// A LOGIN2 exchange always ends the connection, because the handler has read from
 				// the stream outside the line framing.
-				if (flag)
+				if (wasSecretLogin)
 				{
 					break;
 				}

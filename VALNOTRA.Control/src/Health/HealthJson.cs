@@ -161,54 +161,54 @@ namespace VALNOTRA.Control.Health
 				}
 				Parser parser = new Parser(json);
 				// AtEnd rejects trailing text after the top-level object.
-				if (!(parser.ParseValue() is Dictionary<string, object> dictionary) || !parser.AtEnd())
+				if (!(parser.ParseValue() is Dictionary<string, object> root) || !parser.AtEnd())
 				{
 					return false;
 				}
 				// Numbers are truncated to int; for example, a pid of 12.9 reads as 12.
 				HealthReport healthReport = new HealthReport
 				{
-					Schema = (int)Num(dictionary, "schema"),
-					Side = Str(dictionary, "side"),
-					Pid = (int)Num(dictionary, "pid"),
-					Trigger = Str(dictionary, "trigger"),
-					GeneratedUtc = Date(dictionary, "generatedUtc"),
-					LastFullUtc = Date(dictionary, "lastFullUtc")
+					Schema = (int)Num(root, "schema"),
+					Side = Str(root, "side"),
+					Pid = (int)Num(root, "pid"),
+					Trigger = Str(root, "trigger"),
+					GeneratedUtc = Date(root, "generatedUtc"),
+					LastFullUtc = Date(root, "lastFullUtc")
 				};
 				object value;
-				healthReport.Full = dictionary.TryGetValue("full", out value) && value is bool full && full;
-				healthReport.GameBuild = Str(dictionary, "gameBuild");
-				healthReport.AddInBuild = Str(dictionary, "addInBuild");
+				healthReport.Full = root.TryGetValue("full", out value) && value is bool full && full;
+				healthReport.GameBuild = Str(root, "gameBuild");
+				healthReport.AddInBuild = Str(root, "addInBuild");
 				// Fields are read before this check, but nothing is returned for another schema.
 				if (healthReport.Schema != 1)
 				{
 					return false;
 				}
-				if (dictionary.TryGetValue("checks", out value) && value is List<object> list)
+				if (root.TryGetValue("checks", out value) && value is List<object> checkItems)
 				{
-					foreach (object item in list)
+					foreach (object checkItem in checkItems)
 					{
 						// Entries that are not objects are skipped silently, both here and in
 						// healed.
-						if (!(item is Dictionary<string, object> dictionary2))
+						if (!(checkItem is Dictionary<string, object> checkObj))
 						{
 							continue;
 						}
 						HealthCheckResult healthCheckResult = new HealthCheckResult
 						{
-							Id = Str(dictionary2, "id"),
-							Detail = Str(dictionary2, "detail"),
-							GameBuild = Str(dictionary2, "gameBuild"),
-							AddInBuild = Str(dictionary2, "addInBuild"),
-							Result = ParseStatus(Str(dictionary2, "result"))
+							Id = Str(checkObj, "id"),
+							Detail = Str(checkObj, "detail"),
+							GameBuild = Str(checkObj, "gameBuild"),
+							AddInBuild = Str(checkObj, "addInBuild"),
+							Result = ParseStatus(Str(checkObj, "result"))
 						};
-						if (dictionary2.TryGetValue("healed", out value) && value is List<object> list2)
+						if (checkObj.TryGetValue("healed", out value) && value is List<object> healedItems)
 						{
-							foreach (object item2 in list2)
+							foreach (object healedItem in healedItems)
 							{
-								if (item2 is Dictionary<string, object> dictionary3)
+								if (healedItem is Dictionary<string, object> healedObj)
 								{
-									healthCheckResult.Healed.Add(new HealedChange(Str(dictionary3, "field"), Str(dictionary3, "old"), Str(dictionary3, "new")));
+									healthCheckResult.Healed.Add(new HealedChange(Str(healedObj, "field"), Str(healedObj, "old"), Str(healedObj, "new")));
 								}
 							}
 						}

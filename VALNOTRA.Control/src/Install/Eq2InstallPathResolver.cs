@@ -42,19 +42,19 @@ namespace VALNOTRA.Control.Install
 		/// </summary>
 		public static string TryResolveFromRegistry(IRegistryValueReader registry, Func<string, bool> fileExists)
 		{
-			string text = TryKey(registry, fileExists, RegistryHiveKind.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DGC-EverQuest II");
-			if (text != null)
+			string found = TryKey(registry, fileExists, RegistryHiveKind.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DGC-EverQuest II");
+			if (found != null)
 			{
-				return text;
+				return found;
 			}
 			foreach (var fallbackRegistryKey in FallbackRegistryKeys)
 			{
 				RegistryHiveKind item = fallbackRegistryKey.Hive;
 				string item2 = fallbackRegistryKey.SubKey;
-				string text2 = TryKey(registry, fileExists, item, item2);
-				if (text2 != null)
+				string fallbackFound = TryKey(registry, fileExists, item, item2);
+				if (fallbackFound != null)
 				{
-					return text2;
+					return fallbackFound;
 				}
 			}
 			return null;
@@ -68,13 +68,13 @@ namespace VALNOTRA.Control.Install
 				// the key.
 				try
 				{
-					string text = InstallDirFromValue(registry.ReadString(hive, subKey, registryValueName));
-					if (text != null)
+					string installDir = InstallDirFromValue(registry.ReadString(hive, subKey, registryValueName));
+					if (installDir != null)
 					{
-						string text2 = Path.Combine(text, "EverQuest2.exe");
-						if (fileExists(text2))
+						string exePath = Path.Combine(installDir, "EverQuest2.exe");
+						if (fileExists(exePath))
 						{
-							return text2;
+							return exePath;
 						}
 					}
 				}
@@ -94,22 +94,22 @@ namespace VALNOTRA.Control.Install
 			}
 			if (text[0] == '"')
 			{
-				int num = text.IndexOf('"', 1);
+				int closingQuote = text.IndexOf('"', 1);
 				// An unclosed quote rejects the value.
-				if (num < 0)
+				if (closingQuote < 0)
 				{
 					return null;
 				}
-				text = text.Substring(1, num - 1).Trim();
+				text = text.Substring(1, closingQuote - 1).Trim();
 			}
 			else
 			{
-				int num2 = text.LastIndexOf(',');
+				int comma = text.LastIndexOf(',');
 				// The comma is taken as an icon index only if what follows parses as an integer
 				// and the comma is not the first char.
-				if (num2 > 0 && int.TryParse(text.Substring(num2 + 1).Trim(), out var _))
+				if (comma > 0 && int.TryParse(text.Substring(comma + 1).Trim(), out var _))
 				{
-					text = text.Substring(0, num2).Trim();
+					text = text.Substring(0, comma).Trim();
 				}
 			}
 			if (text.Length == 0 || !IsFullyQualifiedWindowsPath(text))
