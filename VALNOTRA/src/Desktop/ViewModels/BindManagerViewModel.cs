@@ -38,7 +38,7 @@ public sealed class BindManagerViewModel : ObservableBase
     /// <summary>
     /// Guards _sent, _synced and _attempts.
     /// </summary>
-    private readonly object _state = new();
+    private readonly object _stateLock = new();
     private string _status = "";
 
     public ObservableCollection<HotkeyRow> Rows { get; } = [];
@@ -108,7 +108,7 @@ public sealed class BindManagerViewModel : ObservableBase
         var entries = _roster.Entries.ToList();
         if (entries.Count == 0) return (T("Bind_InClientsNone", "No clients running"), HotkeyStatusKind.Off);
         List<RosterEntry> missing;
-        lock (_state)
+        lock (_stateLock)
         {
             _sent.TryGetValue(b.Name, out var per);
             // A pid with no result, or with anything but Confirmed (Unconfirmed included), counts
@@ -226,7 +226,7 @@ public sealed class BindManagerViewModel : ObservableBase
         if (renamed)
         {
             // the clear goes out under the OLD name; the new one is fresh news to every client
-            lock (_state) _sent.Remove(oldName);
+            lock (_stateLock) _sent.Remove(oldName);
         }
         Reload();
         await SendAsync([b], renamed ? [oldName] : []);
@@ -239,7 +239,7 @@ public sealed class BindManagerViewModel : ObservableBase
         _store.Remove(b.Name);
         // Dropping the entry keeps old confirmations from showing on a later bind with the same
         // name, because clear results are never recorded.
-        lock (_state) _sent.Remove(b.Name);
+        lock (_stateLock) _sent.Remove(b.Name);
         Reload();
         await SendAsync([], [b.Name]);
     }
@@ -271,8 +271,8 @@ public sealed class BindManagerViewModel : ObservableBase
             // thread, in roster order.
             var done = await Task.Run(() => roster.Select(e => (e, results: Push(e.Pid, snapshot, clear))).ToList());
             // _sent is also read by StatusFor and pruned by OnRosterRefreshed, so all writes take
-            // _state.
-            lock (_state)
+            // _stateLock.
+            lock (_stateLock)
                 foreach (var (e, results) in done)
                     Record(e.Pid, results, snapshot);
             // Status is replaced, listing only the sessions in this push.
@@ -310,7 +310,7 @@ public sealed class BindManagerViewModel : ObservableBase
     {
         var live = _roster.Entries.Select(e => e.Pid).ToHashSet();
         List<RosterEntry> fresh;
-        lock (_state)
+        lock (_stateLock)
         {
             // Pids that left the roster lose their synced mark and their recorded results; their
             // badges then count only live clients.
@@ -345,7 +345,7 @@ public sealed class BindManagerViewModel : ObservableBase
             try
             {
                 var done = await Task.Run(() => fresh.Select(e => (e, results: Push(e.Pid, set, []))).ToList());
-                lock (_state)
+                lock (_stateLock)
                     foreach (var (e, results) in done)
                     {
                         Record(e.Pid, results, set);
@@ -386,7 +386,7 @@ public sealed class BindManagerViewModel : ObservableBase
                 lines.Add(T("Common_NameDetailFmt", "{0}: {1}", e.SessionName, reply.Message));
                 continue;
             }
-            lock (_state)
+            lock (_stateLock)
                 foreach (var b in _store.Binds.Where(b => b.Enabled))
                 {
                     var found = reply.Binds.FirstOrDefault(x => string.Equals(x.Name, b.Name, StringComparison.OrdinalIgnoreCase));

@@ -401,11 +401,11 @@ public sealed class CharactersViewModel : ObservableBase
             if (target is null)
             {
                 // 登録名が既にあれば番号を付けて衝突を避ける
-                var ns = account;
+                var storeKey = account;
                 // Name is the store key and AccountName is the typed sign-in. If "main" is taken
                 // as a key, this tries "main (2)", then "main (3)", until a free key is found.
-                for (var i = 2; _store.FindAccount(ns) is not null; i++) ns = $"{account} ({i.ToString(CultureInfo.InvariantCulture)})";
-                target = new Account { Name = ns, AccountName = account, Password = EditPassword };
+                for (var i = 2; _store.FindAccount(storeKey) is not null; i++) storeKey = $"{account} ({i.ToString(CultureInfo.InvariantCulture)})";
+                target = new Account { Name = storeKey, AccountName = account, Password = EditPassword };
                 if (!_store.AddAccount(target))
                 {
                     await _dialogs.AlertAsync(title, T("Accounts_AddFailed", "Add failed."), AlertLevel.Error);
@@ -432,10 +432,10 @@ public sealed class CharactersViewModel : ObservableBase
         var cur = Current;
         if (cur is null) return;
         var acct = cur.Account;
-        var target2 = _store.FindByAccountName(account);
+        var signInOwner = _store.FindByAccountName(account);
         // The sign-in text must stay unique across accounts. It may match only the account being
         // edited.
-        if (target2 is not null && !ReferenceEquals(target2, acct))
+        if (signInOwner is not null && !ReferenceEquals(signInOwner, acct))
         {
             Status = T("Chars_AccountTaken", "Another account already has that account name.");
             return;
@@ -458,12 +458,12 @@ public sealed class CharactersViewModel : ObservableBase
         var accountChanged = !string.Equals(account, sourceAccountText, StringComparison.Ordinal);
         if (accountChanged)
         {
-            var movedTo = acct.Characters.Where(c => !ReferenceEquals(c, ch)).Select(c => c.Name).ToList();
+            var others = acct.Characters.Where(c => !ReferenceEquals(c, ch)).Select(c => c.Name).ToList();
             // Asks only when other characters share the account, because the sign-in belongs to
             // the account, not the character.
-            if (movedTo.Count > 0 && !await _dialogs.ConfirmAsync(
+            if (others.Count > 0 && !await _dialogs.ConfirmAsync(
                 T("Chars_RenameLoginTitleQ", "Change the sign-in for the whole account?"),
-                T("Chars_RenameLoginFmt", "Changing the account name changes the sign-in for every character on this account too: {0}. Continue?", string.Join(", ", movedTo)),
+                T("Chars_RenameLoginFmt", "Changing the account name changes the sign-in for every character on this account too: {0}. Continue?", string.Join(", ", others)),
                 T("Chars_RenameLoginAccept", "Change sign-in"),
                 T("Common_Cancel", "Cancel"),
                 ConfirmKind.FarReaching)) return;

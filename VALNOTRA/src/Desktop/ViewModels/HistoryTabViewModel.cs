@@ -285,14 +285,14 @@ public sealed class HistoryTabViewModel : ObservableBase {
 /// client (spec §2, §3). The row colour is never the only signal: the switch says
 /// On/Off, and the priority choice says what happens to it.</summary>
 public sealed class AlertRowViewModel : ObservableBase {
-    private readonly NotificationSettings _s;
+    private readonly NotificationSettings _settings;
     private readonly Action _save;
     private readonly Func<string, string>? _text;
 
     internal AlertRowViewModel(AlertDefinition d, NotificationSettings s, Action save,
         Func<string, string>? text) {
         Definition = d;
-        _s = s;
+        _settings = s;
         _save = save;
         _text = text;
         Name = LocFormat.Text(text, d.TitleKey, d.TitleEn);
@@ -341,7 +341,7 @@ public sealed class AlertRowViewModel : ObservableBase {
     public IReadOnlyList<ServiceChipViewModel> Chips { get; }
 
     public bool On {
-        get => _s.Effective(Definition).On;
+        get => _settings.Effective(Definition).On;
         set {
             // A no-op set neither saves nor notifies the group.
             if (value == On) return;
@@ -354,7 +354,7 @@ public sealed class AlertRowViewModel : ObservableBase {
         }
     }
 
-    public AlertPriority Priority => _s.Effective(Definition).Priority;
+    public AlertPriority Priority => _settings.Effective(Definition).Priority;
 
     /// <summary>The priority selector, in the order the problem ranks: normal first, then high, then urgent.</summary>
     public IReadOnlyList<string> PriorityOptions => new[] { NormalText, HighText, UrgentText };
@@ -381,7 +381,7 @@ public sealed class AlertRowViewModel : ObservableBase {
     }
 
     internal bool IsSelected(NotifyService sv) {
-        var eff = _s.Effective(Definition).Services;
+        var eff = _settings.Effective(Definition).Services;
         // A null service list means every service is selected.
         return eff is null || eff.Contains(sv);
     }
@@ -396,15 +396,15 @@ public sealed class AlertRowViewModel : ObservableBase {
         foreach (var c in Chips) c.Refresh();
     }
 
-    internal bool ServiceIsOn(NotifyService sv) => _s.IsEnabled(sv);
+    internal bool ServiceIsOn(NotifyService sv) => _settings.IsEnabled(sv);
 
     private void Edit(Action<AlertPreference> change) {
         // The preference entry is created only on the first edit.
-        if (!_s.Alerts.TryGetValue(Definition.Id, out var pref)) _s.Alerts[Definition.Id] = pref = new AlertPreference();
+        if (!_settings.Alerts.TryGetValue(Definition.Id, out var pref)) _settings.Alerts[Definition.Id] = pref = new AlertPreference();
         change(pref);
         // An entry with no overrides left is removed, so the settings hold only alerts that differ
         // from their defaults.
-        if (pref.On is null && pref.Priority is null && pref.Services is null) _s.Alerts.Remove(Definition.Id);
+        if (pref.On is null && pref.Priority is null && pref.Services is null) _settings.Alerts.Remove(Definition.Id);
         // Every edit saves immediately.
         _save();
     }

@@ -309,7 +309,7 @@ namespace VALNOTRA.Desktop.ViewModels
             var linked = !string.IsNullOrEmpty(e.Character) && _cc.ConnectedClients.Any(
                 c => !c.Stale && string.Equals(c.Character, e.Character, System.StringComparison.OrdinalIgnoreCase));
             // User-facing link phrase (PII3, AA#14602). Never the client/engine/helper.
-            var remote = !_cc.RelayHealthy || e.Status.State is SessionState.Stale or SessionState.Disconnected or SessionState.Dead
+            var linkText = !_cc.RelayHealthy || e.Status.State is SessionState.Stale or SessionState.Disconnected or SessionState.Dead
                        ? T("Launch_LinkNotLinked", "Not linked")
                        : linked ? T("Launch_LinkLinked", "Linked")
                        : T("Launch_LinkWaiting", "Waiting");
@@ -321,7 +321,7 @@ namespace VALNOTRA.Desktop.ViewModels
             // holds under the same conditions that give the "Linked" phrase, so IsLinked and that
             // phrase always agree.
             return new RunningRow(e, string.IsNullOrEmpty(e.Character) ? e.SessionName : e.Character,
-                IsPrimaryOfASquad(e), status, kind, remote, zone,
+                IsPrimaryOfASquad(e), status, kind, linkText, zone,
                 linked && _cc.RelayHealthy && e.Status.State is not (
                     SessionState.Stale or SessionState.Disconnected or SessionState.Dead));
         }
@@ -426,8 +426,8 @@ namespace VALNOTRA.Desktop.ViewModels
                 s => {
                     var r = _cc.Router.SendLines(s.Via, s.Line);
                     if (r.Items.Count > 0 && r.Items.All(i => i.Ok)) return (true, "");
-                    var ms = r.Items.FirstOrDefault(i => !i.Ok)?.Message;
-                    return (false, ms ?? r.Error ?? "");
+                    var message = r.Items.FirstOrDefault(i => !i.Ok)?.Message;
+                    return (false, message ?? r.Error ?? "");
                 }));
             ReportOptions(o);
         }

@@ -614,10 +614,10 @@ public sealed class LayoutsViewModel : ObservableBase
         // An invalid count still creates a layout, with 6 regions.
         if (count == 0) count = 6;
 
-        var names = T("Lay2_NewName", "New layout");
-        var name = names;
+        var baseName = T("Lay2_NewName", "New layout");
+        var name = baseName;
         // Picks the first free name: "New layout", then "New layout 2", "New layout 3" and so on.
-        for (var n = 2; _layouts.FindLayout(name) is not null; n++) name = $"{names} {n}";
+        for (var n = 2; _layouts.FindLayout(name) is not null; n++) name = $"{baseName} {n}";
 
         var layout = LayoutPresetGenerator.PrimaryLarge(count, name);
         // The layout joins the list only after the store accepts it.

@@ -67,7 +67,7 @@ public static class LogRowDiff
 
             // target[0] is fresh[k]: fresh[0..k) are new lines, inserted on top
             // instead of resetting every matched row.
-            if (existingHead >= 0 && Lines(target, fresh, existingHead))
+            if (existingHead >= 0 && KeysMatchFrom(target, fresh, existingHead))
             {
                 // Walking backwards and inserting at 0 each time leaves fresh[0..k) on top in
                 // their fresh order.
@@ -110,7 +110,7 @@ public static class LogRowDiff
     }
 
     /// <summary>True when <c>fresh[k..]</c> starts with the same keys as <paramref name="target"/>.</summary>
-    private static bool Lines(IList<LogRow> target, IReadOnlyList<LogRow> fresh, int k)
+    private static bool KeysMatchFrom(IList<LogRow> target, IReadOnlyList<LogRow> fresh, int k)
     {
         // Only the overlap is checked. Any target rows past fresh.Count - k are removed
         // afterwards, so their keys do not matter.
@@ -508,7 +508,7 @@ public sealed class LogsViewModel : ObservableBase
         List<LogSource> sources;
         int newIndex;
         List<LogRow> rows;
-        string counts1;
+        string countsLine;
         string[] seg; // before : errors : and : warnings : after
         string shown;
 
@@ -571,7 +571,7 @@ public sealed class LogsViewModel : ObservableBase
             string errN = Plural(counts.Errors, "Logs_ErrorsOne", "1 error", "Logs_ErrorsMany", "{0} errors");
             string warnN = Plural(counts.Warnings, "Logs_WarningsOne", "1 warning", "Logs_WarningsMany", "{0} warnings");
 
-            counts1 = T(CountsKeys[wi], CountsEnglish[wi], errN, warnN);
+            countsLine = T(CountsKeys[wi], CountsEnglish[wi], errN, warnN);
             // The same localized format is filled with two marker characters, so their positions
             // show where that language puts each count.
             string marked = T(CountsKeys[wi], CountsEnglish[wi], "\x01", "\x02"); // markers only
@@ -580,7 +580,7 @@ public sealed class LogsViewModel : ObservableBase
             // first part. Otherwise "\x01 and \x02 today." splits into "", errors, " and ",
             // warnings, " today.".
             seg = a < 0 || b <= a
-                ? new[] { counts1, "", "", "", "" }
+                ? new[] { countsLine, "", "", "", "" }
                 : new[] { marked[..a], errN, marked[(a + 1)..b], warnN, marked[(b + 1)..] };
 
             // For example, 7200 matching lines with MaxRows 5000 give "Showing the newest 5000 of
@@ -624,7 +624,7 @@ public sealed class LogsViewModel : ObservableBase
                 Raise(nameof(ShowEmpty));
                 Raise(nameof(EmptyText));
 
-                CountsLine = counts1;
+                CountsLine = countsLine;
                 CountsPre = seg[0]; CountsErrors = seg[1]; CountsMid = seg[2];
                 CountsWarnings = seg[3]; CountsPost = seg[4];
                 ShownLine = shown;

@@ -14,7 +14,7 @@ namespace VALNOTRA.Desktop.ViewModels;
 /// </summary>
 public sealed class ManageAlertsTabViewModel : ObservableBase
 {
-    private readonly NotificationSettings _s;
+    private readonly NotificationSettings _settings;
     private readonly Action _save;
     private readonly Func<string, string>? _text;
     private readonly List<AlertRowViewModel> _all;
@@ -22,7 +22,7 @@ public sealed class ManageAlertsTabViewModel : ObservableBase
 
     public ManageAlertsTabViewModel(NotificationSettings settings, Action save, Func<string, string>? text = null)
     {
-        _s = settings;
+        _settings = settings;
         _save = save;
         _text = text;
         // The rows are built once here. Filtering only chooses among these instances, so a row
@@ -67,7 +67,7 @@ public sealed class ManageAlertsTabViewModel : ObservableBase
     {
         // Clearing the stored alert entries resets every alert. The row instances stay the same,
         // so each one re-reads its values and Groups needs no rebuild.
-        _s.Alerts.Clear();
+        _settings.Alerts.Clear();
         _save();
         foreach (var a in _all) a.RefreshAll();
     }

@@ -313,7 +313,7 @@ public sealed class NavViewModel : ObservableBase
 
         // Appearance is tracked by kind. A notice whose text changes stays present and does not
         // fire, while a kind that goes away and comes back fires again.
-        var now = new HashSet<NavNoticeKind>(all.Select(n => n.Kind));
+        var presentKinds = new HashSet<NavNoticeKind>(all.Select(n => n.Kind));
         if (live)
         {
             foreach (var n in all)
@@ -322,7 +322,7 @@ public sealed class NavViewModel : ObservableBase
         // Updated on non-live refreshes too, so what the first painting showed is never announced
         // by a later live one.
         _present.Clear();
-        _present.UnionWith(now);
+        _present.UnionWith(presentKinds);
 
         // Each of these reads _all or the text provider, so all of them are raised after every
         // recompute.

@@ -118,7 +118,7 @@ public sealed class ServiceCardViewModel : ObservableBase
     /// <summary>How the last test ended, or a dim idle line.</summary>
     public enum LastKind { None, Ok, Failed, Dim }
 
-    private readonly NotificationSettings _s;
+    private readonly NotificationSettings _settings;
     private readonly Action _save;
     private readonly Func<NotifyService, Task<DeliveryResult>> _sendTest;
     private readonly Func<string, string> _scrub;
@@ -133,7 +133,7 @@ public sealed class ServiceCardViewModel : ObservableBase
         Func<string, string> scrub, Func<string, string>? text, Func<DateTime> clock)
     {
         Service = service;
-        _s = s;
+        _settings = s;
         _save = save;
         _sendTest = sendTest;
         _scrub = scrub;
@@ -193,7 +193,7 @@ public sealed class ServiceCardViewModel : ObservableBase
         : LocFormat.Text(_text, "Notify_Svc_SendTest", "Send test");
 
     /// <summary>True when the service is configured and every field checks out.</summary>
-    public bool IsSetUp => _s.IsConfigured(Service) && Fields.All(f => !f.HasError);
+    public bool IsSetUp => _settings.IsConfigured(Service) && Fields.All(f => !f.HasError);
 
     /// <summary>A test needs the service set up, and no test already in flight.</summary>
     public bool CanSendTest => IsSetUp && !_busy;
@@ -201,12 +201,12 @@ public sealed class ServiceCardViewModel : ObservableBase
     /// <summary>The row's switch: whether alerts go out on this service.</summary>
     public bool Enabled
     {
-        get => _s.IsEnabled(Service);
+        get => _settings.IsEnabled(Service);
         set
         {
             // a service that is not set up cannot be switched on
             if (value && !IsSetUp) { Raise(nameof(Enabled)); return; }
-            if (_s.IsEnabled(Service) == value) return;
+            if (_settings.IsEnabled(Service) == value) return;
             SetEnabled(value);
             _save();
             Raise(nameof(Enabled));
@@ -228,9 +228,9 @@ public sealed class ServiceCardViewModel : ObservableBase
     {
         switch (Service)
         {
-            case NotifyService.Pushover: _s.Pushover.Enabled = v; break;
-            case NotifyService.Ntfy: _s.Ntfy.Enabled = v; break;
-            default: _s.Discord.Enabled = v; break;
+            case NotifyService.Pushover: _settings.Pushover.Enabled = v; break;
+            case NotifyService.Ntfy: _settings.Ntfy.Enabled = v; break;
+            default: _settings.Discord.Enabled = v; break;
         }
     }
 
@@ -239,35 +239,35 @@ public sealed class ServiceCardViewModel : ObservableBase
         switch (Service)
         {
             case NotifyService.Pushover:
-                yield return F("po-user", "Notify_Svc_UserKey", "User key", true, () => _s.Pushover.UserKey,
-                     v => _s.Pushover.UserKey = v, _ => null);
-                yield return F("po-token", "Notify_Svc_AppToken", "App token", true, () => _s.Pushover.AppToken,
-                     v => _s.Pushover.AppToken = v, _ => null);
+                yield return NewField("po-user", "Notify_Svc_UserKey", "User key", true, () => _settings.Pushover.UserKey,
+                     v => _settings.Pushover.UserKey = v, _ => null);
+                yield return NewField("po-token", "Notify_Svc_AppToken", "App token", true, () => _settings.Pushover.AppToken,
+                     v => _settings.Pushover.AppToken = v, _ => null);
                 break;
             case NotifyService.Ntfy:
-                yield return F("nt-server", "Notify_Svc_Server", "Server", false, () => _s.Ntfy.Server,
-                     v => _s.Ntfy.Server = v, v => NtfySender.TryServerUri(v, out _) ? null : "Notify_Err_Server", ph: "https://ntfy.sh");
-                yield return F("nt-topic", "Notify_Svc_Topic", "Topic (keep it secret: anyone with it can read)", true, () => _s.Ntfy.Topic,
-                     v => _s.Ntfy.Topic = v, v => v.Length == 0 || NtfySender.IsValidTopic(v) ? null : "Notify_Err_Topic");
-                yield return F("nt-token", "Notify_Svc_AccessToken", "Access token (optional, for a protected server)", true, () => _s.Ntfy.AccessToken,
-                     v => _s.Ntfy.AccessToken = v, _ => null, ph: "None");
+                yield return NewField("nt-server", "Notify_Svc_Server", "Server", false, () => _settings.Ntfy.Server,
+                     v => _settings.Ntfy.Server = v, v => NtfySender.TryServerUri(v, out _) ? null : "Notify_Err_Server", ph: "https://ntfy.sh");
+                yield return NewField("nt-topic", "Notify_Svc_Topic", "Topic (keep it secret: anyone with it can read)", true, () => _settings.Ntfy.Topic,
+                     v => _settings.Ntfy.Topic = v, v => v.Length == 0 || NtfySender.IsValidTopic(v) ? null : "Notify_Err_Topic");
+                yield return NewField("nt-token", "Notify_Svc_AccessToken", "Access token (optional, for a protected server)", true, () => _settings.Ntfy.AccessToken,
+                     v => _settings.Ntfy.AccessToken = v, _ => null, ph: "None");
                 break;
             default:
-                yield return F("dc-url", "Notify_Svc_Webhook", "Webhook URL", true, () => _s.Discord.WebhookUrl,
-                     v => _s.Discord.WebhookUrl = v,
+                yield return NewField("dc-url", "Notify_Svc_Webhook", "Webhook URL", true, () => _settings.Discord.WebhookUrl,
+                     v => _settings.Discord.WebhookUrl = v,
                      v => v.Length == 0 || DiscordSender.IsWebhookUrl(v) ? null : "Notify_Err_Webhook",
                      ph: "https://discord.com/api/webhooks/...");
                 break;
         }
     }
 
-    private CardField F(string id, string key, string en, bool secret, Func<string> get, Action<string> set, Func<string, string?> validate, string? ph = null) =>
+    private CardField NewField(string id, string key, string en, bool secret, Func<string> get, Action<string> set, Func<string, string?> validate, string? ph = null) =>
         new(id, key, en, secret, get, set, validate, OnFieldChanged, _text, ph);
 
     internal void OnFieldChanged()
     {
         // an enabled service can never point at credentials that no longer validate
-        if (_s.IsEnabled(Service) && !IsSetUp) SetEnabled(false);
+        if (_settings.IsEnabled(Service) && !IsSetUp) SetEnabled(false);
         // Settings are saved after every field edit, whether or not the service was switched off.
         // Enabled is raised in both cases as well.
         _save();

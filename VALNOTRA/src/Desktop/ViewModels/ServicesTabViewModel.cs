@@ -9,7 +9,7 @@ namespace VALNOTRA.Desktop.ViewModels;
 /// State lives in <see cref="NotificationSettings"/>, so this is edit-and-save, not live-pushed.</summary>
 public sealed class ServicesTabViewModel : ObservableBase
 {
-    private readonly NotificationSettings _s;
+    private readonly NotificationSettings _settings;
     private readonly System.Func<string, string>? _text;
     private readonly System.Action<string>? _copy;
     private readonly System.Func<string, byte[]?> _qr;
@@ -26,7 +26,7 @@ public sealed class ServicesTabViewModel : ObservableBase
         System.Func<string, byte[]?>? qr = null,
         System.Func<System.DateTime>? clock = null)
     {
-        _s = settings;
+        _settings = settings;
         _text = text;
         _copy = copy;
         // The QR renderer defaults to NotifyQr.Png; any replacement must return null, not throw,
@@ -109,15 +109,15 @@ public sealed class ServicesTabViewModel : ObservableBase
         {
             // The topic is validated as stored but trimmed when placed in the link, so surrounding
             // spaces never reach the URL.
-            if (!NtfySender.IsValidTopic(_s.Ntfy.Topic)
-                || !NtfySender.TryServerUri(_s.Ntfy.Server, out System.Uri? uri))
+            if (!NtfySender.IsValidTopic(_settings.Ntfy.Topic)
+                || !NtfySender.TryServerUri(_settings.Ntfy.Server, out System.Uri? uri))
             {
                 return "";
             }
 
             string host = uri!.IsDefaultPort ? uri.Host : uri.Host + ":" + uri.Port;
             string path = uri.AbsolutePath.TrimEnd('/');
-            return "ntfy://" + host + path + "/" + _s.Ntfy.Topic.Trim()
+            return "ntfy://" + host + path + "/" + _settings.Ntfy.Topic.Trim()
                 + (uri.Scheme == System.Uri.UriSchemeHttp ? "?secure=false" : "");
         }
     }

@@ -248,7 +248,7 @@ namespace VALNOTRA.Desktop.ViewModels
                             // groups only if the signature moves.
                             if (e.PropertyName == nameof(RosterEntry.IsSelected))
                             {
-                                if (_cards.TryGetValue(entry.Pid, out var ticked)) ticked.Ticked = entry.IsSelected;
+                                if (_cards.TryGetValue(entry.Pid, out var card)) card.Ticked = entry.IsSelected;
                             }
                             else Refresh();
                         };
@@ -509,14 +509,14 @@ namespace VALNOTRA.Desktop.ViewModels
             if (plan == null)
             {
                 // Any outcome other than these two reads as nobody running.
-                var q = outcome switch
+                var message = outcome switch
                 {
                     "NoneTicked" => T("Sessions_NoneTicked", "Tick at least one character first."),
                     "NoPrimary" => T("Sessions_NoPrimaryFmt", "{0} has no primary running. Start it, or tick characters and send to Ticked.", g.Title),
                     _ => T("Sessions_NoRecipientsFmt", "Nobody in {0} is running.", g.Title),
                 };
-                DesktopLog.Default.Info("sessions", q);
-                await _dialogs.AlertAsync(title, q, AlertLevel.Warning);
+                DesktopLog.Default.Info("sessions", message);
+                await _dialogs.AlertAsync(title, message, AlertLevel.Warning);
                 return;
             }
 

@@ -565,7 +565,7 @@ public sealed class TeamsViewModel : ObservableBase
             && string.Equals(c.LayoutName, t.LayoutName, StringComparison.OrdinalIgnoreCase)) ?? entries[0]).Display;
 
         string pickTitle = T("Teams_LayoutTitleFmt", "Window layout for '{0}'", t.Name);
-        FormResult? pickRes = await _dialogs.ShowFormAsync(new FormRequest
+        FormResult? result = await _dialogs.ShowFormAsync(new FormRequest
         {
             Title = pickTitle,
             Message = T("Teams_LayoutMessage", "How the launched windows are arranged on screen (member order = region order). Pick a quick grid or any layout you built on the Layouts page."),
@@ -573,26 +573,26 @@ public sealed class TeamsViewModel : ObservableBase
             AcceptText = T("Common_Save", "Save"),
             CancelText = T("Common_Cancel", "Cancel"),
         });
-        if (pickRes is not { } pick) return;
+        if (result is not { } pick) return;
         FormResult pickRes2 = pick;
 
         LayoutChoice? pickedChoice = entries.FirstOrDefault(c => string.Equals(c.Display, pickRes2.Get("layout"), StringComparison.Ordinal));
         // A label that is not in the entries leaves the squad unchanged and nothing is saved.
         if (pickedChoice is null) return;
-        string? pick2 = pickedChoice.LayoutName;
-        if (pick2 is null)
+        string? layoutName = pickedChoice.LayoutName;
+        if (layoutName is null)
         {
             t.LayoutName = null;
         }
         else
         {
-            TeamLayoutCatalog.QuickGrid? grid = TeamLayoutCatalog.QuickGrids.FirstOrDefault(g => string.Equals(g.Name, pick2, StringComparison.OrdinalIgnoreCase));
+            TeamLayoutCatalog.QuickGrid? grid = TeamLayoutCatalog.QuickGrids.FirstOrDefault(g => string.Equals(g.Name, layoutName, StringComparison.OrdinalIgnoreCase));
             // A quick grid is routed through EnsureQuickGrid, so the squad points at a layout that
             // exists in the store. Other names are looked up as saved layouts.
-            SavedLayout? saved = grid is not null ? TeamLayoutCatalog.EnsureQuickGrid(_layouts, grid) : _layouts.FindLayout(pick2);
+            SavedLayout? saved = grid is not null ? TeamLayoutCatalog.EnsureQuickGrid(_layouts, grid) : _layouts.FindLayout(layoutName);
             // The found layout's own name is stored, keeping its capitalization. If no layout
             // comes back, the picked name is stored as it is.
-            t.LayoutName = saved?.Name ?? pick2;
+            t.LayoutName = saved?.Name ?? layoutName;
         }
         // LayoutName was set directly on the Team instance, so the store has to be saved
         // explicitly.
