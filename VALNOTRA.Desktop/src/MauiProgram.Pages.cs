@@ -74,7 +74,7 @@ public static partial class MauiProgram
                 isBusy: () => flow.IsBusy);
         });
         s.AddSingleton(sp => new OnboardingViewModel(sp.GetRequiredService<SetupChecks>(), sp.GetRequiredService<OnboardingStateStore>(),
-            sp.GetRequiredService<GameInstanceService>().Config, sp.GetRequiredService<GameInstanceService>().SaveConfigCopy,
+            sp.GetRequiredService<GameInstanceService>().Config, sp.GetRequiredService<GameInstanceService>().SaveConfig,
             sp.GetRequiredService<IDialogService>(), sp.GetRequiredService<Func<string, Task>>(), sp.GetRequiredService<CharactersViewModel>(),
             sp.GetRequiredService<Func<string, string>>(), () => ShellNav.GoAsync("Advanced")));
         s.AddSingleton(sp => new LogPidNames(pid => sp.GetRequiredService<SessionRoster>().Find(pid)?.SessionName,

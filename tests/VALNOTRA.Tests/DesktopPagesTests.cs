@@ -252,13 +252,13 @@ public class DesktopPagesTests(HeadlessUi fx)
         {
             vm.SelectedWaitIndex = 0;
             accounts.AddAccount(new Account { Name = "acct-imp", AccountName = "acct-imp" });
-            game.SaveConfigCopy();
+            game.SaveConfig();
             SettingsArchive.Export(vm.About.DataDirectory, zip);
             vm.SelectedWaitIndex = 1;
             accounts.RemoveAccount("acct-imp");
             var exe = game.Config.GameExePath;
             game.Config.GameExePath = "/nowhere/other.exe";
-            game.SaveConfigCopy();
+            game.SaveConfig();
             return exe;
         });
         fx.Ui.Invoke(() => { HeadlessInput.Install(); return 0; });

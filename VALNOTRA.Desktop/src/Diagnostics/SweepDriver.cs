@@ -61,8 +61,8 @@ internal static class SweepDriver
 
     static void SeedCore()
     {
-        var names = new[] { "Guardian", "Templar", "Assassin", "Wizard", "Troubador", "Paladin" };
-        var accounts = new[] { "Sampletank", "Samplehealer", "Samplestab", "Samplemage", "Samplebard", "Samplepally" };
+        var classNames = new[] { "Guardian", "Templar", "Assassin", "Wizard", "Troubador", "Paladin" };
+        var characterNames = new[] { "Sampletank", "Samplehealer", "Samplestab", "Samplemage", "Samplebard", "Samplepally" };
 
         // Memory-only stores: nothing seeded here persists past this process.
         var sampleAccounts = new VALNOTRA.Desktop.Services.AccountStore(null, true);
@@ -77,7 +77,7 @@ internal static class SweepDriver
             for (var i = 0; i < 2; i++)
                 acc.Characters.Add(new VALNOTRA.Desktop.Models.Character
                 {
-                    Name = accounts[a * 2 + i], Server = "Sample Server", Class = names[a * 2 + i],
+                    Name = characterNames[a * 2 + i], Server = "Sample Server", Class = classNames[a * 2 + i],
                     Level = 120 + i * 10,
                     LastLaunchedUtc = DateTime.UtcNow.AddHours(-(a * 2 + i + 1)),
                 });
@@ -90,16 +90,16 @@ internal static class SweepDriver
         var squad = new VALNOTRA.Desktop.Models.Team
         {
             Name = "Sample Raid Squad", LayoutName = "Sample primary large",
-            PrimaryAccountName = "Sample Account A", PrimaryCharacterName = accounts[0],
+            PrimaryAccountName = "Sample Account A", PrimaryCharacterName = characterNames[0],
             FollowPrimary = true, FormGroup = true,
         };
         for (var a = 0; a < 3; a++)
             for (var i = 0; i < 2; i++)
-                squad.Members.Add(new VALNOTRA.Desktop.Models.TeamMember { AccountName = "Sample Account " + (char)('A' + a), CharacterName = accounts[a * 2 + i] });
+                squad.Members.Add(new VALNOTRA.Desktop.Models.TeamMember { AccountName = "Sample Account " + (char)('A' + a), CharacterName = characterNames[a * 2 + i] });
         store.AddTeam(squad);
         var duo = new VALNOTRA.Desktop.Models.Team { Name = "Sample Duo", LayoutName = "Sample grid" };
-        duo.Members.Add(new VALNOTRA.Desktop.Models.TeamMember { AccountName = "Sample Account A", CharacterName = accounts[0] });
-        duo.Members.Add(new VALNOTRA.Desktop.Models.TeamMember { AccountName = "Sample Account B", CharacterName = accounts[2] });
+        duo.Members.Add(new VALNOTRA.Desktop.Models.TeamMember { AccountName = "Sample Account A", CharacterName = characterNames[0] });
+        duo.Members.Add(new VALNOTRA.Desktop.Models.TeamMember { AccountName = "Sample Account B", CharacterName = characterNames[2] });
         store.AddTeam(duo);
 
         // Layouts stay memory-only as well.
@@ -258,7 +258,7 @@ internal static class SweepDriver
         const VALNOTRA.Control.Health.HealthStatus warn = VALNOTRA.Control.Health.HealthStatus.Degraded;
         const VALNOTRA.Control.Health.HealthStatus error = VALNOTRA.Control.Health.HealthStatus.Failed;
         string loc(string key) => VALNOTRA.Desktop.Localization.LocalizationResourceManager.Current[key];
-        string ems(string key, string en, params object[] a) => VALNOTRA.Desktop.Localization.LocFormat.Text(loc, key, en, a);
+        string text(string key, string en, params object[] a) => VALNOTRA.Desktop.Localization.LocFormat.Text(loc, key, en, a);
         VALNOTRA.Desktop.Health.ClientHealth[] clients(bool problems) =>
         [
             new VALNOTRA.Desktop.Health.ClientHealth(900001, "Sampletank", SampleReport("payload", 900001,
@@ -273,24 +273,24 @@ internal static class SweepDriver
                 ("control.pipe", ok, "listening on VALNOTRA.Control.900002"))),
         ];
         var clean = new VALNOTRA.Desktop.Health.HealthSnapshot(DateTime.UtcNow, SampleReport("desktop", 0,
-            ("setup.runtime", ok, ems("Gate_FoundFmt", "{0} under '{1}' ({2}; hostfxr {3}).", "Microsoft.NETCore.App 10.0.0", @"C:\dotnet", ems("Gate_SourceDefault", "default - no payload runtimeconfig found"), "10.0.0")),
+            ("setup.runtime", ok, text("Gate_FoundFmt", "{0} under '{1}' ({2}; hostfxr {3}).", "Microsoft.NETCore.App 10.0.0", @"C:\dotnet", text("Gate_SourceDefault", "default - no payload runtimeconfig found"), "10.0.0")),
             ("setup.game", ok, @"C:\Games\EverQuest2\EverQuest2.exe"),
-            ("setup.payload", ok, ems("Setup_PayloadOkFmt", "{0} - {1} bundle, {2} files, staged {3:yyyy-MM-dd HH:mm:ss}.", @"C:\GarteTro\payload", "Release", 12, DateTime.Now)),
-            ("setup.offsets", ok, ems("Setup_OffsetsDetailFmt", "{0} (validated against game build {1}{2}).", @"C:\GarteTro\payload\eq2-offsets.json", "19419L", "")),
-            ("setup.accounts", ok, ems("Setup_AccountsOkFmt", "{0} character(s), {1} name(s).", 6, 6)),
-            ("addin.files", ok, ems("Stale_UpToDateFmt", "Staged payload ({0:yyyy-MM-dd HH:mm:ss}) is up to date with the source build ({1:yyyy-MM-dd HH:mm:ss}, {2}).", DateTime.Now, DateTime.Now, "Release")),
+            ("setup.payload", ok, text("Setup_PayloadOkFmt", "{0} - {1} bundle, {2} files, staged {3:yyyy-MM-dd HH:mm:ss}.", @"C:\GarteTro\payload", "Release", 12, DateTime.Now)),
+            ("setup.offsets", ok, text("Setup_OffsetsDetailFmt", "{0} (validated against game build {1}{2}).", @"C:\GarteTro\payload\eq2-offsets.json", "19419L", "")),
+            ("setup.accounts", ok, text("Setup_AccountsOkFmt", "{0} character(s), {1} name(s).", 6, 6)),
+            ("addin.files", ok, text("Stale_UpToDateFmt", "Staged payload ({0:yyyy-MM-dd HH:mm:ss}) is up to date with the source build ({1:yyyy-MM-dd HH:mm:ss}, {2}).", DateTime.Now, DateTime.Now, "Release")),
             ("relay.hosting", ok, VALNOTRA.Desktop.Health.DesktopHealth.MapRelay(false, false, null, loc).Detail),
             ("settings.readable", ok, VALNOTRA.Desktop.Health.DesktopHealth.MapSettings(null, loc).Detail)), clients(false));
-        var problems_ = new VALNOTRA.Desktop.Health.HealthSnapshot(DateTime.UtcNow, SampleReport("desktop", 0,
-            ("setup.runtime", ok, ems("Gate_FoundFmt", "{0} under '{1}' ({2}; hostfxr {3}).", "Microsoft.NETCore.App 10.0.0", @"C:\dotnet", ems("Gate_SourceDefault", "default - no payload runtimeconfig found"), "10.0.0")),
-            ("setup.game", error, VALNOTRA.Desktop.Services.TeamLaunchValidator.GameExePreflight(@"C:\Games\EverQuest2\EverQuest2.exe", _ => false, loc) + " | next: " + ems("Setup_FixGame", "Use 'Edit launch settings...' and point 'Game / loader executable' at EverQuest2.exe in your EverQuest II install folder.")),
-            ("setup.payload", ok, ems("Setup_PayloadOkFmt", "{0} - {1} bundle, {2} files, staged {3:yyyy-MM-dd HH:mm:ss}.", @"C:\GarteTro\payload", "Release", 12, DateTime.Now)),
-            ("addin.files", warn, ems("Stale_OlderFmt", "STALE PAYLOAD: staged {0} ({1:yyyy-MM-dd HH:mm:ss}) is OLDER than the source build ({2:yyyy-MM-dd HH:mm:ss}, {3}). Staged payload older than source - re-stage to avoid stale payload behavior.", "VALNOTRA.Payload.dll", DateTime.Now.AddHours(-5), DateTime.Now, "Release")),
+        var problemSnapshot = new VALNOTRA.Desktop.Health.HealthSnapshot(DateTime.UtcNow, SampleReport("desktop", 0,
+            ("setup.runtime", ok, text("Gate_FoundFmt", "{0} under '{1}' ({2}; hostfxr {3}).", "Microsoft.NETCore.App 10.0.0", @"C:\dotnet", text("Gate_SourceDefault", "default - no payload runtimeconfig found"), "10.0.0")),
+            ("setup.game", error, VALNOTRA.Desktop.Services.TeamLaunchValidator.GameExePreflight(@"C:\Games\EverQuest2\EverQuest2.exe", _ => false, loc) + " | next: " + text("Setup_FixGame", "Use 'Edit launch settings...' and point 'Game / loader executable' at EverQuest2.exe in your EverQuest II install folder.")),
+            ("setup.payload", ok, text("Setup_PayloadOkFmt", "{0} - {1} bundle, {2} files, staged {3:yyyy-MM-dd HH:mm:ss}.", @"C:\GarteTro\payload", "Release", 12, DateTime.Now)),
+            ("addin.files", warn, text("Stale_OlderFmt", "STALE PAYLOAD: staged {0} ({1:yyyy-MM-dd HH:mm:ss}) is OLDER than the source build ({2:yyyy-MM-dd HH:mm:ss}, {3}). Staged payload older than source - re-stage to avoid stale payload behavior.", "VALNOTRA.Payload.dll", DateTime.Now.AddHours(-5), DateTime.Now, "Release")),
             ("relay.hosting", ok, VALNOTRA.Desktop.Health.DesktopHealth.MapRelay(false, false, null, loc).Detail),
             ("settings.readable", ok, VALNOTRA.Desktop.Health.DesktopHealth.MapSettings(null, loc).Detail)), clients(true));
 
         // Both snapshots, each on Launch and on the Settings advanced section.
-        foreach (var (tag, snap) in new[] { ("ok", clean), ("problems", problems_) })
+        foreach (var (tag, snap) in new[] { ("ok", clean), ("problems", problemSnapshot) })
         {
             hs.Publish(snap);
             await Task.Delay(900);
@@ -826,10 +826,10 @@ internal static class SweepDriver
                 var notice = nav.All.FirstOrDefault(n => n.Kind == VALNOTRA.Desktop.ViewModels.NavNoticeKind.RemoteLink);
                 // The drawer is only part of the Shell's tree while open; read the banner label inside it.
                 var flyout = Shell.Current?.FlyoutContent as Element;
-                var label = notice != null && Tree(flyout).OfType<Label>().Any(l => l.Text == notice.Text && Shown(l));
+                var bannerShown = notice != null && Tree(flyout).OfType<Label>().Any(l => l.Text == notice.Text && Shown(l));
                 var spoken = notice?.Spoken ?? "";
                 Log("remote notice text on screen: " + spoken);
-                Check(tag + "banner visible on host", label, "");
+                Check(tag + "banner visible on host", bannerShown, "");
                 if (Environment.GetEnvironmentVariable("YS_LOCALE") is null or "en")
                     Check(tag + "banner exact format", System.Text.RegularExpressions.Regex.IsMatch(
                         spoken, @"^Remote link is active\. Sample Laptop - .+ \(.+\)\. (No command yet\.|Last command: .+)$"), spoken);

@@ -70,7 +70,7 @@ internal sealed class LocFormatConverter : IMultiValueConverter
             return string.Empty;
         }
 
-        string? key = values[0] as string;
+        string? format = values[0] as string;
 
         // One fewer argument than values, because values[0] is the template; with a single value
         // args is empty.
@@ -95,7 +95,7 @@ internal sealed class LocFormatConverter : IMultiValueConverter
             args[i - 1] = x;
         }
 
-        return LocFormat.Format(key, args);
+        return LocFormat.Format(format, args);
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object? parameter, CultureInfo culture)

@@ -16,7 +16,7 @@ namespace VALNOTRA.Desktop.Pages
         Entry FilterBox = null!;
 
         /// <summary>Loads one character row from the page's row template.</summary>
-        private sealed class gx
+        private sealed class CharacterRowTemplate
         {
             public AccountsPage? root;
             public object[]? parentValues;
@@ -140,7 +140,7 @@ namespace VALNOTRA.Desktop.Pages
             var rowList = new VerticalStackLayout { Spacing = 0 };
             rowList.SetBinding(BindableLayout.ItemsSourceProperty, static (CharactersViewModel vm) => vm.Rows);
             var rowTemplate = new DataTemplate();
-            var rowLoader = new gx
+            var rowLoader = new CharacterRowTemplate
             {
                 root = this,
                 parentValues = new object[] { rowTemplate, rowList, rowsPanel, leftStack, leftScroll, split, rootGrid, this },

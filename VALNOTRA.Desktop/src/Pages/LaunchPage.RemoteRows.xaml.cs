@@ -8,7 +8,7 @@ namespace VALNOTRA.Desktop.Pages;
 
 public partial class LaunchPage : ContentPage
 {
-    private sealed partial class hk
+    private sealed partial class RemoteCharacterRowTemplate
     {
         /// <summary>Owning page, set when the item template is created.</summary>
         public LaunchPage? root;

@@ -10,7 +10,7 @@ public partial class LaunchPage : ContentPage
         InitializeComponent();
         // The layout's hosts take the page's own row templates.
         BindableLayout.SetItemTemplate(SquadList, CreateSquadRowTemplate());
-        BindableLayout.SetItemTemplate(RemoteCharacterList, new DataTemplate(new hk { root = this }.LoadDataTemplate));
+        BindableLayout.SetItemTemplate(RemoteCharacterList, new DataTemplate(new RemoteCharacterRowTemplate { root = this }.LoadDataTemplate));
         BindableLayout.SetItemTemplate(RunningList, new DataTemplate(CreateRunningRow));
         BindingContext = vm;
 

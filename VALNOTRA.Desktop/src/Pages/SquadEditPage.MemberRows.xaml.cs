@@ -8,7 +8,7 @@ using VALNOTRA.Desktop.ViewModels;
 namespace VALNOTRA.Desktop.Pages {
 
     public partial class SquadEditPage : ContentPage {
-        private sealed partial class ka {
+        private sealed partial class MemberRowTemplate {
             /// <summary>Owning page, set when the item template is created.</summary>
             public SquadEditPage? root;
 

@@ -10,7 +10,7 @@ public partial class SquadEditPage : ContentPage
     public SquadEditPage(SquadEditViewModel vm)
     {
         InitializeComponent();
-        BindableLayout.SetItemTemplate(MemberList, new DataTemplate(new ka { root = this }.LoadDataTemplate));
+        BindableLayout.SetItemTemplate(MemberList, new DataTemplate(new MemberRowTemplate { root = this }.LoadDataTemplate));
         BindingContext = vm;
         KeyboardAccess.Accelerate(this, "S", ctrl: true, () =>
         {

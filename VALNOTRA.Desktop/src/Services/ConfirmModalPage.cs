@@ -6,7 +6,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 #if WINDOWS
-using WinKeys = Microsoft.UI.Xaml.Input.KeyboardNavigationMode;
+using KeyboardNavigationMode = Microsoft.UI.Xaml.Input.KeyboardNavigationMode;
 #endif
 using VALNOTRA.Desktop.Dialogs;
 
@@ -128,7 +128,7 @@ public sealed class ConfirmModalPage : ContentPage
         {
 #if WINDOWS
             if (host.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement e)
-                e.TabFocusNavigation = WinKeys.Cycle;
+                e.TabFocusNavigation = KeyboardNavigationMode.Cycle;
 #endif
         }
         // Before a handler exists there is no platform view to set, so pinning waits for

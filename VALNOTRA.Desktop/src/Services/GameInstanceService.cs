@@ -33,7 +33,7 @@ public sealed class GameInstanceService
     public static void Log(string message) => DesktopLog.Default.Info("game", message);
 
     /// <summary>Saves the in-memory config to the data folder.</summary>
-    public void SaveConfigCopy()
+    public void SaveConfig()
     {
         try { StoreFile.WriteAtomic(_path, JsonSerializer.Serialize(Config, new JsonSerializerOptions { WriteIndented = true })); }
         catch (Exception ex) { Log("config save failed: " + ex.Message); }

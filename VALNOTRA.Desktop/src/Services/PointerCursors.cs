@@ -9,7 +9,7 @@ namespace VALNOTRA.Desktop.Services;
 internal static class PointerCursors
 {
     // UIElement.ProtectedCursor is not public, so it is reached by reflection.
-    private static readonly PropertyInfo Protected = typeof(Microsoft.UI.Xaml.UIElement)
+    private static readonly PropertyInfo ProtectedCursorProperty = typeof(Microsoft.UI.Xaml.UIElement)
         .GetProperty("ProtectedCursor", BindingFlags.Instance | BindingFlags.NonPublic);
 
     public static void Register()
@@ -39,9 +39,9 @@ internal static class PointerCursors
             var shape = button.IsEnabled
                 ? InputSystemCursorShape.Hand
                 : InputSystemCursorShape.UniversalNo;
-            // Protected is null when the property cannot be found. The cursor is then left
+            // ProtectedCursorProperty is null when the property cannot be found. The cursor is then left
             // unchanged, and any other failure is swallowed.
-            Protected?.SetValue(button, InputSystemCursor.Create(shape));
+            ProtectedCursorProperty?.SetValue(button, InputSystemCursor.Create(shape));
         }
         catch
         {

@@ -72,19 +72,19 @@ public sealed class ReportProblemLauncher
     public Diagnostics.Report.ReportContext BuildContext()
     {
         var env = BuildEnvironment();
-        string epVer = "";
+        string gameBuild = "";
         try
         {
             var exe = _svc.Config.GameExePath;
             if (!string.IsNullOrWhiteSpace(exe) && File.Exists(exe))
-                epVer = System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).FileVersion ?? "";
+                gameBuild = System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).FileVersion ?? "";
         }
         catch { }
         // Only a real hash of at least 12 characters is shortened; values starting with '(' are
         // left as an empty prefix. For example a 64-character hash gives its first 12 characters.
         var hookSha = env.PayloadSha.Length >= 12 && !env.PayloadSha.StartsWith('(')
             ? env.PayloadSha[..12] : "";
-        return new Diagnostics.Report.ReportContext(env.AppVersion, hookSha, epVer,
+        return new Diagnostics.Report.ReportContext(env.AppVersion, hookSha, gameBuild,
             LocalizationResourceManager.Current.CurrentLocale, _identity.InstallId, _identity.Mg, _identity.Hw);
     }
 

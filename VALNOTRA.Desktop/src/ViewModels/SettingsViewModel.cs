@@ -187,7 +187,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         _svc = svc;
         // The key lookup goes through L on every call, so the launch settings follow a later
         // language switch.
-        LaunchSettings = new LaunchSettingsViewModel(svc.Config, svc.SaveConfigCopy, dialogs, null, key => L[key]);
+        LaunchSettings = new LaunchSettingsViewModel(svc.Config, svc.SaveConfig, dialogs, null, key => L[key]);
         _staging = staging;
         _flags = flags;
         _dialogs = dialogs;

@@ -129,7 +129,7 @@ public partial class KeyMapsSection : ContentView
         {
             SelectionMode = SelectionMode.Single,
             HeightRequest = 230,
-            ItemTemplate = new DataTemplate(new km().LoadDataTemplate)
+            ItemTemplate = new DataTemplate(new ActionRowTemplate().LoadDataTemplate)
         };
         actionsList.SetBinding(ItemsView.ItemsSourceProperty, static (KeyMapsViewModel vm) => vm.Actions);
         actionsList.SetBinding(SelectableItemsView.SelectedItemProperty, static (KeyMapsViewModel vm) => vm.SelectedAction);

@@ -6,7 +6,7 @@ namespace VALNOTRA.Desktop.Pages.Sections {
     
     public partial class KeyMapsSection : ContentView {
         
-        private sealed partial class km {
+        private sealed partial class ActionRowTemplate {
             
             internal object LoadDataTemplate() {
                 var hairline = new BoxView();
