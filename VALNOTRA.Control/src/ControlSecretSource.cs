@@ -31,12 +31,11 @@ namespace VALNOTRA.Control
 			{
 				return false;
 			}
-			int num = dest.Length;
-			if (offset + count > num)
+			if (offset + count > dest.Length)
 			{
 				return false;
 			}
-			DateTime? deadline = ((_timeoutMs >= 0) ? new DateTime?(DateTime.UtcNow.AddMilliseconds(_timeoutMs)) : ((DateTime?)null));
+			DateTime? deadline = _timeoutMs >= 0 ? DateTime.UtcNow.AddMilliseconds(_timeoutMs) : null;
 			try
 			{
 				using CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();

@@ -133,9 +133,7 @@ namespace VALNOTRA.Control.Health
 				}
 				if (c < ' ')
 				{
-					StringBuilder stringBuilder2 = stringBuilder.Append("\\u");
-					int num = c;
-					stringBuilder2.Append(num.ToString("x4", CultureInfo.InvariantCulture));
+					stringBuilder.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
 				}
 				else
 				{

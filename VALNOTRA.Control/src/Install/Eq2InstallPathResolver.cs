@@ -47,11 +47,9 @@ namespace VALNOTRA.Control.Install
 			{
 				return found;
 			}
-			foreach (var fallbackRegistryKey in FallbackRegistryKeys)
+			foreach (var (hive, subKey) in FallbackRegistryKeys)
 			{
-				RegistryHiveKind item = fallbackRegistryKey.Hive;
-				string item2 = fallbackRegistryKey.SubKey;
-				string fallbackFound = TryKey(registry, fileExists, item, item2);
+				string fallbackFound = TryKey(registry, fileExists, hive, subKey);
 				if (fallbackFound != null)
 				{
 					return fallbackFound;

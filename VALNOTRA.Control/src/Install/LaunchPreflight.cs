@@ -7,12 +7,11 @@ namespace VALNOTRA.Control.Install
 	{
 		public static LaunchPreflightFailure CheckGameExe(string exePath, Func<string, bool> fileExists = null)
 		{
-			Func<string, bool> func = fileExists;
 			if (fileExists == null)
 			{
-				func = File.Exists;
+				fileExists = File.Exists;
 			}
-			if (!func(exePath))
+			if (!fileExists(exePath))
 			{
 				return LaunchPreflightFailure.GameExeMissing;
 			}
