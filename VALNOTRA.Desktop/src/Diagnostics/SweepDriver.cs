@@ -131,8 +131,7 @@ internal static class SweepDriver
     static async Task RunAsync(Window window)
     {
 #if WINDOWS
-        var hwnd = window.Handler?.PlatformView is Microsoft.UI.Xaml.Window nw ? WinRT.Interop.WindowNative.GetWindowHandle(nw) : IntPtr.Zero;
-        _hwnd = hwnd;
+        _hwnd = window.Handler?.PlatformView is Microsoft.UI.Xaml.Window nw ? WinRT.Interop.WindowNative.GetWindowHandle(nw) : IntPtr.Zero;
         if (_hwnd == IntPtr.Zero) { Log("no hwnd"); return; }
 
         GetWindowRect(_hwnd, out var rc);

@@ -17,13 +17,12 @@ public sealed class TranslateExtension : IMarkupExtension<BindingBase>
     {
         // The path "[Key]" binds to the manager's indexer, so the text refreshes when SetLocale
         // raises its all-properties change.
-        Binding b = new()
+        return new Binding
         {
             Mode = BindingMode.OneWay,
             Path = "[" + Key + "]",
             Source = LocalizationResourceManager.Current,
         };
-        return b;
     }
 
     object IMarkupExtension.ProvideValue(IServiceProvider serviceProvider) => ProvideValue(serviceProvider);
