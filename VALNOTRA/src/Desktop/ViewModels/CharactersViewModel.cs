@@ -613,8 +613,7 @@ public sealed class CharactersViewModel : ObservableBase
         if (IsExisting)
         {
             // 起動結果を編集パネルの最終起動の文にも反映する
-            var again = Current;
-            if (again?.Character is { } ch2) LastLaunchedText = LastLaunchedOf(ch2);
+            if (Current?.Character is { } ch) LastLaunchedText = LastLaunchedOf(ch);
         }
     }
 }

@@ -484,8 +484,7 @@ public sealed class LinkingViewModel : ObservableBase
             // the stored setting.
             if (i >= 0 && (i == 1) != _store.Config.BroadcastToEveryone)
             {
-                var everyone = i == 1;
-                SaveOptions(everyone: everyone);
+                SaveOptions(everyone: i == 1);
             }
         }
     }

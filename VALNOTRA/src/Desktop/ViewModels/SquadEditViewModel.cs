@@ -429,7 +429,7 @@ public sealed class SquadEditViewModel : ObservableBase
             {
                 "primary" => TeamLayoutCatalog.EnsurePrimaryLarge(_choices.Layouts, ordered.Count).Name,
                 "grid" => TeamLayoutCatalog.EnsureSizedGrid(_choices.Layouts, ordered.Count).Name,
-                "leave" => (string?)null,
+                "leave" => null,
                 _ => choice["saved:".Length..],
             };
             team.Name = newName;

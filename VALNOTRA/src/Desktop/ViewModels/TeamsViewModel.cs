@@ -573,10 +573,9 @@ public sealed class TeamsViewModel : ObservableBase
             AcceptText = T("Common_Save", "Save"),
             CancelText = T("Common_Cancel", "Cancel"),
         });
-        if (result is not { } pick) return;
-        FormResult pickRes2 = pick;
+        if (result is null) return;
 
-        LayoutChoice? pickedChoice = entries.FirstOrDefault(c => string.Equals(c.Display, pickRes2.Get("layout"), StringComparison.Ordinal));
+        LayoutChoice? pickedChoice = entries.FirstOrDefault(c => string.Equals(c.Display, result.Get("layout"), StringComparison.Ordinal));
         // A label that is not in the entries leaves the squad unchanged and nothing is saved.
         if (pickedChoice is null) return;
         string? layoutName = pickedChoice.LayoutName;
