@@ -233,7 +233,7 @@ namespace VALNOTRA.Desktop.ViewModels
                 var chips = t.Members.Select(m => new SquadChip(m.CharacterName,
                     prim != null && ReferenceEquals(prim, m) ? ChipKind.Good : ChipKind.Idle)).ToList();
                 var count = t.Members.Count == 1 ? T("Launch_CountOne", "1 character") : T("Launch_CountFmt", "{0} characters", t.Members.Count);
-                var hint = t.Members.Count > 6 ? T("Launch_FormRaid", "Form a raid") : T("Launch_FormGroup", "Form a group");
+                var hint = t.Members.Count > SquadGroupFormer.GroupMax ? T("Launch_FormRaid", "Form a raid") : T("Launch_FormGroup", "Form a group");
                 rows.Add(new SquadRow(t, count, chips, hint, _ => _teams.Save()));
             }
             if (!CollectionSync.Reconcile(Squads, rows, (a, b) => a.SameAs(b))) return;
@@ -389,7 +389,7 @@ namespace VALNOTRA.Desktop.ViewModels
         {
             // More than six members makes a raid, so seven members use raidinvite and
             // ${Me.InRaid}. This matches the hint chosen in RefreshSquads.
-            var raid = team.Members.Count > 6;
+            var raid = team.Members.Count > SquadGroupFormer.GroupMax;
             // A squad of one never gets the "off" note, because there is no one to group with.
             if (team.Members.Count >= 2 && !team.FormGroup)
                 _launch.ReportActivity(raid
