@@ -38,7 +38,7 @@ namespace VALNOTRA.Control
 		/// </summary>
 		public static bool ValidLengths(int accountChars, int passwordChars)
 		{
-			if (accountChars < 0 || passwordChars < 0 || accountChars > 512 || passwordChars > 512)
+			if (accountChars < 0 || passwordChars < 0 || accountChars > MaxFieldChars || passwordChars > MaxFieldChars)
 			{
 				return false;
 			}
@@ -60,7 +60,7 @@ namespace VALNOTRA.Control
 			{
 				throw new ArgumentException("login field too long");
 			}
-			int length = 8 + (accountChars + passwordChars) * 2;
+			int length = HeaderBytes + (accountChars + passwordChars) * 2;
 			byte[] block = new byte[length];
 			// Pinned so the collector cannot move the array and leave an unwiped copy of the
 			// secret elsewhere in memory.
@@ -69,7 +69,7 @@ namespace VALNOTRA.Control
 			{
 				WriteInt32(block, 0, accountChars);
 				WriteInt32(block, 4, passwordChars);
-				int pos = 8;
+				int pos = HeaderBytes;
 				for (int i = 0; i < accountChars; i++)
 				{
 					block[pos++] = (byte)account[i];
@@ -105,7 +105,7 @@ namespace VALNOTRA.Control
 			{
 				throw new ArgumentNullException("prefix");
 			}
-			if (passwordChars < 0 || passwordChars > 512)
+			if (passwordChars < 0 || passwordChars > MaxFieldChars)
 			{
 				throw new ArgumentException("login field too long");
 			}
@@ -198,14 +198,14 @@ namespace VALNOTRA.Control
 			{
 				throw new ArgumentException("login field too long");
 			}
-			int length = 8 + (accountText.Length + passwordText.Length) * 2;
+			int length = HeaderBytes + (accountText.Length + passwordText.Length) * 2;
 			byte[] block = new byte[length];
 			GCHandle pin = GCHandle.Alloc(block, GCHandleType.Pinned);
 			try
 			{
 				WriteInt32(block, 0, accountText.Length);
 				WriteInt32(block, 4, passwordText.Length);
-				int pos = 8;
+				int pos = HeaderBytes;
 				for (int i = 0; i < accountText.Length; i++)
 				{
 					block[pos++] = (byte)accountText[i];

@@ -45,11 +45,11 @@ namespace VALNOTRA.Control
 
 		private readonly object _gate = new object();
 
-		private int _maxRequestBytes = 1048576;
+		private int _maxRequestBytes = DefaultMaxRequestBytes;
 
-		private int _requestIdleTimeoutMs = 10000;
+		private int _requestIdleTimeoutMs = DefaultRequestIdleTimeoutMs;
 
-		private int _responseWriteTimeoutMs = 10000;
+		private int _responseWriteTimeoutMs = DefaultResponseWriteTimeoutMs;
 
 		public int MaxRequestBytes
 		{
@@ -76,7 +76,7 @@ namespace VALNOTRA.Control
 			set
 			{
 				// -1 is Timeout.Infinite.
-				if (value <= 0 && value != -1)
+				if (value <= 0 && value != Timeout.Infinite)
 				{
 					throw new ArgumentOutOfRangeException("value", "must be > 0 or Timeout.Infinite");
 				}
@@ -92,7 +92,7 @@ namespace VALNOTRA.Control
 			}
 			set
 			{
-				if (value <= 0 && value != -1)
+				if (value <= 0 && value != Timeout.Infinite)
 				{
 					throw new ArgumentOutOfRangeException("value", "must be > 0 or Timeout.Infinite");
 				}
@@ -229,7 +229,7 @@ namespace VALNOTRA.Control
 				FrameReadResult frameReadResult = ControlFrameReader.ReadLine(server, _requestIdleTimeoutMs, _maxRequestBytes, bradetroFrameCarry, out line);
 				// Any result other than the zero value closes the connection. Only TooLarge gets a
 				// reply, and it uses the short error timeout.
-				if (frameReadResult != 0)
+				if (frameReadResult != FrameReadResult.Line)
 				{
 					if (frameReadResult == FrameReadResult.TooLarge)
 					{
@@ -290,7 +290,7 @@ namespace VALNOTRA.Control
 		/// Returns false instead of throwing on a timeout or fault. A timed-out write is cancelled
 		/// and its fault observed.
 		/// </summary>
-		private static bool TryWriteBounded(Stream stream, string text, int timeoutMs = 250)
+		private static bool TryWriteBounded(Stream stream, string text, int timeoutMs = ErrorReplyTimeoutMs)
 		{
 			try
 			{

@@ -178,7 +178,7 @@ namespace VALNOTRA.Control.Health
 				healthReport.GameBuild = Str(root, "gameBuild");
 				healthReport.AddInBuild = Str(root, "addInBuild");
 				// Fields are read before this check, but nothing is returned for another schema.
-				if (healthReport.Schema != 1)
+				if (healthReport.Schema != HealthReport.CurrentSchema)
 				{
 					return false;
 				}
