@@ -66,7 +66,7 @@ namespace VALNOTRA.Control.Health
         public const int CurrentSchema = 1;
 
         public int Schema { get; set; } = CurrentSchema;
-        /// <summary>health.schema.md "side":"payload" | "desktop".</summary>
+        /// <summary>Which side wrote the report: "payload" or "desktop" (<see cref="HealthSide"/>).</summary>
         public string Side { get; set; } = HealthSide.Payload;
         /// <summary>TTL/reaper key for the payload side; 0 on the desktop side.</summary>
         public int Pid { get; set; }
