@@ -11,7 +11,7 @@ namespace VALNOTRA.Desktop.ViewModels;
 /// at a time. Opening the tab is the "seen" gesture and clears the title-bar bell.</para></summary>
 public sealed class HistoryTabViewModel : ObservableBase {
     /// <summary>Search waits this long after the last typed character before the list is
-    /// rebuilt (spec §1.8): typing stays smooth over a large history and the screen
+    /// rebuilt: typing stays smooth over a large history and the screen
     /// reader reads one update, not one per keystroke.</summary>
     public static readonly TimeSpan DefaultSearchDebounce = TimeSpan.FromMilliseconds(450);
 
@@ -22,7 +22,7 @@ public sealed class HistoryTabViewModel : ObservableBase {
     private CancellationTokenSource? _searchCts;
 
     /// <summary>Rows the filters produce per page; the list never builds more than was
-    /// asked for (spec §1.5: the VM builds its collections once and only fills them).</summary>
+    /// asked for (the VM builds its collections once and only fills them).</summary>
     public const int PageSize = 50;
 
     public HistoryTabViewModel(NotificationHub hub, Func<string, string>? text = null,
@@ -37,7 +37,7 @@ public sealed class HistoryTabViewModel : ObservableBase {
         ClearCmd = new Cmd(() => _hub.History.Clear());
         OpenServicesCmd = new Cmd(() => openServices?.Invoke());
         // a send appends one row per service when it lands: refresh while viewing, and
-        // so the bell clears if the window is already on screen (spec §13)
+        // so the bell clears if the window is already on screen
         _hub.History.Changed += () => {
             // With a post delegate the rebuild is queued through it rather than run inside the
             // history's event.
@@ -282,7 +282,7 @@ public sealed class HistoryTabViewModel : ObservableBase {
 }
 
 /// <summary>One alert the user can switch off: built-in or registered by a third-party
-/// client (spec §2, §3). The row colour is never the only signal: the switch says
+/// client. The row colour is never the only signal: the switch says
 /// On/Off, and the priority choice says what happens to it.</summary>
 public sealed class AlertRowViewModel : ObservableBase {
     private readonly NotificationSettings _settings;
@@ -327,7 +327,7 @@ public sealed class AlertRowViewModel : ObservableBase {
     public string HighText => HistoryRowViewModel.PriorityName(_text, AlertPriority.High);
     public string UrgentText => HistoryRowViewModel.PriorityName(_text, AlertPriority.Urgent);
 
-    /// <summary>Radio commands for keyboard selection (spec §1.3); the combo box stays
+    /// <summary>Radio commands for keyboard selection; the combo box stays
     /// bound for the mouse, and both write the same preference.</summary>
     public Cmd SetNormalCmd { get; }
     /// <summary>Sets the effective priority to High and saves.</summary>
@@ -337,7 +337,7 @@ public sealed class AlertRowViewModel : ObservableBase {
 
     /// <summary>The per-service chips, in <see cref="AlertBroadcaster.Services"/> order. Created
     /// with the row: a chip stays a stop while its service is off, so the sound scheme still
-    /// has the context to make a disabled control audible (spec §10.3).</summary>
+    /// has the context to make a disabled control audible.</summary>
     public IReadOnlyList<ServiceChipViewModel> Chips { get; }
 
     public bool On {
@@ -419,7 +419,7 @@ public sealed class AlertRowViewModel : ObservableBase {
     internal Action? Changed;
 }
 
-/// <summary>One service chip on an alert row (spec §9). It always stays a stop, also while
+/// <summary>One service chip on an alert row. It always stays a stop, also while
 /// its service is switched off; its accessible name then says the service is off.</summary>
 public sealed class ServiceChipViewModel : ObservableBase {
     private readonly AlertRowViewModel _row;

@@ -145,7 +145,7 @@ namespace VALNOTRA.Desktop.ViewModels
 
         public bool LinkIsGood => LinkState == VALNOTRA.Desktop.RemoteLink.LinkChipState.Ready;
         public bool LinkIsWarn => LinkState == VALNOTRA.Desktop.RemoteLink.LinkChipState.LocalOnly;
-        // Red is the out-and-stay-out state only (AA#14966).
+        // Red is the out-and-stay-out state only.
         public bool LinkIsBad => LinkState == VALNOTRA.Desktop.RemoteLink.LinkChipState.NotReady;
         public string LinkText => LinkState switch {
             RemoteLink.LinkChipState.Ready => T("Launch_LinkReady", "Link ready"),
@@ -158,7 +158,7 @@ namespace VALNOTRA.Desktop.ViewModels
             ? T("Launch_LinkLocalOnlyTip", "The remote link server cannot be reached. Local squads still work.")
             : "";
 
-        // ---- Remote link operational state (account-free, PII2 section 11.5) --------------
+        // ---- Remote link operational state (account-free) --------------
         public RemoteLinkViewModel? Remote { get; }
 
         public HealthViewModel? Health { get; }
@@ -170,7 +170,7 @@ namespace VALNOTRA.Desktop.ViewModels
         public string BannerTitle => Remote?.BannerTitle ?? "";
         public string BannerDetail => Remote?.BannerDetail ?? "";
 
-        // ---- Launch-page live summary (PII2 section 11.12) ----
+        // ---- Launch-page live summary ----
         public string RunningSummary
         {
             get
@@ -308,7 +308,7 @@ namespace VALNOTRA.Desktop.ViewModels
             // connected client whose character matches, ignoring case.
             var linked = !string.IsNullOrEmpty(e.Character) && _cc.ConnectedClients.Any(
                 c => !c.Stale && string.Equals(c.Character, e.Character, System.StringComparison.OrdinalIgnoreCase));
-            // User-facing link phrase (PII3, AA#14602). Never the client/engine/helper.
+            // User-facing link phrase. Never the client/engine/helper.
             var linkText = !_cc.RelayHealthy || e.Status.State is SessionState.Stale or SessionState.Disconnected or SessionState.Dead
                        ? T("Launch_LinkNotLinked", "Not linked")
                        : linked ? T("Launch_LinkLinked", "Linked")
@@ -340,7 +340,7 @@ namespace VALNOTRA.Desktop.ViewModels
                         || string.Equals(p.AccountName, e.Account, System.StringComparison.OrdinalIgnoreCase));
             });
 
-        /// <summary>Lets the tray double-click a squad row launch it (AA#14597).</summary>
+        /// <summary>Lets the tray double-click a squad row launch it.</summary>
         public async Task<bool> LaunchSquadByNameAsync(string squadName)
         {
             _teams.ReloadIfChanged();                // match TeamListViewModel, which reloads
@@ -384,7 +384,7 @@ namespace VALNOTRA.Desktop.ViewModels
             Refresh();
         }
 
-        /// <summary>Squad-at-launch options the launcher (AA#17348): form the group, lead the combat.</summary>
+        /// <summary>Squad-at-launch options: form the group, lead the combat.</summary>
         private async Task ApplyLaunchOptionsAsync(Team team)
         {
             // More than six members makes a raid, so seven members use raidinvite and
