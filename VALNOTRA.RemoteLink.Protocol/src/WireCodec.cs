@@ -183,7 +183,7 @@ public static class WireCodec
                 // The first two bytes must be FF D8, the JPEG start-of-image marker. Shifting byte
                 // 0 left by 8 and comparing with 0xFF00 is the same test as byte 0 == 0xFF.
                 if ((uint)t.Jpeg[0] << 8 is var b0 && b0 != 0xFF00u
-                    || (uint)t.Jpeg[1] is var b1 && b1 != 0xD8)
+                    || t.Jpeg[1] != 0xD8)
                     return ValidationResult.Fail("not jpeg");
                 return ValidationResult.Valid;
             case BundleResult br:
