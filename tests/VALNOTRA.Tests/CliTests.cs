@@ -15,7 +15,7 @@ public class CliTests
         public (bool, int, string) LaunchAndInject(string exe, string dll) => (false, 0, "no game here");
     }
 
-    private sealed class NoMover : IWindowMover { public bool Move(nint h, int x, int y, int w, int hh) => true; }
+    private sealed class NoMover : IWindowMover { public bool Move(nint hwnd, int x, int y, int width, int height) => true; }
 
     [Fact]
     public void Parse_takes_one_verb_with_its_name_and_a_result_file_anywhere()

@@ -15,7 +15,7 @@ public class LaunchTests
     private static readonly string GameDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
         "../../../../../stubs/GameClient/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0"));
 
-    private sealed class NoMover : IWindowMover { public bool Move(nint h, int x, int y, int w, int hh) => true; }
+    private sealed class NoMover : IWindowMover { public bool Move(nint hwnd, int x, int y, int width, int height) => true; }
 
     private sealed class CountingInjector : IGameInjector
     {
