@@ -4,6 +4,7 @@ using System.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
+using VALNOTRA.RemoteLink.Protocol;
 
 namespace VALNOTRA.Desktop.Diagnostics;
 
@@ -767,8 +768,8 @@ internal static class SweepDriver
                 var code = File.ReadAllText(Path.Combine(Sync!, "code.txt")).Trim();
                 await OpenCodePopup(vm);
                 var boxes = Tree(TopPage).OfType<Entry>().Where(e => e.WidthRequest == 44).ToList();
-                Check(tag + "eight boxes on the popup", boxes.Count == 8, boxes.Count + " boxes");
-                for (var i = 0; i < 8 && i < boxes.Count; i++) { boxes[i].Text = code[i].ToString(); await Task.Delay(180); }
+                Check(tag + "eight boxes on the popup", boxes.Count == LinkCode.Length, boxes.Count + " boxes");
+                for (var i = 0; i < LinkCode.Length && i < boxes.Count; i++) { boxes[i].Text = code[i].ToString(); await Task.Delay(180); }
                 await Task.Delay(600);
                 Check(tag + "boxes hold the typed code", vm.Entry.Canonical == code, "entry=" + vm.Entry.Text);
                 await Shot(tag + "01-ctrl-code-entered", scroll: false);

@@ -170,7 +170,7 @@ public partial class ReleaseNotesPage : ContentPage
         box.Add(new Label
         {
             Text = s.Version,
-            FontSize = 18,
+            FontSize = Layout.SectionTitleSize,
             FontAttributes = FontAttributes.Bold,
             TextColor = Col("TkText", Colors.White),
             Margin = new Thickness(0, 0, 0, 2)
@@ -183,7 +183,7 @@ public partial class ReleaseNotesPage : ContentPage
                 box.Add(new Label
                 {
                     Text = group.Title,
-                    FontSize = 13,
+                    FontSize = Layout.GroupTitleSize,
                     FontAttributes = FontAttributes.Bold,
                     TextColor = Col("TkTextDim", Colors.LightGray),
                     Margin = new Thickness(0, 6, 0, 0)
@@ -209,7 +209,7 @@ public partial class ReleaseNotesPage : ContentPage
                 new ColumnDefinition(GridLength.Star)
             }
         };
-        grid.Add(new Label { Text = "•", FontSize = 14, TextColor = Col("TkTextDim", Colors.LightGray) }, 0, 0);
+        grid.Add(new Label { Text = "•", FontSize = Layout.BodySize, TextColor = Col("TkTextDim", Colors.LightGray) }, 0, 0);
         grid.Add(label, 1, 0);
         return grid;
     }
@@ -217,7 +217,7 @@ public partial class ReleaseNotesPage : ContentPage
     private Label Highlighted(ReleaseNoteMatch m)
     {
         var tc = Col("TkText", Colors.White);
-        var label = new Label { FontSize = 14, LineBreakMode = LineBreakMode.WordWrap };
+        var label = new Label { FontSize = Layout.BodySize, LineBreakMode = LineBreakMode.WordWrap };
         // With no ranges, for example when no query is active, plain Text is used instead of a
         // FormattedString.
         if (m.Ranges.Count == 0)

@@ -4,6 +4,7 @@ using Microsoft.Maui.Controls;
 using VALNOTRA.Desktop.Localization;
 using VALNOTRA.Desktop.Services;
 using VALNOTRA.Desktop.ViewModels;
+using VALNOTRA.RemoteLink.Protocol;
 
 namespace VALNOTRA.Desktop.Pages;
 
@@ -19,14 +20,14 @@ public partial class RemoteLinkPopupPage : ContentPage
     const string Marker = "\u200B";
 
     readonly RemoteLinkViewModel _vm;
-    readonly Entry[] _boxes = new Entry[8];
+    readonly Entry[] _boxes = new Entry[LinkCode.Length];
     bool _busy;
 
     public RemoteLinkPopupPage(RemoteLinkViewModel vm)
     {
         InitializeComponent();
         BindingContext = _vm = vm;
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < LinkCode.Length; i++)
         {
             // Copy the loop variable so each handler and arrow lambda keeps its own box position.
             int index = i;
@@ -133,7 +134,7 @@ public partial class RemoteLinkPopupPage : ContentPage
             _busy = true;
             try
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < LinkCode.Length; i++)
                     _boxes[i].Text = _vm.Entry[i] == 0 ? Marker : _vm.Entry[i].ToString();
             }
             finally

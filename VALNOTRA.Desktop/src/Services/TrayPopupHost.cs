@@ -73,10 +73,10 @@ namespace VALNOTRA.Desktop.Services
             var (_, total) = TrayPopupLayout.Measure(entries);
             // Width, height and margin are logical sizes converted to device pixels here. At scale
             // 1.5 the width 300 becomes 450.
-            var rect = TrayPopupPlacement.Place(pt.X, pt.Y, Px(300), Px(total), _work, edge, Px(8));
+            var rect = TrayPopupPlacement.Place(pt.X, pt.Y, Px(TrayPopupLayout.Width), Px(total), _work, edge, Px(8));
 
             _closing = false;
-            _main = new TrayPopupForm(this, false, entries, _scale, _text("Tray_MenuName"), 300);
+            _main = new TrayPopupForm(this, false, entries, _scale, _text("Tray_MenuName"), TrayPopupLayout.Width);
             _main.SetBounds(rect.X, rect.Y, rect.Width, rect.Height);
             // Enter/Unwound bracket the Show call, because activation can raise Deactivated
             // re-entrantly. Any close requested inside is carried out on unwind instead of
