@@ -5,7 +5,7 @@ using VALNOTRA.Control;
 namespace VALNOTRA.Desktop.Services;
 
 /// <summary>The production <see cref="ISessionControl"/>: one client's control pipe
-/// (<see cref="ControlPipe.ForPid"/>), one request per call over 006's <see cref="ControlClient"/>.</summary>
+/// (<see cref="ControlPipe.ForPid"/>), one request per call over VALNOTRA.Control's <see cref="ControlClient"/>.</summary>
 public sealed class ControlClientAdapter : ISessionControl
 {
     private const int ConnectMs = 1000;
