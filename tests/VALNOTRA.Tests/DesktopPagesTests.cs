@@ -364,6 +364,7 @@ public class DesktopPagesTests(HeadlessUi fx)
             Press(page, vm.ShowServicesCmd);
             Type(page, vm.Services.ServerField.Label, $"http://127.0.0.1:{port}");
             Type(page, vm.Services.TopicField.Label, "l-topic-0123456789abcdef");
+            await Until(() => fx.Ui.Invoke(() => Tree(page).OfType<Image>().Any(i => i.BindingContext == vm.Services.Ntfy && i.Source != null)));
             fx.Ui.Invoke(() => Tree(page).OfType<Microsoft.Maui.Controls.Switch>().First(s => s.BindingContext == vm.Services.Ntfy).IsToggled = true);
             await Until(() => vm.Services.Ntfy.CanSendTest);
             Press(page, vm.Services.Ntfy.SendTestCmd);

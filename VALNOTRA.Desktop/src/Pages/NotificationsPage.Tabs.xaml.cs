@@ -1,6 +1,7 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using VALNOTRA.Desktop.ViewModels;
+using VALNOTRA.Desktop.Services;
 
 namespace VALNOTRA.Desktop.Pages;
 
@@ -74,8 +75,8 @@ public partial class NotificationsPage : ContentPage
         note.SetBinding(Label.TextProperty, nameof(ServiceCardViewModel.Note));
 
         var fields = new VerticalStackLayout { Spacing = 4 };
-        // Field rows come from the Fields collection through BindableLayout. With no item template
-        // set here, each item is rendered by the layout's default.
+        // Field rows come from the Fields collection through BindableLayout, each built by the card
+        // field template.
         fields.SetBinding(BindableLayout.ItemsSourceProperty, nameof(ServiceCardViewModel.Fields));
         BindableLayout.SetItemTemplate(fields, CardFieldTemplate());
 
@@ -140,6 +141,7 @@ public partial class NotificationsPage : ContentPage
         // Paths here start with "Tab." because the section inherits the card's binding context;
         // they reach the link data through the card's Tab member.
         qr.SetBinding(SemanticProperties.DescriptionProperty, "Tab.QrAlt");
+        qr.SetBinding(Image.SourceProperty, new Binding("Tab.QrPng", converter: new BytesToImageConverter()));
 
         var qrHint = new Label();
         qrHint.SetBinding(Label.TextProperty, "Tab.QrHint");
