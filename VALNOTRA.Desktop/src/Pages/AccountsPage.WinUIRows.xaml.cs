@@ -28,6 +28,8 @@ public partial class AccountsPage : ContentPage, ITabPage
         return new DataTemplate(() =>
         {
             var rowTap = new TapGestureRecognizer();
+            rowTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding(nameof(CharactersViewModel.SelectCmd),
+                source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(CharactersViewModel))));
             // The command parameter is the row itself, so whoever handles the tap receives the
             // whole CharacterListRow rather than a field of it.
             rowTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, static (CharacterListRow row) => row);
@@ -61,6 +63,8 @@ public partial class AccountsPage : ContentPage, ITabPage
             // Both recognizers sit on the same border, so a double tap can also be seen as single
             // taps by rowTap.
             var rowDoubleTap = new TapGestureRecognizer { NumberOfTapsRequired = 2 };
+            rowDoubleTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding(nameof(CharactersViewModel.LaunchCmd),
+                source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(CharactersViewModel))));
             rowDoubleTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, static (CharacterListRow row) => row);
 
             var textStack = new VerticalStackLayout { VerticalOptions = LayoutOptions.Center };
