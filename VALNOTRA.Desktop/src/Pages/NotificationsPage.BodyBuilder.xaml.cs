@@ -35,6 +35,8 @@ public partial class NotificationsPage : ContentPage
     public NotificationsPage(NotificationsViewModel vm)
     {
         InitializeComponent();
+        ServiceChips.ItemTemplate = CreateServiceChipTemplate();
+        ServiceChips.ItemsSource = RemoteTransportBus.ServiceChips;
         Body.Content = BuildBody();
         // The body is built first, and its bindings resolve once the context is set here.
         // HookChromeState must come after this line because it subscribes through VM, which would
