@@ -1,9 +1,9 @@
 #if !MACCATALYST && !IOS && !ANDROID
 using Microsoft.UI.Xaml.Data;
+using WinRT;
 #endif
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
-using WinRT;
 using VALNOTRA.Desktop.ViewModels;
 using VALNOTRA.Desktop.Services;
 
