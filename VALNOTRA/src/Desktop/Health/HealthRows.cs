@@ -19,7 +19,7 @@ public static class HealthRows
     private const string NextMarker = " | next: ";
 
     /// <summary>
-    /// Any status other than Warn and Fail reads as Ok, including Fixed, so a healed check shows as
+    /// Any status other than Degraded and Failed reads as Ok, including Healed, so a healed check shows as
     /// passing.
     /// </summary>
     public static HealthLevel LevelOf(HealthStatus s) => s switch
